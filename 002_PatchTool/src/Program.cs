@@ -5,7 +5,6 @@ using PatchTool.Wrappers;
 using PatchTool.Wrappers.Installer;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Patch.Common.Exceptions;
 using System;
 using System.Diagnostics;
 using System.Linq;

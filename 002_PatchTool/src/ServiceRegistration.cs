@@ -13,7 +13,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Serilog;
-using PatchTool.Wrappers.OptionsValidators;
 using JALMEFEN.DbServices.Points.DbmsBase;
 using JALMEFEN.DbServices.Points.MsSql;
 using JALMEFEN.DbServices.Points.MySql;

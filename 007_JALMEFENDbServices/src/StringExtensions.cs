@@ -12,7 +12,7 @@ namespace JALMEFEN.DbServices
         /// never removed. The lock gives concurrent callers the same instance. Null or empty input
         /// is returned as is.
         /// </summary>
-        public static string Intern(string stringKey)
+        public static string Intern(this string stringKey)
         {
             if (string.IsNullOrEmpty(stringKey))
             {

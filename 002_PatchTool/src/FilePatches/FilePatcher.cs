@@ -72,7 +72,7 @@ namespace PatchTool.FilePatches
 
         public void PatchSql(string sqlPatchFilePath)
         {
-            _sqlFilePatcher.PatchFile(patchSourcePath: null, commonAncestorPath: null, sqlPatchFilePath);
+            _sqlFilePatcher.PatchFile(sourceFilePath: null, commonAncestorFilePath: null, sqlPatchFilePath);
         }
 
         /// <summary>

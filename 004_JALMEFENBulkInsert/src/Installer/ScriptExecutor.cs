@@ -111,7 +111,7 @@ public class ScriptExecutor : SimpleExecutionObserver
 				Condition = Yaql.and(Yaql.eq(Yaql.column("UpdateID"), UpdateID), Yaql.eq(Yaql.column("ErrorID"), errorID))
 			};
 			cmdUpdate.set("Skip", value ? Yaql.@true : Yaql.@false);
-			point.executeSingleCommand(cmdUpdate, writeToUpHistoryCtx, trackInHistory: false);
+			point.executeSingleCommand(cmdUpdate, writeToUpHistoryCtx, forceDbInvariant: false);
 		}
 		return actionOnException;
 	}
@@ -197,7 +197,7 @@ public class ScriptExecutor : SimpleExecutionObserver
 				}
 				using (DbmsSession dbmsSession = point.createSession(autoCommitAndDisposeSession: false))
 				{
-					dbmsSession.Point.executeSingleCommand(cmdInsert, writeToUpHistoryCtx, trackInHistory: false);
+					dbmsSession.Point.executeSingleCommand(cmdInsert, writeToUpHistoryCtx, forceDbInvariant: false);
 					if (!int.TryParse(dbmsSession.Point.getLastInsertId("UPErrors"), out errorID))
 					{
 						errorID = -1;

@@ -91,7 +91,7 @@ public class VmSqlExecutor
 			{
 				Column = Yaql.column("ScriptHash")
 			};
-			foreach (string item in point.selectVector(scriptHashQuery, trackInHistory: false))
+			foreach (string item in point.selectVector(scriptHashQuery, databaseInvariant: false))
 			{
 				hashSet.Add(item);
 			}
@@ -192,7 +192,7 @@ public class VmSqlExecutor
 						object[] parameters = ((method.GetParameters().Length == 2) ? new object[2] { point, context } : new object[1] { point });
 						IEnumerable<CommandBase> commands = method.Invoke(null, parameters) as IEnumerable<CommandBase>;
 						context.EventsObserver.PushProgressFrame((float)iBatch / (float)count, ((float)iBatch + 0.99f) / (float)count, "C# implementation for batch #" + iBatch);
-						point.executeCommands(commands, context, trackInHistory: false);
+						point.executeCommands(commands, context, withoutUsingDb: false);
 						context.EventsObserver.PopProgressFrame();
 					}
 					break;
@@ -225,7 +225,7 @@ public class VmSqlExecutor
 						// ElapsedTicks divided by Stopwatch.Frequency gives seconds regardless of
 						// the timer resolution.
 						cmdInsert.AddColumnWithValue(colSecondsSpent, Yaql.constant((double)sw.ElapsedTicks / (double)Stopwatch.Frequency));
-						point.executeSingleCommand(cmdInsert, context, trackInHistory: false);
+						point.executeSingleCommand(cmdInsert, context, forceDbInvariant: false);
 					}
 				}
 			}

@@ -138,7 +138,7 @@ public class DataEvaluator
 		var st  = new SourceTables( yaql, up.UpdateSpecification.FromClause?.TableReferences, mainTable.SchemaObject );
 		// The update target is passed to SourceTables so its alias can be matched in the FROM
 		// clause, as in UPDATE t SET ... FROM tbl t JOIN ...
-		var cmd = new CmdUpdate( st.firstTable, exec.CaseSensitiveDb, st.joins ) { TargetTableAlias = st.targetTableAlias };
+		var cmd = new CmdUpdate( (YaqlSchemaTable)st.firstTable, exec.CaseSensitiveDb, st.joins ) { TargetTableAlias = st.targetTableAlias };
 
 		if( up.UpdateSpecification.TopRowFilter != null )
 		{
@@ -171,7 +171,7 @@ public class DataEvaluator
 			throw new CantEvaluateNodeException( ins.InsertSpecification.Target, "Insert target is not a schema object" );
 
 		var st  = new SourceTables( yaql, null, table.SchemaObject );
-		var cmd = new CmdInsert( st.firstTable );
+		var cmd = new CmdInsert( (YaqlSchemaTable)st.firstTable );
 
 		// Insert Column names
 		foreach( var column in ins.InsertSpecification.Columns )
@@ -225,7 +225,7 @@ public class DataEvaluator
 			throw new CantEvaluateNodeException( del.DeleteSpecification.Target, "Delete target is not a schema object" );
 
 		var st  = new SourceTables( yaql, del.DeleteSpecification.FromClause?.TableReferences, table.SchemaObject );
-		var cmd = new CmdDelete( st.firstTable, st.joins );
+		var cmd = new CmdDelete( (YaqlSchemaTable)st.firstTable, st.joins );
 
 		if( del.DeleteSpecification.TopRowFilter != null )
 		{

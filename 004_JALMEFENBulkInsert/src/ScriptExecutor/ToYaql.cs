@@ -4,7 +4,6 @@ using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
-using JetBrains.Annotations;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using JALMEFEN.BulkInsert.ScriptExecutor.VmState;
 using JALMEFEN.DbServices.Model;
@@ -81,9 +80,9 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 					switch (brExpr.BinaryExpressionType)
 					{
 						case BooleanBinaryExpressionType.And:
-							return @and(ToYaqlCondition(brExpr.FirstExpression), ToYaqlCondition(brExpr.SecondExpression));
+							return Yaql.@and(ToYaqlCondition(brExpr.FirstExpression), ToYaqlCondition(brExpr.SecondExpression));
 						case BooleanBinaryExpressionType.Or:
-							return @or(ToYaqlCondition(brExpr.FirstExpression), ToYaqlCondition(brExpr.SecondExpression));
+							return Yaql.@or(ToYaqlCondition(brExpr.FirstExpression), ToYaqlCondition(brExpr.SecondExpression));
 						default:
 							throw new CantEvaluateNodeException(expr,
 								"Cannot convert boolean binary expression" + brExpr.BinaryExpressionType + "expression to Yaql");
@@ -92,32 +91,32 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 					switch (compExpr.ComparisonType)
 					{
 						case BooleanComparisonType.Equals:
-							return eq(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
+							return Yaql.eq(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
 						case BooleanComparisonType.NotEqualToBrackets:
-							return ne(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
+							return Yaql.ne(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
 						case BooleanComparisonType.NotEqualToExclamation:
-							return ne(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
+							return Yaql.ne(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
 						case BooleanComparisonType.LessThan:
-							return lt(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
+							return Yaql.lt(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
 						case BooleanComparisonType.LessThanOrEqualTo:
-							return lte(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
+							return Yaql.lte(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
 						case BooleanComparisonType.GreaterThan:
-							return gt(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
+							return Yaql.gt(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
 						case BooleanComparisonType.GreaterThanOrEqualTo:
-							return gte(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
+							return Yaql.gte(ToYaqlScalar(compExpr.FirstExpression), ToYaqlScalar(compExpr.SecondExpression));
 						default:
 							throw new CantEvaluateNodeException(expr,
 								"Cannot convert comparison expression" + compExpr.ComparisonType + "expression to Yaql");
 					}
 				case BooleanIsNullExpression isNull:
-					return isNull.IsNot ? isNotNull(ToYaqlScalar(isNull.Expression)) : Yaql.isNull(ToYaqlScalar(isNull.Expression));
+					return isNull.IsNot ? Yaql.isNotNull(ToYaqlScalar(isNull.Expression)) : Yaql.isNull(ToYaqlScalar(isNull.Expression));
 				case BooleanNotExpression boolNot:
 					return @not(ToYaqlCondition(boolNot.Expression));
 				case BooleanParenthesisExpression parenthesis:
 					return parethesis(ToYaqlCondition(parenthesis.Expression));
 				case LikePredicate lp:
-					return lp.NotDefined ? notLike(ToYaqlScalar(lp.FirstExpression), ToYaqlScalar(lp.SecondExpression))
-						: like(ToYaqlScalar(lp.FirstExpression), ToYaqlScalar(lp.SecondExpression));
+					return lp.NotDefined ? Yaql.notLike(ToYaqlScalar(lp.FirstExpression), ToYaqlScalar(lp.SecondExpression))
+						: Yaql.like(ToYaqlScalar(lp.FirstExpression), ToYaqlScalar(lp.SecondExpression));
 				case ExistsPredicate exists:
 					// Only a plain query specification can be translated; UNION, other set
 					// operations or parenthesized queries throw an error.
@@ -170,7 +169,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 								throw new CantEvaluateNodeException(se, "Select element has a " + se.GetType().Name);
 						}
 
-						expr2 = isIn(ToYaqlScalar(ipr.Expression), st);
+						expr2 = Yaql.isIn(ToYaqlScalar(ipr.Expression), st);
 					}
 					else
 					{
@@ -178,7 +177,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 						// translated in order.
 						var vals = ipr.Values.Select(ToYaqlScalar).ToList();
 
-						expr2 = isIn(ToYaqlScalar(ipr.Expression), vals);
+						expr2 = Yaql.isIn(ToYaqlScalar(ipr.Expression), vals);
 					}
 
 					// NOT IN is expressed as a NOT wrapped around the IN condition.
@@ -267,26 +266,26 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 					switch (binary.BinaryExpressionType)
 					{
 						case BinaryExpressionType.Divide:
-							return div(op1, op2);
+							return Yaql.div(op1, op2);
 						case BinaryExpressionType.Multiply:
-							return mul(op1, op2);
+							return Yaql.mul(op1, op2);
 						case BinaryExpressionType.Modulo:
-							return mod(op1, op2);
+							return Yaql.mod(op1, op2);
 						case BinaryExpressionType.Add:
 							// Treats '+' as concatenation only when either operand is known to be
 							// a string; otherwise it becomes numeric addition, which may differ
 							// from the source engine for datetimes or untyped operands.
 							if (op1.GetExpectedType() == TypeCode.String || op2.GetExpectedType() == TypeCode.String)
-								return concat(op1, op2);
+								return Yaql.concat(op1, op2);
 							Warning(binary, "Operator '+' treated as numeric add (beware of strings and datetimes)");
-							return add(op1, op2);
+							return Yaql.add(op1, op2);
 						case BinaryExpressionType.Subtract:
 							Warning(binary, "Operator '-' applied to operands of uncertain type (beware of datetimes)");
-							return sub(op1, op2);
+							return Yaql.sub(op1, op2);
 						case BinaryExpressionType.BitwiseAnd:
-							return bitwiseAnd(op1, op2);
+							return Yaql.bitwiseAnd(op1, op2);
 						case BinaryExpressionType.BitwiseOr:
-							return bitwiseOr(op1, op2);
+							return Yaql.bitwiseOr(op1, op2);
 						default:
 							throw new CantEvaluateNodeException(expr, "Binary expression with type " + binary.BinaryExpressionType);
 					}
@@ -296,7 +295,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 						case UnaryExpressionType.Positive:
 							return ToYaqlScalar(un.Expression);
 						case UnaryExpressionType.Negative:
-							return neg(ToYaqlScalar(un.Expression));
+							return Yaql.neg(ToYaqlScalar(un.Expression));
 						default:
 							throw new CantEvaluateNodeException(expr, "Unary expression with type " + un.UnaryExpressionType);
 					}

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JALMEFEN.DbServices.Model;
 using JALMEFEN.DbServices.Model.Entities;
-using JALMEFEN.DbServices.Model.QueryLang;
 using JALMEFEN.DbServices.Model.Schema;
 using JALMEFEN.DbServices.Points.DbmsBase;
 

@@ -1,6 +1,5 @@
 using JALMEFEN.DbServices.Model;
 using JALMEFEN.DbServices.Model.Entities;
-using JALMEFEN.DbServices.Model.QueryLang;
 using JALMEFEN.DbServices.Points.DbmsBase;
 using System;
 using System.Collections.Generic;

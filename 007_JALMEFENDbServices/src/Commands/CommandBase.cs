@@ -4,7 +4,6 @@ using System.Linq;
 using JALMEFEN.DbServices.Model;
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Model.Native;
-using JALMEFEN.DbServices.Model.QueryLang;
 using JALMEFEN.DbServices.Model.Schema;
 using JALMEFEN.DbServices.Points;
 using JALMEFEN.DbServices.Points.DbmsBase;

@@ -32,6 +32,7 @@ namespace JALMEFEN.DbServices.Commands
 		Special=65536,
 		Conditional = 131072,
 		Constraints = 262144,
+		WithIdentity = 524288,
 
 		/// <summary>
 		/// Update counts as DDL here, so checks against this mask also catch data updates.

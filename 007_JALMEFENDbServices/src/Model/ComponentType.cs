@@ -9,6 +9,8 @@ namespace JALMEFEN.DbServices.Model
 
 		Secondary = 'S',
 
-		Customization = 'C'
+		Customization = 'C',
+
+		PartnerAddon = Secondary
 	}
 }

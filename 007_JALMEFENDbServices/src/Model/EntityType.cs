@@ -11,6 +11,8 @@ namespace JALMEFEN.DbServices.Model
 
 		Procedure = 2,
 
+		StoredProcedure = Procedure,
+
 		View = 3,
 
 		Trigger = 4,

@@ -501,6 +501,11 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 			return new YaqlConvertScalar(dbType, param, size);
 		}
 
+		public static YaqlConditionCompanyMask companyIdEq(int cid, bool hasCompanyMask = false, string alias = null, bool forWrite = false)
+		{
+			return companyIdEq(cid, (IEnumerable<int>)null, hasCompanyMask, alias, forWrite);
+		}
+
 		public static YaqlConditionCompanyMask companyIdEq(
 			int cid,
 			List<Model.CompanyHeader> allCompanies,

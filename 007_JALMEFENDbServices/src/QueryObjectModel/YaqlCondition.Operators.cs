@@ -148,46 +148,6 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 		}
 	}
 	#region YaqlCondition on 1 or zero operands
-	internal class ConditionOnScalar : ConditionScalarBase
-	{
-		public enum OpCode
-		{
-			IsNotNull = 0,
-			IsNull
-		}
-
-		public readonly YaqlScalar First;
-
-		public readonly OpCode opCode;
-
-		public ConditionOnScalar(YaqlScalar op1, OpCode opCode)
-		{
-			this.First = op1;
-			this.opCode = opCode;
-		}
-
-		/// <summary>
-		/// Generate dbms-dependent text 
-		/// </summary>
-		public override string ToSql(CommandScripter scripter, SqlGenerationOptions options = null)
-		{
-			switch (opCode)
-			{
-				case OpCode.IsNotNull:
-					return string.Format("{0} IS NOT NULL", ScalarToSql(First, scripter, options));
-
-				case OpCode.IsNull:
-					return string.Format("{0} IS NULL", ScalarToSql(First, scripter, options));
-			}
-			throw new NotImplementedException();
-		}
-
-		public override string ToString()
-		{
-			return First.ToString() + " " + opCode.ToString();
-		}
-	}
-
 	internal class ConditionOnScalars : ConditionScalarBase
 	{
 		public enum OpCode

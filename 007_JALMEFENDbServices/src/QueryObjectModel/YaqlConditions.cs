@@ -84,6 +84,8 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 		public readonly OpCode opCode;
 		public readonly YaqlScalar First, Second, Third;
 
+		public ConditionOnScalar(YaqlScalar op1, OpCode opCode) : this(op1, opCode, null) { }
+
 		public ConditionOnScalar(YaqlScalar op1, OpCode opCode, YaqlScalar Op2)
 		{
 			First = op1;
@@ -171,7 +173,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 								if (opCode == OpCode.Equal && secondConstant.Value == null)
 								{
 									// test the null condition explicitly
-									return new ConditionOnScalar(First, OpCode.IsNull, Yaql.constant(null));
+									return new ConditionOnScalar(First, OpCode.IsNull, Yaql.@null);
 								}
 								if (secondConstant.Value == null)
 									return new ConditionOnScalar(First, opCode, secondConstant);
@@ -200,7 +202,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 								if (opCode == OpCode.Equal && firstConstant.Value == null)
 								{
 									// test the null condition explicitly
-									return new ConditionOnScalar(Second, OpCode.IsNull, Yaql.constant(null));
+									return new ConditionOnScalar(Second, OpCode.IsNull, Yaql.@null);
 								}
 								if (firstConstant.Value == null)
 									return new ConditionOnScalar(firstConstant, opCode, Second);

@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Model.Schema;
-using JALMEFEN.DbServices.Model.Sql;
 using JALMEFEN.DbServices.Points.DbmsBase;
-using JALMEFEN.DbServices.Points.Sql.MySql;
-using JALMEFEN.DbServices.Points.Sql.PostgreSql;
-using JALMEFEN.DbServices.Points.Sql.SqlServer;
 using JALMEFEN.DbServices.Scripting;
 using static System.Data.SqlDbType;
 using static JALMEFEN.DbServices.Scripting.DbmsPlatform;
@@ -37,6 +33,8 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 
 		// EnsureScalarTypes must be implemented separatly
 		public abstract YaqlScalar EnsureScalarTypes(Dictionary<YaqlSchemaTable, List<TableColumn>> tableColumns, System.Data.SqlDbType dbt, DbmsPlatform pointPlatform);
+
+		public abstract object Value { get; }
 	}
 
 	/// <summary>
@@ -50,6 +48,8 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 		{
 			value = val;
 		}
+
+		public override object Value => value;
 
 
 		/// <summary>

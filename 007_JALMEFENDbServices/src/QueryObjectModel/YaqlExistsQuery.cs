@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Model.Schema;
-using JALMEFEN.DbServices.Model.Sql;
 using JALMEFEN.DbServices.Points.DbmsBase;
-using JALMEFEN.DbServices.Points.Sql.MySql;
-using JALMEFEN.DbServices.Points.Sql.PostgreSql;
-using JALMEFEN.DbServices.Points.Sql.SqlServer;
 using JALMEFEN.DbServices.Scripting;
 using static System.Data.SqlDbType;
 using static JALMEFEN.DbServices.Scripting.DbmsPlatform;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Model.Schema;
-using JALMEFEN.DbServices.Model.Sql;
 using JALMEFEN.DbServices.Points.DbmsBase;
 using JALMEFEN.DbServices.Scripting;
 

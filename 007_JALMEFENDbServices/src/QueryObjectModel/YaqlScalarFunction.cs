@@ -7,7 +7,6 @@ using JALMEFEN.DbServices.Model.Schema;
 using JALMEFEN.DbServices.Points.DbmsBase;
 using JALMEFEN.DbServices.Scripting;
 using static JALMEFEN.DbServices.Scripting.DbmsPlatform;
-using static JALMEFEN.DbServices.Scripting.SqlExpressionsConstants;
 
 namespace JALMEFEN.DbServices.QueryObjectModel
 {

@@ -3,11 +3,7 @@ using System.Linq;
 using System.Text;
 using JALMEFEN.DbServices.Model.DataSet;
 using JALMEFEN.DbServices.Model.Schema;
-using JALMEFEN.DbServices.Model.Sql;
 using JALMEFEN.DbServices.Points.DbmsBase;
-using JALMEFEN.DbServices.Points.Sql.MySql;
-using JALMEFEN.DbServices.Points.Sql.PostgreSql;
-using JALMEFEN.DbServices.Points.Sql.SqlServer;
 using JALMEFEN.DbServices.Scripting;
 using static JALMEFEN.DbServices.Scripting.DbmsPlatform;
 

@@ -26,7 +26,7 @@ namespace JALMEFEN.DbServices.Utils
         /// </summary>
         private static readonly Version _smartIdentMinVersion = new Version(8, 0, 3);
 
-        public static bool UseSmartIdent(Version serverVersion)
+        public static bool UseSmartIdent(this Version serverVersion)
         {
             return serverVersion >= _smartIdentMinVersion;
         }

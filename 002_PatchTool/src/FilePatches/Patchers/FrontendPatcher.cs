@@ -100,7 +100,7 @@ namespace PatchTool.FilePatches.Patchers
 			if (Directory.Exists(patchFrontendSourcesDir))
 			{
 				_logger.LogInformation("Copying patch Frontend source directory {srcPath} to site directory {dstPath} ...", patchFrontendSourcesDir, siteFrontendSourcesDir);
-				_folderHelper.CopyFolderNative(patchFrontendSourcesDir, siteFrontendSourcesDir, shouldOverwrite: true);
+				_folderHelper.CopyFolderNative(patchFrontendSourcesDir, siteFrontendSourcesDir, overwrite: true);
 			}
 
 			if (Directory.Exists(patchScreensDir))
@@ -125,7 +125,7 @@ namespace PatchTool.FilePatches.Patchers
 				}
 
 				_logger.LogInformation("Copying patch screens directory {srcPath} to site directory {dstPath} ...", patchScreensDir, siteScreensDir);
-				_folderHelper.CopyFolderNative(patchScreensDir, siteScreensDir, shouldOverwrite: true);
+				_folderHelper.CopyFolderNative(patchScreensDir, siteScreensDir, overwrite: true);
 			}
 
 			foreach (var dir in UI_BACKUP_DIR_NAMES)
@@ -148,7 +148,7 @@ namespace PatchTool.FilePatches.Patchers
 				// Generated folders are replaced whole, not merged: the site copy is deleted
 				// before the patch copy goes in.
 				_folderHelper.DeleteDirectory(siteDir);
-				_folderHelper.CopyFolderNative(patchDir, siteDir, shouldOverwrite: true);
+				_folderHelper.CopyFolderNative(patchDir, siteDir, overwrite: true);
 			}
 		}
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using JALMEFEN.DbServices.QueryObjectModel;
 using JALMEFEN.DbServices.Scripting;
 
-using SqlExecutor;
+using static JALMEFEN.BulkInsert.ScriptExecutor.SqlExecutor;
 
 namespace JALMEFEN.BulkInsert.ScriptExecutor.VmState
 {

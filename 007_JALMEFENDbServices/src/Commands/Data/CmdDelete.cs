@@ -218,7 +218,7 @@ namespace JALMEFEN.DbServices.Commands.Data
             var ctid = new YaqlColumn("ctid");
             // The subquery picks the row ids of at most LimitRows matching rows, so the outer
             // DELETE removes at most that many even though it has no limit of its own.
-            var selectCtid = new YaqlVectorQueryLimited(Table, null)
+            var selectCtid = new YaqlVectorQueryLimited(Table, (List<YaqlJoin>)null)
             {
                 Condition = Condition,
                 LimitRows = LimitRows,

@@ -129,7 +129,7 @@ namespace JALMEFEN.DbServices.Commands.Data
         // A select-list constant is only retyped when the destination schema has a column of the
         // same name, compared case-insensitively.
         if (type.HasValue)
-          source.Columns[index] = new YaqlScalarAlilased(yaqlConstant.EnsureScalarTypes((TableColumn) null, type.Value, pointPlatform), column.Alias);
+          source.Columns[index] = new YaqlScalarAlilased(yaqlConstant.EnsureScalarTypes(null, type.Value, pointPlatform), column.Alias);
       }
     }
 

@@ -350,6 +350,7 @@ namespace JALMEFEN.DbServices.Commands.Data
       AllAtOnce,
       LinearOffsets,
       OffsetByPkValue,
+      SomeKey = OffsetByPkValue,
     }
   }
 }

@@ -8,7 +8,6 @@ using JALMEFEN.DbServices.Model.Schema;
 using JALMEFEN.DbServices.Points.DbmsBase;
 using JALMEFEN.DbServices.QueryObjectModel;
 using JALMEFEN.DbServices.Scripting;
-using JALMEFEN.Tools;
 
 namespace JALMEFEN.DbServices.Commands.Data
 {

@@ -91,6 +91,12 @@ namespace JALMEFEN.DbServices.Model.Entities
 			IndexColumnsOrderDirectionDiffer = 1 << 25,
 			IndexMsSqlIncludeDiffer = 1 << 26,
 			IsPkFlagDiffer = 1 << 27,
+
+			/// <summary>Defaults differ; the same bit as <see cref="ColumnOfWrondDefault"/>. </summary>
+			DefaultsDiffer = ColumnOfWrondDefault,
+
+			/// <summary>Defaults differ only in how PostgreSQL quotes them. </summary>
+			MultipleQuotedDefaultsPostgres = 1 << 28,
 		}
 
 		public static Result compareIndices(this TableIndex asIsPk, TableIndex toBePk)

@@ -35,6 +35,8 @@ namespace JALMEFEN.DbServices.Model.Entities {
                 set { _rawValue = ZERO.Equals(value) ? ZERO : value; }
             }
             public string ConstraintName;
+
+            public int getDefaultBits(int companyId) => ValrirexDb.getDefaultBits(this, companyId);
             public bool IsDefaultExpression;
 
             /// <summary>

@@ -22,6 +22,7 @@ namespace JALMEFEN.DbServices.Model.Entities {
         [Flags]
         public enum Implementation {
             NativeFk = 0,
+            None = NativeFk,
             ReferredHasCompanyMask = 0b1,
             ReferredHasDeletedColumn = 0b10,
             ParentHasCompanyMask = 0b100,

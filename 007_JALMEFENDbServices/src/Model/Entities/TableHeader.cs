@@ -8,6 +8,8 @@ namespace JALMEFEN.DbServices.Model.Entities
 {
     public class TableHeader : TableEntityBase
     {
+        public const string CompanyID = "CompanyID", tstamp = "tstamp";
+
         public readonly List<TableColumn> Columns = new List<TableColumn>();
         /// <summary>
         /// Set semantics via TableIndexComparer: adding an index equal by structure to one already

@@ -49,7 +49,7 @@ namespace JALMEFEN.DbServices.Model.Entities {
         }
 
 
-        public static TableIndex primaryKey(string name, string[] columns) {
+        public static TableIndex primaryKey(string name, params string[] columns) {
             return primaryKey(name, columns.Select(c=>new TableIndexOnColumn(c)));
         }
         public static TableIndex primaryKey(string name, IEnumerable<TableIndexOnColumn> columns) {

@@ -6,10 +6,8 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 	using System.Linq;
 	using Commands.Data;
 	using Entities;
-	using JALMEFEN.Archiver;
 	using JALMEFEN.DbServices.Model.DataSet;
 	using JALMEFEN.DbServices.Points;
-	using JALMEFEN.DbServices.Points.Idx;
 	using JALMEFEN.DbServices.QueryObjectModel;
 
 	/// <summary>

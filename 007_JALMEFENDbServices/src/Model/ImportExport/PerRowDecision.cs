@@ -1,6 +1,5 @@
 using JALMEFEN.DbServices.Model.ImportExport.Links;
 using JALMEFEN.DbServices.Model.Schema;
-using JALMEFEN.DbServices.RDBMS;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,6 +8,8 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 
 	public static class PxTableExtensions
 	{
+		public const string Company = "Company";
+
 		/// <summary>
 		/// Returns the first row whose key equals the given row's key columns, compared pairwise in
 		/// order, or null if none matches.

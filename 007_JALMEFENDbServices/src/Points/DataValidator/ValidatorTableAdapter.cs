@@ -78,7 +78,7 @@ namespace JALMEFEN.DbServices.Points.DataValidator
       {
         // A null is accepted if the column allows nulls or has a default; otherwise it is
         // reported.
-        return col.IsNullable || col.Default.Type != DefaultType.NoDefault || Report.onProblemFound(ValiadtionIssueType.NullInsertedIntoNotDefaultNotNullColumn, col, iRow);
+        return col.IsNullable || col.Default.Type != DefaultValueType.None || Report.onProblemFound(ValiadtionIssueType.NullInsertedIntoNotDefaultNotNullColumn, col, iRow);
       }
 
       if (col.Type == System.Data.SqlDbType.Binary || col.Type == System.Data.SqlDbType.VarBinary)

@@ -3,7 +3,6 @@ using JALMEFEN.DbServices.Scripting;
 using JALMEFEN.DbServices.Commands;
 using JALMEFEN.DbServices.Commands.Data;
 using JALMEFEN.DbServices.Model.Entities;
-using JALMEFEN.DbServices.Points.Schema;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -11,11 +11,7 @@ using System.Threading;
 using JALMEFEN.DbServices;
 using JALMEFEN.DbServices.Commands;
 using JALMEFEN.DbServices.Commands.Data;
-using JALMEFEN.DbServices.Commands.Schema;
-using JALMEFEN.DbServices.Commands.Serialization;
 using JALMEFEN.DbServices.Model.Entities;
-using JALMEFEN.DbServices.Model.References;
-using JALMEFEN.DbServices.Points.Schema;
 using JALMEFEN.DbServices.QueryObjectModel;
 using JALMEFEN.DbServices.Scripting;
 

@@ -10,7 +10,7 @@ using JALMEFEN.DbServices;
 using JALMEFEN.DbServices.Model.ImportExport;
 using JALMEFEN.DbServices.QueryObjectModel;
 using JALMEFEN.DbServices.Commands;
-using JALMEFEN.DbServices.Model.ValrirexDb;
+using static JALMEFEN.DbServices.Model.ValrirexDb;
 using JALMEFEN.DbServices.Commands.Ddl;
 using JALMEFEN.DbServices.Commands.Complex;
 using JALMEFEN.DbServices.Model.Native;
@@ -403,7 +403,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 		#region Write query
 
 
-		internal string getCheckForSingleRowQuery (YaqlTable table, IEnumerable<YaqlJoin> join = null, YaqlCondition restriction = null)
+		internal string getCheckForSingleRowQuery (YaqlTable table, IEnumerable<YaqlJoin> join = null, YaqlCondition condition = null)
 		{
 			const int defLimit = 1;
 			var query = new StringBuilder("SELECT ");
@@ -416,9 +416,9 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 			{
 				query.AppendJoined(join, null, " ", j => j.toSql(this, null));
 			}
-			if (restriction != null)
+			if (condition != null)
 			{
-				query.Append(" WHERE ").Append(restriction.ToSql(this, null));
+				query.Append(" WHERE ").Append(condition.ToSql(this, null));
 			}
 			query.Append(this.scriptLimitClauseIfApplicable(defLimit));
 			return query.ToString();

@@ -2,9 +2,8 @@ using JALMEFEN.DbServices.Commands;
 using JALMEFEN.DbServices.Commands.Data;
 using JALMEFEN.DbServices.Commands.Ddl;
 using JALMEFEN.DbServices.Commands.NonScriptable;
-using JALMEFEN.DbServices.Commands.Queries;
 using JALMEFEN.DbServices.Model;
-using JALMEFEN.DbServices.Model.ValrirexDb;
+using static JALMEFEN.DbServices.Model.ValrirexDb;
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Model.Native;
 using JALMEFEN.DbServices.Model.Schema;
@@ -19,6 +18,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using CommandType = JALMEFEN.DbServices.Commands.CommandType;
 using Tuple = System.Tuple<string, string>;
 
 namespace JALMEFEN.DbServices.Points.DbmsBase
@@ -282,8 +282,8 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
             List<CommandBase> constraintsOnCommands = new List<CommandBase>();
             foreach (TableHeader t in Destination.Schema.Where(t => !t.IsView))
             {
-                cmds.Add(CmdSwitchConstraintsOnTable.Off_BesidesIndices(t));
-                constraintsOnCommands.Add(CmdSwitchConstraintsOnTable.On_BesidesIndices(t));
+                cmds.Add(MsSql.Commands.CmdSwitchConstraintsOnTable.Off_BesidesIndices(t));
+                constraintsOnCommands.Add(MsSql.Commands.CmdSwitchConstraintsOnTable.On_BesidesIndices(t));
             }
             cmds.AddRange(Destination.Schema.Where(t => t.HasCompanyId() && !t.IsView)
                                         .Select(t =>
@@ -322,7 +322,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
             string aliasParent = "parent";
             string aliasChild = "child";
             int chLast = children[children.Length - 1];
-            YaqlTableQuery q = new YaqlTableQuery(Yaql.schemaTable(tableName, aliasParent), null, tableName);
+            YaqlTableQuery q = new YaqlTableQuery(Yaql.schemaTable(tableName, aliasParent), (List<YaqlJoin>)null, tableName);
 
             List<YaqlCondition> atLeastOneConditionSatisfied = new List<YaqlCondition>();
             foreach (TableIndex ix in th.Indices.Where(ix => ix.IsUnique || ix.IsPrimaryKey))

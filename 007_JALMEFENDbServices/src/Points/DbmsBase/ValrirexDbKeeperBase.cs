@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
-using JALMEFEN.DbServices.Model.DataSets;
 using JALMEFEN.DbServices.Model.Entities;
-using JALMEFEN.DbServices.Queries;
 using JALMEFEN.DbServices.Commands;
 
 

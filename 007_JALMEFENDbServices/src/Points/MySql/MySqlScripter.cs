@@ -13,7 +13,6 @@ using JALMEFEN.DbServices.Points.DbmsBase;
 using JALMEFEN.DbServices.Utils;
 using JALMEFEN.DbServices.Model;
 using JALMEFEN.DbServices.Model.Entities;
-using JALMEFEN.DbServices.Model.Entities.Extensions;
 using JALMEFEN.DbServices.Model.Native;
 using JALMEFEN.DbServices.Points.MySql.Commands;
 using JALMEFEN.DbServices.Scripting;

@@ -7,7 +7,6 @@ using System.Threading;
 
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Model.Native;
-using JALMEFEN.DbServices.Model.References;
 using JALMEFEN.DbServices.Points.DbmsBase;
 using JALMEFEN.DbServices.Points.DbmsBase.Simulation;
 using JALMEFEN.DbServices.Points.MySql.NativeMetadata;

@@ -26,7 +26,7 @@ namespace JALMEFEN.DbServices.Points.PXDataSet
 
 		private JALMEFEN.DbServices.Model.Schema.DataSchema schema;
 
-		public override IDataSchema Schema
+		public IDataSchema Schema
 		{
 			get
 			{
@@ -43,19 +43,19 @@ namespace JALMEFEN.DbServices.Points.PXDataSet
 			}
 		}
 
-		public override ITableAdapter GetTable(string tableName, FileMode mode = FileMode.Open)
+		public ITableAdapter GetTable(string tableName, FileMode mode = FileMode.Open)
 		{
 			// GetTable may return null for an unknown name, and the adapter is then created over
 			// null.
 			return new PxDataTableAdapter(this.Model.GetTable(tableName));
 		}
 
-		public override IEnumerable<object[]> ReadTableRows(TableHeader table)
+		public IEnumerable<object[]> ReadTableRows(TableHeader table)
 		{
 			return this.Model.GetTable(table.Name).Rows;
 		}
 
-		public override int SaveTableNative(TableHeader header, IEnumerable<object[]> rows)
+		public int SaveTableNative(TableHeader header, IEnumerable<object[]> rows)
 		{
 			int count = 0;
 
@@ -72,7 +72,7 @@ namespace JALMEFEN.DbServices.Points.PXDataSet
 			return count;
 		}
 
-		public override IEnumerable<DataVersion> getDataVersions(bool checkDbExists = true)
+		public IEnumerable<DataVersion> getDataVersions(bool checkDbExists = true)
 		{
 			var versionTable = this.Model.GetTable("Version");
 			if (versionTable == null)

@@ -1,15 +1,12 @@
 using Npgsql;
 using JALMEFEN.DbServices.Points.DbmsBase;
 using JALMEFEN.DbServices.Points.DbmsBase.Simulation;
-using JALMEFEN.DbServices.Points.Factory;
 using JALMEFEN.DbServices.QueryObjectModel;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using JALMEFEN.DbServices.Csv;
 using JALMEFEN.DbServices.Model.Entities;
-using JALMEFEN.DbServices.Utilities;
 using JALMEFEN.DbServices.Model.Native;
 using JALMEFEN.DbServices.Scripting;
 
@@ -270,7 +267,7 @@ namespace JALMEFEN.DbServices.Points.PgSql
 			return userPriviledges.Value.CanCreateDatabase();
 		}
 
-		protected override (Version version, string edition) ParseVersion(string version)
+		protected override (Version VersionValue, string VersionLabel) ParseVersion(string version)
 		{
 			string originalVersion = version;
 

@@ -65,7 +65,7 @@ namespace JALMEFEN.DbServices.Points.PgSql
 			//Create database if required and switch to it or get existing version.
 			script.Add(new CmdDatabaseEnsureSettings { dbName = this.Destination.DbName, schemaName = this.Destination.DbSchema });
 
-			script.AddRange(getGenerateFirstScriptCommon(schema, ct));
+			script.AddRange(getGenerateFirstScriptCommon(schema, ct, Destination.isDbmsFullTextCapable()));
 
 			if (!forCustomization)
 			{

@@ -9,6 +9,7 @@ namespace JALMEFEN.DbServices.Points.ZipArchive
     using JALMEFEN.DbServices.Points.DbmsBase;
     using JALMEFEN.DbServices.Points.FileSystem;
     using JALMEFEN.Archiver;
+    using JALMEFEN.DbServices.QueryObjectModel;
 
     public class ZipTableAdapter : ITableAdapter
     {

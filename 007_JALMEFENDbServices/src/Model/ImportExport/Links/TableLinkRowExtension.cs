@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using JALMEFEN.DbServices.Model.Entities;
-using JALMEFEN.DbServices.Tokenizing;
 
 namespace JALMEFEN.DbServices.Model.ImportExport.Links
 {

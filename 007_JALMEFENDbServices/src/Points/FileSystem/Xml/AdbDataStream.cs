@@ -4,7 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
-using JALMEFEN.DbServices.Model.ValrirexDb;
+using static JALMEFEN.DbServices.Model.ValrirexDb;
 using JALMEFEN.DbServices.Model;
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Model.ImportExport.Serialization;

@@ -40,7 +40,7 @@ namespace JALMEFEN.DbServices.Points.MySql.Commands
                 // default is applied by the second statement.
                 sb.Append(" ADD COLUMN ").Append(sql.quoteColumn(c.Name)).Append(' ')
 					.Append(sql.getColumnDefinition(c, TableName, c.IsNullable ? DefaultScriptingMethod.Nulled : DefaultScriptingMethod.None));
-				if (c.IsNullable && (c.Default.Type != DefaultType.None || c.Default.RawValue != null))
+				if (c.IsNullable && (c.Default.Type != DefaultValueType.None || c.Default.RawValue != null))
 					colsToAddDefaults.Add(c);
             }
 

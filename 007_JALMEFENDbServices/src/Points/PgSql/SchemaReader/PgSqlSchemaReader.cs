@@ -22,12 +22,12 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 		public const int SchemaReaderTimeout = 600;	//seconds
 		
 		/// <summary>
-		/// With CacheUsage.Omit a fresh per-table query runs. Otherwise every index is loaded once,
+		/// With CacheUsage.SkipCache a fresh per-table query runs. Otherwise every index is loaded once,
 		/// and an unknown table gives an empty list.
 		/// </summary>
 		public override List<TableIndex> GetIndices(string tableName, CacheUsage useCache = CacheUsage.FillCacheIfNeeded)
 		{
-			if (useCache == CacheUsage.Omit)
+			if (useCache == CacheUsage.SkipCache)
 			{
 				return IndexReader.LoadForTable(adapterSupplier, tableName, Scripter as PgSqlScripter);
 			}
@@ -47,7 +47,7 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 		
 		public override List<TablePartition> GetPartitions(string tableName, CacheUsage useCache = CacheUsage.FillCacheIfNeeded)
 		{
-			if (useCache == CacheUsage.Omit)
+			if (useCache == CacheUsage.SkipCache)
 			{
 				return _partitionReader.LoadForTable(adapterSupplier, tableName, Scripter);
 			}

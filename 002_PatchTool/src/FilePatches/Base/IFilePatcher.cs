@@ -1,0 +1,10 @@
+namespace PatchTool.FilePatches.Base
+{
+    /// <summary>
+    /// Applies one patched file to its copy in the site.
+    /// </summary>
+    internal interface IFilePatcher
+    {
+        void PatchFile(string sourceFilePath, string commonAncestorFilePath, string patchFilePath);
+    }
+}

@@ -1,0 +1,10 @@
+namespace PatchTool.FilePatches.Base
+{
+    /// <summary>
+    /// Resolves a line where the site's file and the patch differ.
+    /// </summary>
+    internal interface IMergeConflictResolver
+    {
+        string ResolveConflict(string sourceFilePath, string patchFilePath, string sourceConflictLine, string patchConflictLine, string version);
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace JALMEFEN.BulkInsert
+{
+    /// <summary>
+    /// A transaction of DbmsMaintenance; disposing it without Commit rolls the work back.
+    /// </summary>
+    public interface DbmsMaintTransctionScope : IDisposable
+    {
+        void Commit();
+    }
+}

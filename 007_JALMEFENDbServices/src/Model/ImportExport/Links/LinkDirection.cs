@@ -1,0 +1,9 @@
+namespace JALMEFEN.DbServices.Model.ImportExport.Links
+{
+	public enum LinkDirection
+	{
+		Undefined = 0,
+		SourceToTarget,
+		TargetToSource,
+	}
+}

@@ -1,0 +1,8 @@
+namespace JALMEFEN.DbServices.Model.ImportExport.Links
+{
+	public enum LinkSide
+	{
+		Source,
+		Target,
+	}
+}

@@ -1,0 +1,11 @@
+namespace JALMEFEN.DbServices.Model.ImportExport
+{
+	public enum RecordImportMode
+	{
+		InsertAllUnconditional,
+		Update,
+		Replace,
+		InsertOnlyComplement,
+		InsertUpdateIntersection,
+	}
+}

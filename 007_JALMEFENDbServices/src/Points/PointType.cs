@@ -1,0 +1,13 @@
+namespace JALMEFEN.DbServices.Points
+{
+	/// <summary>
+	/// Kinds of points a factory builds.
+	/// </summary>
+	public enum PointType
+	{
+		MsSql,
+		MySql,
+		File,
+		PgSql,
+	}
+}
