@@ -559,6 +559,31 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             return cmd;
         }
 
+        internal CmdIndexCreate buildCreateIndexCommand(CreateIndexStatement node)
+        {
+            var table = point.Schema.GetTable(node.OnName.Identifiers.Last().Value)
+                ?? throw new CantEvaluateNodeException(node, "Index is created on an unknown table");
+            var columns = buildIndexColumns(node.Columns, node);
+            var index = node.Unique ? TableIndex.unique(node.Name.Value, columns) : TableIndex.key(node.Name.Value, columns);
+            return new CmdIndexCreate(index, table);
+        }
+
+        internal List<CommandBase> buildDropIndexCommand(DropIndexStatement node)
+        {
+            var rv = new List<CommandBase>();
+            foreach (var clause in node.DropIndexClauses)
+            {
+                // Both "DROP INDEX ix ON t" and the older "DROP INDEX t.ix" are accepted.
+                var (tableName, indexName) = clause is DropIndexClause dic
+                    ? (dic.Object.Identifiers.Last().Value, dic.Index.Value)
+                    : (((BackwardsCompatibleDropIndexClause)clause).Index.BaseIdentifier.Value, ((BackwardsCompatibleDropIndexClause)clause).Index.ChildIdentifier.Value);
+                var index = point.Schema.GetTable(tableName)?.Indices.FirstOrDefault(ix => indexName.Equals(ix.Name, StringComparison.OrdinalIgnoreCase))
+                    ?? throw new CantEvaluateNodeException(node, "Index to drop is not found: " + tableName + "." + indexName);
+                rv.Add(new CmdIndexDrop(tableName, index));
+            }
+            return rv;
+        }
+
         static TableIndex buildIndexFromConstraint(UniqueConstraintDefinition constraint, string tableName, List<TableIndexOnColumn> columns)
         {
             var constraintName = constraint.ConstraintIdentifier != null ? constraint.ConstraintIdentifier.Value : null;

@@ -1406,6 +1406,18 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             executeCommands(cmd, node);
         }
 
+        public override void ExplicitVisit(CreateIndexStatement node)
+        {
+            var schemaEvaluator = new SchemaEvaluator(point);
+            executeCommand(schemaEvaluator.buildCreateIndexCommand(node), node);
+        }
+
+        public override void ExplicitVisit(DropIndexStatement node)
+        {
+            var schemaEvaluator = new SchemaEvaluator(point);
+            executeCommands(schemaEvaluator.buildDropIndexCommand(node), node);
+        }
+
         public override void ExplicitVisit(PrintStatement node)
         {
             var expr = yaql.ToYaqlScalar(node.Expression);

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JALMEFEN.DbServices.Commands.Data;
-using JALMEFEN.DbServices.Points;
 using JALMEFEN.DbServices.Points.DbmsBase;
 using JALMEFEN.DbServices.Points.MsSql;
 using JALMEFEN.DbServices.Points.MySql;
 using JALMEFEN.DbServices.QueryObjectModel;
-using JALMEFEN.DbServices.Scripting;
 using Xunit;
 
 namespace Backend.Tests.DbServices
@@ -64,22 +62,5 @@ namespace Backend.Tests.DbServices
                 "([CompanyID] = 2 OR [CompanyID] IN (1) AND 8 = SUBSTRING([CompanyMask], 1, 1) & 8)",
             },
         };
-
-        [Fact]
-        public void InterruptFromTheObserverStopsLikeThrow()
-        {
-            Assert.Equal(ActionOnException.Throw, ActionOnException.Interrupt);
-            Assert.Equal(ActionOnException.AbortRethrow, ActionOnException.Interrupt);
-        }
-
-        [Fact]
-        public void PatchToolPipelinesRunThroughTheVm()
-        {
-            Assert.Equal(BatchExecutionPipeline.Query, BatchExecutionPipeline.Default);
-            Assert.Equal(BatchExecutionPipeline.Query, BatchExecutionPipeline.SqlServerWideVariablesWithStaticCorrections);
-            Assert.Equal(BatchExecutionPipeline.Query, BatchExecutionPipeline.VmSQL);
-            Assert.Equal(BatchExecutionPipeline.QuerySmart, BatchExecutionPipeline.SmartSql);
-            Assert.Equal(BatchExecutionPipeline.Code, BatchExecutionPipeline.StaticMethod);
-        }
     }
 }

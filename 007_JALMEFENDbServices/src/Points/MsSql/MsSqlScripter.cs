@@ -146,6 +146,13 @@ namespace JALMEFEN.DbServices.Points.MsSql
 				case SqlFunction.Repeat: return "REPLICATE";
 				case SqlFunction.BinaryMaskTest: return "dbo.binaryMaskTest";
 				case SqlFunction.BinaryMaskCopy: return "dbo.binaryMaskCopy";
+				case SqlFunction.BinaryIntersectionImplSql:
+					// {0} is the mask, {1} the source company and {2} the target company: the
+					// target's two bits keep only what the source's bits also hold; a mask too short
+					// to hold the target is returned as it is.
+					return "CASE WHEN DATALENGTH({0}) >= ({2} + 3) / 4 THEN CAST(STUFF({0}, ({2} + 3) / 4, 1, CAST(CAST(SUBSTRING({0}, ({2} + 3) / 4, 1) AS int) & ~((3 & ~("
+						+ "CASE WHEN DATALENGTH({0}) >= ({1} + 3) / 4 THEN CAST(SUBSTRING({0}, ({1} + 3) / 4, 1) AS int) / POWER(2, 2 * (({1} + 3) % 4)) ELSE 0 END"
+						+ ")) * POWER(2, 2 * (({2} + 3) % 4))) AS binary(1))) AS varbinary(max)) ELSE {0} END";
 				case SqlFunction.Concat:
 					// For cntParams 3 this builds "{0} + {1} + {2}", a format template for string
 					// concatenation with +.

@@ -127,6 +127,13 @@ namespace JALMEFEN.DbServices.Points.MySql
 					return "binaryMaskTest";
 				case SqlFunction.BinaryMaskCopy:
 					return "binaryMaskCopy";
+				case SqlFunction.BinaryIntersectionImplSql:
+					// {0} is the mask, {1} the source company and {2} the target company: the
+					// target's two bits keep only what the source's bits also hold; a mask too short
+					// to hold the target is returned as it is.
+					return "CASE WHEN LENGTH({0}) >= ({2} + 3) DIV 4 THEN INSERT({0}, ({2} + 3) DIV 4, 1, CHAR(ASCII(SUBSTRING({0}, ({2} + 3) DIV 4, 1)) & ~((3 & ~("
+						+ "CASE WHEN LENGTH({0}) >= ({1} + 3) DIV 4 THEN ASCII(SUBSTRING({0}, ({1} + 3) DIV 4, 1)) >> (2 * (({1} + 3) % 4)) ELSE 0 END"
+						+ ")) << (2 * (({2} + 3) % 4))) USING binary)) ELSE {0} END";
 				case SqlFunction.Concat:
 					return "CONCAT";
 				case SqlFunction.Greatest:

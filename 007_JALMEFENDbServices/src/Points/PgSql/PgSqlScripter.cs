@@ -638,16 +638,14 @@ namespace JALMEFEN.DbServices.Points.PgSql
 
 					// A row joined to several viewers is updated once per statement, so the update
 					// repeats until it changes no rows.
-					yield return "DO $$" + Environment.NewLine
-						+ "DECLARE rc bigint;" + Environment.NewLine
+					yield return doBlock("DECLARE rc bigint;" + Environment.NewLine
 						+ "BEGIN" + Environment.NewLine
 						+ "\tLOOP" + Environment.NewLine
 						+ "\t\t" + sb + ";" + Environment.NewLine
 						+ "\t\tGET DIAGNOSTICS rc = ROW_COUNT;" + Environment.NewLine
 						+ "\t\tEXIT WHEN rc = 0;" + Environment.NewLine
 						+ "\tEND LOOP;" + Environment.NewLine
-						+ "END" + Environment.NewLine
-						+ "$$";
+						+ "END");
 				}
 			}
 		}
@@ -707,19 +705,25 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 		public override IEnumerable<string> Script(CmdDatabaseEnsureSettings cmd)
 		{
 			if (!string.IsNullOrEmpty(cmd.schemaName))
-				yield return "CREATE SCHEMA IF NOT EXISTS " + quoteDbObjectName(cmd.schemaName);
+			{
+				// CREATE SCHEMA checks the right to create before it looks for the schema, so it
+				// runs only for a missing one.
+				yield return doBlock("BEGIN" + Environment.NewLine
+					+ $"\tIF NOT EXISTS (SELECT 1 FROM pg_catalog.pg_namespace WHERE nspname = {quoteLiteral(cmd.schemaName)}) THEN" + Environment.NewLine
+					+ $"\t\tCREATE SCHEMA {quoteDbObjectName(cmd.schemaName)};" + Environment.NewLine
+					+ "\tEND IF;" + Environment.NewLine
+					+ "END");
+			}
 
 			if (!string.IsNullOrEmpty(cmd.dbName))
 			{
 				// Changing a database setting needs its owner, so it runs only when the value
 				// differs.
-				yield return "DO $$" + Environment.NewLine
-					+ "BEGIN" + Environment.NewLine
+				yield return doBlock("BEGIN" + Environment.NewLine
 					+ "\tIF current_setting('default_transaction_isolation') <> 'read committed' THEN" + Environment.NewLine
 					+ $"\t\tALTER DATABASE {quoteDbObjectName(cmd.dbName)} SET default_transaction_isolation TO 'read committed';" + Environment.NewLine
 					+ "\tEND IF;" + Environment.NewLine
-					+ "END" + Environment.NewLine
-					+ "$$";
+					+ "END");
 			}
 
 			if (hasSuperUserPrivileges)
@@ -775,16 +779,14 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 		public IEnumerable<string> GetCreateAppRole(string dbName, string schemaName)
 		{
 			string role = quoteDbObjectName(AppRoleName);
-			yield return "DO $$" + Environment.NewLine
-				+ "BEGIN" + Environment.NewLine
+			yield return doBlock("BEGIN" + Environment.NewLine
 				+ $"\tIF NOT EXISTS (SELECT 1 FROM pg_catalog.pg_roles WHERE rolname = {quoteLiteral(AppRoleName)}) THEN" + Environment.NewLine
 				+ $"\t\tCREATE ROLE {role} NOLOGIN;" + Environment.NewLine
 				+ "\tEND IF;" + Environment.NewLine
 				+ $"\tIF NOT pg_has_role(current_user, {quoteLiteral(AppRoleName)}, 'MEMBER') THEN" + Environment.NewLine
 				+ $"\t\tEXECUTE format('GRANT %I TO %I', {quoteLiteral(AppRoleName)}, current_user);" + Environment.NewLine
 				+ "\tEND IF;" + Environment.NewLine
-				+ "END" + Environment.NewLine
-				+ "$$";
+				+ "END");
 			if (!string.IsNullOrEmpty(dbName))
 				yield return $"GRANT CONNECT, TEMPORARY ON DATABASE {quoteDbObjectName(dbName)} TO {role}";
 			yield return $"ALTER SCHEMA {quoteDbObjectName(schemaName)} OWNER TO {role}";
@@ -796,7 +798,7 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 		/// </summary>
 		public string GetSetTableOwnerToAppRole(string schema)
 		{
-			return scriptOwnerLoop(
+			return scriptExecuteEach(
 				"SELECT format('ALTER %s %I.%I OWNER TO %I', CASE c.relkind WHEN 'v' THEN 'VIEW' WHEN 'm' THEN 'MATERIALIZED VIEW' WHEN 'f' THEN 'FOREIGN TABLE' ELSE 'TABLE' END, n.nspname, c.relname, "
 				+ quoteLiteral(AppRoleName) + ") AS stmt "
 				+ "FROM pg_catalog.pg_class c INNER JOIN pg_catalog.pg_namespace n ON n.oid = c.relnamespace "
@@ -809,7 +811,7 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 		/// </summary>
 		public string GetSetSequenceOwnerToAppRole(string schema)
 		{
-			return scriptOwnerLoop(
+			return scriptExecuteEach(
 				$"SELECT format('ALTER SEQUENCE %I.%I OWNER TO %I', n.nspname, c.relname, {quoteLiteral(AppRoleName)}) AS stmt "
 				+ "FROM pg_catalog.pg_class c INNER JOIN pg_catalog.pg_namespace n ON n.oid = c.relnamespace "
 				+ $"WHERE n.nspname = {quoteLiteral(schema)} AND c.relkind = 'S' AND pg_catalog.pg_get_userbyid(c.relowner) <> {quoteLiteral(AppRoleName)} "
@@ -819,7 +821,7 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 
 		public string GetSetTriggerFunctionOwnerToAppRole(string schema)
 		{
-			return scriptOwnerLoop(
+			return scriptExecuteEach(
 				$"SELECT format('ALTER FUNCTION %s OWNER TO %I', p.oid::regprocedure, {quoteLiteral(AppRoleName)}) AS stmt "
 				+ "FROM pg_catalog.pg_proc p INNER JOIN pg_catalog.pg_namespace n ON n.oid = p.pronamespace "
 				+ $"WHERE n.nspname = {quoteLiteral(schema)} AND p.prorettype = 'pg_catalog.trigger'::regtype AND pg_catalog.pg_get_userbyid(p.proowner) <> {quoteLiteral(AppRoleName)}");
@@ -828,17 +830,35 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 		/// <summary>
 		/// Runs each statement that the query returns in its stmt column.
 		/// </summary>
-		private static string scriptOwnerLoop(string statementsQuery)
+		private static string scriptExecuteEach(string statementsQuery)
 		{
-			return "DO $$" + Environment.NewLine
-				+ "DECLARE r record;" + Environment.NewLine
+			return doBlock("DECLARE r record;" + Environment.NewLine
 				+ "BEGIN" + Environment.NewLine
 				+ "\tFOR r IN " + statementsQuery + Environment.NewLine
 				+ "\tLOOP" + Environment.NewLine
 				+ "\t\tEXECUTE r.stmt;" + Environment.NewLine
 				+ "\tEND LOOP;" + Environment.NewLine
-				+ "END" + Environment.NewLine
-				+ "$$";
+				+ "END");
+		}
+
+		/// <summary>
+		/// An anonymous plpgsql block.
+		/// </summary>
+		private static string doBlock(string body)
+		{
+			return "DO " + dollarQuote(body);
+		}
+
+		/// <summary>
+		/// Encloses a routine body in dollar quotes, $$ unless the body holds that, else the first
+		/// $body1$, $body2$, ... it does not hold.
+		/// </summary>
+		private static string dollarQuote(string body)
+		{
+			string tag = "$$";
+			for (int i = 1; body.Contains(tag); i++)
+				tag = "$body" + i + "$";
+			return tag + Environment.NewLine + body + Environment.NewLine + tag;
 		}
 
 		#endregion
@@ -1251,12 +1271,10 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 		private IEnumerable<string> scriptTriggerWithFunction(string triggerName, TriggeringAction action, string tableName, string body)
 		{
 			string rowVariable = action == TriggeringAction.Delete ? "old" : "new";
-			yield return $"CREATE OR REPLACE FUNCTION {quoteColumn(triggerName)}() RETURNS trigger LANGUAGE plpgsql AS $$" + Environment.NewLine
-				+ "BEGIN" + Environment.NewLine
+			yield return $"CREATE OR REPLACE FUNCTION {quoteColumn(triggerName)}() RETURNS trigger LANGUAGE plpgsql AS " + dollarQuote("BEGIN" + Environment.NewLine
 				+ body
 				+ $"\tRETURN {rowVariable};" + Environment.NewLine
-				+ "END" + Environment.NewLine
-				+ "$$";
+				+ "END");
 			yield return scriptDropTrigger(triggerName, tableName);
 			yield return scriptCreateTrigger(triggerName, action, tableName, $"EXECUTE FUNCTION {quoteColumn(triggerName)}()");
 		}
@@ -1292,7 +1310,7 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 		/// </summary>
 		private string scriptDropTriggerByName(string triggerName)
 		{
-			return scriptOwnerLoop(
+			return scriptExecuteEach(
 				"SELECT format('DROP TRIGGER %I ON %s', t.tgname, t.tgrelid::regclass) AS stmt FROM pg_catalog.pg_trigger t "
 				+ "INNER JOIN pg_catalog.pg_class c ON c.oid = t.tgrelid INNER JOIN pg_catalog.pg_namespace n ON n.oid = c.relnamespace "
 				+ $"WHERE n.nspname = current_schema() AND NOT t.tgisinternal AND lower(t.tgname) = lower({quoteLiteral(triggerName)})");
@@ -1378,11 +1396,9 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 			string raise = cmd.Severity <= 10
 				? $"RAISE NOTICE USING MESSAGE = {quoteLiteral(cmd.Message)};"
 				: $"RAISE EXCEPTION USING MESSAGE = {quoteLiteral(cmd.Message)}, ERRCODE = {quoteLiteral((cmd.Severity + 50000).ToString())};";
-			yield return "DO $$" + Environment.NewLine
-				+ "BEGIN" + Environment.NewLine
+			yield return doBlock("BEGIN" + Environment.NewLine
 				+ "\t" + raise + Environment.NewLine
-				+ "END" + Environment.NewLine
-				+ "$$";
+				+ "END");
 		}
 
 		#endregion
