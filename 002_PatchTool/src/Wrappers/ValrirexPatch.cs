@@ -589,7 +589,7 @@ namespace PatchTool.Wrappers
                     _logger.LogInformation("Processing the following rollback file: {br}", fileName);
                     switch (fileName)
                     {
-                        case var _ when fileName.EndsWith(SqlFilePatcher.PatchSqlFileName):
+                        case var _ when fileName.EndsWith(SqlFilePatcher.PatchSqlFileName) || fileName.EndsWith(SqlFilePatcher.RollbackSqlFileName):
                             continue;
                         // The old meta file belongs in bin and not at the site root, so a
                         // rolled-back site reports its previous version.

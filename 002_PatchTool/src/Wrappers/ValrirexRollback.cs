@@ -173,9 +173,9 @@ namespace PatchTool.Wrappers
                 _logger.LogInformation("Processing the following rollback file: {br}", fileName);
                 switch (fileName)
                 {
-                    // The patch script only pairs with the rollback script above; it is never
-                    // copied into the site.
-                    case var _ when fileName.EndsWith(SqlFilePatcher.PatchSqlFileName):
+                    // The patch and rollback scripts only served the database rollback above;
+                    // they are never copied into the site.
+                    case var _ when fileName.EndsWith(SqlFilePatcher.PatchSqlFileName) || fileName.EndsWith(SqlFilePatcher.RollbackSqlFileName):
                         continue;
                     case var _ when fileName.Equals(_configuration.MetaFile):
                         _logger.LogInformation(

@@ -86,5 +86,26 @@ GO
             point.SchemaReader.ClearCache();
             Assert.False(point.Schema.TableExists("Later"));
         }
+    
+        [Fact]
+        public void AttributesChooseTheBatchPipeline()
+        {
+            var point = NewSitePoint("MySql");
+            var batches = PointMsSqlServer.GenericScripter.ScriptIntoBatches(
+                "--[Skip]\nCREATE TABLE Skipped (A int NULL)\nGO\n" +
+                "--[Native]\nCREATE TABLE native_made (a INT NULL) ENGINE=InnoDB\nGO\n" +
+                "--[Abort]\nCREATE TABLE Aborted (A int NULL)\nGO\n" +
+                "CREATE TABLE AfterAbort (A int NULL)\nGO\n", "patch");
+
+            new VmSqlExecutor(point) { UpdateID = 1 }.execute(batches, new ExecutionContext(), BatchExecutionPipeline.Default);
+
+            point.SchemaReader.ClearCache();
+            Assert.True(point.Schema.TableExists("native_made"));
+            Assert.False(point.Schema.TableExists("Skipped"));
+            Assert.False(point.Schema.TableExists("Aborted"));
+            Assert.False(point.Schema.TableExists("AfterAbort"));
+            var methods = point.selectVector(new YaqlVectorQuery(Yaql.schemaTable("UPScripts")) { Column = Yaql.column("ExecuteMethod") }, databaseInvariant: false);
+            Assert.Equal(new[] { "Native" }, methods);
+        }
     }
 }

@@ -176,12 +176,14 @@ namespace PatchTool.FilePatches.Patchers
 
             try
             {
-                ExecuteSql(patchFilePath);
-
+                // Set before the batches run: a patch that fails part way has changed the database
+                // too, so the rollback script runs for it as well.
                 if (!SqlPatched)
                 {
                     SqlPatched = true;
                 }
+
+                ExecuteSql(patchFilePath);
             }
             catch (Exception e)
             {
