@@ -1529,46 +1529,12 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 		#endregion
 
 		/// <summary>
-		/// Splits a script on lines whose trimmed text is "go", in any letter case, exactly as
-		/// MsSqlScripter does: the patch tool stores the hashes of batches split by the SQL Server
-		/// scripter and finds them again with the point's own scripter. startingLine is the
-		/// 1-based line number of a batch's first line. Batches made only of blank lines are
-		/// dropped, and text after the last GO becomes a final batch.
+		/// Splits a script on GO lines with the SQL Server scripter, which splits every patch
+		/// script, so the batches and their hashes are the same whichever scripter split them.
 		/// </summary>
 		public override List<ScriptBatch> ScriptIntoBatches(string script, string fileName = null)
 		{
-			const string GoToken = "go";
-
-			var batches = new List<ScriptBatch>();
-			var lines = new List<string>();
-
-			var separator = new[] { Environment.NewLine, "\r", "\n" };
-			var linecollection = script.Split(separator, StringSplitOptions.None);
-			var startingLine = -1;
-			for (var i = 0; i < linecollection.Length; i++)
-			{
-				var line = linecollection[i];
-				if (startingLine < 0)
-					startingLine = i + 1;
-
-				if (!line.Trim().Equals(GoToken, StringComparison.OrdinalIgnoreCase))
-				{
-					lines.Add(line);
-				}
-				else
-				{
-					if (lines.Any(l => !string.IsNullOrWhiteSpace(l)))
-						batches.Add(new ScriptBatch(lines, fileName, startingLine));
-
-					startingLine = -1;
-					lines.Clear();
-				}
-			}
-
-			if (lines.Any(l => !string.IsNullOrWhiteSpace(l)))
-				batches.Add(new ScriptBatch(lines, fileName, startingLine));
-
-			return batches;
+			return MsSql.PointMsSqlServer.GenericScripter.ScriptIntoBatches(script, fileName);
 		}
 
 		public const string PgSqlDateTimeFormat = "yyyy-MM-dd HH:mm:ss.ffffff";
