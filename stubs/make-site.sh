@@ -2,7 +2,9 @@
 # Stand-in for an installed site of the web ERP, as PatchTool reads it: SITE/web.config (appSettings
 # BackupFolder, Version, NodeJs:*; px.core pxdatabase provider; connectionStrings) and
 # SITE/Bin/PX.Data.dll built from stubs/PxData (file version + the patch server's public key as the
-# embedded resource PX.Data.Resources.public.pem), optionally SITE/Bin/patch.json and PX.Data.pdb.
+# embedded resource PX.Data.Resources.public.pem), optionally SITE/Bin/patch.json and PX.Data.pdb, the
+# modern UI sources and npm projects of stubs/frontend, and the customization engine's
+# Bin/PX.Web.Customization.dll (stubs/PxWebCustomization) and Bin/PX.CommandLine.exe (stubs/PxCommandLine).
 #
 # usage: make-site.sh SITE --dbms mysql|pgsql|mssql --conn CONNECTIONSTRING (--key FILE | --public-key FILE) [options]
 #   --key FILE         the PatchServer's --key (created if missing); its public half is embedded
@@ -12,11 +14,15 @@
 #   --node DIR         NodeJs:NodeJsPath (default empty: npm.cmd is looked up on PATH)
 #   --patch-json FILE  copied to Bin/patch.json (the installed patch's meta file)
 #   --pdb              also copies PX.Data.pdb to Bin (turns on the symbols download)
+#   --frontend         copies stubs/frontend (FrontendSources, App_Data/HtmlMerger, App_Data/TsGeneration)
+#   --engine           installs Bin/PX.Web.Customization.dll and Bin/PX.CommandLine.exe
+#   --npm-cache DIR    NodeJs:NpmCachePath (default empty: npm's own)
+#   --npm-registry URL NodeJs:NpmRegistry (default empty: npm's own)
 set -euo pipefail
-[ $# -ge 1 ] || { sed -n '7,14p' "$0"; exit 2; }
+[ $# -ge 1 ] || { sed -n '9,20p' "$0"; exit 2; }
 stubs=$(cd "$(dirname "$0")" && pwd)
 site=$1; shift
-dbms="" conn="" key="" pub="" version=26.200.0001 backup="" node="" patchjson="" pdb=false
+dbms="" conn="" key="" pub="" version=26.200.0001 backup="" node="" patchjson="" pdb=false frontend=false engine=false npmcache="" npmregistry=""
 while [ $# -gt 0 ]; do
     case $1 in
         --dbms) dbms=$2; shift 2 ;;
@@ -28,6 +34,10 @@ while [ $# -gt 0 ]; do
         --node) node=$2; shift 2 ;;
         --patch-json) patchjson=$2; shift 2 ;;
         --pdb) pdb=true; shift ;;
+        --frontend) frontend=true; shift ;;
+        --engine) engine=true; shift ;;
+        --npm-cache) npmcache=$2; shift 2 ;;
+        --npm-registry) npmregistry=$2; shift 2 ;;
         *) echo "make-site.sh: unexpected argument $1" >&2; exit 2 ;;
     esac
 done
@@ -54,6 +64,12 @@ dotnet build "$stubs/PxData" -c Release -o "$tmp/out" -nologo -v q \
 cp "$tmp/out/PX.Data.dll" "$site/Bin/"
 $pdb && cp "$tmp/out/PX.Data.pdb" "$site/Bin/"
 [ -z "$patchjson" ] || cp "$patchjson" "$site/Bin/patch.json"
+$frontend && cp -R "$stubs/frontend/." "$site/"
+if $engine; then
+    dotnet build "$stubs/PxWebCustomization" -c Release -o "$tmp/engine" -nologo -v q >/dev/null
+    cp "$tmp/engine/PX.Web.Customization.dll" "$site/Bin/"
+    install -m 755 "$stubs/PxCommandLine/PX.CommandLine.exe" "$site/Bin/"
+fi
 
 shopt -u patsub_replacement 2>/dev/null || true  # bash 5.2: "&" in a replacement is literal
 xml() { local s=${1//&/&amp;}; s=${s//</&lt;}; s=${s//>/&gt;}; s=${s//\"/&quot;}; printf %s "$s"; }
@@ -64,8 +80,8 @@ cat > "$site/web.config" <<XML
     <add key="Version" value="$(xml "$version")" />
     <add key="BackupFolder" value="$(xml "$backup")" />
     <add key="NodeJs:NodeJsPath" value="$(xml "$node")" />
-    <add key="NodeJs:NpmCachePath" value="" />
-    <add key="NodeJs:NpmRegistry" value="" />
+    <add key="NodeJs:NpmCachePath" value="$(xml "$npmcache")" />
+    <add key="NodeJs:NpmRegistry" value="$(xml "$npmregistry")" />
     <add key="NodeJs:NodeTempPath" value="" />
   </appSettings>
   <connectionStrings>

@@ -12,7 +12,8 @@ namespace Backend.Tests.Support
     /// <summary>
     /// Starts the patch server stand-in (stubs/PatchServer) on a free port of 127.0.0.1 with its own
     /// patches folder and key, makes stand-in sites and patches with the stubs scripts, and runs
-    /// PatchTool from its start as a process, pointed at the server.
+    /// PatchTool from its start as a process, pointed at the server, with stubs/bin on PATH and the
+    /// kernel32 stand-in (stubs/kernel32, built here with gcc) on LD_LIBRARY_PATH.
     /// </summary>
     public sealed class PatchToolFixture : IDisposable
     {
@@ -20,8 +21,9 @@ namespace Backend.Tests.Support
         public readonly string Patches;
         public readonly string Url;
         private readonly string _publicKey;
+        private readonly string _native;
         private readonly Process _server;
-        private static readonly string Stubs = Path.Combine(TestDatabases.RepositoryRoot, "stubs");
+        public static readonly string Stubs = Path.Combine(TestDatabases.RepositoryRoot, "stubs");
 
         public PatchToolFixture()
         {
@@ -32,6 +34,8 @@ namespace Backend.Tests.Support
             Run("dotnet", "build", Path.Combine(Stubs, "PatchServer"), "-c", "Release", "-o", serverDir, "-nologo", "-v", "q");
             var server = Path.Combine(serverDir, "PatchServer.dll");
             Run("dotnet", server, "--key", key, "--public-key-out", _publicKey);
+            _native = Directory.CreateDirectory(Path.Combine(Root, "native")).FullName;
+            Run("gcc", "-shared", "-fPIC", "-O2", "-o", Path.Combine(_native, "kernel32.dll.so"), Path.Combine(Stubs, "kernel32", "kernel32.c"));
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -63,7 +67,8 @@ namespace Backend.Tests.Support
         }
 
         /// <summary>
-        /// specs are "SOURCE=RELATIVE/PATH" pairs; the sources are written from the given text.
+        /// specs are "SOURCE=RELATIVE/PATH" pairs; the sources are written from the given text. A
+        /// path under "symbols/" goes into the patch's symbols archive instead (make-patch.sh --symbol).
         /// </summary>
         public string MakePatch(string displayVersion, params (string RelativePath, string Content)[] files)
         {
@@ -75,7 +80,15 @@ namespace Backend.Tests.Support
                 var src = Path.Combine(sources, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(src));
                 File.WriteAllText(src, content);
-                args.Add(src + "=" + rel);
+                if (rel.StartsWith("symbols/"))
+                {
+                    args.Add("--symbol");
+                    args.Add(src);
+                }
+                else
+                {
+                    args.Add(src + "=" + rel);
+                }
             }
             Run("bash", args.ToArray());
             return dir;
@@ -87,6 +100,7 @@ namespace Backend.Tests.Support
             // argument that starts with "/" (a path here) as a key, and the next argument as its value.
             var info = Info("dotnet", Concat(new[] { Path.Combine(AppContext.BaseDirectory, "PatchTool.dll"), args[0] },
                 new[] { "--ApplicationConfiguration:BaseUrl=" + Url, "--ApplicationConfiguration:BasePdbUrl=" + Url }, args[1..]));
+            info.Environment["LD_LIBRARY_PATH"] = _native;
             using var process = Process.Start(info);
             var output = process.StandardOutput.ReadToEndAsync();
             var error = process.StandardError.ReadToEndAsync();
