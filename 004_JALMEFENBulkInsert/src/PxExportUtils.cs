@@ -82,7 +82,7 @@ namespace JALMEFEN.BulkInsert
       if(conditionText != null)
       {
         YaqlTableQuery tableQuery;
-        tableToTransform = (YaqlTableQuery)(tableQuery = new YaqlTableQuery(tableToTransform, null, table));
+        tableToTransform = (YaqlTableQuery)(tableQuery = new YaqlTableQuery(tableToTransform, (List<YaqlJoin>)null, table));
         tableQuery.Columns.Add(new YaqlScalarAlilased(Yaql.columnWildCard(table)));
         // A condition containing "join " is split: the text from " where " on becomes the filter
         // and the text before it is parsed as joins.
@@ -141,7 +141,7 @@ namespace JALMEFEN.BulkInsert
     /// </summary>
     private static void ParseJoin(string condition, YaqlTableQuery query)
     {
-      int i = _join.indexIn(condition);
+      int i = _join.indexIn(condition, 0);
       // The loop runs only while JOIN is found past the start, so condition text beginning with "
       // JOIN " adds no join.
       while(i > 0)

@@ -4,7 +4,6 @@ using System.Xml.Linq;
 using JALMEFEN.DbServices.Model.ImportExport.Upgrade;
 
 using JALMEFEN.BulkInsert.XmlUpgrade.Utils;
-using JALMEFEN.BulkInsert.Installer.SysUpdates;
 
 
 namespace JALMEFEN.BulkInsert.XmlUpgrade

@@ -385,6 +385,10 @@ namespace JALMEFEN.DbServices.Model
 			AuxNoteID,
 			LastModifiedStamp,
 			CreatedStamp,
+
+			CompanyId = CompanyID,
+			MaskOfCompanyID = CompanyMask,
+			LastModifiedTimestamp = LastModifiedStamp,
 		}
 
 		//This one is only informative for "tenant" placeholders

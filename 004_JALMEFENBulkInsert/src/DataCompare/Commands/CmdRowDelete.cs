@@ -3,7 +3,7 @@ using System.Linq;
 using System.Xml.Linq;
 using JALMEFEN.DbServices.Commands;
 using JALMEFEN.DbServices.Commands.Data;
-using JALMEFEN.DbServices.Model.ValrirexDb;
+using static JALMEFEN.DbServices.Model.ValrirexDb;
 using JALMEFEN.DbServices.Model.DataSet;
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Model.ImportExport.Serialization;

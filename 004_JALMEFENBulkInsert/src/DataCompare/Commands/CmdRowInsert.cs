@@ -7,7 +7,7 @@ using JALMEFEN.Common;
 using JALMEFEN.Common.Collection;
 using JALMEFEN.DbServices.Commands;
 using JALMEFEN.DbServices.Commands.Data;
-using JALMEFEN.DbServices.Model.ValrirexDb;
+using static JALMEFEN.DbServices.Model.ValrirexDb;
 using JALMEFEN.DbServices.Model.DataSet;
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Model.ImportExport.Serialization;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Xml.Linq;
-using JALMEFEN.BulkInsert.SpecialUpgrade.Formula;
 
 namespace JALMEFEN.BulkInsert.SpecialUpgrade.UserReports
 {

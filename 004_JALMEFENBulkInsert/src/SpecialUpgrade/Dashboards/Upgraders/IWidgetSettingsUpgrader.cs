@@ -1,0 +1,13 @@
+using System.Xml.Linq;
+
+namespace JALMEFEN.BulkInsert.SpecialUpgrade.Dashboards.Upgraders
+{
+    /// <summary>
+    /// A step that upgrades the settings XML of a dashboard widget in place; settings of another
+    /// kind of widget are left as they are.
+    /// </summary>
+    public interface IWidgetSettingsUpgrader : IUpgrader
+    {
+        void Upgrade(XElement entity);
+    }
+}
