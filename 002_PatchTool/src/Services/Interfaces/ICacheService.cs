@@ -9,13 +9,12 @@ namespace PatchTool.Services.Interfaces
     internal interface ICacheService
     {
         /// <summary>
-        /// Copies the cached archive of the given patch into the site's work folder when its
-        /// checksum matches.
+        /// Points the options at the cached archive of the given patch when its checksum matches.
         /// </summary>
         void FetchPatchArchive(ValrirexPatchOptions options, string version, string nextPatchDisplayVersion, string expectedChecksum);
 
         /// <summary>
-        /// Stores the archive of the given patch from the work folder.
+        /// Stores the downloaded archive of the given patch in the cache.
         /// </summary>
         void StorePatchArchive(ValrirexPatchOptions options, PatchInformation nextPatchInformation, string outputDirectory);
     }

@@ -11,13 +11,14 @@ namespace PatchTool.Services.Interfaces
     internal interface IPatchService
     {
         /// <summary>
-        /// Posts the checksums of the site's copies and saves the archive the server answers with
-        /// into the folder of <paramref name="path"/>.
+        /// Posts the checksums of the site's copies; the archive the server answers with is saved
+        /// into the folder <paramref name="path"/> and extracted there.
         /// </summary>
         Task<HttpStatusCode> Download(string url, string path, params string[] checksums);
 
         /// <summary>
-        /// Saves the archive the server answers with into the folder of <paramref name="path"/>.
+        /// The archive the server answers with is saved into the folder <paramref name="path"/>
+        /// and extracted there.
         /// </summary>
         Task<HttpStatusCode> Download(string url, string path);
 
