@@ -92,7 +92,7 @@ GO
         }
 
         [Fact]
-        public void AFailingBatchStopsThePatchAndRollbackSqlRuns()
+        public void AFailingBatchStopsThePatchWithoutRunningRollbackSql()
         {
             var (site, point) = MakeSite("sql-failing", "mysql", "26.223.0001");
             _tool.MakePatch("26.223.0001-1", ("Bin/Extra.dll", "new dll"),
@@ -101,8 +101,10 @@ GO
 
             Assert.Equal(1, _tool.PatchTool("patch", "-p", site).ExitCode);
 
-            Assert.Null(Select(point, "Item", "ItemID"));
+            // The SQL patch is not counted as applied, so rollback.sql does not drop the table of the first batch.
+            Assert.Empty(Select(point, "Item", "ItemID"));
             Assert.Null(Select(point, "Later", "A"));
+            Assert.Empty(Select(point, "UPHistory", "UpdateID"));
             Assert.Equal("old dll", File.ReadAllText(Path.Combine(site, "Bin", "Extra.dll")));
         }
 

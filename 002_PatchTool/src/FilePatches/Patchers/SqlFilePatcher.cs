@@ -176,14 +176,12 @@ namespace PatchTool.FilePatches.Patchers
 
             try
             {
-                // Set before the batches run: a patch that fails part way has changed the database
-                // too, so the rollback script runs for it as well.
+                ExecuteSql(patchFilePath);
+
                 if (!SqlPatched)
                 {
                     SqlPatched = true;
                 }
-
-                ExecuteSql(patchFilePath);
             }
             catch (Exception e)
             {
