@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using JALMEFEN.BulkInsert.Installer;
+using JALMEFEN.Common;
 using JALMEFEN.DbServices.Commands;
 using JALMEFEN.DbServices.Commands.Complex;
 using JALMEFEN.DbServices.Commands.Ddl;

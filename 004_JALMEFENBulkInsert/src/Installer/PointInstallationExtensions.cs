@@ -10,7 +10,6 @@ using JALMEFEN.DbServices.Commands.Data;
 using JALMEFEN.DbServices.Commands.Ddl;
 using JALMEFEN.DbServices.Model;
 using JALMEFEN.DbServices.Model.Entities;
-using JALMEFEN.DbServices.Model.FK;
 using JALMEFEN.DbServices.Model.Schema;
 using JALMEFEN.DbServices.Points;
 using JALMEFEN.DbServices.Points.DbmsBase;
@@ -19,7 +18,6 @@ using JALMEFEN.DbServices.Points.MsSql;
 using JALMEFEN.DbServices.Points.MsSql.NativeMetadata;
 using JALMEFEN.DbServices.QueryObjectModel;
 using JALMEFEN.DbServices.Scripting;
-using JALMEFEN.Packaging;
 
 namespace JALMEFEN.BulkInsert.Installer
 {

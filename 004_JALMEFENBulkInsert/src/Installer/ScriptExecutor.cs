@@ -195,7 +195,7 @@ public class ScriptExecutor : SimpleExecutionObserver
 				{
 					cmdInsert.AddColumnWithValue(new YaqlColumn("Stack"), Yaql.constant(ex.StackTrace ?? ((ex.InnerException == null) ? null : ex.InnerException.StackTrace)));
 				}
-				using (DbmsSession dbmsSession = point.createSession(autoCommitAndDisposeSession: false))
+				using (DbmsSession dbmsSession = point.createSession())
 				{
 					dbmsSession.Point.executeSingleCommand(cmdInsert, writeToUpHistoryCtx, forceDbInvariant: false);
 					if (!int.TryParse(dbmsSession.Point.getLastInsertId("UPErrors"), out errorID))

@@ -4,6 +4,8 @@ using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
+using JetBrains.Annotations;
+using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using JALMEFEN.BulkInsert.ScriptExecutor.VmState;
 using JALMEFEN.DbServices.Model;

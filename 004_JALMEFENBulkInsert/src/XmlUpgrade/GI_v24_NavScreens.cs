@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using JALMEFEN.DbServices.Model.ImportExport.Upgrade;
 
 using JALMEFEN.BulkInsert.XmlUpgrade.Utils;
+using JALMEFEN.BulkInsert.Installer.SysUpdates;
 
 
 namespace JALMEFEN.BulkInsert.XmlUpgrade

@@ -389,6 +389,7 @@ namespace JALMEFEN.DbServices.Model
 			CompanyId = CompanyID,
 			MaskOfCompanyID = CompanyMask,
 			LastModifiedTimestamp = LastModifiedStamp,
+			NoteId = NoteID,
 		}
 
 		//This one is only informative for "tenant" placeholders

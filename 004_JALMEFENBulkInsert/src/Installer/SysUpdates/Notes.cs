@@ -18,7 +18,7 @@ using JALMEFEN.DbServices.Points.MsSql.Commands;
 using JALMEFEN.DbServices.QueryObjectModel;
 using JALMEFEN.DbServices.Scripting;
 using JALMEFEN.DbServices;
-using JALMEFEN.DbServices.Model.ValrirexDb;
+using static JALMEFEN.DbServices.Model.ValrirexDb;
 using MySqlCmdSwitchConstraintsGlobal = JALMEFEN.DbServices.Points.MySql.Commands.CmdSwitchConstraintsGlobal;
 using PgCmdSwitchConstraintsGlobal = JALMEFEN.DbServices.Points.PgSql.Commands.CmdSwitchConstraintsGlobal;
 
@@ -95,11 +95,11 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 				});
 			}
 			// On MySQL an existing default is dropped and recreated before the column is renamed.
-			if (column.Default.Type != DefaultValueType.undefined && point.Platform.HasFlag(DbmsPlatform.MySQL))
+			if (column.Default.Type != DefaultValueType.None && point.Platform.HasFlag(DbmsPlatform.MySQL))
 			{
 				TableColumn definition = TableColumn.copyOf(column);
 				definition.Default.RawValue = "-1";
-				definition.Default.Type = DefaultValueType.undefined;
+				definition.Default.Type = DefaultValueType.None;
 				list.Add(new CmdColumnDefaultDrop("Note", definition));
 				column.Default.ConstraintName = "DF__Note__OldID";
 				list.Add(new CmdColumnDefaultCreate
@@ -123,7 +123,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 			list.Add(new CmdIndexDrop("Note", primaryKey));
 			TableColumn definition2 = TableColumn.copyOf(column, "oldNoteID");
 			definition2.IsNullable = true;
-			definition2.Default.Type = DefaultValueType.undefined;
+			definition2.Default.Type = DefaultValueType.None;
 			list.Add(new CmdColumnAlter
 			{
 				ColumnName = NoteID,
@@ -133,7 +133,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 			TableColumn definition3 = TableColumn.copyOf(column);
 			definition3.IsNullable = false;
 			definition3.Type = SqlDbType.UniqueIdentifier;
-			definition3.Default.Type = DefaultValueType.newUuid;
+			definition3.Default.Type = DefaultValueType.NewUuid;
 			list.Add(new CmdColumnCreate(header, point.DbmsVersion)
 			{
 				definition = definition3
@@ -194,10 +194,10 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 						// The column is added as nullable so it can be filled after creation. The
 						// schema header still records the original NOT NULL.
 						tableColumn.IsNullable = true;
-						tableColumn.Default.Type = DefaultValueType.undefined;
+						tableColumn.Default.Type = DefaultValueType.None;
 						if (!flag3 & flag)
 						{
-							tableColumn.Default.Type = DefaultValueType.newUuid;
+							tableColumn.Default.Type = DefaultValueType.NewUuid;
 						}
 						list.Add(new CmdColumnCreate(table, point.DbmsVersion)
 						{
@@ -453,7 +453,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 					cmdInsert.Columns.Add(new YaqlColumn("CompanyID"));
 				}
 				cmdInsert.Columns.AddRange(source);
-				YaqlTableQuery table3 = new YaqlTableQuery(new YaqlSchemaTable(tableName), null, "gr");
+				YaqlTableQuery table3 = new YaqlTableQuery(new YaqlSchemaTable(tableName), (List<YaqlJoin>)null, "gr");
 				if (flag)
 				{
 					table3.Columns.Add(yaqlColumn);
@@ -498,7 +498,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 				}
 				yaqlTableQuery.Joins.Add(new YaqlJoinCommon(new YaqlSchemaTable(tableName, "t"))
 				{
-					Join = YaqlJoinType.CrossJoin,
+					Join = YaqlJoinType.CROSS,
 					Condition = yaqlCondition3
 				});
 				cmdInsert.Source = yaqlTableQuery;
@@ -533,7 +533,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 				}
 				cmdUpdate.Joins.Add(new YaqlJoinCommon(table)
 				{
-					Join = YaqlJoinType.CrossJoin,
+					Join = YaqlJoinType.CROSS,
 					Condition = yaqlCondition4
 				});
 				cmdUpdate.ValidateMainTable(point.Schema);
@@ -626,7 +626,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 				source2.Columns.Add(right2);
 				source2.Joins.Add(new YaqlJoinCommon(table)
 				{
-					Join = YaqlJoinType.LeftJoin,
+					Join = YaqlJoinType.LEFT,
 					Condition = yaqlCondition5
 				});
 				source2.Condition = condition2;
@@ -641,7 +641,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 				source3.Columns.Add(right2);
 				source3.Joins.Add(new YaqlJoinCommon(table)
 				{
-					Join = YaqlJoinType.LeftJoin,
+					Join = YaqlJoinType.LEFT,
 					Condition = yaqlCondition5
 				});
 				source3.Condition = condition2;

@@ -6,7 +6,6 @@ using System.Linq;
 using JALMEFEN.DbServices;
 using JALMEFEN.DbServices.Commands;
 using JALMEFEN.DbServices.Commands.Ddl;
-using JALMEFEN.DbServices.Commands.Dml;
 using JALMEFEN.DbServices.Model.Entities;
 using JALMEFEN.DbServices.Points.DbmsBase;
 
@@ -44,14 +43,14 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
                 // The renamed column is made nullable with no default, so later inserts that leave
                 // it unset still succeed.
                 oldColumn.IsNullable = true;
-                oldColumn.Default.Type = DefaultValueType.NoDefault;
+                oldColumn.Default.Type = DefaultValueType.None;
                 res.Add(new CmdColumnAlter { ColumnName = IdColumn.Name, TableName = style.Name, definition = oldColumn });
 
                 // The copy keeps the original name, so the new GUID column takes the place of the
                 // renamed one.
                 var guidColumn = TableColumn.copyOf(IdColumn);
                 guidColumn.Type = System.Data.SqlDbType.UniqueIdentifier;
-                guidColumn.Default.Type = DefaultValueType.NewSequentialGuid;
+                guidColumn.Default.Type = DefaultValueType.SequentialId;
                 // Nullable so that adding the column to a table that already has rows needs no
                 // value for those rows.
                 guidColumn.IsNullable = true;

@@ -6,6 +6,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 	using System.Linq;
 	using Commands.Data;
 	using Entities;
+	using JALMEFEN.Archiver;
 	using JALMEFEN.DbServices.Model.DataSet;
 	using JALMEFEN.DbServices.Points;
 	using JALMEFEN.DbServices.QueryObjectModel;

@@ -940,17 +940,6 @@ public abstract class PointDbmsBase : Point
     return true;
   }
 
-  /// <summary>
-  /// Sets the version stored in the Version table for the component.
-  /// </summary>
-  public CommandBase getVersionUpdateCommand(DataVersion version)
-  {
-    return new CmdUpdate("Version")
-      .set("Version", version.Version)
-      .where(Yaql.and(Yaql.eq(Yaql.column("ComponentName"), version.ComponentName),
-        Yaql.eq(Yaql.column("ComponentType"), ((char)version.ComponentType).ToString())));
-  }
-
   public int? getLatestUpdateId()
   {
     var query = new YaqlScalarQuery(new YaqlSchemaTable("UPHistory"))

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Data.SqlClient;
+using JALMEFEN.Common;
 using JALMEFEN.DbServices.Model.Entities;
 
 namespace JALMEFEN.DbServices.Points.MsSql

@@ -7,6 +7,7 @@ using JALMEFEN.DbServices.Model.Native;
 
 using JALMEFEN.DbServices.Commands;
 using JALMEFEN.DbServices.QueryObjectModel;
+using JALMEFEN.Common;
 using CommandType = JALMEFEN.DbServices.Commands.CommandType;
 
 namespace JALMEFEN.DbServices.Points.MsSql.Commands
