@@ -3,10 +3,9 @@ using System;
 namespace JALMEFEN.BulkInsert
 {
     /// <summary>
-    /// A transaction of DbmsMaintenance; disposing it without Commit rolls the work back.
+    /// A transaction of DbmsMaintenance; disposing it without a commit rolls the work back.
     /// </summary>
     public interface DbmsMaintTransctionScope : IDisposable
     {
-        void Commit();
     }
 }

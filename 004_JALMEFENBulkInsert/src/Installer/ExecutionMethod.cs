@@ -9,7 +9,6 @@ namespace JALMEFEN.BulkInsert.Installer
         VirtualSql,
         SchemaFirst,
         SchemaLast,
-        RootFileSql,
         GenerateDateInfo,
         InitializeDistributedCache,
         InitializePartitions

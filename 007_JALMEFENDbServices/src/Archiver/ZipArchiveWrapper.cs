@@ -16,14 +16,6 @@ namespace JALMEFEN.Archiver
 		private readonly bool ownStream;
 
 		/// <summary>
-		/// Opens the archive file, creating it when it does not exist.
-		/// </summary>
-		public ZipArchiveWrapper(string fileName)
-			: this(new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None), true)
-		{
-		}
-
-		/// <summary>
 		/// The stream must be readable, writable and seekable; an empty stream becomes a new archive.
 		/// </summary>
 		public ZipArchiveWrapper(Stream stream, bool ownStream = false)

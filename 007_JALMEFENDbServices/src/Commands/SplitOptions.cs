@@ -12,6 +12,5 @@ namespace JALMEFEN.DbServices.Commands
 		Shared = 2,
 
 		Separate = PerDbRecord,
-		Split = PerCompanyRecord,
 	}
 }

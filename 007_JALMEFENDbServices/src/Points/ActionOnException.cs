@@ -24,7 +24,6 @@ namespace JALMEFEN.DbServices.Points
 		IgnoreAll = SkipToNextCommand,
 		Retry = RepeatQuery,
 		RetryPutServer = RepeatQuery,
-		Redo = RepeatCommand,
 		IgnoreOnServer = RepeatCommand,
 	}
 }

@@ -19,8 +19,6 @@ namespace JALMEFEN.DbServices.Points
 		/// </summary>
 		bool AppendMode { get; set; }
 
-		bool UseNativeImport { get; set; }
-
 		IEnumerable<object[]> ReadRows(YaqlCondition restriction, Dictionary<string, object> required = null, IEnumerable<YaqlScalar> projection = null);
 
 		/// <summary>

@@ -1,8 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
-using JALMEFEN.DbServices.Model;
-using JALMEFEN.DbServices.Model.Schema;
-
 namespace JALMEFEN.DbServices.Points
 {
 	/// <summary>
@@ -10,10 +5,5 @@ namespace JALMEFEN.DbServices.Points
 	/// </summary>
 	public interface Point
 	{
-		IDataSchema Schema { get; }
-
-		IEnumerable<DataVersion> getDataVersions(bool checkDbExists = true);
-
-		ITableAdapter GetTable(string tableName, FileMode mode = FileMode.Open);
 	}
 }

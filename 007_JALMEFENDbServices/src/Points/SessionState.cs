@@ -13,8 +13,6 @@ namespace JALMEFEN.DbServices.Points
 		DisableForeignKeys = 2,
 		DisableUniqueIndices = 4,
 		Transaction = 8,
-		IsNotPlatformRestricted = 16,
-		IsSafe = 32,
 		BeSafe = 64,
 	}
 }

@@ -9,7 +9,6 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 		LEFT = 1,
 		RIGHT = 2,
 		CROSS = 3,
-		FULL = 4,
 		/// <summary>
 		/// The main table of a statement, listed with its joins.
 		/// </summary>

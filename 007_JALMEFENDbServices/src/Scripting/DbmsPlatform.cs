@@ -15,15 +15,11 @@ namespace JALMEFEN.DbServices.Scripting
 		Oracle = 0x8,
 		SqlAzure = 0x100,
 		LinqProvider = 0x200,
-		ArchMask = 0xFF00,
 
 		MicrosoftSqlAzure = MicrosoftSql | SqlAzure,
 		MsSql = MicrosoftSql,
-		SqlServerAnyVersion = MicrosoftSql,
 		MySQL = MySql,
-		MySqlAnyVersion = MySql,
 		PgSql = PostgreSql,
 		PostgreSQL = PostgreSql,
-		PgSqlAnyVersion = PostgreSql,
 	}
 }

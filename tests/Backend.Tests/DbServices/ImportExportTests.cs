@@ -76,7 +76,7 @@ namespace Backend.Tests.DbServices
             var header = Table("TestLine", "LineID", Column("LineID", SqlDbType.Int), Column("Descr", SqlDbType.NVarChar, true, 30));
             var rows = new List<object[]> { new object[] { 1, "one" }, new object[] { 2, null } };
             var zipName = Path.Combine(Directory.CreateDirectory(folder).FullName, "data.zip");
-            using (var za = new ZipArchiveWrapper(zipName))
+            using (var za = new ZipArchiveWrapper(new FileStream(zipName, FileMode.OpenOrCreate), true))
             {
                 var writing = new ZipTableAdapter("TestLine", za, FileFormat.Xml, FileFormat.Xml);
                 writing.SetIncomingDataColumns(header.Columns);
@@ -84,7 +84,7 @@ namespace Backend.Tests.DbServices
                 writing.WriteRows(rows.Take(1), false);
             }
 
-            using (var za = new ZipArchiveWrapper(zipName))
+            using (var za = new ZipArchiveWrapper(new FileStream(zipName, FileMode.OpenOrCreate), true))
             {
                 Assert.Equal(rows.Take(1), new ZipTableAdapter("TestLine", za, FileFormat.Xml, FileFormat.Xml).ReadRows(null).ToList());
             }

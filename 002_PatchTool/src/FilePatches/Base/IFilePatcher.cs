@@ -5,6 +5,5 @@ namespace PatchTool.FilePatches.Base
     /// </summary>
     internal interface IFilePatcher
     {
-        void PatchFile(string sourceFilePath, string commonAncestorFilePath, string patchFilePath);
     }
 }

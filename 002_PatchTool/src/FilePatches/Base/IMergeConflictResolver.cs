@@ -5,6 +5,5 @@ namespace PatchTool.FilePatches.Base
     /// </summary>
     internal interface IMergeConflictResolver
     {
-        string ResolveConflict(string sourceFilePath, string patchFilePath, string sourceConflictLine, string patchConflictLine, string version);
     }
 }

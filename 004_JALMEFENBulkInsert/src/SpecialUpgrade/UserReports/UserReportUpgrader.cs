@@ -1,5 +1,3 @@
-using System.Xml.Linq;
-
 namespace JALMEFEN.BulkInsert.SpecialUpgrade.UserReports
 {
 	/// <summary>
@@ -8,16 +6,5 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.UserReports
 	/// </summary>
 	public interface UserReportUpgrader
 	{
-		/// <summary>
-		/// The step runs on reports whose version is lower than this number (yyyymmdd).
-		/// </summary>
-		int MaxVersionToUpgradeFrom { get; }
-
-		int OrderNumber { get; }
-
-		/// <summary>
-		/// Returns true when the step changed the report.
-		/// </summary>
-		bool Upgrade(XElement entity);
 	}
 }

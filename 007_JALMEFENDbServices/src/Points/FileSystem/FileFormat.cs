@@ -11,8 +11,5 @@ namespace JALMEFEN.DbServices.Points.FileSystem
 		Adb = 1,
 		Xml = 2,
 		Csv4Mysql = 4,
-
-		Full = Adb,
-		Partial = Xml,
 	}
 }

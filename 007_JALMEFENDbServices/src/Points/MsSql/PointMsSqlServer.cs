@@ -312,52 +312,6 @@ namespace JALMEFEN.DbServices.Points.MsSql
 		}
 
 		/// <summary>
-		/// Server logins of every kind except server roles.
-		/// </summary>
-		public List<string> getLogins()
-		{
-			return selectVectorWithParameters("SELECT name FROM sys.server_principals WHERE type <> 'R'", true);
-		}
-
-		/// <summary>
-		/// Users of the database, without database and application roles.
-		/// </summary>
-		public List<string> getUsers()
-		{
-			return selectVectorWithParameters("SELECT name FROM sys.database_principals WHERE type NOT IN ('R', 'A')", false);
-		}
-
-		/// <summary>
-		/// The database user of the current connection.
-		/// </summary>
-		public string getUserName()
-		{
-			return selectScalarWithParameters("SELECT USER_NAME()", false) as string;
-		}
-
-		/// <summary>
-		/// The database user mapped to the login, unless it is dbo or already in db_owner; null
-		/// when no user needs rights.
-		/// </summary>
-		public string getUserThatNeedsRightsForLogin(string login)
-		{
-			return selectScalarWithParameters(
-				"SELECT TOP (1) dp.name FROM sys.database_principals dp INNER JOIN sys.server_principals sp ON sp.sid = dp.sid " +
-				"WHERE sp.name = @login AND dp.name <> 'dbo' AND ISNULL(IS_ROLEMEMBER('db_owner', dp.name), 0) = 0",
-				false, ("@login", login)) as string;
-		}
-
-		public bool isInServerRole(string role)
-		{
-			return isOne(selectScalarWithParameters("SELECT IS_SRVROLEMEMBER(@role)", true, ("@role", role)));
-		}
-
-		public bool isInDatabaseRole(string role)
-		{
-			return isOne(selectScalarWithParameters("SELECT IS_ROLEMEMBER(@role)", false, ("@role", role)));
-		}
-
-		/// <summary>
 		/// A server-wide permission (e.g. CREATE ANY DATABASE) or one on the current database (e.g.
 		/// EXECUTE), as HAS_PERMS_BY_NAME evaluates it, implied permissions included.
 		/// </summary>

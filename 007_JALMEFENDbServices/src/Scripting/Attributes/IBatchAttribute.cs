@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace JALMEFEN.DbServices.Scripting.Attributes
 {
 	/// <summary>
@@ -7,10 +5,5 @@ namespace JALMEFEN.DbServices.Scripting.Attributes
 	/// </summary>
 	public interface IBatchAttribute
 	{
-		string[] Aliases { get; }
-
-		void ReadParameters(List<KeyValuePair<string, string>> parameters);
-
-		string ToAttributeString();
 	}
 }

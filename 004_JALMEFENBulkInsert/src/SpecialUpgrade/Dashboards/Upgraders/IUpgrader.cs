@@ -5,11 +5,5 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Dashboards.Upgraders
     /// </summary>
     public interface IUpgrader
     {
-        /// <summary>
-        /// The date of the step (yyyymmdd).
-        /// </summary>
-        int UpgradeVersion { get; }
-
-        int OrderNumber { get; }
     }
 }

@@ -1,5 +1,3 @@
-using System.Xml.Linq;
-
 namespace JALMEFEN.BulkInsert.SpecialUpgrade.Dashboards.Upgraders
 {
     /// <summary>
@@ -8,6 +6,5 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Dashboards.Upgraders
     /// </summary>
     public interface IWidgetSettingsUpgrader : IUpgrader
     {
-        void Upgrade(XElement entity);
     }
 }
