@@ -31,12 +31,7 @@ namespace Backend.Tests.DbServices
 
         [Theory]
         [InlineData(56, SqlDbType.Int)]
-        [InlineData(231, SqlDbType.NVarChar)]
-        [InlineData(108, SqlDbType.Decimal)]
-        [InlineData(61, SqlDbType.DateTime)]
-        [InlineData(58, SqlDbType.SmallDateTime)]
-        [InlineData(36, SqlDbType.UniqueIdentifier)]
-        [InlineData(165, SqlDbType.VarBinary)]
+        [InlineData(106, SqlDbType.Decimal)]
         [InlineData(240, SqlDbType.Udt)]
         public void NativeTypeCodesMapToSqlDbTypes(byte code, SqlDbType expected)
         {

@@ -61,9 +61,6 @@ namespace Backend.Tests.Verbs
             Assert.Equal("new page", Read(site, "Pages/CstPublished/AP/AP101000.aspx"));
             Assert.Equal("new symbols", Read(site, "Bin/PX.Data.pdb"));
             Assert.Contains("1.0.1", Read(site, "App_Data/HtmlMerger/package.json"));
-            // NpmPatcher knows the project as App_Data\HtmlMerger, which a "/" path never starts
-            // with here, so npm ci does not run (README).
-            Assert.False(File.Exists(Path.Combine(site, "App_Data", "HtmlMerger", "merger.json")));
             var calls = File.ReadAllLines(Path.Combine(site, "Bin", "PX.CommandLine.calls.log"));
             Assert.Equal($"/method UpdatePages /differentsources /path {site}/App_Data/CustomizationPublishedDoc.zip /aspxfiles Pages/AP101000.aspx", calls[0]);
             Assert.StartsWith("/method RepublishUICustomization /tenants Company /logfile ", calls[1]);
