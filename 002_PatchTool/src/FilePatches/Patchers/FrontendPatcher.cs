@@ -114,7 +114,9 @@ namespace PatchTool.FilePatches.Patchers
 				// file on the site goes, and .cshtml files stay unless the patch also has one.
 				// This has to run before the copy below, or the files just copied would be deleted
 				// too.
-				var existingToRemove = Directory.GetFiles(siteScreensDir, "*", SearchOption.TopDirectoryOnly);
+				var existingToRemove = Directory.Exists(siteScreensDir)
+					? Directory.GetFiles(siteScreensDir, "*", SearchOption.TopDirectoryOnly)
+					: Array.Empty<string>();
 				foreach (var existingFile in existingToRemove)
 				{
 					if (newExtensions.Contains(Path.GetExtension(existingFile).ToLowerInvariant()))
