@@ -92,6 +92,9 @@ namespace PatchTool.Helpers
             if (!Directory.Exists(path))
                 return;
 
+            // Links are removed first so DEL /s does not descend into their targets.
+            RemoveReparsePoints(path);
+
             var commands = new List<string>() { "DEL /f/s/q", " rmdir /s/q" };
 
             foreach (var command in commands)
@@ -108,6 +111,17 @@ namespace PatchTool.Helpers
                 }
             }
             _logger.LogDebug("Deleted directory {path}", path);
+        }
+
+        private static void RemoveReparsePoints(string path)
+        {
+            foreach (string dir in Directory.GetDirectories(path))
+            {
+                if (new DirectoryInfo(dir).Attributes.HasFlag(FileAttributes.ReparsePoint))
+                    Directory.Delete(dir);
+                else
+                    RemoveReparsePoints(dir);
+            }
         }
 
         /// <summary>
