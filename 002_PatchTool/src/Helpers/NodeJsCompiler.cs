@@ -228,8 +228,12 @@ namespace PatchTool.Helpers
 
                 string resolved = sb.ToString();
                 // The "\\?\" prefix is stripped, so "\\?\C:\site" becomes "C:\site"; UNC results
-                // keep the "UNC\" form.
-                if (resolved.StartsWith(@"\\?\"))
+                // take the "\\server\share" form.
+                if (resolved.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
+                {
+                    resolved = @"\\" + resolved.Substring(8);
+                }
+                else if (resolved.StartsWith(@"\\?\"))
                 {
                     resolved = resolved.Substring(4);
                 }
