@@ -26,7 +26,7 @@ namespace PatchTool.Services
         /// Accepts, for example, "23.105.0021" or "23.105.0021.5", optionally followed by a "-"
         /// suffix; the lookahead leaves the suffix out of the match so it can be dropped.
         /// </summary>
-        private const string VersionRegExp = @"^[0-9]{1,2}\.[0-9]{2,3}\.[0-9]{2,4}\.?[0-9]{2,4}(?=-|$)";
+        private const string VersionRegExp = @"^[0-9]{1,2}\.[0-9]{2,3}\.[0-9]{2,4}(?:\.?[0-9]{2,4}|\.[0-9])(?=-|$)";
         private readonly ILogger<PatchService> _logger;
 
         public PatchService(
