@@ -215,7 +215,7 @@ namespace JALMEFEN.Api.ContractBased.Common
         {
             var actionMappings = _point.GetTable("EntityMapping", FileMode.Open);
             var rows = actionMappings.ReadRows(Yaql.and(
-                Yaql.like(Yaql.column("MappingKey"), MappingKeySegments.CreateEntityActionMappingKey(entityId, actionId) + "%"),
+                Yaql.like(Yaql.column("MappingKey"), MappingKeySegments.CreateEntityActionMappingKey(entityId, actionId) + MappingKeySegments.Separator + "%"),
                 CompanyIdFilter), null, null);
             var entityMappingRecords = rows.Select(c => c.AsDictionary(actionMappings.Header.Columns)).ToArray();
 
