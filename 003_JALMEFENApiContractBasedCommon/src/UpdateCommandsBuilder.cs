@@ -386,7 +386,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 			var schema = table.Header.Columns;
 			return table.ReadRows(Yaql.and(Yaql.eq(Yaql.column("ActionId"), actionId), CompanyIdFilter()))
 				.Select(r => r.AsDictionary(schema))
-				.ToDictionary(a => (string)a["ParameterName"]);
+				.ToDictionary(a => (string)a["ParameterName"], _nameComparer);
 		}
 
 		private IDictionary<string, IDictionary<string, object>> GetActionsOfEntity(int entityId)
@@ -395,7 +395,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 			var schema = table.Header.Columns;
 			return table.ReadRows(Yaql.and(Yaql.eq(Yaql.column("EntityId"), entityId), CompanyIdFilter()))
 				.Select(r => r.AsDictionary(schema))
-				.ToDictionary(a => (string)a["ActionName"]);
+				.ToDictionary(a => (string)a["ActionName"], _nameComparer);
 		}
 
 		/// <summary>
