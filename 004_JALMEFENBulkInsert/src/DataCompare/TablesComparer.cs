@@ -88,7 +88,7 @@ namespace JALMEFEN.BulkInsert.DataCompare
 				if (coll == null)
 				{
 					//Строка была удалена в dt2
-					changes.Add(new CmdRowDelete(dt2.Header, r, t2pk));
+					changes.Add(new CmdRowDelete(dt2.Header, t1Pk.Select(x => r[x]).ToArray(), t2pk, true));
 					continue;
 				}
 				int rowsFound = 0;
