@@ -90,7 +90,7 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 			// second, read rows lost in parent companies over hierarchy
 			if (SrcCompany.HasValue)
 			{
-				foreach(object[] row in ReadRemovedRows(restriction, ixMask, SrcCompany.Value, ixNoteId))
+				foreach(object[] row in ReadRemovedRows(restriction, ixMask, SrcCompany.Value, ixNoteId, requiredValues, projection))
 				{
 					yield return row;
 				}
@@ -99,12 +99,12 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 			{
 				// With no source company, each company in the hierarchy contributes its own
 				// removed rows.
-				foreach (object[] row in Hierarchy.SelectMany(comp=>ReadRemovedRows(restriction, ixMask, comp.Id, ixNoteId)))
+				foreach (object[] row in Hierarchy.SelectMany(comp=>ReadRemovedRows(restriction, ixMask, comp.Id, ixNoteId, requiredValues, projection)))
 					yield return row;
 			}
 		}
 
-		private IEnumerable<object[]> ReadRemovedRows(YaqlCondition restriction, int ixMask, int srcCompany, int ixNoteId)
+		private IEnumerable<object[]> ReadRemovedRows(YaqlCondition restriction, int ixMask, int srcCompany, int ixNoteId, Dictionary<string, object> requiredValues, IEnumerable<YaqlScalar> projection)
 		{
 			// A company with no parents has nothing to inherit.
 			var parents = CompanyHeader.getParentsChain(srcCompany, Hierarchy);
@@ -118,7 +118,7 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 			{
 				YaqlTableQuery deletedQuery = ValrirexDbKeeperBase.GetDeletedRecordsProjection(Header, chlidren.ToArray(), parents[i]);
 				var adapter = (DbmsTableAdapter)Point.createTableAdapter(deletedQuery, header);
-				foreach (var row in adapter.ReadRows(restriction))
+				foreach (var row in adapter.ReadRows(restriction, requiredValues, projection))
 				{
 					row[ixMask] = EmptyByteArray;
 					// A fresh NoteID keeps an inherited row from sharing its ancestor's note
