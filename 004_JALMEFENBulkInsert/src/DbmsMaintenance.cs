@@ -549,10 +549,10 @@ namespace JALMEFEN.BulkInsert
                 else
                 {
                     int? seq;
-                    // Tenant IDs 1 and below, or a database without tenants, get no sequence.
+                    // Tenant IDs 1 and below, or a database without positive tenants, get no sequence.
                     // Otherwise the sequence is one past the largest among positive tenants, with
                     // a missing sequence counted as 0.
-                    if (companyID <= 1 || !dbCompanies.Any())
+                    if (companyID <= 1 || !dbCompanies.Values.Any(c => c.Id > 0))
                     {
                         seq = null;
                     }
