@@ -46,9 +46,9 @@ namespace JALMEFEN.BulkInsert.Installer.AppUpdates
 					continue;
 
 				int compId = (int)row[0];
-				// The invariant culture is tried first, so a value already in invariant form is
+				// The exact target format is tried first, so a value already in invariant form is
 				// never reinterpreted through a company locale.
-				bool parsed = DateTime.TryParse(currentValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dt);
+				bool parsed = DateTime.TryParseExact(currentValue, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dt);
 				if (!parsed && localesByCompany.TryGetValue(compId, out List<CultureInfo> cultures))
 				{
 					// Cultures are tried in list order: the company's own locales first, then its
@@ -61,6 +61,9 @@ namespace JALMEFEN.BulkInsert.Installer.AppUpdates
 							break;
 					}
 				}
+
+				if (!parsed)
+					parsed = DateTime.TryParse(currentValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt);
 
 				if (!parsed)
 					continue;
@@ -169,8 +172,9 @@ namespace JALMEFEN.BulkInsert.Installer.AppUpdates
 			query.Columns.Add(new YaqlScalarAlilased(Yaql.columnWildCard("detail")));
 
 			// The ordering groups rows by attribute so the loop below can flush one attribute
-			// whenever the key changes. CompanyID is not in the ORDER BY; the (company, attribute)
-			// key still changes between companies sharing an AttributeID.
+			// whenever the key changes. Ordering by CompanyID first keeps each (company, attribute)
+			// key's rows together.
+			query.OrderBy.Add(new YaqlOrderByScalar { Scalar = Yaql.column("CompanyID", "attr"), IsAsc = true });
 			query.OrderBy.Add(new YaqlOrderByScalar { Scalar = Yaql.column("AttributeID", "attr"), IsAsc = true });
 			query.OrderBy.Add(new YaqlOrderByScalar { Scalar = Yaql.column("SortOrder", "detail"), IsAsc = true });
 
