@@ -341,6 +341,7 @@ namespace JALMEFEN.BulkInsert.Installer.DatabaseSetup
 						method == ExecutionMethod.VirtualSql ||
 						method == ExecutionMethod.SchemaLast)
 						throw new ArgumentException("path property of 'file' tag in 'schema' section is mandatory");
+					path = path ?? string.Empty;
 				}
 				if (!Path.IsPathRooted(path))
 					path = Path.Combine(_RootPath, path);
