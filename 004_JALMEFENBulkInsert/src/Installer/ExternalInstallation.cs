@@ -224,7 +224,15 @@ namespace JALMEFEN.BulkInsert.Installer
                 maintenance.LockDatabase(Environment.MachineName, "External installation");
                 // For an existing database, currentDataVersion is replaced by the version
                 // UpdateStart reports.
-                updateId = DbmsMaintenance.UpdateStart(provider.Point, new ExecutionContext(null), Environment.MachineName, helper.ComponentVersions, out currentDataVersion);
+                try
+                {
+                    updateId = DbmsMaintenance.UpdateStart(provider.Point, new ExecutionContext(null), Environment.MachineName, helper.ComponentVersions, out currentDataVersion);
+                }
+                catch
+                {
+                    maintenance.UnlockDatabase();
+                    throw;
+                }
             }
 
             try
