@@ -382,7 +382,7 @@ namespace JALMEFEN.BulkInsert.Installer
 					// from it throws here.
 					var dim = asIs
 						.GetTable(tab.Name)
-						.Columns.FirstOrDefault(a => a.Type == System.Data.SqlDbType.DateTime2 || (a.Type == System.Data.SqlDbType.DateTime && a.Name.Equals(col.Name, StringComparison.OrdinalIgnoreCase)));
+						.Columns.FirstOrDefault(a => (a.Type == System.Data.SqlDbType.DateTime2 || a.Type == System.Data.SqlDbType.DateTime) && a.Name.Equals(col.Name, StringComparison.OrdinalIgnoreCase));
 					if (dim != null)
 						col.Type = dim.Type;
 				}
