@@ -94,8 +94,8 @@ public class ScriptExecutor : SimpleExecutionObserver
 			Log.Error(ex, "ScriptExecutor error");
 		}
 		int errorID = WriteExceptionToDb(ex, isWarning: false);
-		// SqlEventHandler is dereferenced here without a null check, unlike in AfterSqlExecution.
-		ActionOnException actionOnException = SqlEventHandler.Problem(ex);
+		// Without a SqlEventHandler the base observer's decision is used.
+		ActionOnException actionOnException = SqlEventHandler?.Problem(ex) ?? base.Problem(ex);
 		bool value = false;
 		if (actionOnException == ActionOnException.Ignore || actionOnException == ActionOnException.IgnoreAll)
 		{
