@@ -274,7 +274,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 
 		public static IEnumerable<CommandBase> EnsureBAccountsHaveNotes(PointDbmsBase point)
 		{
-			return EnsureSomeAccountsHaveNotes(point, "BAccount", "BAccountID", "JALMEFEN.Objects.CR.BAccountR", "JALMEFEN.Objects.CR.BusinessAccountMaint");
+			return EnsureSomeAccountsHaveNotes(point, "BAccount", "BAccountID", "JALMEFEN.Objects.CR.BusinessAccountMaint", "JALMEFEN.Objects.CR.BAccountR");
 		}
 
 		/// <summary>
