@@ -88,6 +88,10 @@ namespace JALMEFEN.BulkInsert
             {
                 // Takes the text after the first comma in Server; "host,1433" gives 1433, "host"
                 // or a non-numeric suffix gives null.
+                if (this.definition == null)
+                {
+                    return null;
+                }
                 int portIndex = this.definition.Server.IndexOf(",");
                 if ((portIndex >= 0) && (portIndex < definition.Server.Length))
                 {
@@ -111,7 +115,7 @@ namespace JALMEFEN.BulkInsert
                 // server property or adding a port.
                 if (this.IsAzureServer())
                 {
-                    return this.definition.Server;
+                    return this.definition?.Server ?? GetServerProperty("ServerName");
                 }
                 Int32? port = this.PortNumber();
                 // ServerName does not carry a non-default port, so the port parsed from the
