@@ -52,7 +52,7 @@ namespace JALMEFEN.BulkInsert
                         // rather than failing the whole list.
                         regionInfo = new RegionInfo((string)row[1]);
                     }
-                    catch (CultureNotFoundException)
+                    catch (ArgumentException)
                     {
                         continue;
                     }
