@@ -53,9 +53,15 @@ namespace JALMEFEN.BulkInsert
 		{
 			if (lh.Shrink)
 			{
+				var modeSaved = false;
 				RetryableOperation.DoOperation(() =>
 				{
-					lh.RecoveryMode = SimplifyRecovery();
+					var mode = SimplifyRecovery();
+					if (!modeSaved)
+					{
+						lh.RecoveryMode = mode;
+						modeSaved = true;
+					}
 					ShrinkFile("LOG");
 				});
 			}
