@@ -59,7 +59,7 @@ namespace JALMEFEN.BulkInsert
                 var users = point.getUsers();
                 // Accounts are stored per host: local connections match "localhost", others the
                 // "%" wildcard, so the same login name under another host does not count.
-                String host = this.definition.isLocal() ? "localhost" : "%";
+                String host = (this.definition?.isLocal() ?? false) ? "localhost" : "%";
                 return users.Any(u =>
                                     u.Item1.Equals(login, StringComparison.OrdinalIgnoreCase) && u.Item2 == host
                 );
@@ -184,7 +184,7 @@ namespace JALMEFEN.BulkInsert
                 var loginExists = LoginExists(login);
                 // Falls back to the login name when no user name is given; the existing-login flag
                 // and local-host choice go along so the account is matched per host.
-                point.createUserWithRightsForApplication(user ?? login, password, dbName, loginExists, this.definition.isLocal());
+                point.createUserWithRightsForApplication(user ?? login, password, dbName, loginExists, this.definition?.isLocal() ?? false);
             }
 
             public override ConnectionDefinition ParseConnectionString(string connString)
