@@ -63,7 +63,7 @@ namespace JALMEFEN.BulkInsert
 
 			// Only the constraints-off and reload commands mean no table produced a split script,
 			// so nothing runs and constraints are not switched back on.
-			if (script.Count == 1)
+			if (script.Count == 2)
 			{
 				return;
 			}
