@@ -118,8 +118,8 @@ namespace JALMEFEN.BulkInsert.Provider.RowTransforms
 						}
 					}
 					// Runs after the rules too when a rule has just set null or no rule matched,
-					// so a non-nullable column then throws.
-					if (newValue == null && !column.IsNullable)
+					// so a non-nullable column left without a value then throws.
+					if (row[i] == null && !column.IsNullable)
 					{
 						throw new Exception($"Can't set null value into column '{column.Name}'.");
 					}
@@ -219,7 +219,7 @@ namespace JALMEFEN.BulkInsert.Provider.RowTransforms
 			}
 			if (currentValue is ResetValueTrimOrigFormula trimOrigFormula)
 			{
-				if (!ResetValuesEqual(trimOrigFormula.Child, (otherValue as ResetValueTrimOrigFormula)?.Child))
+				if (!(otherValue is ResetValueTrimOrigFormula otherTrimOrigFormula) || !ResetValuesEqual(trimOrigFormula.Child, otherTrimOrigFormula.Child))
 				{
 					return false;
 				}
