@@ -53,9 +53,9 @@ namespace JALMEFEN.BulkInsert.Provider
             if (ixCompanyMask < 0)
                 return TransferTriggerDecision.Continue;
 
-            // A non-byte[] or null mask makes mask null, and Any then throws.
+            // A non-byte[] or null mask makes mask null, and the row then continues.
             var mask = row[ixCompanyMask] as byte[];
-            if (mask.Any(b => b != 0))
+            if (mask == null || mask.Any(b => b != 0))
                 return TransferTriggerDecision.Continue;
 
             var parameters = new object[pkProjection.Length];
