@@ -205,7 +205,7 @@ namespace JALMEFEN.BulkInsert
 
 			string trimmingValue = origValue.ToString();
 
-      if(!Child.Evaluate(column, fnColumnValueByName, out object childValue))
+      if(!Child.Evaluate(column, fnColumnValueByName, out object childValue) || childValue == null)
       {
         replacement = null;
         return false;
