@@ -39,6 +39,9 @@ public class DataEvaluator
 			// Table names are corrected to the schema's case before querying, so names written in
 			// another case still resolve on case-sensitive engines.
 			st.FixTableNamesIncorrectCase( schema );
+			// A grouped query is checked as a derived table, so its HAVING filters the groups.
+			if( qs.GroupByClause != null || qs.HavingClause != null )
+				return point.tableHasAnyData( yaql.ToSubquery( qs, new Identifier { Value = "grouped" } ) );
 			return point.tableHasAnyData( st.firstTable, condition, st.joins );
 		}
 		catch( DbException ex )
@@ -116,6 +119,11 @@ public class DataEvaluator
 
 				query.GroupBy.Add( yaql.ToYaqlScalar( groupBy.Expression ) );
 			}
+		}
+
+		if( qs.HavingClause != null )
+		{
+			query.HavingRestriction = yaql.ToYaqlCondition( qs.HavingClause.SearchCondition );
 		}
 
 		// ORDER BY is passed in separately because it is not part of the query specification.
