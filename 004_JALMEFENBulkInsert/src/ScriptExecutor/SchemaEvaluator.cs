@@ -409,7 +409,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                 : col.MultiPartIdentifier.Identifiers[col.MultiPartIdentifier.Identifiers.Count - 2].Value;
             result.Table = tableAlias == null
                 ? tableAliases.First().Value
-                : tableAliases.Single(a => a.Key.Equals(tableAlias,StringComparison.OrdinalIgnoreCase)).Value;
+                : tableAliases.Single(a => string.Equals(a.Key, tableAlias, StringComparison.OrdinalIgnoreCase)).Value;
             result.Column =
                 SysTableColumnss.First(c => c.Item2 == result.Table && c.Item3.Equals(colName, StringComparison.OrdinalIgnoreCase))
                     .Item1;
