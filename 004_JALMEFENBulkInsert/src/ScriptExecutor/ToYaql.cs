@@ -247,8 +247,10 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 					// is case-sensitive.
 					var hex = binaryLiteral.Value.Replace("0x", "");
 					// Each pair of hex digits becomes one byte, so "0x0A1B" gives hex "0A1B",
-					// length 4 and two bytes {0x0A, 0x1B}; an odd digit count leaves the last
-					// digit unread.
+					// length 4 and two bytes {0x0A, 0x1B}; an odd digit count is first padded
+					// with a leading zero.
+					if (hex.Length % 2 != 0)
+						hex = "0" + hex;
 					var numberChars = hex.Length;
 					var bytes = new byte[numberChars / 2];
 					for (var i = 0; i < numberChars; i += 2)
