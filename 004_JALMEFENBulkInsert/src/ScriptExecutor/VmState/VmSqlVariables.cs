@@ -71,10 +71,11 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor.VmState
 			if (!_variables.TryGetValue(name, out var state))
 			{
 				// An undeclared name starting with @@ is created on first assignment as an int at
-				// the current depth; any other undeclared name throws.
+				// the outermost depth, so leaving a scope never prunes it; any other undeclared
+				// name throws.
 				if (name.StartsWith("@@")) // system variables conventionally start with @@
 				{
-					state = new VariableState("int", currentScopeDepth, value);
+					state = new VariableState("int", 0, value);
 				}
 				else
 				{
