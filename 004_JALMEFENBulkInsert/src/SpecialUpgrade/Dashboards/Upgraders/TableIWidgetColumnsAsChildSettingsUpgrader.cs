@@ -62,7 +62,8 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Dashboards.Upgraders
                 var child = new XElement("TableColumn");
                 foreach (var field in col.Elements())
                 {
-                    child.Add(new XElement(ColumnDefinitionNameMap[field.Name.LocalName], field.Value));
+                    string mappedName;
+                    child.Add(new XElement(ColumnDefinitionNameMap.TryGetValue(field.Name.LocalName, out mappedName) ? mappedName : field.Name.LocalName, field.Value));
                 }
                 return child;
             });
