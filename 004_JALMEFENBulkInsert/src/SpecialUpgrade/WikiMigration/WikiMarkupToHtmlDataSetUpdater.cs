@@ -51,6 +51,11 @@ public static class WikiMarkupToHtmlDataSetUpdater
                     revisionRow["ContentHtml"] = revision.ContentHtml;
                 }
             }
+
+            if (update.MarkPageAsHtml)
+            {
+                MarkDataSetPageAsHtml(pageTable, update.PageKey);
+            }
         }
     }
 

@@ -68,6 +68,11 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.WikiMigration
                         revisionUpdate.RevisionId,
                         revisionUpdate.ContentHtml);
                 }
+
+                if (update.MarkPageAsHtml)
+                {
+                    yield return WikiMigrationCommands.MarkPageAsHtml(update.PageKey);
+                }
             }
         }
     }
