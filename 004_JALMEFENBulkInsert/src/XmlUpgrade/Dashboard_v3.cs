@@ -20,8 +20,8 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 			bool isChanged = false;
 
 			// Replaces filter ids in widget settings, whether stored as an attribute or as a
-			// "Settings" column, which is rewritten as CDATA. It always returns false, even when
-			// settings were rewritten.
+			// "Settings" column, which is rewritten as CDATA. It returns true when settings
+			// were rewritten.
 			foreach (XElement elem in entity.Data.Descendants().Where(x => XmlHelper.HasNameIgnoreCase(x, "Widget")))
 			{
 				if (elem.AttributeIgnoreCase(SettingsAttrName) != null)
@@ -29,6 +29,7 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 					string settings = Filters.ReplaceFilterId(XmlHelper.GetAttributeValueIgnoreCase(elem, SettingsAttrName));
 
 					XmlHelper.SetAttributeValueIgnoreCase(elem, SettingsAttrName, settings);
+					isChanged = true;
 				}
 				else
 				{
@@ -40,7 +41,10 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 						string settings = Filters.ReplaceFilterId(XmlHelper.ElementIgnoreCase(elem, ColumnElemName).Value);
 
 						if(settings != null)
+						{
 							XmlHelper.ElementIgnoreCase(elem, ColumnElemName).ReplaceNodes(new XCData(settings));
+							isChanged = true;
+						}
 					}
 				}
 			}
