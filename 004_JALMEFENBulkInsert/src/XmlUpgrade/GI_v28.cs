@@ -107,10 +107,12 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 
 					if (needsUpdate)
 					{
-						// ObjectName is set to APInvoice even when only an expression mentioned
-						// APRegister, so a row with ObjectName "ARInvoice" and Field
-						// "APRegister.DocType" ends with ObjectName "APInvoice".
-						XmlHelper.SetAttributeValueIgnoreCase(result, "ObjectName", "APInvoice");
+						// ObjectName is set to APInvoice only when it was APRegister; rows bound
+						// to another table keep their ObjectName and only have their expressions rewritten.
+						if (objectName == "APRegister")
+						{
+							XmlHelper.SetAttributeValueIgnoreCase(result, "ObjectName", "APInvoice");
+						}
 						
 						// Attributes that are absent stay absent; setting them would add empty
 						// attributes the source never had.
