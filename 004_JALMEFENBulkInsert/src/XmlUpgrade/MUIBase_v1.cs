@@ -23,7 +23,7 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 				"MUIFavoriteScreen",
 				"MUIFavoriteTile",
 				"MUIPinnedScreen",
-				"MUIFavouriteWorkspace",
+				"MUIFavoriteWorkspace",
 				"MUIUserPreferences",
 				"MUITile",
 			}.AsReadOnly();
