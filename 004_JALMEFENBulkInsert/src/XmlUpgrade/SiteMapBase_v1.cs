@@ -34,9 +34,9 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 
 				if (nodeIdAttribute is null)
 				{
-					// The recursive result is discarded, so wrapper rows alone never make this
-					// method report a change.
-					UpgradeSiteMapCollection(siteMapsElement
+					// Wrapper rows hold the real entries as nested rows; a change there counts as
+					// a change reported by this method.
+					anyUpgraded |= UpgradeSiteMapCollection(siteMapsElement
 						.Elements()
 						.Where(e => e.HasNameIgnoreCase("row")));
 					continue;
