@@ -366,7 +366,7 @@ namespace JALMEFEN.Common.Parser
 						// An aggregate given a second argument is rebuilt as a plain function of
 						// the same name.
 						if (node is AggregateNode)
-							fun = new FunctionNode(null, ((AggregateNode)node).Name, context);
+							fun = new FunctionNode(null, ((AggregateNode)node).Name, Context);
 						else
 							fun = (FunctionNode)node;
 						fun.AddArgument(argNode);
@@ -412,7 +412,7 @@ namespace JALMEFEN.Common.Parser
 						}
 						else if (opStack.Peek().Type == NodeType.Binop && opStack.Peek().Operator == Operator.In)
 						{
-							nodeStack.Push(new FunctionNode(null, "In", context));
+							nodeStack.Push(new FunctionNode(null, "In", Context));
 							opStack.Push(new OperatorInfo(NodeType.Call, Operator.Proc));
 						}
 						else
