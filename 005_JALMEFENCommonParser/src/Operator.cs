@@ -104,7 +104,7 @@ namespace JALMEFEN.Common.Parser
 			Not = new Operator("Not", 9, new CallbackFunc(NotFunc));
 
 			Is = new Operator("Is", 10, new CallbackFunc(IsFunc));
-			IsNot = new Operator("Is Not", 24, new CallbackFunc(IsNotFunc));
+			IsNot = new Operator("Is Not", 10, new CallbackFunc(IsNotFunc));
 
 			Like = new Operator("Like", 11, new CallbackFunc(NotImpl));
 			
