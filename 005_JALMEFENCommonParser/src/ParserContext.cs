@@ -224,7 +224,7 @@ namespace JALMEFEN.Common.Parser
 					return bool.Parse((string)value);
 				case DataType.Int16:
 				case DataType.Int32:
-					return ((int)value) != 0;
+					return Convert.ToInt32(value) != 0;
 				case DataType.Boolean:
 					return (bool)value;
 				default:
@@ -433,15 +433,15 @@ namespace JALMEFEN.Common.Parser
 			if (this.SubstringIsOneBased && index > 0)
 				index--;
 
-			// Length and start are each clamped to the string length separately, not to the
+			// Start is clamped to the string length, then length is clamped to the
 			// remaining tail.
-			if (str != null && len > str.Length)
-			{
-				len = str.Length;
-			}
 			if (str != null && index > str.Length)
 			{
 				index = str.Length;
+			}
+			if (str != null && len > str.Length - index)
+			{
+				len = str.Length - index;
 			}
 			if (str == null)
 			{
