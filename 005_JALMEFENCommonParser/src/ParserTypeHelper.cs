@@ -241,8 +241,8 @@ namespace JALMEFEN.Common.Parser
                 }
             }
 
-            // Integer products widen to Double, so Int32 * Int32 yields Double.
-            if ((Operator.Multiply == op) && IsInteger(result))
+            // Integer quotients widen to Double, so Int32 / Int32 yields Double.
+            if ((Operator.Divide == op) && IsInteger(result))
             {
                 return DataType.Double;
             }
