@@ -336,9 +336,9 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		Value val = this[before];
 		if (val != null)
 		{
-			// The target index is read before the moving item is removed, so when the item sat
-			// ahead of the target it lands one slot later.
-			Move(key, (uList != null) ? uList.IndexOf(val) : 0);
+			// The target index is read before the moving item is removed, so it is shifted down
+			// by one when the item sits ahead of the target.
+			Move(key, (uList != null) ? (uList.IndexOf(val) - ((uList.IndexOf(this[key]) < uList.IndexOf(val)) ? 1 : 0)) : 0);
 		}
 	}
 
@@ -347,7 +347,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		Value val = this[after];
 		if (val != null)
 		{
-			Move(key, (uList != null) ? (uList.IndexOf(val) + 1) : 0);
+			Move(key, (uList != null) ? (uList.IndexOf(val) + ((uList.IndexOf(this[key]) <= uList.IndexOf(val)) ? 0 : 1)) : 0);
 		}
 	}
 
