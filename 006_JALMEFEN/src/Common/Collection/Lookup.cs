@@ -143,13 +143,18 @@ public class Lookup<TKey, TValue> : ILookup<TKey, TValue>, IEnumerable<IGrouping
 
 	public void CopyTo(LinkEntry<TKey, TValue>[] array, int arrayIndex)
 	{
-		((IEnumerable<LinkEntry<TKey, TValue>>)this).ToList().CopyTo(array, arrayIndex);
+		foreach (LinkEntry<TKey, TValue> link in (IEnumerable<LinkEntry<TKey, TValue>>)this)
+		{
+			array[arrayIndex++] = link;
+		}
 	}
 
 	/// <summary>
 	/// Number of keys in the collection
 	/// </summary>
 	public int Count => _lookup.Count;
+
+	int ICollection<LinkEntry<TKey, TValue>>.Count => CountLinks;
 
 	/// <summary>
 	/// Keys with empty groups are counted too.
