@@ -69,7 +69,12 @@ public class RTree
 		// minus one.
 		_count -= oldRects.Count - 1;
 		// Needs at least one earlier Add, since root is null until then.
-		root.Add(newRect, _maxSize, oldRects);
+		List<RNode> list = root.Add(newRect, _maxSize, oldRects);
+		if (list != null)
+		{
+			root = new RBranch(_maxSize);
+			root.AddRange(list);
+		}
 	}
 
 	public IEnumerable<Rect> GetRectangles()
