@@ -115,7 +115,7 @@ namespace JALMEFEN.Common.Collection
 			//one is stacked above the other with equal sides
 			if (MinY == r.MinY && MaxY == r.MaxY)
 			{
-				if (MinX <= r.MinX && MaxX >= r.MaxX)
+				if (MinX <= r.MinX && MaxX >= r.MinX)
 					return new Rect(MinX, Math.Max(MaxX, r.MaxX), MinY, MaxY);
 				if (MinX <= r.MaxX && MaxX >= r.MaxX)
 					return new Rect(Math.Min(MinX, r.MinX), MaxX, MinY, MaxY);
@@ -125,7 +125,7 @@ namespace JALMEFEN.Common.Collection
 			{
 				if (MinY <= r.MinY && MaxY >= r.MinY)
 					return new Rect(MinX, MaxX, MinY, Math.Max(MaxY, r.MaxY));
-				if (MaxY <= r.MaxY && MaxY >= r.MaxY)
+				if (MinY <= r.MaxY && MaxY >= r.MaxY)
 					return new Rect(MinX, MaxX, Math.Min(MinY, r.MinY), MaxY);
 			}
 			return null;
