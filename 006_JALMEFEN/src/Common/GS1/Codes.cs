@@ -106,7 +106,7 @@ public static class Codes
 	public static readonly AI GRAI = new("8003", "GRAI", DataType.Alphanumeric, 30, true, "Global Returnable Asset Identifier (GRAI)");
 	public static readonly AI GIAI = new("8004", "GIAI", DataType.Alphanumeric, 30, true, "Global Individual Asset Identifier (GIAI)");
 	public static readonly AI PricePerUnit = new("8005", "PRICE PER UNIT", DataType.Numeric, 6, true, "Price per unit of measure");
-	public static readonly AI ITIP = new("8006", "ITIP or GCTIN", DataType.Numeric, 16, true, "Identification of an individual trade item piece");
+	public static readonly AI ITIP = new("8006", "ITIP or GCTIN", DataType.Numeric, 18, true, "Identification of an individual trade item piece");
 	public static readonly AI IBAN = new("8007", "IBAN", DataType.Alphanumeric, 34, true, "International Bank Account Number (IBAN)");
 	public static readonly AI ProductionTime = new("8008", "PROD TIME", DataType.DateTime, 12, true, "Date and time of production");
 	public static readonly AI OPTSEN = new("8009", "OPTSEN", DataType.Alphanumeric, 50, true, "Optically Readable Sensor Indicator");
@@ -128,7 +128,7 @@ public static class Codes
 	public static readonly AI CCI = new("8110", "-", DataType.Alphanumeric, 70, true, "Coupon code identification for use in North America");
 	public static readonly AI LoyaltyPoints = new("8111", "POINTS", DataType.Numeric, 4, true, "Loyalty points of a coupon");
 	public static readonly AI PositiveOffer = new("8112", "-", DataType.Numeric, 70, true, "Positive offer file coupon code identification for use in North America");
-	public static readonly AI ProductURL = new("8200", "PRODUCT URL", DataType.Numeric, 70, true, "Extended Packaging URL");
+	public static readonly AI ProductURL = new("8200", "PRODUCT URL", DataType.Alphanumeric, 70, true, "Extended Packaging URL");
 	/// <summary>
 	/// Code 90 is kept here, while 91 to 99 live in CompanyInternal.
 	/// </summary>
