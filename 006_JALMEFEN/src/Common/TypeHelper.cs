@@ -28,6 +28,8 @@ namespace JALMEFEN.Common
                         value = false;
 						break;
 					case TypeCode.Char:
+                        value = '\0';
+						break;
 					case TypeCode.String:
                         value = string.Empty;
 						break;
