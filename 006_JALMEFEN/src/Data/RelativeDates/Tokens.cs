@@ -210,11 +210,10 @@ namespace JALMEFEN.Data.RelativeDates
 		{
 			int yearsDifference, quartersDifference;
 
-			// Value must be one of the entries of allQuarters, or IndexOf returns -1 and the index
-			// arithmetic below goes wrong. Results built by CreateBinaryOperationResult hold this
-			// year's table, so a second shift applied to a result taken from another year can hit
-			// this.
-			int currentQuarterOrder = Array.IndexOf(allQuarters, Value);
+			// Matched by month, so a Value from another year, such as a result shifted before, is
+			// found too; yearOffset carries that year over.
+			int currentQuarterOrder = Array.FindIndex(allQuarters, quarter => quarter.Month == Value.Month);
+			int yearOffset = Value.Year - allQuarters[currentQuarterOrder].Year;
 
 			if(currentQuarterOrder >= quarters)
 			{
@@ -230,7 +229,7 @@ namespace JALMEFEN.Data.RelativeDates
 				quartersDifference = (((QUARTERS_IN_YEAR - quarters % QUARTERS_IN_YEAR) + currentQuarterOrder) % QUARTERS_IN_YEAR);
 			}
 
-			DateTime newdate = allQuarters[quartersDifference].AddYears(-yearsDifference);
+			DateTime newdate = allQuarters[quartersDifference].AddYears(yearOffset - yearsDifference);
 			var result = CreateBinaryOperationResult();
 			result.Value = newdate;
 			return result;
@@ -238,11 +237,12 @@ namespace JALMEFEN.Data.RelativeDates
 
 		protected DateValue AddQuarters(int quarters, DateTime[] allQuarters)
 		{
-			int currentQuarterOrder = Array.IndexOf(allQuarters, Value);
+			int currentQuarterOrder = Array.FindIndex(allQuarters, quarter => quarter.Month == Value.Month);
 
 			// Example: from index 2 plus 5 quarters gives index 7%4 = 3 and 7/4 = 1 year ahead.
 			int quarterIndex = (currentQuarterOrder + quarters) % QUARTERS_IN_YEAR;
-			int yearsDifference = (currentQuarterOrder + quarters) / QUARTERS_IN_YEAR;
+			int yearsDifference = (currentQuarterOrder + quarters) / QUARTERS_IN_YEAR
+				+ (Value.Year - allQuarters[currentQuarterOrder].Year);
 
 			DateTime newdate = allQuarters[quarterIndex].AddYears(yearsDifference);
 			var result = CreateBinaryOperationResult();
