@@ -72,11 +72,11 @@ namespace JALMEFEN.DbServices.Commands.Data
           YaqlDefault yaqlDefault;
           if ((yaqlDefault = yaql as YaqlDefault) != null)
           {
-            TableColumn defaultColumn = Source.getColumnByName(yaqlDefault.ColumnName);
+            TableColumn defaultColumn = column;
             // A default assignment is left out of both lists so the database fills the column;
             // that only works when the column has a default, is nullable or is an identity column.
             if (defaultColumn.Default.Type == default && !defaultColumn.IsNullable && !defaultColumn.Identity)
-              throw new InvalidOperationException(string.Format("The database cannot use the default value of column {0}.{1}, because it has no default, or identity and is not nullable", (object) Source.Name, (object) yaqlDefault.ColumnName));
+              throw new InvalidOperationException(string.Format("The database cannot use the default value of column {0}.{1}, because it has no default, or identity and is not nullable", (object) Destination.Name, (object) column.Name));
           }
           else
           {
