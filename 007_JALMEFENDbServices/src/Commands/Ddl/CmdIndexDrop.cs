@@ -27,7 +27,7 @@ namespace JALMEFEN.DbServices.Commands.Ddl
 			this.IsUniqueConstraint = index.IsUniqueConstraint;
 		}
 
-		public override CommandType CommandType { get { return CommandType.Create | CommandType.Index; } }
+		public override CommandType CommandType { get { return CommandType.Delete | CommandType.Index; } }
 
 
         public override string ToString() {
