@@ -53,9 +53,9 @@ namespace JALMEFEN.DbServices.Model.DataSet
 
             if (list != null)
             {
-                // Rows passed to the constructor skip the index sets and the timestamp, so
-                // duplicate checks do not see them.
-                this._rows.AddRange(list);
+                // Rows passed to the constructor go into the index sets and the timestamp, so
+                // duplicate checks see them.
+                this.AddRows(list);
             }
         }
 
@@ -144,8 +144,8 @@ namespace JALMEFEN.DbServices.Model.DataSet
         }
 
         /// <summary>
-        /// Removes by reference, one match per given row; index sets and timestamp are left
-        /// unchanged, so a deleted row's key still blocks re-adding.
+        /// Removes by reference, one match per given row; index sets and timestamp are updated,
+        /// so a deleted row's key no longer blocks re-adding.
         /// </summary>
         public void DeleteRows(IEnumerable<object[]> toDelete)
         {
@@ -156,6 +156,10 @@ namespace JALMEFEN.DbServices.Model.DataSet
                     if (object.ReferenceEquals(row, _rows[i]))
                     {
                         _rows.RemoveAt(i);
+                        foreach (var index in Indices)
+                            if (index.TryGetValue(row, out var held) && object.ReferenceEquals(held, row))
+                                index.Remove(row);
+                        rowSetTimestamp ^= row.GetHashCode();
                         break;
                     }
                 }
@@ -164,7 +168,14 @@ namespace JALMEFEN.DbServices.Model.DataSet
 
         public void DeleteRows(Predicate<object[]> fnTest)
         {
-            // Like the other overload, leaves index sets and timestamp untouched.
+            // Like the other overload, updates index sets and timestamp.
+            foreach (var row in this._rows.Where(r => fnTest(r)).ToList())
+            {
+                foreach (var index in Indices)
+                    if (index.TryGetValue(row, out var held) && object.ReferenceEquals(held, row))
+                        index.Remove(row);
+                rowSetTimestamp ^= row.GetHashCode();
+            }
             this._rows.RemoveAll(fnTest);
         }
     }
