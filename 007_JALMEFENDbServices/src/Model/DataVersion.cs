@@ -68,7 +68,7 @@ namespace JALMEFEN.DbServices.Model
 		}
 
 		/// <summary>
-		/// Equality uses only the component name, case-insensitively; GetHashCode is not overridden
+		/// Equality uses only the component name, case-insensitively; GetHashCode is overridden
 		/// to match.
 		/// </summary>
 		public override bool Equals(object obj)
@@ -79,6 +79,11 @@ namespace JALMEFEN.DbServices.Model
 			DataVersion w = (DataVersion)obj;
 
 			return string.Compare(ComponentName, w.ComponentName, true) == 0;
+		}
+
+		public override int GetHashCode()
+		{
+			return ComponentName == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(ComponentName);
 		}
 
 		public override string ToString()
