@@ -182,7 +182,7 @@ namespace JALMEFEN.DbServices.Model.Entities {
             return isVariableLengthType() && this.Size == VarCharMax;
         }
         public bool canHoldText() {
-            return this.Type == SqlDbType.NVarChar || this.Type == SqlDbType.NText || this.Type == SqlDbType.VarChar || this.Type == SqlDbType.Char || this.Type == SqlDbType.Text || this.Type == SqlDbType.NText;
+            return this.Type == SqlDbType.NVarChar || this.Type == SqlDbType.NText || this.Type == SqlDbType.VarChar || this.Type == SqlDbType.Char || this.Type == SqlDbType.Text || this.Type == SqlDbType.NChar;
         }
         public override string ToString()
         {
