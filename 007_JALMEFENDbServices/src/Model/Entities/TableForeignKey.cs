@@ -43,7 +43,7 @@ namespace JALMEFEN.DbServices.Model.Entities {
 
         protected bool Equals(TableForeignKey other) {
             // Name, backingTriggerName and implementation take no part in equality.
-            return string.Equals(ParentTable, other.ParentTable) && string.Equals(ReferencedTable, other.ReferencedTable) && Equals( Columns, other.Columns );
+            return string.Equals(ParentTable, other.ParentTable) && string.Equals(ReferencedTable, other.ReferencedTable) && (ReferenceEquals( Columns, other.Columns ) || (Columns != null && other.Columns != null && Columns.SequenceEqual( other.Columns )));
         }
 
         public override int GetHashCode()
@@ -51,7 +51,7 @@ namespace JALMEFEN.DbServices.Model.Entities {
             unchecked {
                 var hashCode = (ParentTable != null ? ParentTable.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (ReferencedTable != null ? ReferencedTable.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Columns != null ? Columns.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (Columns != null ? Columns.Aggregate(0, (h, c) => (h * 397) ^ (c != null ? c.GetHashCode() : 0)) : 0);
                 return hashCode;
             }
         }
