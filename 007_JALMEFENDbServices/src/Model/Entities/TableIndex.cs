@@ -32,7 +32,12 @@ namespace JALMEFEN.DbServices.Model.Entities {
         {
             if (Columns == null)
                 return 0;
-            return this.Columns.GetHashCode();
+            unchecked {
+                var hash = (IsUnique ? 2 : 0) + (IsPrimaryKey ? 1 : 0);
+                foreach (var c in Columns)
+                    hash = hash * 31 + (c.Name == null ? 0 : c.Name.GetHashCode());
+                return hash;
+            }
         }
 
         /// <summary>
