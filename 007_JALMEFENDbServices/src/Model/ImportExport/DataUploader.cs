@@ -150,7 +150,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
             foreach (object[] row in realTable.Rows)
             {
                 for (int i = 0; i < idxsOfColumnsToFill.Length; ++i)
-                    row[idxsOfColumnsToFill[i]] = g.GenerateValueFor(realTable.Header.Columns[i].Name);
+                    row[idxsOfColumnsToFill[i]] = g.GenerateValueFor(realTable.Header.Columns[idxsOfColumnsToFill[i]].Name);
             }
         }
 
@@ -1168,10 +1168,8 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                                     if (!reference.IsNewValueAssigned)
                                     {
                                         valuesToInsert++;
-                                        // The loop stops at the first unassigned reference, so
-                                        // valuesToInsert here is at most 1 and later references in
-                                        // the row are not examined.
-                                        break;
+                                        // Every unassigned reference in the row is counted, and
+                                        // later references in the row are still examined.
                                     }
                                 }
                             }
