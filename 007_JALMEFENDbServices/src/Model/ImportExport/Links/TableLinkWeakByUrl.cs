@@ -109,7 +109,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Links
 				int hc = 17;
 				foreach (string p in urlParams)
 				{
-					hc *= 23 + p.GetHashCode();
+					hc *= 23 + StringComparer.OrdinalIgnoreCase.GetHashCode(p);
 				}
 				return hc;
 			}
@@ -261,9 +261,9 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Links
 
 			var url = new StringBuilder(_baseUrl);
 
-			// A base URL that already contains '?' gets a second '?' here, unlike the other
+			// A base URL that already contains '?' continues with '&', like the other
 			// builders.
-			var first = true;
+			var first = !_baseUrl.Contains("?");
 			for (int i = 0; i < srcCols.Length; i++)
 			{
 				int ixSrcCol = srcCols[i];
@@ -286,9 +286,11 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Links
 					string targUrl = row[ixTargCol] as string;
 					// This is a case-insensitive prefix match, so a target URL with additional
 					// parameters still counts as joined.
-					if (!string.IsNullOrEmpty(targUrl) && targUrl.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+					if (!string.IsNullOrEmpty(targUrl) && targUrl.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
+					    (targUrl.Length == prefix.Length || "&?".IndexOf(targUrl[prefix.Length]) >= 0))
 					{
 						res.Add(row);
+						break;
 					}
 				}
 			}
