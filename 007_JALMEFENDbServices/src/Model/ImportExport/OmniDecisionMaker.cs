@@ -546,10 +546,13 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                     }
                     else
                     {
-                        // A reference cell that matches here still falls through to the Equals
-                        // check below.
-                        if (x[i] is PxDataReference && !x[i].Equals(y[i]))
-                            return false;
+                        // A reference cell is compared by its own Equals only.
+                        if (x[i] is PxDataReference)
+                        {
+                            if (!x[i].Equals(y[i]))
+                                return false;
+                            continue;
+                        }
                         var xs = x[i] as string;
                         if (xs != null)
                         {
