@@ -487,10 +487,10 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                 cell1 = row1[r1_indices[i]];
                 cell2 = row2[r2_indices[i]];
 
-                // When the first cell is exactly a PxDataReference its own Equals is used;
+                // When the first cell is a PxDataReference its own Equals is used;
                 // otherwise the second cell's Equals is. Two nulls compare equal, one null does
                 // not.
-                if (cell1 != null && cell2 != null ? cell1.GetType() == typeof(PxDataReference) ? !cell1.Equals(cell2) : !cell2.Equals(cell1) : cell2 != cell1)
+                if (cell1 != null && cell2 != null ? cell1 is PxDataReference ? !cell1.Equals(cell2) : !cell2.Equals(cell1) : cell2 != cell1)
                     return false;
             }
             return true;

@@ -98,7 +98,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 
 				if (!(
 					val1 != null && val2 != null
-						? val1.GetType() == typeof(PxDataReference)
+						? val1 is PxDataReference
 							? val1.Equals(val2)
 							: val2.Equals(val1)
 						: val2 == val1
