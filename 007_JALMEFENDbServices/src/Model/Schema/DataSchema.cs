@@ -58,9 +58,8 @@ namespace JALMEFEN.DbServices.Model.Schema
 		{
 			string key = table.Name;
 			bool result = tables.ContainsKey(key);
-			// The lock is on the table instance, not on the dictionary, so it does not stop two
-			// different tables from being added at the same time.
-			lock (table)
+			// The lock is on the dictionary, so two different tables are not added at the same time.
+			lock (tables)
 			{
 				// Presence is checked again inside the lock. The result is true when an existing
 				// entry was replaced.
