@@ -185,7 +185,8 @@ namespace JALMEFEN.DbServices.Model.SoapMappings.Links
 							break;
 						}
 					}
-					e1 = mapping[id].GetValue();
+					object rawId = mapping[id].GetValue();
+					e1 = rawId is string idText ? int.Parse(idText, System.Globalization.CultureInfo.InvariantCulture) : rawId;
 				}
 				object e2 = row2[r2_indices[i]];
 
