@@ -68,8 +68,13 @@ namespace JALMEFEN.DbServices.Points.DataValidator
 
     public ITableAdapter GetTable(string tableName, System.IO.FileMode mode = System.IO.FileMode.Open)
     {
-      // Each call replaces any earlier validator for that name, so problems reported before are
-      // lost from AllProblems.
+      // Each table name keeps a single validator, so problems reported before stay in
+      // AllProblems.
+      ValidatorTableAdapter existing;
+      if (validators.TryGetValue(tableName, out existing))
+      {
+        return existing;
+      }
       return validators[tableName] = new ValidatorTableAdapter(schema.GetTable(tableName));
     }
   }
