@@ -829,6 +829,12 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 				if (valueType == typeof(Guid?))
 					return quoteGuid(((Guid?)(object)value).Value);
 
+				if (valueType == typeof(DateTime?))
+					return quoteDateTime(Convert.ToDateTime(value));
+
+				if (valueType == typeof(bool?))
+					return object.Equals(true, value) ? quotedBoolLiteral("1") : quotedBoolLiteral("0");
+
 				if (valueType == typeof(PxDataReferenceIdentity))
 					return "NULL";
 			}
