@@ -469,7 +469,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                         {
                             ColumnName = colAsIs.Name,
                             definition = removed,
-                            TableName = table.Name
+                            TableName = tableNameAsIs
                         });
                         tableAsIs.Columns.RemoveAt(ixAsIsCol);
                         tableAsIs.Columns.Insert(ixAsIsCol, removed);
@@ -1438,10 +1438,11 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                         // MySql creates an index when there is no index that could be used for FK.
                         if (Destination.Platform.HasFlag(DbmsPlatform.MySql))
                         {
-                            TableIndex idx = request.ParentTable.Indices.FirstOrDefault(ix => ix.Status == TableEntityStatus.IndexForMySqlForeignKey && ix.Name == "P_" + fk.Name);
+                            TableHeader fkParentTable = request.ParentTable ?? Destination.Schema.GetTable(fk.ParentTable);
+                            TableIndex idx = fkParentTable?.Indices.FirstOrDefault(ix => ix.Status == TableEntityStatus.IndexForMySqlForeignKey && ix.Name == "P_" + fk.Name);
                             if (idx != null)
                             {
-                                commands.Add(new CmdIndexDrop(request.ParentTable.Name, idx));
+                                commands.Add(new CmdIndexDrop(fkParentTable.Name, idx));
                             }
                         }
                     }
