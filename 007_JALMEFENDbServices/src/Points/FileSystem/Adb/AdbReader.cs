@@ -551,7 +551,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
 
         public void Dispose()
         {
-            if (reader != null)
+            if (reader != null && ownStream)
             {
                 reader.Close();
                 reader.Dispose();
