@@ -440,16 +440,19 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
         }
 
         /// <summary>
-        /// The BinaryWriter's Close also closes the underlying stream, even when ownStream is
-        /// false.
+        /// The BinaryWriter is closed only when ownStream is true, because its Close also closes
+        /// the underlying stream.
         /// </summary>
         public void Dispose()
         {
             if (_writer != null)
             {
                 _writer.Flush();
-                _writer.Close();
-                _writer.Dispose();
+                if (ownStream)
+                {
+                    _writer.Close();
+                    _writer.Dispose();
+                }
             }
             if (ownStream && sm != null)
             {
