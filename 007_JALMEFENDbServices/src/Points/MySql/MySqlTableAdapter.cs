@@ -65,7 +65,8 @@ namespace JALMEFEN.DbServices.Points.MySql
 			{
 				fileName       = csvFilePath.Replace(@"\",@"\\"),
 				table          = table,
-				serverIsLocal = point.isLocalConnection
+				serverIsLocal = point.isLocalConnection,
+				SkipTimestamp = true
 			};
 
 			using (var dba = point.getAdapter(false))

@@ -92,13 +92,15 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Csv4Mysql
 			bool panic = true;
 			for (int i = 0; i < row.Length; i++)
 			{
+				if (columns[i].Type == SqlDbType.Timestamp)
+					continue;
 				if (panic) /*panic*/
 					panic = false;
 				else
 					this.writer.Write(FIELDS_SEPARATOR);
 
-				// A skipped Timestamp column writes nothing, and the next field also writes no
-				// separator, so the column is dropped without an empty field.
+				// A Timestamp column is skipped before any separator is written,
+				// so the column is dropped without an empty field.
 				if (!this.writeColumn(columns[i], row[i]))
 					panic = true;
 			}
@@ -147,8 +149,8 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Csv4Mysql
 				case SqlDbType.NChar:
 				case SqlDbType.NText:
 				case SqlDbType.NVarChar:
-					// Unicode types are encoded as ASCII, so non-ASCII characters become '?'.
-					writeBytes(_encodingAscii.GetBytes(value as string));
+					// Unicode types are encoded as UTF-8.
+					writeBytes(_encodingUtf.GetBytes(value as string));
 					break;
 				case SqlDbType.Char:
 				case SqlDbType.Text:
@@ -174,6 +176,11 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Csv4Mysql
 				case SqlDbType.Time:
 				case SqlDbType.DateTime2:
 					var dt = (value as DateTime?);
+					if (dt == null && value is TimeSpan)
+					{
+						writer.Write(_encodingAscii.GetBytes(((TimeSpan)value).ToString("c", CultureInfo.InvariantCulture)));
+						break;
+					}
 					writer.Write((dt == null)
 						? bytesNull
 						: _encodingAscii.GetBytes(dt.Value.ToString(CultureInfo.InvariantCulture.DateTimeFormat.SortableDateTimePattern)));
