@@ -82,11 +82,16 @@ namespace JALMEFEN.DbServices.Points.FileSystem
 			return folderPath;
 		}
 
+		private bool hasFormatExtension(string fileName)
+		{
+			return string.Equals(Path.GetExtension(fileName).TrimStart('.'), currentFormat.defaultExtension.TrimStart('.'), StringComparison.OrdinalIgnoreCase);
+		}
+
 		private FileReader getFileReader(string fileName)
 		{
-			// A name that already has an extension is used as given and is not combined with the
-			// folder; a bare table name becomes "<folder>/<name>.<ext>".
-			var fileNameWithExt = Path.HasExtension(fileName)
+			// A name that already has the format extension is used as given and is not combined with the
+			// folder; any other table name becomes "<folder>/<name>.<ext>".
+			var fileNameWithExt = hasFormatExtension(fileName)
 				? fileName
 				: Path.Combine(folderPath, fileName) + currentFormat.defaultExtension;
 			return currentFormat.fnCreateReader(fileNameWithExt, this.options);
@@ -94,7 +99,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem
 
 		private FileWriter getFileWriter(string fileName, bool append)
 		{
-			var fileNameWithExt = Path.HasExtension(fileName) ? fileName : Path.Combine(folderPath, fileName) + currentFormat.defaultExtension;
+			var fileNameWithExt = hasFormatExtension(fileName) ? fileName : Path.Combine(folderPath, fileName) + currentFormat.defaultExtension;
 			// Lazy creation is the opposite of CreateFilesForEmptyTables, so by default a table
 			// that gets no rows leaves no file.
 			return currentFormat.fnCreateWriter(fileNameWithExt, options, this.CreateFilesForEmptyTables == false, append);
@@ -209,6 +214,8 @@ namespace JALMEFEN.DbServices.Points.FileSystem
 			var searchOption = searchSubFolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
 			foreach (string file in Directory.GetFiles(folderPath, searchPattern, searchOption))
 			{
+				if (string.Equals(Path.GetFullPath(file), Path.GetFullPath(getFileNameForSchema()), StringComparison.OrdinalIgnoreCase))
+					continue;
 				string fnOnly = Path.GetFileNameWithoutExtension(file);
 				string relNameInFolder = Path.Combine(
 					MakeRelativePath(makeRelativeToPath, Path.GetDirectoryName(file)),
