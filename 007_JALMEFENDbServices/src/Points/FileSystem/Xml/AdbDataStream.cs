@@ -50,12 +50,19 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 			// search for all parts, before processing the main "file.xml"
 			var ext = Path.GetExtension(fileName);
 			var fNameNoExt = Path.GetFileNameWithoutExtension(fileName);
-			// Parts are listed once at open time, in the order Directory.EnumerateFiles returns
-			// them, which is not guaranteed to be numeric.
+			// Parts are listed once at open time and ordered by their part number.
 			this.existingPartFiles = Directory
 				.EnumerateFiles(Path.GetDirectoryName(fileName), fNameNoExt + ".part*" + ext)
+				.OrderBy(f => partNumber(f, fNameNoExt))
 				.ToList();
 			openReadFile(fileName);
+		}
+
+		private static int partNumber(string path, string fNameNoExt)
+		{
+			var name = Path.GetFileNameWithoutExtension(path);
+			int n;
+			return int.TryParse(name.Substring(Math.Min(name.Length, fNameNoExt.Length + 5)), out n) ? n : int.MaxValue;
 		}
 
 		void openReadFile(string fileName)
