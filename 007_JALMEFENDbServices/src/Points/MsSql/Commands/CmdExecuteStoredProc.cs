@@ -45,10 +45,10 @@ namespace JALMEFEN.DbServices.Points.MsSql.Commands
 					return "NULL";
 				}
 
-				// Any generic type is treated as a name/value pair read from Item1 and Item2,
+				// A Tuple or ValueTuple is treated as a name/value pair read from Item1 and Item2,
 				// giving "@name = value".
 				Type type = a.GetType();
-				if (!type.IsGenericType && !type.Name.StartsWith("Tuple"))
+				if (!(type.IsGenericType && (type.Name.StartsWith("Tuple") || type.Name.StartsWith("ValueTuple"))))
 				{
 					return Yaql.constant(a).ToSql(sql, null);
 				}
@@ -56,8 +56,8 @@ namespace JALMEFEN.DbServices.Points.MsSql.Commands
 				{
 					var member1 = type.GetProperty("Item1");
 					var member2 = type.GetProperty("Item2");
-					var name = member1.GetValue(a, null) as string;
-					var value = member2.GetValue(a, null);
+					var name = (member1 != null ? member1.GetValue(a, null) : type.GetField("Item1").GetValue(a)) as string;
+					var value = member2 != null ? member2.GetValue(a, null) : type.GetField("Item2").GetValue(a);
 					return string.Format("@{0} = {1}", name, Yaql.constant(value).ToSql(sql, null));
 				}
 			});
