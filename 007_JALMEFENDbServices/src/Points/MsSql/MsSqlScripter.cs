@@ -574,7 +574,7 @@ end";
 					continue;
 				if (ind.IsFullText)
 					continue;
-				yield return scriptSingleIndex(ind, cmd.Name);
+				yield return scriptSingleIndex(ind, tableName);
 			}
 		}
 
@@ -743,7 +743,7 @@ end";
 			}
 
 			if (cmd.DropIfExists)
-				yield return $"IF EXISTS(SELECT 1 FROM sys.objects WHERE object_id = object_id('{quoteTable(cmd.Entity.Name)}') AND type IN ('FN', 'IF', 'TF', 'FS', 'FT', 'V', 'P')) DROP {objectType} {quoteTable(cmd.Entity.Name)}";
+				yield return $"IF EXISTS(SELECT 1 FROM sys.objects WHERE object_id = object_id('{quoteTable(cmd.Entity.Name)}') AND type IN ('FN', 'IF', 'TF', 'FS', 'FT', 'V', 'P', 'TR')) DROP {objectType} {quoteTable(cmd.Entity.Name)}";
 
 			var createCommand = new StringBuilder();
 
