@@ -27,7 +27,7 @@ namespace JALMEFEN.DbServices.Points.MySql.Commands
 		{
 			var res = new StringBuilder("LOAD DATA ");
 			// LOCAL makes the client send the file; without it the server reads the path itself.
-			if (serverIsLocal)
+			if (!serverIsLocal)
 			{
 				res.AppendFormat("LOCAL ");
 			}
