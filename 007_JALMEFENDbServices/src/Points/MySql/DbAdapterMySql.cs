@@ -100,7 +100,7 @@ namespace JALMEFEN.DbServices.Points.MySql
 				return new byte[8];
 			}
 
-			return Encoding.UTF8.GetBytes(dateWithMicrosec.Value.ToString("yyyy-MM-dd HH:mm:ss.ffffff"));
+			return Encoding.UTF8.GetBytes(dateWithMicrosec.Value.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture));
 		}
 
 		public static string TimeStampToString(byte[] value)
@@ -112,7 +112,7 @@ namespace JALMEFEN.DbServices.Points.MySql
 			if (!TryTimeStampToDateTime(value, out parsedDateTime))
 				return DefaultDateTime; //if the datetime is default then MariaDB will store an empty value, so we use a hardcoded value.
 			
-			return parsedDateTime.ToString("yyyy-MM-dd HH:mm:ss.ffffff");
+			return parsedDateTime.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture);
 		}
 
 		private static bool TryTimeStampToDateTime(byte[] value, out DateTime result)
