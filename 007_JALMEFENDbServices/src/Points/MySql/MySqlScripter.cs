@@ -229,7 +229,7 @@ namespace JALMEFEN.DbServices.Points.MySql
 				case SqlDbType.Int:
 				case SqlDbType.SmallInt:
 				case SqlDbType.TinyInt:
-					return "CAST({0} AS UNSIGNED)";
+					return "CAST({0} AS SIGNED)";
 				case SqlDbType.Time:
 					return "CAST({0} AS TIME)";
 				case SqlDbType.Date:
@@ -1161,9 +1161,9 @@ namespace JALMEFEN.DbServices.Points.MySql
 				// for them.
 				if (!index.IsFullText && (ixCol.Width > 0 || lengthIsMandatory))
 				{
-					// An explicit index width is used only when no type-based prefix length was
-					// set; a type-based length always wins over the width.
-					if (length <= 0 && ixCol.Width > 0)
+					// An explicit index width is used when no type-based prefix length was set or
+					// when it is shorter than that length.
+					if (ixCol.Width > 0 && (length <= 0 || ixCol.Width < length))
 						length = ixCol.Width;
 
 					sb.Append("(").Append(length).Append(")");
