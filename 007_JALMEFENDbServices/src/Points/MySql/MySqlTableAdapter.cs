@@ -69,18 +69,24 @@ namespace JALMEFEN.DbServices.Points.MySql
 				SkipTimestamp = true
 			};
 
-			using (var dba = point.getAdapter(false))
-			using (var cmd = dba.createCommand())
+			try
 			{
-				foreach (var sql in loadQuery.getSQL(point.Scripter, null))
+				using (var dba = point.getAdapter(false))
+				using (var cmd = dba.createCommand())
 				{
-					cmd.CommandText = sql;
-					cmd.ExecuteNonQuery();
+					foreach (var sql in loadQuery.getSQL(point.Scripter, null))
+					{
+						cmd.CommandText = sql;
+						cmd.ExecuteNonQuery();
+					}
 				}
 			}
-			// Reached only after every load statement succeeded, so the file stays behind if a
-			// load throws.
-			File.Delete(csvFilePath);
+			finally
+			{
+				// Runs whether or not the load statements succeeded, so the file never stays
+				// behind.
+				File.Delete(csvFilePath);
+			}
 
 			return noRows;
 		}
