@@ -102,7 +102,7 @@ public static class ColumnReader
 			string upperDefault = defaultValue?.ToUpper();
 			// Both NOW() and CURRENT_TIMESTAMP(n) count as the current date and time, in any
 			// letter case.
-			if (upperDefault == "NOW()" || (defaultValue?.StartsWith("CURRENT_TIMESTAMP(", StringComparison.OrdinalIgnoreCase) ?? false))
+			if (upperDefault == "NOW()" || upperDefault == "CURRENT_TIMESTAMP" || (defaultValue?.StartsWith("CURRENT_TIMESTAMP(", StringComparison.OrdinalIgnoreCase) ?? false))
 			{
 				tableColumn.Default.Type = DefaultValueType.CurrentDateTime;
 			}
