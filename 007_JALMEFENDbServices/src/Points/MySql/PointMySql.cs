@@ -53,8 +53,8 @@ namespace JALMEFEN.DbServices.Points.MySql
 		public PointMySql(string connectionString) : this(isConnectionExternal: false)
 		{
 			// Parameters are keyed case-insensitively, so "database" and "Database" count as the
-			// same key. A value that itself contains '=' is cut at the first '='.
-			var pars = connectionString.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(par => par.Split('=')).ToDictionary(k => k[0], v => v[1], StringComparer.OrdinalIgnoreCase);
+			// same key. Only the first '=' separates a key from its value.
+			var pars = connectionString.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(par => par.Split(new[] { '=' }, 2)).ToDictionary(k => k[0], v => v[1], StringComparer.OrdinalIgnoreCase);
 			dbName = pars.TryGetValue(CONN_STRING_DATABASE_KEY, out dbName) ? dbName : null;
 			userName = pars.TryGetValue(CONN_STRING_USERNAME_KEY, out userName) ? userName : null;
 			pars.Remove("Unicode");
@@ -67,7 +67,7 @@ namespace JALMEFEN.DbServices.Points.MySql
 			pars["Allow User Variables"] = "true";
 			// The connection string without the database lets the code connect before the database
 			// exists, for example to check or create it.
-			string connectionStringWithoutDb = string.Join(";", pars.Where(static a => a.Key != CONN_STRING_DATABASE_KEY).Select(static a => a.Key + "=" + a.Value));
+			string connectionStringWithoutDb = string.Join(";", pars.Where(static a => !string.Equals(a.Key, CONN_STRING_DATABASE_KEY, StringComparison.OrdinalIgnoreCase)).Select(static a => a.Key + "=" + a.Value));
 			string connectionStringWithDb = string.Join(";", pars.Select(static a => a.Key + "=" + a.Value));
 			realAdaperFactory = withoutDb => new DbAdapterMySql(withoutDb ? connectionStringWithoutDb : connectionStringWithDb);
 			simAdaperFactory = withoutDb => new SimulatedDbAdapter(withoutDb ? "" : "database=" + dbName);
