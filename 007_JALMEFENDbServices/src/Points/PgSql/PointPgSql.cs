@@ -92,7 +92,12 @@ namespace JALMEFEN.DbServices.Points.PgSql
 		{
 			// Example: host "h", db "d", user "u", no password, port 5432 gives
 			// "Host=h;Database=d;user id=u;port=5432;".
-			return $@"Host={host};Database={dbName};{(user == null ? "Integrated Security=true;" : "user id=" + user + ";")}{(password == null ? "" : "password=" + password + ";")}{(port == null ? "" : $"port={port};")}";
+			return $@"Host={host};Database={dbName};{(user == null ? "Integrated Security=true;" : "user id=" + QuoteConnectionValue(user) + ";")}{(password == null ? "" : "password=" + QuoteConnectionValue(password) + ";")}{(port == null ? "" : $"port={port};")}";
+		}
+
+		private static string QuoteConnectionValue(string value)
+		{
+			return "\"" + value.Replace("\"", "\"\"") + "\"";
 		}
 		public override SchemaTransformerBase SchemaTransformer => _schemaTransformer;
 
@@ -187,10 +192,10 @@ namespace JALMEFEN.DbServices.Points.PgSql
 
 		private bool IsImplicitConvertionsEnabled()
 		{
-			// Counts casts between int, bool and bit types that are not implicit ('i'); the check
+			// Looks for casts between int, bool and bit types that are not implicit ('i'); the check
 			// passes only when no such cast is found.
 			string query =
-				"select count(1) from pg_catalog.pg_cast WHERE oid IN (SELECT c.oid FROM pg_catalog.pg_cast c " +
+				"select 1 from pg_catalog.pg_cast WHERE oid IN (SELECT c.oid FROM pg_catalog.pg_cast c " +
 				"inner join pg_catalog.pg_type src ON src.oid = c.castsource " +
 				"inner join pg_catalog.pg_type tgt ON tgt.oid = c.casttarget " +
 				"WHERE (src.typname ILIKE '%int%' AND tgt.typname ILIKE 'bool%') OR (src.typname ILIKE 'bool%' AND tgt.typname ILIKE '%int%') " +
