@@ -18,8 +18,9 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 			indisunique, indisprimary, indisclustered,
 			attname, a.attnum, substring(pg_get_indexdef(b.indexrelid) from '%INDEX%gin%to_tsvector%::regconfig, (add_email_parts)?_(#""%#"")_::text%' for '#') ind_column,
 			pg_get_indexdef(b.indexrelid) ind_definition, typ.typname, attlen
-		FROM pg_index b, pg_class i, pg_class t, pg_attribute a, pg_type typ
+		FROM pg_index b, pg_class i, pg_class t, pg_attribute a, pg_type typ, pg_namespace n
 		where indexrelid = i.oid AND indrelid = t.oid AND a.attrelid = i.oid AND typ.oid = a.atttypid
+			AND n.oid = t.relnamespace AND n.nspname = current_schema()
 		ORDER BY tablename, indexname, a.attnum";
 
 		/// <summary>
@@ -31,8 +32,9 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 			indisunique, indisprimary, indisclustered,
 			attname, a.attnum, substring(pg_get_indexdef(b.indexrelid) from '%INDEX%gin%to_tsvector%::regconfig, (add_email_parts)?_(#""%#"")_::text%' for '#') ind_column,
 			pg_get_indexdef(b.indexrelid) ind_definition, typ.typname, attlen col_datatype
-		FROM pg_index b, pg_class i, pg_class t, pg_attribute a, pg_type typ
-		where indexrelid = i.oid AND indrelid = t.oid AND a.attrelid = i.oid AND typ.oid = a.atttypid AND t.relname = lower({0})
+		FROM pg_index b, pg_class i, pg_class t, pg_attribute a, pg_type typ, pg_namespace n
+		where indexrelid = i.oid AND indrelid = t.oid AND a.attrelid = i.oid AND typ.oid = a.atttypid
+			AND n.oid = t.relnamespace AND n.nspname = current_schema() AND t.relname = lower({0})
 		ORDER BY indexname, a.attnum";
 
 		/// <summary>
@@ -128,13 +130,17 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 							{
 								// A piece such as "((email)::text" becomes "email" once the cast
 								// is dropped and the parentheses are trimmed.
-								var colName = t.Trim();
+								var colName = t.Trim().TrimEnd(')');
 								if (colName.EndsWith("::text"))
 								{
 									colName = colName.Substring(0, colName.Length - "::text".Length);
 								}
 
 								colName = colName.TrimStart('(').TrimEnd(')');
+								if (colName.StartsWith("'"))
+								{
+									continue;
+								}
 								// Every column split out of one expression gets the type of that
 								// single index column.
 								var typeParsed = ColumnReader.SqlDbTypeFromSystemType(dr.GetString(9), dr.GetInt32(10), out _);
