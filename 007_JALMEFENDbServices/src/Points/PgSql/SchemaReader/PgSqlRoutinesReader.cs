@@ -24,7 +24,7 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 			EntityType routineType = Enum.TryParse(dr.GetString(1), true, out EntityType parsedType)
 				? parsedType
 				: EntityType.Procedure;
-			string routineDefinition = dr.GetString(2);
+			string routineDefinition = dr.IsDBNull(2) ? null : dr.GetString(2);
 
 			return routineType == EntityType.Function
 				? NonTableEntity.function(name, SqlDialect.PgSql, routineDefinition)
