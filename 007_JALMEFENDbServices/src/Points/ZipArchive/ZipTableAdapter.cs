@@ -101,7 +101,7 @@ namespace JALMEFEN.DbServices.Points.ZipArchive
             int iRow = 0;
             Stream tempFileStream;
             if (this.saveFiles)
-                tempFileStream = new FileStream(Path.Combine(this.tempPath, fileName), FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                tempFileStream = new FileStream(Path.Combine(this.tempPath, fileName), FileMode.Create, FileAccess.ReadWrite);
             else
                 tempFileStream = new MemoryStream();
             using (tempFileStream)
@@ -145,7 +145,7 @@ namespace JALMEFEN.DbServices.Points.ZipArchive
 
             Stream file;
             if (this.saveFiles)
-                file = File.OpenWrite(Path.Combine(this.tempPath, format.AppendExtension(this.tableName)));
+                file = new FileStream(Path.Combine(this.tempPath, format.AppendExtension(this.tableName)), FileMode.Create, FileAccess.Write);
             else
                 file = this.za.GetStream(format.AppendExtension(this.tableName));
             // Buffers writes in blocks of 1 MiB.
