@@ -464,8 +464,8 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 				case SqlDateInterval.Month:
 					return new YaqlScalarFunction(SqlFunction.DatePartMonth, op1);
 				case SqlDateInterval.Year:
-					// Year is mapped to the month function, the same as the Month case.
-					return new YaqlScalarFunction(SqlFunction.DatePartMonth, op1);
+					// Year is mapped to the year function.
+					return new YaqlScalarFunction(SqlFunction.DatePartYear, op1);
 				default:
 					// Any interval other than hour, minute, day, month and year throws.
 					throw new NotImplementedException("DatePart for INTERVAL " + interval.ToString());
