@@ -35,9 +35,9 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 			switch (opCode)
 			{
 				case OpCode.And:
-					// Operands are joined with no parentheses around each one, so mixing AND and
-					// OR inside nested conditions depends on how each operand renders itself.
-					return new StringBuilder().AppendJoined(Conditions, string.Empty, " AND ", op => ((YaqlArgument)op).ToSql(scripter, options)).ToString();
+					// Each operand is wrapped in parentheses, so nested OR conditions keep their
+					// meaning inside the AND.
+					return new StringBuilder().AppendJoined(Conditions, string.Empty, " AND ", op => "(" + ((YaqlArgument)op).ToSql(scripter, options) + ")").ToString();
 
 				case OpCode.Or:
 					return new StringBuilder().AppendJoined(Conditions, string.Empty, " OR ", op => ((YaqlArgument)op).ToSql(scripter, options)).ToString();
@@ -62,7 +62,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 
 		public YaqlCondition EnsureScalarTypes(Dictionary<YaqlSchemaTable, List<TableColumn>> tables, DbmsPlatform pointPlatform)
 		{
-			return this;
+			return new ConditionOnManyConditions(Conditions.Select(c => c.EnsureScalarTypes(tables, pointPlatform)).ToList(), opCode);
 		}
 		#endregion
 	}
@@ -453,9 +453,9 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 			}
 			else if (n == 0)
 			{
-				// An empty list yields a constant false condition and drops the scalar entirely.
-				// This holds for NOT IN as well, so an empty NOT IN list also matches no rows.
-				return " 0 > 1 ";
+				// An empty list yields a constant condition and drops the scalar entirely: false
+				// for IN, and true for NOT IN, so an empty NOT IN list matches every row.
+				return NotIn ? " 1 > 0 " : " 0 > 1 ";
 			}
 			else
 			{
