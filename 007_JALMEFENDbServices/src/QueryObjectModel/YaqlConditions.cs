@@ -179,7 +179,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 									return new ConditionOnScalar(First, opCode, secondConstant);
 								// now  must ensure  the type of  the constant to be compatible with the first case!!!
 								var requiredType = JALMEFEN.DbServices.Points.Npgsql.PostgresDataType.mapDataTypeFromSqlType(itCol);
-								return new ConditionOnScalar(First, opCode, Yaql.constant(secondConstant.Value, requiredType));
+								return new ConditionOnScalar(First, opCode, Yaql.constant(secondConstant.Value, requiredType), Third);
 							}
 						}
 					}
@@ -207,7 +207,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 								if (firstConstant.Value == null)
 									return new ConditionOnScalar(firstConstant, opCode, Second);
 								var requiredType = JALMEFEN.DbServices.Points.Npgsql.PostgresDataType.mapDataTypeFromSqlType(itCol);
-								return new ConditionOnScalar(Yaql.constant(firstConstant.Value, requiredType), opCode, Second);
+								return new ConditionOnScalar(Yaql.constant(firstConstant.Value, requiredType), opCode, Second, Third);
 							}
 						}
 					}
@@ -267,7 +267,9 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 
 		public YaqlCondition EnsureScalarTypes(Dictionary<YaqlSchemaTable, List<TableColumn>> tables, DbmsPlatform pointPlatform)
 		{
-			return this;
+			if (pointPlatform != DbmsPlatform.PostgreSql)
+				return this;
+			return new ConditionNot(First.EnsureScalarTypes(tables, pointPlatform));
 		}
 
 		public override string ToString()
