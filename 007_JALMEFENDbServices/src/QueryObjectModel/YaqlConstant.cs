@@ -85,7 +85,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof (Func<>))
 			{
 				value = type.GetMethod("Invoke").Invoke(tValue, new object[0]);
-				type = value.GetType();
+				type = value?.GetType();
 			}
 			else
 			{
