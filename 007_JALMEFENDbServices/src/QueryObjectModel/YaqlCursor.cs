@@ -60,7 +60,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 			else
 			{
 				// The result is ignored; if there are no keys at all, DataReader stays null, and
-				// Fetch would then fail on it.
+				// Fetch then returns no rows.
 				OpenNextCompany(out query);
 			}
 		}
@@ -109,7 +109,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 			{
 				// An exhausted reader moves on to the next company. nextIteration reports the new
 				// SQL text, or the end marker.
-				if (DataReader.Read())
+				if (DataReader != null && DataReader.Read())
 				{
 					break;
 				}
