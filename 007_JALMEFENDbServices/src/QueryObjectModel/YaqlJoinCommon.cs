@@ -39,8 +39,8 @@ namespace JALMEFEN.DbServices.QueryObjectModel
         public void ValidateTableNames(IDataSchema validNames)
         {
             this.Source.ValidateTableName(validNames);
-            // Throws if Condition is null.
-            this.Condition.ValidateTableNames(validNames);
+            // Condition may be null for a CROSS join.
+            this.Condition?.ValidateTableNames(validNames);
         }
     }
 }
