@@ -22,7 +22,10 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 		/// always adds them.
 		/// </summary>
 		public string ToSql(CommandScripter scripter, SqlGenerationOptions options = null)
-			=> "-" + ((YaqlArgument)Operand1).ToSql(scripter, options);
+		{
+			string operandSql = ((YaqlArgument)Operand1).ToSql(scripter, options);
+			return (operandSql != null && operandSql.StartsWith("-") ? "- " : "-") + operandSql;
+		}
 
 		/// <summary>
 		/// Negation keeps the operand's type.
