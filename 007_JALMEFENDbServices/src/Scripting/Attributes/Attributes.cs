@@ -99,9 +99,18 @@ namespace JALMEFEN.DbServices.Scripting.Attributes
 	{
 		public DbmsPlatform? ForPlatform;
 		/// <summary>
-		/// A combined ForPlatform applies only when the target has every one of its flags set.
+		/// A combined ForPlatform such as "mysql:pg:" applies to each platform it lists. "azure:" sets the
+		/// MicrosoftSql flag too, yet applies only to Azure, while "mssql:" applies to Azure as well.
 		/// </summary>
-		public bool appliesToPlatform(DbmsPlatform platform) => !ForPlatform.HasValue || platform.HasFlag(ForPlatform);
+		public bool appliesToPlatform(DbmsPlatform platform)
+		{
+			if (!ForPlatform.HasValue)
+				return true;
+			var listed = ForPlatform.Value;
+			if (listed.HasFlag(DbmsPlatform.SqlAzure) && !platform.HasFlag(DbmsPlatform.SqlAzure))
+				listed &= ~DbmsPlatform.MicrosoftSqlAzure;
+			return (listed & platform) != 0;
+		}
 
 
 		protected BatchAttributeBase()
