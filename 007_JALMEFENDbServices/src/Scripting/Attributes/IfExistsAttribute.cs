@@ -116,6 +116,9 @@ namespace JALMEFEN.DbServices.Scripting.Attributes
 				yield return new KeyValuePair<string, object>("Index", Table + "." + Index);
 			else
 				yield return new KeyValuePair<string, object>("Table", Table);
+
+			if (Column != null && Nullable != null)
+				yield return new KeyValuePair<string, object>("Nullable", Nullable.Value);
 		}
 	}// end class
 
