@@ -93,6 +93,11 @@ namespace JALMEFEN.DbServices
         {
             till = till < from ? text.Length : till;
             int wordStart = IndexOfNonWhiteSpace(text, from, till);
+            if (wordStart < 0)
+            {
+                wordEnd = till;
+                return string.Empty;
+            }
             wordEnd = IndexOfWhiteSpace(text, wordStart, till);
             if (wordEnd < 0)
             {
@@ -109,6 +114,11 @@ namespace JALMEFEN.DbServices
         {
             from = from < till ? text.Length - 1 : from;
             int wordEnd = IndexOfLastNonWhiteSpace(text, from, till);
+            if (wordEnd < 0)
+            {
+                wordStart = till;
+                return string.Empty;
+            }
             wordStart = IndexOfLastWhiteSpace(text, wordEnd, till) + 1;
             return text.Substring(wordStart, wordEnd - wordStart + 1);
         }
