@@ -36,7 +36,7 @@ namespace JALMEFEN.WebConfig
             {
                 // Children without a key attribute, such as comments, give a null key and match no
                 // case.
-                switch (item.Attributes["key"]?.Value)
+                switch (item.Attributes?["key"]?.Value)
                 {
                     case "Version":
                         item.Attributes["value"].Value = buildVersion;
@@ -55,8 +55,8 @@ namespace JALMEFEN.WebConfig
 
             // Added web server compression settings
             XmlNode test = doc.SelectSingleNode("configuration/system.webServer");
-            // This text is appended on every run, so running Upgrade twice leaves two
-            // httpCompression elements in system.webServer.
+            // This text is appended only when system.webServer has no httpCompression element yet.
+            if (test.SelectSingleNode("httpCompression") == null)
             test.InnerXml += @"
   <httpCompression directory=""%SystemDrive%\inetpub\temp\IIS Temporary Compressed Files"">
              <scheme name=""gzip"" dll=""%Windir%\system32\inetsrv\gzip.dll"" dynamicCompressionLevel=""9"" />
