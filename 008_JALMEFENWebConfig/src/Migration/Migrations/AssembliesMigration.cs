@@ -22,8 +22,8 @@ namespace JALMEFEN.WebConfig.Migration.Migrations
 
     internal override bool Process()
     {
-      // Throws if the current file has no assemblies section while the default one has it, because
-      // the current node is used without a null check.
+      // Skips the migration if the current file has no assemblies section while the default one
+      // has it.
       const string assembliesXPath = "configuration/system.web/compilation/assemblies";
       
       // Get assemblies section from default Web.config
@@ -36,6 +36,11 @@ namespace JALMEFEN.WebConfig.Migration.Migrations
 
       // Get assemblies section from current Web.config
       XmlNode currentAssembliesNode = _current.SelectSingleNode(assembliesXPath);
+      if (currentAssembliesNode == null)
+      {
+        // No assemblies section in current, nothing to merge into
+        return true;
+      }
 
       // Get assemblies from default Web.config
       var defaultAssemblies = GetAssembliesFromNode(defaultAssembliesNode);
