@@ -1,10 +1,13 @@
 using Backend.Tests.Support;
 using JALMEFEN.BulkInsert.Installer;
 using JALMEFEN.DbServices.Points;
+using JALMEFEN.DbServices.Points.DbmsBase;
 using JALMEFEN.DbServices.Points.MySql;
 using JALMEFEN.DbServices.Points.MsSql;
+using JALMEFEN.DbServices.Points.PgSql;
 using JALMEFEN.DbServices.Scripting;
 using JALMEFEN.DbServices.QueryObjectModel;
+using System.Linq;
 using Xunit;
 
 namespace Backend.Tests.BulkInsert
@@ -18,6 +21,7 @@ namespace Backend.Tests.BulkInsert
             var batches = PointMsSqlServer.GenericScripter.ScriptIntoBatches(
                 "--[Skip]\nCREATE TABLE Skipped (A int NULL)\nGO\n" +
                 "--[Native]\nCREATE TABLE native_made (a INT NULL) ENGINE=InnoDB\nGO\n" +
+                "--[mysql:pg:Skip]\nCREATE TABLE SkippedOnBoth (A int NULL)\nGO\n" +
                 "--[Abort]\nCREATE TABLE Aborted (A int NULL)\nGO\n" +
                 "CREATE TABLE AfterAbort (A int NULL)\nGO\n", "patch");
 
@@ -26,10 +30,32 @@ namespace Backend.Tests.BulkInsert
             point.SchemaReader.ClearCache();
             Assert.True(point.Schema.TableExists("native_made"));
             Assert.False(point.Schema.TableExists("Skipped"));
+            Assert.False(point.Schema.TableExists("SkippedOnBoth"));
             Assert.False(point.Schema.TableExists("Aborted"));
             Assert.False(point.Schema.TableExists("AfterAbort"));
             var methods = point.selectVector(new YaqlVectorQuery(Yaql.schemaTable("UPScripts")) { Column = Yaql.column("ExecuteMethod") }, databaseInvariant: false);
             Assert.Equal(new[] { "Native" }, methods);
+        }
+
+        [Theory]
+        [InlineData("mysql", "IF 1 = 1\nBEGIN\n INSERT INTO R (V) VALUES (1)\nEND\nIF @@ROWCOUNT = 1 INSERT INTO R (V) VALUES (2)\n", "1,2")]
+        [InlineData("mysql", "DECLARE @n int\nSELECT @n = A FROM Src GROUP BY A HAVING COUNT(A) > 1\nIF @n IS NULL INSERT INTO R (V) VALUES (9)\nIF EXISTS (SELECT A FROM Src GROUP BY A HAVING COUNT(A) > 1) INSERT INTO R (V) VALUES (8)\n", "9")]
+        [InlineData("mysql", "INSERT INTO R (V) SELECT CAST(A - 2 AS int) FROM Src\n", "-1")]
+        [InlineData("pgsql", "DECLARE @d int = -3\nINSERT INTO R (V) SELECT -@d FROM Src\n", "3")]
+        [InlineData("mysql", "INSERT INTO R (V) VALUES (1)\nINSERT INTO R (V) VALUES (5)\nGO\nDELETE r FROM R r CROSS APPLY Src d WHERE d.A = r.V\n", "5")]
+        public void StatementsGiveTheirSqlServerResults(string dbms, string script, string expected)
+        {
+            PointDbmsBase point = dbms == "mysql" ? new PointMySql(TestDatabases.CreateMySql(siteTables: true)) : new PointPgSql(TestDatabases.CreatePg(siteTables: true));
+            var executor = new VmSqlExecutor(point) { UpdateID = 1 };
+            foreach (var sql in new[] { "CREATE TABLE R (V int NULL)\nGO\nCREATE TABLE Src (A int NULL, T datetime NULL)\nGO\n", "INSERT INTO Src (A, T) VALUES (1, '2024-05-06')\nGO\n" + script + "GO\n" })
+            {
+                // As SqlFilePatcher does, the cached schema is cleared after the tables are made.
+                point.SchemaReader.ClearCache();
+                executor.execute(PointMsSqlServer.GenericScripter.ScriptIntoBatches(sql, "patch"), new ExecutionContext(), BatchExecutionPipeline.Default);
+            }
+
+            var values = point.selectVector<int>(new YaqlVectorQuery(Yaql.schemaTable("R")) { Column = Yaql.column("V") }, databaseInvariant: false);
+            Assert.Equal(expected, string.Join(",", values.OrderBy(v => v)));
         }
     }
 }

@@ -39,8 +39,10 @@ namespace Backend.Tests.DbServices
             var inserted = insert.getSQL(scripter).Single();
             var dateAdd = Yaql.dateAdd(Yaql.column("Created"), Yaql.constant(3), SqlDateInterval.Day).ToSql(scripter);
             var mask = Yaql.companyIdEq(2, new[] { 1 }, hasCompanyMask: true).ToSql(scripter);
+            var year = Yaql.datePart(SqlDateInterval.Year, Yaql.column("Created")).ToSql(scripter);
+            var andOr = Yaql.and(new[] { Yaql.column("A").eq(1), Yaql.column("B").eq(2).or(Yaql.column("C").eq(3)) }).ToSql(scripter);
 
-            Assert.Equal(Expected[dialect], new[] { select, update, inserted, dateAdd, mask });
+            Assert.Equal(Expected[dialect], new[] { select, update, inserted, dateAdd, mask, year, andOr });
         }
 
         private static readonly Dictionary<string, string[]> Expected = new Dictionary<string, string[]>
@@ -52,6 +54,8 @@ namespace Backend.Tests.DbServices
                 "INSERT INTO `Orders` (`OrderID`) VALUES (7)",
                 "Date_Add(`Created`, INTERVAL 3 Day)",
                 "(`CompanyID` = 2 OR `CompanyID` IN (1) AND 8 = ASCII(SUBSTRING(`CompanyMask`, 1, 1)) & 8)",
+                "YEAR(`Created`)",
+                "(`A` = 1) AND ((`B` = 2) OR (`C` = 3))",
             },
             ["MsSql"] = new[]
             {
@@ -60,6 +64,8 @@ namespace Backend.Tests.DbServices
                 "INSERT INTO [Orders] ([OrderID]) VALUES (7)",
                 "DateAdd(Day, 3, [Created])",
                 "([CompanyID] = 2 OR [CompanyID] IN (1) AND 8 = SUBSTRING([CompanyMask], 1, 1) & 8)",
+                "DatePart(yyyy, [Created])",
+                "([A] = 1) AND (([B] = 2) OR ([C] = 3))",
             },
         };
     }

@@ -52,6 +52,8 @@ namespace Backend.Tests.Verbs
             Assert.Equal(0, _tool.PatchTool("download", "-a", bySite, "-p", site).ExitCode);
             Assert.Contains("\"26.202.0001-1\"", PatchJson(bySite));
 
+            Assert.DoesNotContain("Invalid version format", _tool.PatchTool("download", "-a", Path.Combine(_tool.Root, "build5.zip"), "-b", "26.202.0001.5").Output);
+
             var (exitCode, output) = _tool.PatchTool("download", "-a", Path.Combine(_tool.Root, "bad.zip"), "-b", "26.2");
             Assert.Equal(1, exitCode);
             Assert.Contains("Invalid version format", output);
