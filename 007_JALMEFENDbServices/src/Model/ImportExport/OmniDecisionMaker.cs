@@ -487,10 +487,10 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                 cell1 = row1[r1_indices[i]];
                 cell2 = row2[r2_indices[i]];
 
-                // When the first cell is exactly a PxDataReference its own Equals is used;
+                // When the first cell is a PxDataReference its own Equals is used;
                 // otherwise the second cell's Equals is. Two nulls compare equal, one null does
                 // not.
-                if (cell1 != null && cell2 != null ? cell1.GetType() == typeof(PxDataReference) ? !cell1.Equals(cell2) : !cell2.Equals(cell1) : cell2 != cell1)
+                if (cell1 != null && cell2 != null ? cell1 is PxDataReference ? !cell1.Equals(cell2) : !cell2.Equals(cell1) : cell2 != cell1)
                     return false;
             }
             return true;
@@ -546,10 +546,13 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                     }
                     else
                     {
-                        // A reference cell that matches here still falls through to the Equals
-                        // check below.
-                        if (x[i] is PxDataReference && !x[i].Equals(y[i]))
-                            return false;
+                        // A reference cell is compared by its own Equals only.
+                        if (x[i] is PxDataReference)
+                        {
+                            if (!x[i].Equals(y[i]))
+                                return false;
+                            continue;
+                        }
                         var xs = x[i] as string;
                         if (xs != null)
                         {
