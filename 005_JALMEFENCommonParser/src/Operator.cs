@@ -566,7 +566,6 @@ namespace JALMEFEN.Common.Parser
 					return (Convert.ToUInt16(Convert.ToUInt16(lhs.Value, format) / Convert.ToUInt16(rhs.Value, format), format));
 
 				case DataType.Int32:
-					// Integer division truncates: 7 / 2 gives 3.
 					return (Convert.ToInt32(lhs.Value, format) / Convert.ToInt32(rhs.Value, format));
 
 				case DataType.UInt32:
