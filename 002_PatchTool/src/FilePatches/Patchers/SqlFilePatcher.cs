@@ -33,7 +33,7 @@ namespace PatchTool.FilePatches.Patchers
         // Statement prefixes that change the database schema. A schema-changing batch must be executed and
         // committed before any subsequent batch is translated by the SQL scripter, otherwise the translation would
         // run against a stale cached schema and miss objects created by the batch (e.g. DROP INDEX missing a new
-        // index, #11129). Schema refreshes are triggered by these statements only so that schema-neutral patches
+        // index). Schema refreshes are triggered by these statements only so that schema-neutral patches
         // (such as plain data updates) keep the batched execution with no extra round trips.
         private static readonly Regex _schemaChangingStatement = new(
             @"\b(?:CREATE|ALTER|DROP)\s+(?:TABLE|VIEW)\b|" +
@@ -115,18 +115,17 @@ namespace PatchTool.FilePatches.Patchers
             ExecuteWithSchemaRefresh(batches);
 
             // reset the cached schema to avoid initializing the DbmsSchemaBuilder instance with cached data
-            // refer to #10875
             _point.SchemaReader.ClearCache();
         }
 
         // Detects batches that modify the database schema. The SQL scripter translates a whole file in one go using
         // the schema cached at the start of execution, so a schema-changing batch would make every later
-        // translation stale (#11129). A schema-neutral batch keeps the cache valid and does not need a refresh.
+        // translation stale. A schema-neutral batch keeps the cache valid and does not need a refresh.
         private static bool IsSchemaChangingBatch(ScriptBatch batch)
             => !string.IsNullOrEmpty(batch.SqlScript) && _schemaChangingStatement.IsMatch(batch.SqlScript);
 
         // Executes the batches and refreshes the cached schema right after each schema-changing batch, so the next
-        // batch is translated against the up-to-date schema (#11129). Batches without schema changes are grouped and
+        // batch is translated against the up-to-date schema. Batches without schema changes are grouped and
         // executed together in a single call, so data-only patches keep the batched execution and its single round
         // trip. Data updates often run in the middle of a release and add considerable time on large patches, so
         // grouping them avoids a round trip per batch.
