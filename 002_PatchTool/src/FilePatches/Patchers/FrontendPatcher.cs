@@ -105,7 +105,6 @@ namespace PatchTool.FilePatches.Patchers
 
 			if (Directory.Exists(patchScreensDir))
 			{
-				// Bug fix AC-306372
 				// The cshtml and html files should be removed explicitly during update the screens folder.
 				// The site screens folder once can contain both cshtml and html which new files with the same name.
 				var newExtensions = Directory.GetFiles(patchScreensDir).Select(f => Path.GetExtension(f).ToLowerInvariant()).ToHashSet();
