@@ -54,9 +54,9 @@ namespace PatchTool.FilePatches.Patchers
 		{
 			// Only directory paths are tested. A patch whose UI content is just files directly in
 			// its root gives false.
-			foreach (var filePath in Directory.GetDirectories(folder, "*", SearchOption.AllDirectories))
+			foreach (var directoryPath in Directory.GetDirectories(folder, "*", SearchOption.AllDirectories))
 			{
-				var relativePath = _folderHelper.GetRelativePath(filePath, folder);
+				var relativePath = _folderHelper.GetRelativePath(directoryPath, folder);
 
 				if (IsUiFile(relativePath))
 				{
@@ -602,7 +602,7 @@ namespace PatchTool.FilePatches.Patchers
 					// read (dbLevels is null), gets UnknownCustomizationLevel (0). A missing
 					// database therefore still writes a levels.json with every file listed, all at
 					// level 0.
-					int level = (dbLevels != null && dbLevels.TryGetValue(relativePath, out int level_tmp)) ? level_tmp : UnknownCustomizationLevel;
+					int level = (dbLevels != null && dbLevels.TryGetValue(relativePath, out int dbLevel)) ? dbLevel : UnknownCustomizationLevel;
 
 					levels[relativePath] = level;
 				}
