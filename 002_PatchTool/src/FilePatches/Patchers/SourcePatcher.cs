@@ -66,15 +66,12 @@ namespace PatchTool.FilePatches.Patchers
             {
                 _logger.LogInformation("Patching *.{ext} files ...", ext);
 
-                foreach((string extensionRoot, string patchedFile) in getPatchedFilesForExtension(sitePath, patchRootDirectory, ext))
+                foreach((string sourceFile, string patchedFile) in getPatchedFilesForExtension(sitePath, patchRootDirectory, ext))
                 {
                     // The patch archive keeps one root folder per extension. For example,
                     // patch\cs\App_Data\CodeRepository\A.cs is copied to
                     // site\App_Data\CodeRepository\A.cs.
-                    string sourceFile = extensionRoot;
-                    string patchFile = patchedFile;
-                    
-                    string targetFile = Path.Combine(sitePath, patchFile);
+                    string targetFile = Path.Combine(sitePath, patchedFile);
 
                     string targetDirectory = Path.GetDirectoryName(targetFile);
                     if (!Directory.Exists(targetDirectory))
@@ -89,7 +86,7 @@ namespace PatchTool.FilePatches.Patchers
             }
         }
 
-        private IEnumerable<(string extensionRoot, string patchedFile)> getPatchedFilesForExtension(
+        private IEnumerable<(string sourceFile, string patchedFile)> getPatchedFilesForExtension(
             string sitePath,
             string patchRootDirectory,
             string extension)
@@ -101,7 +98,7 @@ namespace PatchTool.FilePatches.Patchers
 
             if (!Directory.Exists(extensionRootDir))
             {
-                return Enumerable.Empty<(string extensionRoot, string patchedFile)>();
+                return Enumerable.Empty<(string sourceFile, string patchedFile)>();
             }
 
             string codeRepoRelativePath = _folderHelper.GetRelativePath(codeRepoDir, sitePath);
