@@ -92,16 +92,16 @@ namespace PatchTool.FilePatches.Patchers
         /// </summary>
         public void RestoreProjects(string sitePath, string backupFolder)
         {
-            foreach (string npmProject in _npmProjectBuildSettings.Keys.Select(k => Path.Combine(backupFolder, k)).Where(d => Directory.Exists(d)))
+            foreach (string projectBackupDirectory in _npmProjectBuildSettings.Keys.Select(k => Path.Combine(backupFolder, k)).Where(d => Directory.Exists(d)))
             {
-                string relativePath = _folderHelper.GetRelativePath(npmProject, backupFolder);
+                string relativePath = _folderHelper.GetRelativePath(projectBackupDirectory, backupFolder);
                 string projectDirectory = Path.Combine(sitePath, relativePath);
 
                 _log.LogInformation("Restoring npm project from backup: {projectDir} ...", projectDirectory);
 
                 // Clean the current project directory before restoring to avoid leftover files
                 _folderHelper.DeleteDirectory(projectDirectory);
-                _folderHelper.CopyFolderNative(npmProject, projectDirectory, true);
+                _folderHelper.CopyFolderNative(projectBackupDirectory, projectDirectory, true);
             }
         }
 
