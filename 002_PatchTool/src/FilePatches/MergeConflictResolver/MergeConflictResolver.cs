@@ -14,10 +14,10 @@ namespace PatchTool.FilePatches.MergeConflictResolver
 
         public MergeConflictResolver(
             IOptions<ApplicationConfiguration> options,
-            ILogger<MergeConflictResolver> loggger)
+            ILogger<MergeConflictResolver> logger)
         {
             _options = options.Value;
-            _logger = loggger;
+            _logger = logger;
         }
 
         /// <summary>
