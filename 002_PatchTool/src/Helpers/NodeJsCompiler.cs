@@ -40,7 +40,7 @@ namespace PatchTool.Helpers
                 .Prepend(_nodeJsConfiguration.NodeJsPath)
                 .Aggregate(seed: new StringBuilder(), (acc, chunk) => acc.Append($"{chunk};"), acc => acc.ToString());
 
-            var dict = new Dictionary<string, string?>
+            var runVariables = new Dictionary<string, string?>
             {
                 { "PATH", path }
             };
@@ -49,15 +49,15 @@ namespace PatchTool.Helpers
             // own defaults.
             if (!string.IsNullOrWhiteSpace(_nodeJsConfiguration.NpmCachePath))
             {
-                dict.Add("npm_config_cache", _nodeJsConfiguration.NpmCachePath);
+                runVariables.Add("npm_config_cache", _nodeJsConfiguration.NpmCachePath);
             }
 
             if (!string.IsNullOrWhiteSpace(_nodeJsConfiguration.NpmRegistry))
             {
-                dict.Add("npm_config_registry", _nodeJsConfiguration.NpmRegistry);
+                runVariables.Add("npm_config_registry", _nodeJsConfiguration.NpmRegistry);
             }
 
-            _runVariables = dict;
+            _runVariables = runVariables;
 
             _logger.LogDebug("Environment configuration: {envDict}", _runVariables);
         }
