@@ -64,7 +64,7 @@ namespace PatchTool
             // the same day write to the same "run-…-01-05" folder.
             var logDir = Directory.CreateDirectory(Path.Combine(basePath, "logs", $"run-{DateTime.Now:yyyy-MM-dd-hh-mm}")).FullName;
 
-            var loggerConfiguration = new LoggerConfiguration()
+            var logger = new LoggerConfiguration()
                 .ReadFrom.Configuration(configuration)
                 .WriteTo.File(Path.Combine(logDir, "log.txt"), outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
                 .CreateLogger();
@@ -87,7 +87,7 @@ namespace PatchTool
 
                 if (!File.Exists(webConfigPath))
                 {
-                    loggerConfiguration.Error("The web.config file not found at the specified site path: {sitePath}", sitePath);
+                    logger.Error("The web.config file not found at the specified site path: {sitePath}", sitePath);
 
                     throw new ArgumentException("The web.config file not found at the specified site path: " + sitePath);
                 }
@@ -103,7 +103,7 @@ namespace PatchTool
                 // site path is given.
                 if (webConfig?.NodeJsPath == null && !string.IsNullOrEmpty(sitePath) && !string.IsNullOrEmpty(temporaryDirectory))
                 {
-                    installerNodeJsPath = ExtractNodeJsFromInstaller(temporaryDirectory, sitePath, loggerConfiguration);
+                    installerNodeJsPath = ExtractNodeJsFromInstaller(temporaryDirectory, sitePath, logger);
                 }
             }
 
@@ -137,7 +137,7 @@ namespace PatchTool
                    .AddLogging(loggingBuilder =>
                    {
                        loggingBuilder.ClearProviders();
-                       loggingBuilder.AddSerilog(loggerConfiguration);
+                       loggingBuilder.AddSerilog(logger);
                    })
                     .AddSingleton<DefaultFilePatcher>()
                    .AddSingleton<ValrirexPatchInstaller>()
