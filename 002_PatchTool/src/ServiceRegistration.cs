@@ -112,10 +112,9 @@ namespace PatchTool
                    .Configure<DatabaseConfiguration>(options =>
                    {
                        options.SkipDbWork = patchingValrirexInstaller;
-                       // The explicit casts pick the WebConfigParameters members, and the
-                       // null-conditional yields an empty string when web.config was not read.
-                       options.DatabaseConnectionString = ((JALMEFEN.WebConfig.WebConfigParameters)webConfig)?.ConnectionString ?? string.Empty;
-                       options.DatabaseProvider = ((JALMEFEN.WebConfig.WebConfigParameters)webConfig)?.DBProvider ?? string.Empty;
+                       // The null-conditional yields an empty string when web.config was not read.
+                       options.DatabaseConnectionString = webConfig?.ConnectionString ?? string.Empty;
+                       options.DatabaseProvider = webConfig?.DBProvider ?? string.Empty;
                    })
                    .Configure<FolderConfiguration>(options =>
                     {

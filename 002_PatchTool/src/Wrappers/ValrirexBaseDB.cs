@@ -114,24 +114,23 @@ namespace PatchTool.Wrappers
         }
 
         /// <summary>
-        /// Both arguments must be PatchInformationOem, otherwise the casts throw
-        /// InvalidCastException. The starting version comes from the current metadata when it has
-        /// one, and otherwise from the Version table.
+        /// The starting version comes from the current metadata when it has one, and otherwise
+        /// from the Version table.
         /// </summary>
         protected (string fromVersion, string toVersion) GenerateOemVersionInfo(PatchInformation currentMeta, PatchInformation patchInformation)
         {
             string fromVersion = null;
-            if (currentMeta != null && !string.IsNullOrEmpty(((PatchInformationOem)currentMeta).OemDisplayVersion))
+            if (currentMeta != null && !string.IsNullOrEmpty(currentMeta.OemDisplayVersion))
             {
-                fromVersion = ((PatchInformationOem)currentMeta).OemDisplayVersion;
+                fromVersion = currentMeta.OemDisplayVersion;
             }
             else
             {
                 // Retrieve info on the current OEM version from the Version table
-                string currentOemVersion = GetOemCurrentVersion(((PatchInformationOem)patchInformation).OemComponentName);
+                string currentOemVersion = GetOemCurrentVersion(patchInformation.OemComponentName);
                 if (string.IsNullOrEmpty(currentOemVersion))
                 {
-                    _logger.LogWarning("Failed to find the OEM version for the {ComponentName} component", ((PatchInformationOem)patchInformation).OemComponentName);
+                    _logger.LogWarning("Failed to find the OEM version for the {ComponentName} component", patchInformation.OemComponentName);
                     // Returns both values as null when no current add-on version can be found,
                     // even though a target version is known.
                     return (fromVersion: null, toVersion: null);
@@ -139,7 +138,7 @@ namespace PatchTool.Wrappers
                 fromVersion = currentOemVersion;
             }
 
-            var toVersion = ((PatchInformationOem)patchInformation).OemDisplayVersion;
+            var toVersion = patchInformation.OemDisplayVersion;
 
             return (fromVersion, toVersion);
         }
