@@ -34,7 +34,7 @@ namespace PatchTool.Wrappers
         /// the UI check and in the patch loop. A patch read from a local archive always leaves this
         /// false.
         /// </summary>
-        private bool _SucessivePatch = false;
+        private bool _successivePatch = false;
 
         /// <summary>
         /// Static and set from PX.Data.dll in Process. FetchAndDownloadPatchedFiles builds its
@@ -135,8 +135,8 @@ namespace PatchTool.Wrappers
                     // its dots removed, so "0.11" becomes 11, and 11 + 1 == 12 makes the patch
                     // successive. int.Parse throws on any other format.
                     var nextPatchNumber = int.Parse(nextVersion.Replace(currentPatch.CompatibleVersion, "").Replace("-", "").Trim());
-                    _SucessivePatch = int.Parse(currentPatch.PatchNumber.Replace(".", "")) + 1 == nextPatchNumber;
-                    if (_SucessivePatch)
+                    _successivePatch = int.Parse(currentPatch.PatchNumber.Replace(".", "")) + 1 == nextPatchNumber;
+                    if (_successivePatch)
                     {
                         _logger.LogInformation("Successive patch detected ({CurrentVersion} -> {NewVersion}). Files that have not changed since the last patch will be skipped.", currentPatch.DisplayVersion, nextVersion);
                     }
@@ -346,7 +346,7 @@ namespace PatchTool.Wrappers
             var uiUpdatedFiles = new HashSet<string>();
             foreach (var file in patchedFiles)
             {
-                if (_SucessivePatch && !file.HasChangedSinceLastPatch)
+                if (_successivePatch && !file.HasChangedSinceLastPatch)
                 {
                     continue;
                 }
@@ -436,7 +436,7 @@ namespace PatchTool.Wrappers
                 //  Because patching the assemblies seems to be the time consuming process better do it in alphabetic order to.
                 foreach (var file in patchedDllFiles.Concat(otherPatchedFiles))
                 {
-                    if (_SucessivePatch && !file.HasChangedSinceLastPatch)
+                    if (_successivePatch && !file.HasChangedSinceLastPatch)
                     {
                         _logger.LogInformation("Skipping the {0} file because it has not changed since the last patch.", file.Name);
                         continue;
@@ -483,8 +483,8 @@ namespace PatchTool.Wrappers
 
                 if (customizationFilesUpdated.Any())
                 {
-                    var backupPath = Path.Combine(options.AppDataPath, "CustomizationPublishedDoc.zip");
-                    _filePatcher.RunAspxUpdate(options.SitePath, backupPath, customizationFilesUpdated);
+                    var customizationPublishedDocPath = Path.Combine(options.AppDataPath, "CustomizationPublishedDoc.zip");
+                    _filePatcher.RunAspxUpdate(options.SitePath, customizationPublishedDocPath, customizationFilesUpdated);
                 }
 
                 if (npmFilesUpdated.Any())
@@ -678,22 +678,22 @@ namespace PatchTool.Wrappers
             if (string.IsNullOrEmpty(backupFile))
             {
                 //Find the site backup folder in web.config
-                var wc = new WebConfig(Path.Combine(options.SitePath, "web.config"));
-                if (string.IsNullOrEmpty(wc?.BackupFolder))
+                var webConfig = new WebConfig(Path.Combine(options.SitePath, "web.config"));
+                if (string.IsNullOrEmpty(webConfig?.BackupFolder))
                 {
                     throw new Exception("Failed to find the backup directory in the web.config file.");
                 }
 
-                if (!Directory.Exists(wc.BackupFolder))
+                if (!Directory.Exists(webConfig.BackupFolder))
                 {
-                    _logger.LogWarning("The backup directory created: {0}", wc.BackupFolder);
-                    Directory.CreateDirectory(wc.BackupFolder);
+                    _logger.LogWarning("The backup directory created: {0}", webConfig.BackupFolder);
+                    Directory.CreateDirectory(webConfig.BackupFolder);
                 }
 
                 string archiveName;
                 if (!File.Exists(patchMetaPath))
                 {
-                    archiveName = wc.Version + "_origin";
+                    archiveName = webConfig.Version + "_origin";
                 }
                 else
                 {
@@ -701,7 +701,7 @@ namespace PatchTool.Wrappers
                     archiveName = meta.DisplayVersion.Replace(" ", "_");
                 }
 
-                backupFile = Path.Combine(wc.BackupFolder, archiveName + ".zip");
+                backupFile = Path.Combine(webConfig.BackupFolder, archiveName + ".zip");
             }
 
             if (File.Exists(backupFile))
