@@ -62,9 +62,9 @@ namespace PatchTool.Wrappers
                 return 0;
             }
 
-            var patchInfomration = JsonConvert
+            var patchInformation = JsonConvert
                 .DeserializeObject<PatchInformation>(File.ReadAllText(patchMetaFile))!;
-            _logger.LogInformation("Found version: {ver}", patchInfomration.DisplayVersion );
+            _logger.LogInformation("Found version: {ver}", patchInformation.DisplayVersion );
 
             var zipPath = options.ZipPath;
             var webConfig = new WebConfig(Path.Combine(options.SitePath, "web.config"));
@@ -79,7 +79,7 @@ namespace PatchTool.Wrappers
 
                 // The extracted version is only logged; the backup is chosen by the web.config
                 // version.
-                TryExtractPatchVersion(patchInfomration, out var currentVersion);
+                TryExtractPatchVersion(patchInformation, out var currentVersion);
                 _logger.LogInformation("Current patch version: {br}.", currentVersion);
                 var zipFiles = Directory.GetFiles(webConfig.BackupFolder, "*.zip", SearchOption.TopDirectoryOnly);
 
@@ -108,7 +108,7 @@ namespace PatchTool.Wrappers
                 // The backup must belong to the version the current patch is compatible with, so a
                 // backup from another build is never restored on top of it. If the backup has no
                 // meta file, this check is skipped.
-                if (!metaJsonPatch.DisplayVersion.Contains(patchInfomration.CompatibleVersion))
+                if (!metaJsonPatch.DisplayVersion.Contains(patchInformation.CompatibleVersion))
                 {
                     _logger.LogError(
                         "The ZIP archive with patch rollback files has an invalid version ({br}). The rollback has been aborted.",
@@ -120,8 +120,8 @@ namespace PatchTool.Wrappers
 
             var files = Directory.GetFiles(tmpFolderPath, "*", SearchOption.AllDirectories);
 
-            var uiPatchSqlFile = files.FirstOrDefault(f => Path.GetFileName(f).Equals(SqlFilePatcher.PatchSqlFileName));
-            var uiRollbackSqlFile =
+            var patchSqlFile = files.FirstOrDefault(f => Path.GetFileName(f).Equals(SqlFilePatcher.PatchSqlFileName));
+            var rollbackSqlFile =
                 files.FirstOrDefault(f => Path.GetFileName(f).Equals(SqlFilePatcher.RollbackSqlFileName));
 
             var uiContainedPatch = _filePatcher.FolderContainsUiPatch(tmpFolderPath);
@@ -140,12 +140,12 @@ namespace PatchTool.Wrappers
 
             // The database rollback runs only when the backup holds both the patch script and the
             // rollback script.
-            if (!string.IsNullOrEmpty(uiPatchSqlFile) && !string.IsNullOrEmpty(uiRollbackSqlFile))
+            if (!string.IsNullOrEmpty(patchSqlFile) && !string.IsNullOrEmpty(rollbackSqlFile))
             {
                 if (options.PatchInstaller)
                     _logger.LogInformation("Skipping the rollback of the database because the patching of the Valrirex ERP Configuration wizard is in progress.");
                 else
-                    _filePatcher.RollbackSql(uiPatchSqlFile, uiRollbackSqlFile, true);
+                    _filePatcher.RollbackSql(patchSqlFile, rollbackSqlFile, true);
             }
             else
             {
@@ -202,14 +202,14 @@ namespace PatchTool.Wrappers
 
                         // File.Copy does not create directories, so the target folder must already
                         // exist in the site.
-                        var pathToBinary
+                        var targetFilePath
                             = Path.Combine(options.SitePath, filePath);
 
                         _logger.LogInformation(
                             "Executing a rollback on the path:\n{PatchedFilePath}\nusing the following backup file:\n{BackupFilePath}",
-                            pathToBinary,
+                            targetFilePath,
                             file);
-                        File.Copy(file, pathToBinary, true);
+                        File.Copy(file, targetFilePath, true);
                         break;
                 }
             }
@@ -246,12 +246,12 @@ namespace PatchTool.Wrappers
             if (!options.PatchInstaller)
             {
                 // The backup meta may be null here when the archive had none.
-                var (patchVersion, newPatchVersion) = GenerateVersionInfo(metaJsonPatch, patchInfomration, webConfig!.Version);
+                var (patchVersion, newPatchVersion) = GenerateVersionInfo(metaJsonPatch, patchInformation, webConfig!.Version);
 
-                var (patchVersionFrom, patchVersionTo) = GenerateOemVersionInfo(metaJsonPatch, patchInfomration);
+                var (patchVersionFrom, patchVersionTo) = GenerateOemVersionInfo(metaJsonPatch, patchInformation);
 
-                if (patchInfomration.IsOemPatch && patchVersionTo != null && patchVersionFrom != null)
-                    UpdatePatchHistory(newPatchVersion, patchVersion, patchStart, "Uninstall patch", patchInfomration.OemComponentName, patchVersionTo, patchVersionFrom, false);
+                if (patchInformation.IsOemPatch && patchVersionTo != null && patchVersionFrom != null)
+                    UpdatePatchHistory(newPatchVersion, patchVersion, patchStart, "Uninstall patch", patchInformation.OemComponentName, patchVersionTo, patchVersionFrom, false);
                 else
                     UpdatePatchHistory(newPatchVersion, patchVersion, patchStart, "Uninstall patch", null, null, null, false);
             }
