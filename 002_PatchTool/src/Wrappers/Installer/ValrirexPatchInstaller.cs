@@ -45,16 +45,16 @@ namespace PatchTool.Wrappers.Installer
 
             // This changes the shared configuration for the rest of the process, so wizard rules
             // replace the site rules with the same key.
-            foreach (var key in _configuration.PatchInstallerFileExtensions)
+            foreach (var extensionRule in _configuration.PatchInstallerFileExtensions)
             {
-                if (_configuration.FileExtensions.ContainsKey(key.Key))
+                if (_configuration.FileExtensions.ContainsKey(extensionRule.Key))
                 {
                     // Replace the existing extension configuration with the one specific for the Valrirex ERP Configuration wizard patching
-                    _configuration.FileExtensions[key.Key] = key.Value;
+                    _configuration.FileExtensions[extensionRule.Key] = extensionRule.Value;
                 }
                 else
                 {
-                    _configuration.FileExtensions.Add(key.Key, key.Value);
+                    _configuration.FileExtensions.Add(extensionRule.Key, extensionRule.Value);
                 }
             }
 
