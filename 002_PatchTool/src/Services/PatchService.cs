@@ -112,8 +112,7 @@ namespace PatchTool.Services
         /// <inheritdoc cref="IPatchService.Get{T}(string)" />
         public async Task<(T content, HttpStatusCode statusCode)> Get<T>(string targetUrl)
         {
-            var x = await Get<T>(targetUrl, null).ConfigureAwait(continueOnCapturedContext: false);
-            var (content, statusCode, _) = x;
+            var (content, statusCode, _) = await Get<T>(targetUrl, null).ConfigureAwait(continueOnCapturedContext: false);
 
             return (content, statusCode);
         }

@@ -21,9 +21,7 @@ namespace PatchTool.Services
             var zipSignature = File.ReadAllBytes(signatureFilePath);
             // Verifies an RSA signature over a SHA-256 hash of the whole archive; the archive is
             // read fully into memory.
-            var isSignatureValid = rsa.VerifyData(zipData, SHA256.Create(), zipSignature);
-
-            return isSignatureValid;
+            return rsa.VerifyData(zipData, SHA256.Create(), zipSignature);
         }
 
         private byte[] GetPublicKeyFromResource(string pxDataDll, string resourceKey)

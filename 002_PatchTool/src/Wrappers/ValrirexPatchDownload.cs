@@ -19,8 +19,7 @@ namespace PatchTool.Wrappers
         /// </summary>
         public override int Process(ValrirexPatchDownloadOptions options)
         {
-            var result = _patchService.DownloadPatchArchive(options, _configuration.BaseUrl);
-            return result.Result;
+            return _patchService.DownloadPatchArchive(options, _configuration.BaseUrl).Result;
         }
     }
 }
