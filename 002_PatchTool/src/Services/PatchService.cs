@@ -45,9 +45,9 @@ namespace PatchTool.Services
 
             // Sends the checksums as a JSON array in the POST body; with no checksums the body is
             // "[]".
-            var request = new StringContent(JsonConvert.SerializeObject(checksums), Encoding.UTF8, "application/json");
+            var requestContent = new StringContent(JsonConvert.SerializeObject(checksums), Encoding.UTF8, "application/json");
 
-            using (var response = await client.PostAsync(url, request))
+            using (var response = await client.PostAsync(url, requestContent))
             {
                 _logger.LogDebug("Code returned by the checksum request: {0}", response.StatusCode);
                 await handleDownloadResponse(path, response).ConfigureAwait(continueOnCapturedContext: false);
@@ -90,16 +90,16 @@ namespace PatchTool.Services
                 if (!Directory.Exists(path))
                     Directory.CreateDirectory(path);
 
-                var patchArchvieFilePath = Path.Combine(path, fileName);
+                var patchArchiveFilePath = Path.Combine(path, fileName);
                 
                 using (var content = response.Content)
                 using (var stream = await content.ReadAsStreamAsync().ConfigureAwait(continueOnCapturedContext: false))
-                using (var fileStream = new FileStream(patchArchvieFilePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (var fileStream = new FileStream(patchArchiveFilePath, FileMode.Create, FileAccess.Write, FileShare.None))
                     await stream.CopyToAsync(fileStream).ConfigureAwait(continueOnCapturedContext: false);
 
                 // The archive is extracted into the same folder it was saved in;
                 // ExtractToDirectory throws if any entry already exists there.
-                System.IO.Compression.ZipFile.ExtractToDirectory(patchArchvieFilePath, path);
+                System.IO.Compression.ZipFile.ExtractToDirectory(patchArchiveFilePath, path);
             }
             else
             {
