@@ -134,9 +134,9 @@ namespace Patch.Common.Helpers
 
                     // The entry path starts at "Database\". For example,
                     // "D:\Out\Database\Scripts\1.sql" becomes "Database\Scripts\1.sql".
-                    var filesIndex = filePath.IndexOf("Database\\");
-                    var relativePath = filesIndex >= 0
-                        ? filePath.Substring(filesIndex)
+                    var databaseIndex = filePath.IndexOf("Database\\");
+                    var relativePath = databaseIndex >= 0
+                        ? filePath.Substring(databaseIndex)
                         : filePath;
 
                     var entry = archive.CreateEntry(relativePath);
@@ -236,8 +236,8 @@ namespace Patch.Common.Helpers
                 // Directory entries are skipped. Folders are created from the file paths instead.
                 if (!string.IsNullOrEmpty(zipArchiveEntry.Name) && !zipArchiveEntry.FullName.EndsWith("/"))
                 {
-                    var adjustedEntityName = zipArchiveEntry.FullName.Replace("/", @"\");
-                    var fullPath = Path.Combine(destinationPath, adjustedEntityName);
+                    var adjustedEntryName = zipArchiveEntry.FullName.Replace("/", @"\");
+                    var fullPath = Path.Combine(destinationPath, adjustedEntryName);
 
                     // Entries that resolve outside the destination, such as "../x", throw before
                     // any file is written. The ordinal comparison is case-sensitive.
@@ -255,7 +255,7 @@ namespace Patch.Common.Helpers
 
                     // Existing files are overwritten.
                     zipArchiveEntry.ExtractToFile(fullPath, true);
-                    extractedFiles.AddLast(adjustedEntityName);
+                    extractedFiles.AddLast(adjustedEntryName);
                 }
             }
 
