@@ -140,9 +140,9 @@ namespace JALMEFEN.WebConfig
             if (XmlCommandWrapper.TryGetAppSettingValueByKey(
                 _xdoc,
                 "FirstChanceExceptionsLogFileName",
-                out string firstChampExceptionPath))
+                out string firstChanceExceptionPath))
             {
-                FirstChanceExceptionsLogFileName = firstChampExceptionPath;
+                FirstChanceExceptionsLogFileName = firstChanceExceptionPath;
             }
 
             if (XmlCommandWrapper.TryGetAppSettingValueByKey(_xdoc, BACKUP_FOLDER_KEY, out string backupFolder))
@@ -208,9 +208,9 @@ namespace JALMEFEN.WebConfig
 
             var secureCompany = false;
             // A missing or non-boolean secureCompanyID attribute falls back to false.
-            if (bool.TryParse(XmlCommandWrapper.GetXmlAttribute(_xdoc, "configuration/px.core/pxdatabase/providers/add[@name='PXSqlDatabaseProvider']/@secureCompanyID")?.Value, out var res))
+            if (bool.TryParse(XmlCommandWrapper.GetXmlAttribute(_xdoc, "configuration/px.core/pxdatabase/providers/add[@name='PXSqlDatabaseProvider']/@secureCompanyID")?.Value, out var parsedSecureCompany))
             {
-                secureCompany = res;
+                secureCompany = parsedSecureCompany;
             }
 
             // The provider type attribute is required; if it is absent, reading _dbProvider.Value
