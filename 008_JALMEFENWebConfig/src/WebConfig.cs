@@ -438,16 +438,16 @@ namespace JALMEFEN.WebConfig
             this.Save();
         }
 
-        private XmlElement CreateRabbitElement(IRabbitMQOptions o, string elementName, string userName, string password)
+        private XmlElement CreateRabbitElement(IRabbitMQOptions options, string elementName, string userName, string password)
         {
             XmlElement result = this._xdoc.CreateElement(elementName);
-            result.SetAttribute("hostName", o.HostUrl.Replace("http://", "").Replace("https://", "").Replace("amqp://", "").Replace("amqps://", ""));
-            result.SetAttribute("port", o.Port.ToString());
-            result.SetAttribute("virtualHost", o.VirtualHost);
+            result.SetAttribute("hostName", options.HostUrl.Replace("http://", "").Replace("https://", "").Replace("amqp://", "").Replace("amqps://", ""));
+            result.SetAttribute("port", options.Port.ToString());
+            result.SetAttribute("virtualHost", options.VirtualHost);
             result.SetAttribute("userName", userName);
             result.SetAttribute("password", password);
             // SSL is forced on for port 5671 even when UseSSL is false.
-            if((o.UseSSL.HasValue && o.UseSSL.Value) || o.Port == 5671) //AMQP secure port
+            if((options.UseSSL.HasValue && options.UseSSL.Value) || options.Port == 5671) //AMQP secure port
                 result.SetAttribute("ssl", "true");
             return result;
         }
