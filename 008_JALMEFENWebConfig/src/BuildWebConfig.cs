@@ -14,7 +14,7 @@ namespace JALMEFEN.WebConfig
     public class BuildWebConfig
     {
         /// <summary> Excluded sections that already contain remove tags.</summary>
-        private const string excludeRemoveTegs = ";httpModules;httpHandlers;multiAuth;";
+        private const string excludeRemoveTags = ";httpModules;httpHandlers;multiAuth;";
 
         /// <summary>
         /// Throws if compilation, system.webServer, or the batch and optimizeCompilations
@@ -26,9 +26,9 @@ namespace JALMEFEN.WebConfig
             doc.Load(webConfig);
 
             // Update System.Web Section
-            XmlNode nnn = doc.SelectSingleNode("configuration/system.web/compilation");
-            nnn.Attributes["batch"].Value = "True";
-            nnn.Attributes["optimizeCompilations"].Value = "False";
+            XmlNode compilationNode = doc.SelectSingleNode("configuration/system.web/compilation");
+            compilationNode.Attributes["batch"].Value = "True";
+            compilationNode.Attributes["optimizeCompilations"].Value = "False";
 
             // Update Application Settings
             var appSettings = XmlCommandWrapper.GetAppSettings(doc);
@@ -54,10 +54,10 @@ namespace JALMEFEN.WebConfig
             }
 
             // Added web server compression settings
-            XmlNode test = doc.SelectSingleNode("configuration/system.webServer");
+            XmlNode webServerNode = doc.SelectSingleNode("configuration/system.webServer");
             // This text is appended only when system.webServer has no httpCompression element yet.
-            if (test.SelectSingleNode("httpCompression") == null)
-            test.InnerXml += @"
+            if (webServerNode.SelectSingleNode("httpCompression") == null)
+            webServerNode.InnerXml += @"
   <httpCompression directory=""%SystemDrive%\inetpub\temp\IIS Temporary Compressed Files"">
              <scheme name=""gzip"" dll=""%Windir%\system32\inetsrv\gzip.dll"" dynamicCompressionLevel=""9"" />
              <dynamicTypes>
@@ -95,7 +95,7 @@ namespace JALMEFEN.WebConfig
             // "httpModules" matches but "Modules" does not.
             if (
                 // Exclude required nodes.
-                excludeRemoveTegs.Contains($";{node.Name};")
+                excludeRemoveTags.Contains($";{node.Name};")
             )
             {
                 return;
