@@ -19,19 +19,19 @@ namespace JALMEFEN.WebConfig.Tools
 
     private static string GenerateKey(int keySize)
     {
-      byte[] saltBytes = new byte[keySize];
+      byte[] keyBytes = new byte[keySize];
       using (var provider = new System.Security.Cryptography.RNGCryptoServiceProvider())
       {
-        provider.GetBytes(saltBytes);
+        provider.GetBytes(keyBytes);
       }
 
-      var validationKeySb = new StringBuilder();
-      foreach (byte item in saltBytes)
+      var keyBuilder = new StringBuilder();
+      foreach (byte keyByte in keyBytes)
       {
         // Each byte becomes two uppercase hex digits; for example 10 becomes "0A".
-        validationKeySb.Append(string.Format("{0:X2}", item));
+        keyBuilder.Append(string.Format("{0:X2}", keyByte));
       }
-      return validationKeySb.ToString();
+      return keyBuilder.ToString();
     }
   }
 }
