@@ -22,21 +22,21 @@ namespace JALMEFEN.WebConfig.Migration.Migrations
 
         internal override bool Process()
         {
-            var currentDict = this.ConvertSettingsToDict(_old);
-            var migratedDict = this.ConvertSettingsToDict(_current);
+            var oldSettings = this.ConvertSettingsToDict(_old);
+            var currentSettings = this.ConvertSettingsToDict(_current);
 
             // ProtectWebConfig is dropped from the old settings and never copied over.
-            currentDict.Remove("ProtectWebConfig");
+            oldSettings.Remove("ProtectWebConfig");
 
             // Migrate all key/value pairs from the last configuration to a new one.
-            foreach (var item in currentDict)
+            foreach (var item in oldSettings)
             {
                 // Version is skipped in any letter case so the new configuration keeps its own
                 // version.
                 if (item.Key.ToLower() == "version")
                     continue;
                 
-                if (migratedDict.ContainsKey(item.Key))
+                if (currentSettings.ContainsKey(item.Key))
                 {
                     // Only the first matching entry in the new file gets the old value.
                     this.UpdateApplicationSettings(item.Key, item.Value);
