@@ -112,8 +112,8 @@ namespace PatchTool.Wrappers
             var patchedFiles = new List<PatchFileBase>();
             if (string.IsNullOrEmpty(options.PatchArchivePath))
             {
-                var (nextVersion, patchResponse, responseMessage) = CheckPatchAvailability(Version, currentPatch?.DisplayVersion);
-                if (patchResponse == HttpStatusCode.NotFound)
+                var (nextVersion, patchStatus, patchChecksum) = CheckPatchAvailability(Version, currentPatch?.DisplayVersion);
+                if (patchStatus == HttpStatusCode.NotFound)
                 {
                     // The server reports "already installed" through the NotFound status and marks
                     // it in the version text. Both cases end with exit code 0 because there is
@@ -152,7 +152,7 @@ namespace PatchTool.Wrappers
 
                 // Runs before the files are downloaded and is given the server response. This lets
                 // the cache service supply a previously stored archive for the same next version.
-                _cacheService.FetchPatchArchive(options, Version, nextVersion, responseMessage);
+                _cacheService.FetchPatchArchive(options, Version, nextVersion, patchChecksum);
 
                 try
                 {
