@@ -260,8 +260,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 						}));
 						continue;
 					}
-					List<CommandBase> list3 = point.getDbKeeper().recreateTable(clone, table, point.isDbmsFullTextCapable()).ToList();
-					commands.AddRange(list3);
+					commands.AddRange(point.getDbKeeper().recreateTable(clone, table, point.isDbmsFullTextCapable()).ToList());
 				}
 			}
 			return commands;
@@ -478,12 +477,11 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 				// The subquery picks the lowest key among rows sharing this NoteID (and
 				// CompanyID), which decides which row keeps the old value.
 				firstKeyQuery.Condition = NoteIdEquals("subT", "gr");
-				YaqlScalarQuery yaqlScalarQuery2 = firstKeyQuery;
 				if (hasCompanyId)
 				{
-					yaqlScalarQuery2.Condition = Yaql.and(CompanyIdEquals("subT", "gr"), yaqlScalarQuery2.Condition);
+					firstKeyQuery.Condition = Yaql.and(CompanyIdEquals("subT", "gr"), firstKeyQuery.Condition);
 				}
-				yaqlScalarQuery2.OrderBy.AddRange(keyScalars.Select((YaqlScalarAlilased c) => new YaqlOrderByScalar
+				firstKeyQuery.OrderBy.AddRange(keyScalars.Select((YaqlScalarAlilased c) => new YaqlOrderByScalar
 				{
 					Scalar = c.Scalar,
 					IsAsc = true
@@ -491,7 +489,7 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates
 				// Within each duplicate group, only rows whose combined key differs from the
 				// group's first key (ordered by key columns) are mapped. The first row keeps its
 				// NoteID, and each other row gets its own new UUID.
-				YaqlCondition rowCondition = Yaql.and(sameNoteId, Yaql.ne(Binary(combinedKeyExpression, isMySql), Binary(yaqlScalarQuery2, isMySql)));
+				YaqlCondition rowCondition = Yaql.and(sameNoteId, Yaql.ne(Binary(combinedKeyExpression, isMySql), Binary(firstKeyQuery, isMySql)));
 				if (hasCompanyId)
 				{
 					rowCondition = Yaql.and(sameCompanyId, rowCondition);
