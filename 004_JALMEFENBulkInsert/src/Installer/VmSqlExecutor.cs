@@ -23,7 +23,7 @@ public class VmSqlExecutor
 
 	public int? UpdateID;
 
-	private static readonly YaqlSchemaTable yqupsc;
+	private static readonly YaqlSchemaTable upScriptsTable;
 
 	private static readonly YaqlColumn colUpdateID;
 
@@ -59,11 +59,11 @@ public class VmSqlExecutor
 	public List<SqlExecutor.ExecutionEvent> execute(string fileName, ExecutionContext context, BatchExecutionPipeline defaultPipeline = BatchExecutionPipeline.Query)
 	{
 		string sql = File.ReadAllText(fileName);
-		List<ScriptBatch> list = PointMsSqlServer.GenericScripter.ScriptIntoBatches(sql, Path.GetFileNameWithoutExtension(fileName));
-		return execute(list, context, defaultPipeline);
+		List<ScriptBatch> batches = PointMsSqlServer.GenericScripter.ScriptIntoBatches(sql, Path.GetFileNameWithoutExtension(fileName));
+		return execute(batches, context, defaultPipeline);
 	}
 
-	public List<SqlExecutor.ExecutionEvent> execute(List<ScriptBatch> list, ExecutionContext context, BatchExecutionPipeline defaultPipeline = BatchExecutionPipeline.Query)
+	public List<SqlExecutor.ExecutionEvent> execute(List<ScriptBatch> batches, ExecutionContext context, BatchExecutionPipeline defaultPipeline = BatchExecutionPipeline.Query)
 	{
 		int iBatch = 0;
 		List<SqlExecutor.ExecutionEvent> events = new List<SqlExecutor.ExecutionEvent>();
@@ -72,7 +72,7 @@ public class VmSqlExecutor
 			// Event positions are relative to the batch; adding the batch's source line number
 			// makes them refer to lines in the script file. iBatch is captured by reference, so
 			// this uses the batch being executed when the event fires.
-			ev.Position.Line += list[iBatch].Source.lineNumber;
+			ev.Position.Line += batches[iBatch].Source.lineNumber;
 			events.Add(ev);
 			if (ev.Status == SqlExecutor.ExecutionStatus.NotImplemented)
 			{
@@ -81,7 +81,7 @@ public class VmSqlExecutor
 		};
 		context.RequiredConditions = SessionState.Transaction;
 		List<ParseError> errors = new List<ParseError>();
-		HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		HashSet<string> appliedHashes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		// Without the UPScripts table no hashes are known, so no batch is skipped as already
 		// applied and no execution is recorded.
 		bool upscriptsExists = point.Schema.TableExists("UPScripts");
@@ -91,24 +91,24 @@ public class VmSqlExecutor
 			{
 				Column = Yaql.column("ScriptHash")
 			};
-			foreach (string item in point.selectVector(scriptHashQuery, databaseInvariant: false))
+			foreach (string hash in point.selectVector(scriptHashQuery, databaseInvariant: false))
 			{
-				hashSet.Add(item);
+				appliedHashes.Add(hash);
 			}
 			DbmsMaintenance.MaintFromPoint(point).ReinitialiseSequences();
 		}
 		string currentNamespace = null;
-		int count = list.Count;
+		int count = batches.Count;
 		Stopwatch sw = new Stopwatch();
 		for (iBatch = 0; iBatch < count; iBatch++)
 		{
-			ScriptBatch scriptBatch = list[iBatch];
+			ScriptBatch scriptBatch = batches[iBatch];
 			if (string.IsNullOrEmpty(scriptBatch.SqlScript))
 			{
 				continue;
 			}
 			string displayName = scriptBatch.DisplayName;
-			string text = displayName ?? currentNamespace ?? "batch #" + iBatch;
+			string batchName = displayName ?? currentNamespace ?? "batch #" + iBatch;
 			if (displayName != null)
 			{
 				currentNamespace = displayName;
@@ -122,7 +122,7 @@ public class VmSqlExecutor
 			// A batch is skipped when its hash was already recorded (unless its execution method
 			// ignores UPScripts), when it is not meant for this point, or when any of its old
 			// hashes was recorded.
-			if (hashSet.Contains(scriptBatch.Hash) && (executionMethod == null || !executionMethod.IgnoreUpscripts) || (pipeline != BatchExecutionPipeline.Skip && !scriptBatch.shouldExecuteOn(point)) || scriptBatch.OldHashes.Any(hashSet.Contains))
+			if (appliedHashes.Contains(scriptBatch.Hash) && (executionMethod == null || !executionMethod.IgnoreUpscripts) || (pipeline != BatchExecutionPipeline.Skip && !scriptBatch.shouldExecuteOn(point)) || scriptBatch.OldHashes.Any(appliedHashes.Contains))
 			{
 				pipeline = BatchExecutionPipeline.Skip;
 			}
@@ -153,19 +153,19 @@ public class VmSqlExecutor
 				{
 				case BatchExecutionPipeline.QuerySmart:
 				case BatchExecutionPipeline.Query:
-					context.EventsObserver.Progress($"(parsing) {text} ({scriptBatch.Source})", (float)iBatch / (float)count);
+					context.EventsObserver.Progress($"(parsing) {batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
 					errors.Clear();
 					tSqlBatch = parseSqlInBatch(scriptBatch, errors);
 					if (tSqlBatch != null)
 					{
-						context.EventsObserver.Progress($"Vm: {text} ({scriptBatch.Source})", (float)iBatch / (float)count);
+						context.EventsObserver.Progress($"Vm: {batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
 						events.AddRange(executeBatchOnVm(tSqlBatch, sqlExecutor, pipeline == BatchExecutionPipeline.QuerySmart));
 					}
 					// Parse errors are raised after execution of whatever parsed; each one throws
 					// unless the observer chooses to ignore it.
-					foreach (ParseError item2 in errors)
+					foreach (ParseError parseError in errors)
 					{
-						InvalidOperationException ex = new InvalidOperationException($"({item2.Line},{item2.Column}): Could not parse - {item2.Message}");
+						InvalidOperationException ex = new InvalidOperationException($"({parseError.Line},{parseError.Column}): Could not parse - {parseError.Message}");
 						ActionOnException actionOnException = context.EventsObserver.Problem(ex);
 						if (actionOnException != ActionOnException.Ignore && actionOnException != ActionOnException.IgnoreAll)
 						{
@@ -198,14 +198,14 @@ public class VmSqlExecutor
 					break;
 				}
 				case BatchExecutionPipeline.Skip:
-					context.EventsObserver.Progress($"skip: {text} ({scriptBatch.Source})", (float)iBatch / (float)count);
+					context.EventsObserver.Progress($"skip: {batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
 					break;
 				case BatchExecutionPipeline.Native:
-					context.EventsObserver.Progress($"{text} ({scriptBatch.Source})", (float)iBatch / (float)count);
+					context.EventsObserver.Progress($"{batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
 					point.executeNativeSql(scriptBatch, iBatch, count, context);
 					break;
 				case BatchExecutionPipeline.Abort:
-					context.EventsObserver.Progress($"Aborted on {text} ({scriptBatch.Source})", (float)iBatch / (float)count);
+					context.EventsObserver.Progress($"Aborted on {batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
 					// Abort stops processing of all remaining batches; no UPScripts row is written
 					// for this batch.
 					return events;
@@ -217,7 +217,7 @@ public class VmSqlExecutor
 					scriptBatch.FinalDrop?.executeOn(point);
 					if (upscriptsExists && UpdateID.HasValue)
 					{
-						CmdInsert cmdInsert = new CmdInsert(yqupsc);
+						CmdInsert cmdInsert = new CmdInsert(upScriptsTable);
 						cmdInsert.AddColumnWithValue(colUpdateID, Yaql.constant(UpdateID.Value));
 						cmdInsert.AddColumnWithValue(colScriptHash, Yaql.constant(scriptBatch.Hash));
 						cmdInsert.AddColumnWithValue(colFileReference, Yaql.constant(scriptBatch.Source.ToString()));
@@ -229,20 +229,20 @@ public class VmSqlExecutor
 					}
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				ScriptExecutionException exception = ex2 as ScriptExecutionException;
+				ScriptExecutionException exception = ex as ScriptExecutionException;
 				if (exception == null)
 				{
 					if (tSqlBatch == null)
 					{
-						exception = new ScriptExecutionException(ex2, scriptBatch);
+						exception = new ScriptExecutionException(ex, scriptBatch);
 					}
 					else
 					{
 						// When parsing succeeded, the failing batch text and its line are reported
 						// instead of the whole batch.
-						exception = new ScriptExecutionException(ex2, scriptBatch.SqlScript.Substring(tSqlBatch.StartOffset, tSqlBatch.FragmentLength));
+						exception = new ScriptExecutionException(ex, scriptBatch.SqlScript.Substring(tSqlBatch.StartOffset, tSqlBatch.FragmentLength));
 						exception.ScriptAt = scriptBatch.Source.AddLines(tSqlBatch.StartLine);
 					}
 				}
@@ -270,18 +270,18 @@ public class VmSqlExecutor
 		return events;
 	}
 
-	private IEnumerable<SqlExecutor.ExecutionEvent> executeBatchOnVm(TSqlBatch body, SqlExecutor sex, bool isSmartExecute = false)
+	private IEnumerable<SqlExecutor.ExecutionEvent> executeBatchOnVm(TSqlBatch body, SqlExecutor sqlExecutor, bool isSmartExecute = false)
 	{
-		sex.SmartExecuteSqlMode = isSmartExecute;
-		body.Accept(sex);
+		sqlExecutor.SmartExecuteSqlMode = isSmartExecute;
+		body.Accept(sqlExecutor);
 		// Values left on the VM data stack after the batch are reported as events, with null shown
 		// as "(null)".
-		return sex.VmState.DataStack.Select((object x) => new SqlExecutor.ExecutionEvent(body, SqlExecutor.ExecutionStatus.InStack, (x == null) ? "(null)" : $"({x.GetType().Name}) {x}"));
+		return sqlExecutor.VmState.DataStack.Select((object x) => new SqlExecutor.ExecutionEvent(body, SqlExecutor.ExecutionStatus.InStack, (x == null) ? "(null)" : $"({x.GetType().Name}) {x}"));
 	}
 
 	static VmSqlExecutor()
 	{
-		yqupsc = Yaql.schemaTable("UPScripts");
+		upScriptsTable = Yaql.schemaTable("UPScripts");
 		colUpdateID = Yaql.column("UpdateID");
 		colScriptHash = Yaql.column("ScriptHash");
 		colFileReference = Yaql.column("FileReference");
