@@ -77,16 +77,16 @@ public class ScriptExecutor : SimpleExecutionObserver
 	/// </summary>
 	public override ActionOnException Problem(Exception ex)
 	{
-		if (ex is ScriptExecutionException ex2)
+		if (ex is ScriptExecutionException scriptException)
 		{
-			Log.Error(ex2.ExtendedMessage, "ScriptExecutor error");
-			if (!string.IsNullOrEmpty(ex2.StackTrace))
+			Log.Error(scriptException.ExtendedMessage, "ScriptExecutor error");
+			if (!string.IsNullOrEmpty(scriptException.StackTrace))
 			{
-				Log.Error(ex2.StackTrace);
+				Log.Error(scriptException.StackTrace);
 			}
-			else if (!string.IsNullOrEmpty(ex2?.InnerException?.StackTrace))
+			else if (!string.IsNullOrEmpty(scriptException?.InnerException?.StackTrace))
 			{
-				Log.Error(ex2.InnerException.StackTrace);
+				Log.Error(scriptException.InnerException.StackTrace);
 			}
 		}
 		else
@@ -96,11 +96,11 @@ public class ScriptExecutor : SimpleExecutionObserver
 		int errorID = WriteExceptionToDb(ex, isWarning: false);
 		// Without a SqlEventHandler the base observer's decision is used.
 		ActionOnException actionOnException = SqlEventHandler?.Problem(ex) ?? base.Problem(ex);
-		bool value = false;
+		bool skip = false;
 		if (actionOnException == ActionOnException.Ignore || actionOnException == ActionOnException.IgnoreAll)
 		{
 			HasIgnored = true;
-			value = true;
+			skip = true;
 		}
 		// WriteExceptionToDb returns 0 when nothing was written and -1 when the new id could not
 		// be read; only a positive id identifies a row to update.
@@ -110,7 +110,7 @@ public class ScriptExecutor : SimpleExecutionObserver
 			{
 				Condition = Yaql.and(Yaql.eq(Yaql.column("UpdateID"), UpdateID), Yaql.eq(Yaql.column("ErrorID"), errorID))
 			};
-			cmdUpdate.set("Skip", value ? Yaql.@true : Yaql.@false);
+			cmdUpdate.set("Skip", skip ? Yaql.@true : Yaql.@false);
 			point.executeSingleCommand(cmdUpdate, writeToUpHistoryCtx, forceDbInvariant: false);
 		}
 		return actionOnException;
@@ -186,10 +186,10 @@ public class ScriptExecutor : SimpleExecutionObserver
 				{
 					cmdInsert.AddColumnWithValue(new YaqlColumn("Skip"), Yaql.@true);
 				}
-				if (ex is ScriptExecutionException ex2)
+				if (ex is ScriptExecutionException scriptException)
 				{
-					cmdInsert.AddColumnWithValue(new YaqlColumn("Script"), Yaql.constant(ex2.RelatedQuery));
-					cmdInsert.AddColumnWithValue(new YaqlColumn("Stack"), Yaql.constant(ex2.ScriptAt.ToString()));
+					cmdInsert.AddColumnWithValue(new YaqlColumn("Script"), Yaql.constant(scriptException.RelatedQuery));
+					cmdInsert.AddColumnWithValue(new YaqlColumn("Stack"), Yaql.constant(scriptException.ScriptAt.ToString()));
 				}
 				else
 				{
