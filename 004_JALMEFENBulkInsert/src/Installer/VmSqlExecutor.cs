@@ -153,12 +153,12 @@ public class VmSqlExecutor
 				{
 				case BatchExecutionPipeline.QuerySmart:
 				case BatchExecutionPipeline.Query:
-					context.EventsObserver.Progress($"(parsing) {batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
+					context.EventsObserver.Progress($"(parsing) {batchName} ({scriptBatch.Source})", (float)iBatch / count);
 					errors.Clear();
 					tSqlBatch = parseSqlInBatch(scriptBatch, errors);
 					if (tSqlBatch != null)
 					{
-						context.EventsObserver.Progress($"Vm: {batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
+						context.EventsObserver.Progress($"Vm: {batchName} ({scriptBatch.Source})", (float)iBatch / count);
 						events.AddRange(executeBatchOnVm(tSqlBatch, sqlExecutor, pipeline == BatchExecutionPipeline.QuerySmart));
 					}
 					// Parse errors are raised after execution of whatever parsed; each one throws
@@ -177,7 +177,7 @@ public class VmSqlExecutor
 				{
 					MethodInfo method = executionMethod.Method;
 					string stateMessage = $"call {method.ReflectedType.Name}.{method.Name} (instead of {scriptBatch.Source})";
-					context.EventsObserver.Progress(stateMessage, (float)iBatch / (float)count);
+					context.EventsObserver.Progress(stateMessage, (float)iBatch / count);
 					// Methods not returning commands are called with four arguments (point,
 					// context, batch index, batch count); those returning IEnumerable<CommandBase>
 					// take either (point, context) or (point) and their commands are executed
@@ -191,21 +191,21 @@ public class VmSqlExecutor
 						context.SourceFile = scriptBatch.Source;
 						object[] parameters = ((method.GetParameters().Length == 2) ? new object[2] { point, context } : new object[1] { point });
 						IEnumerable<CommandBase> commands = method.Invoke(null, parameters) as IEnumerable<CommandBase>;
-						context.EventsObserver.PushProgressFrame((float)iBatch / (float)count, ((float)iBatch + 0.99f) / (float)count, "C# implementation for batch #" + iBatch);
+						context.EventsObserver.PushProgressFrame((float)iBatch / count, (iBatch + 0.99f) / count, "C# implementation for batch #" + iBatch);
 						point.executeCommands(commands, context, withoutUsingDb: false);
 						context.EventsObserver.PopProgressFrame();
 					}
 					break;
 				}
 				case BatchExecutionPipeline.Skip:
-					context.EventsObserver.Progress($"skip: {batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
+					context.EventsObserver.Progress($"skip: {batchName} ({scriptBatch.Source})", (float)iBatch / count);
 					break;
 				case BatchExecutionPipeline.Native:
-					context.EventsObserver.Progress($"{batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
+					context.EventsObserver.Progress($"{batchName} ({scriptBatch.Source})", (float)iBatch / count);
 					point.executeNativeSql(scriptBatch, iBatch, count, context);
 					break;
 				case BatchExecutionPipeline.Abort:
-					context.EventsObserver.Progress($"Aborted on {batchName} ({scriptBatch.Source})", (float)iBatch / (float)count);
+					context.EventsObserver.Progress($"Aborted on {batchName} ({scriptBatch.Source})", (float)iBatch / count);
 					// Abort stops processing of all remaining batches; no UPScripts row is written
 					// for this batch.
 					return events;
@@ -224,7 +224,7 @@ public class VmSqlExecutor
 						cmdInsert.AddColumnWithValue(colExecuteMethod, Yaql.constant(pipeline.ToString()));
 						// ElapsedTicks divided by Stopwatch.Frequency gives seconds regardless of
 						// the timer resolution.
-						cmdInsert.AddColumnWithValue(colSecondsSpent, Yaql.constant((double)sw.ElapsedTicks / (double)Stopwatch.Frequency));
+						cmdInsert.AddColumnWithValue(colSecondsSpent, Yaql.constant((double)sw.ElapsedTicks / Stopwatch.Frequency));
 						point.executeSingleCommand(cmdInsert, context, forceDbInvariant: false);
 					}
 				}
