@@ -1076,7 +1076,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
         public override void ExplicitVisit(RaiseErrorStatement raiserror)
         {
             // RAISERROR with a variable or another expression as the message fails this cast.
-            var messageText = ((Literal)(object)raiserror.FirstParameter).Value;
+            var messageText = ((Literal)raiserror.FirstParameter).Value;
             var severity = yaql.NumberFromExpression<int>(raiserror.SecondParameter);
             var state = yaql.NumberFromExpression<int>(raiserror.ThirdParameter);
 
@@ -1520,7 +1520,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                     column.Precision = int.Parse(parms[0].Value);
                     if (parms.Count > 1)
                     {
-                        column.Scale = (int?)int.Parse(parms[1].Value);
+                        column.Scale = int.Parse(parms[1].Value);
                     }
                 }
                 var method = DefaultScriptingMethod.Default;
