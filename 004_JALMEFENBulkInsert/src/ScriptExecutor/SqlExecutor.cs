@@ -259,7 +259,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             TypeCode aTypeCode = (a == null ? TypeCode.DBNull : Type.GetTypeCode(aType));
             TypeCode bTypeCode = (b == null ? TypeCode.DBNull : Type.GetTypeCode(bType));
 
-            bool hasOne = aTypeCode == TypeCode.Double ||
+            bool hasFloatingPoint = aTypeCode == TypeCode.Double ||
                           bTypeCode == TypeCode.Double ||
                           aTypeCode == TypeCode.Single ||
                           bTypeCode == TypeCode.Single;
@@ -279,7 +279,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                     }
                     // Precedence: float or double wins over string, so 1.5 + '2' gives 3.5 and not
                     // '1.52'.
-                    if (hasOne)
+                    if (hasFloatingPoint)
                     {
                         VmState.DataStack.Push(Convert.ToDouble(a) + Convert.ToDouble(b));
                         break;
@@ -300,7 +300,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                         VmState.DataStack.Push(DBNull.Value);
                         break;
                     }
-                    if (hasOne)
+                    if (hasFloatingPoint)
                     {
                         VmState.DataStack.Push(Convert.ToDouble(a) - Convert.ToDouble(b));
                         break;
@@ -333,7 +333,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             TypeCode aTypeCode = (a == null ? TypeCode.DBNull : Type.GetTypeCode(aType));
             TypeCode bTypeCode = (b == null ? TypeCode.DBNull : Type.GetTypeCode(bType));
 
-            bool hasOne = aTypeCode == TypeCode.Double ||
+            bool hasFloatingPoint = aTypeCode == TypeCode.Double ||
                           bTypeCode == TypeCode.Double ||
                           aTypeCode == TypeCode.Single ||
                           bTypeCode == TypeCode.Single;
@@ -376,7 +376,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             Type bType = (b == null ? null : b.GetType());
             TypeCode aTypeCode = (a == null ? TypeCode.DBNull : Type.GetTypeCode(aType));
             TypeCode bTypeCode = (b == null ? TypeCode.DBNull : Type.GetTypeCode(bType));
-            bool hasOne = aTypeCode == TypeCode.Double ||
+            bool hasFloatingPoint = aTypeCode == TypeCode.Double ||
                           bTypeCode == TypeCode.Double ||
                           aTypeCode == TypeCode.Single ||
                           bTypeCode == TypeCode.Single;
@@ -404,7 +404,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                         VmState.DataStack.Push(false);
                         break;
                     }
-                    if (hasOne)
+                    if (hasFloatingPoint)
                     {
                         double diff = Convert.ToDouble(a) - Convert.ToDouble(b);
                         // Doubles closer than double.Epsilon count as equal, so in effect only
@@ -681,11 +681,11 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             node.Expression.Accept(this);
             object op = VmState.DataStack.Pop();
             TypeCode opTypeCode = (op == null ? TypeCode.DBNull : Type.GetTypeCode(op.GetType()));
-            bool isOneType = opTypeCode == TypeCode.Double || opTypeCode == TypeCode.Single;
+            bool isFloatingPoint = opTypeCode == TypeCode.Double || opTypeCode == TypeCode.Single;
             switch (node.UnaryExpressionType)
             {
                 case UnaryExpressionType.Negative:
-                    if (isOneType)
+                    if (isFloatingPoint)
                         VmState.DataStack.Push(-1 * Convert.ToDouble(op));
                     else
                         VmState.DataStack.Push(-1L * Convert.ToInt64(op));
@@ -876,12 +876,12 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
         {
             node.FirstExpression.Accept(this);
             // A null on either side throws here, unlike SQL, where LIKE with NULL is unknown.
-            var str1 = VmState.DataStack.Pop().ToString();
+            var text = VmState.DataStack.Pop().ToString();
             node.SecondExpression.Accept(this);
-            var str2 = VmState.DataStack.Pop().ToString();
-            var len = str2.Length;
-            var firstPercent = len > 0 && str2[0] == '%';
-            var lastPercent = len > 0 && str2[len - 1] == '%';
+            var pattern = VmState.DataStack.Pop().ToString();
+            var len = pattern.Length;
+            var firstPercent = len > 0 && pattern[0] == '%';
+            var lastPercent = len > 0 && pattern[len - 1] == '%';
             var result = false;
 
             // Only a leading or trailing % is treated as a wildcard; '_', brackets and % in the
@@ -890,19 +890,19 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             {
                 // The pattern "%" matches anything; a pattern of "%%" looks for the empty string,
                 // which is always found.
-                result = str2.Equals("%") || (str1.IndexOf(str2.Substring(1, len - 2), StringComparison.OrdinalIgnoreCase) >= 0);
+                result = pattern.Equals("%") || (text.IndexOf(pattern.Substring(1, len - 2), StringComparison.OrdinalIgnoreCase) >= 0);
             }
             else if (!firstPercent && !lastPercent)
             {
-                result = str1.Equals(str2, StringComparison.OrdinalIgnoreCase);
+                result = text.Equals(pattern, StringComparison.OrdinalIgnoreCase);
             }
             else if (firstPercent && !lastPercent)
             {
-                result = str1.EndsWith(str2.Substring(1), StringComparison.OrdinalIgnoreCase);
+                result = text.EndsWith(pattern.Substring(1), StringComparison.OrdinalIgnoreCase);
             }
             else if (!firstPercent & lastPercent)
             {
-                result = str1.StartsWith(str2.Substring(0, len - 1), StringComparison.OrdinalIgnoreCase);
+                result = text.StartsWith(pattern.Substring(0, len - 1), StringComparison.OrdinalIgnoreCase);
             }
             VmState.DataStack.Push(result);
         }
