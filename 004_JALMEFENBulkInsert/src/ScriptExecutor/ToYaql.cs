@@ -138,7 +138,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 					return ret;
 
 				case InPredicate ipr:
-					YaqlCondition expr2;
+					YaqlCondition inCondition;
 					if (ipr.Subquery != null)
 					{
 						var q = ipr.Subquery.QueryExpression as QuerySpecification;
@@ -171,7 +171,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 								throw new CantEvaluateNodeException(se, "Select element has a " + se.GetType().Name);
 						}
 
-						expr2 = Yaql.isIn(ToYaqlScalar(ipr.Expression), st);
+						inCondition = Yaql.isIn(ToYaqlScalar(ipr.Expression), st);
 					}
 					else
 					{
@@ -179,13 +179,13 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 						// translated in order.
 						var vals = ipr.Values.Select(ToYaqlScalar).ToList();
 
-						expr2 = Yaql.isIn(ToYaqlScalar(ipr.Expression), vals);
+						inCondition = Yaql.isIn(ToYaqlScalar(ipr.Expression), vals);
 					}
 
 					// NOT IN is expressed as a NOT wrapped around the IN condition.
 					if (ipr.NotDefined)
-						expr2 = @not(expr2);
-					return expr2;
+						inCondition = @not(inCondition);
+					return inCondition;
 
 				default:
 					throw new CantEvaluateNodeException(expr, "Cannot convert " + expr.GetType().Name + " to YaqlCondition");
@@ -229,8 +229,8 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 						return columnWildCard(tableQualifier);
 					}
 
-					var tableQualifier2 = len > 1 ? column.MultiPartIdentifier.Identifiers[len - 2].Value : null;
-					return Yaql.column(column.MultiPartIdentifier.Identifiers[len - 1].Value, tableQualifier2);
+					var columnQualifier = len > 1 ? column.MultiPartIdentifier.Identifiers[len - 2].Value : null;
+					return Yaql.column(column.MultiPartIdentifier.Identifiers[len - 1].Value, columnQualifier);
 				case StringLiteral strl:
 					return constant(strl.Value);
 				case IntegerLiteral intl:
@@ -427,8 +427,8 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 						var whenThen = ToYaqlScalar(when.ThenExpression);
 						tmp = tmp.whenThen(whenWhen, whenThen);
 					}
-					var whenElse2 = simpleCase.ElseExpression == null ? null : ToYaqlScalar(simpleCase.ElseExpression);
-					return tmp.elseEnd(whenElse2);
+					var simpleCaseElse = simpleCase.ElseExpression == null ? null : ToYaqlScalar(simpleCase.ElseExpression);
+					return tmp.elseEnd(simpleCaseElse);
 				case ScalarSubquery sb:
 					var subQuery = sb.QueryExpression as QuerySpecification;
 					if (subQuery == null)
@@ -457,13 +457,13 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 					}
 					return commonForConvertCast(expr, type, param);
 				case CastCall cast:
-					var param2 = ToYaqlScalar(cast.Parameter);
-					var type2 = cast.DataType as SqlDataTypeReference;
-					if (type2 == null)
+					var castParam = ToYaqlScalar(cast.Parameter);
+					var castType = cast.DataType as SqlDataTypeReference;
+					if (castType == null)
 					{
 						throw new CantEvaluateNodeException(expr, "Cannot convert scalar into non-sql type: " + cast.DataType);
 					}
-					return commonForConvertCast(expr, type2, param2);
+					return commonForConvertCast(expr, castType, castParam);
 				default:
 					throw new CantEvaluateNodeException(expr, "Cannot get scalar from " + expr.GetType().Name);
 			}
