@@ -396,7 +396,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                 whereClause, whereClause.GetType().Name + " is unexpected in where of schema query");
         }
 
-        SimpleWhereClause createWhereClause(ColumnReferenceExpression col, ScalarExpression op2, bool equals = true)
+        SimpleWhereClause createWhereClause(ColumnReferenceExpression col, ScalarExpression valueExpression, bool equals = true)
         {
 
 
@@ -414,24 +414,24 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                 SysTableColumnss.First(c => c.Item2 == result.Table && c.Item3.Equals(colName, StringComparison.OrdinalIgnoreCase))
                     .Item1;
 
-            result.Value = getExpressionValue(op2);
+            result.Value = getExpressionValue(valueExpression);
             result.HasToBeEqual = equals;
 
             return result;
         }
 
-        string getExpressionValue(ScalarExpression op2)
+        string getExpressionValue(ScalarExpression valueExpression)
         {
-            var paren = op2 as ParenthesisExpression;
+            var paren = valueExpression as ParenthesisExpression;
             if (paren != null)
                 return getExpressionValue(paren.Expression);
 
-            var lit = op2 as Literal;
+            var lit = valueExpression as Literal;
             // Surrounding brackets are stripped, so '[Orders]' and 'Orders' name the same object.
             if (lit != null)
                 return lit.Value.Trim(']', '[');
 
-            var fc = op2 as FunctionCall;
+            var fc = valueExpression as FunctionCall;
             if (fc != null)
             {
                 if (TransparentFunctions.Contains(fc.FunctionName.Value, StringComparer.OrdinalIgnoreCase))
@@ -440,7 +440,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                 }
             }
 
-            throw new InvalidOperationException(op2.ToString());
+            throw new InvalidOperationException(valueExpression.ToString());
         }
 
         static bool tryGetSysTableFromSchemaObject(SchemaObjectName son, out MsSqlSystemTable sysTable)
