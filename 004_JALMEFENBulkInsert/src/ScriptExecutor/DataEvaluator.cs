@@ -208,11 +208,11 @@ public class DataEvaluator
 				else
 				{
 					// Next inserts have the same amount of columns
-					var array = cmd.AddOtherRow();
+					var otherRow = cmd.AddOtherRow();
 
 					for( int i = 0; i < totalCols; i++ )
 					{
-						array[i] = yaql.ToYaqlScalar( rowValue.ColumnValues[i] );
+						otherRow[i] = yaql.ToYaqlScalar( rowValue.ColumnValues[i] );
 					}
 				}
 			}
@@ -257,10 +257,10 @@ public class DataEvaluator
 		return cmd;
 	}
 
-	public CmdTruncate buildTruncateCommand( TruncateTableStatement del )
+	public CmdTruncate buildTruncateCommand( TruncateTableStatement truncate )
 	{
-		if( del.TableName is not MultiPartIdentifier table )
-			throw new CantEvaluateNodeException( del.TableName, "Truncate target is not a schema object" );
+		if( truncate.TableName is not MultiPartIdentifier table )
+			throw new CantEvaluateNodeException( truncate.TableName, "Truncate target is not a schema object" );
 
 		// Only the table name is kept; the schema and database parts are dropped.
 		return new CmdTruncate( table.Identifiers.Last().Value );
