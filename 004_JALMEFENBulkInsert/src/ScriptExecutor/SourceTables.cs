@@ -198,16 +198,16 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 		/// <summary>
 		/// This method is only invoked from Upsert, it shouldn't be needed for other use cases as they are written with correct table name case
 		/// </summary>
-		/// <param name="tableNames"></param>
-		internal void FixTableNamesIncorrectCase(IDataSchema tableNames)
+		/// <param name="schema"></param>
+		internal void FixTableNamesIncorrectCase(IDataSchema schema)
 		{
 			//fixes _all_ tables mentioned in the data source
-			firstTable.ValidateTableName(tableNames, false);
+			firstTable.ValidateTableName(schema, false);
 			// firstTable must be set here; the constructor sets it from the sources or the target
 			// table.
 			foreach (var join in joins)
 			{
-				join.ValidateTableNames(tableNames);
+				join.ValidateTableNames(schema);
 			}
 		}
 	}
