@@ -170,8 +170,8 @@ namespace JALMEFEN.BulkInsert.Installer
 
 			// 39969 is the number of days from 1970-01-01 through 2079-06-06 inclusive; a table
 			// already holding exactly that many rows is assumed complete.
-			var now = ((DbmsTableAdapter)point.GetTable("DateInfo", FileMode.Open)).CountRows();
-			if (now == 39969) return;
+			var rowCount = ((DbmsTableAdapter)point.GetTable("DateInfo", FileMode.Open)).CountRows();
+			if (rowCount == 39969) return;
 
 			// The table is truncated first so a partly filled table is rebuilt rather than
 			// appended to.
@@ -380,11 +380,11 @@ namespace JALMEFEN.BulkInsert.Installer
 				{
 					// The match is taken from the live table with the same name; a table missing
 					// from it throws here.
-					var dim = asIs
+					var liveColumn = asIs
 						.GetTable(tab.Name)
 						.Columns.FirstOrDefault(a => (a.Type == System.Data.SqlDbType.DateTime2 || a.Type == System.Data.SqlDbType.DateTime) && a.Name.Equals(col.Name, StringComparison.OrdinalIgnoreCase));
-					if (dim != null)
-						col.Type = dim.Type;
+					if (liveColumn != null)
+						col.Type = liveColumn.Type;
 				}
 			}
 		}
