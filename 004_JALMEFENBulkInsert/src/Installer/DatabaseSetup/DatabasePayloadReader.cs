@@ -445,33 +445,33 @@ namespace JALMEFEN.BulkInsert.Installer.DatabaseSetup
 
 		public void RescanDeltasFolder()
 		{
-			string root_delta = Path.Combine(_RootPath, "Delta");
+			string deltaRoot = Path.Combine(_RootPath, "Delta");
 			// Without a Delta folder, deltas declared in the configs are discarded too.
-			if (!Directory.Exists(root_delta))
+			if (!Directory.Exists(deltaRoot))
 			{
 				Deltas.Clear();
 				return;
 			}
 
-			foreach (var fl_upgrade in Directory.EnumerateDirectories(root_delta))
+			foreach (var versionFolder in Directory.EnumerateDirectories(deltaRoot))
 			{
-				var name_create = Path.GetFileName(fl_upgrade);
+				var versionName = Path.GetFileName(versionFolder);
 				// Deltas already known, from the configs or an earlier scan, are left untouched.
 				// Only new version folders are added, each with one entry per subfolder, keyed by
 				// folder name.
-				if (!Deltas.ContainsKey(name_create))
+				if (!Deltas.ContainsKey(versionName))
 				{
-					var new_update = new DataUpgradeDelta(name_create);
-					Deltas.Add(new_update.SourceVersion, new_update);
+					var delta = new DataUpgradeDelta(versionName);
+					Deltas.Add(delta.SourceVersion, delta);
 
-					string path_upgrade = Path.Combine(root_delta, name_create);
-					foreach (var pth in Directory.EnumerateDirectories(path_upgrade))
+					string versionPath = Path.Combine(deltaRoot, versionName);
+					foreach (var typeFolder in Directory.EnumerateDirectories(versionPath))
 					{
-						// EnumerateDirectories returns full paths, so Path.Combine yields pth
+						// EnumerateDirectories returns full paths, so Path.Combine yields typeFolder
 						// unchanged.
-						string name_upgrade = Path.Combine(path_upgrade, pth);
-						string new_type = Path.GetFileName(pth);
-						new_update.Companies.Add(new_type, name_upgrade);
+						string typePath = Path.Combine(versionPath, typeFolder);
+						string typeName = Path.GetFileName(typeFolder);
+						delta.Companies.Add(typeName, typePath);
 					}
 				}
 			}
