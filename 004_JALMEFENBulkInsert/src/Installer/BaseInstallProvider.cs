@@ -165,7 +165,7 @@ namespace JALMEFEN.BulkInsert.Installer
 				if (request.FolderWithAdbs != null)
 				{
 					List<CommandBase> beforeHeadsDisabling = new List<CommandBase>();
-					var tasks = bulidUpInsertCommandsAndTasks(companiesCount, hierarchyToBe, effectiveObserver, request);
+					var tasks = buildUpInsertCommandsAndTasks(companiesCount, hierarchyToBe, effectiveObserver, request);
 					var cmpTaskExists = false;
 					foreach (var task in tasks)
 					{
@@ -273,7 +273,7 @@ namespace JALMEFEN.BulkInsert.Installer
 			}
 		}
 
-		private List<TransferTableTask> bulidUpInsertCommandsAndTasks(int companiesCount, List<CompanyHeader> hierarchyToBe, IExecutionObserver effectiveObserver, DataInsertionRequest request)
+		private List<TransferTableTask> buildUpInsertCommandsAndTasks(int companiesCount, List<CompanyHeader> hierarchyToBe, IExecutionObserver effectiveObserver, DataInsertionRequest request)
 		{
 			// Parent chains are computed once per distinct company, since TargetCompanies may
 			// repeat ids.
@@ -307,7 +307,7 @@ namespace JALMEFEN.BulkInsert.Installer
 			return tasks;
 		}
 
-		private void updateDatabaseWithDelta(DataInsertionRequest request, List<CompanyHeader> ccc, IExecutionObserver effectiveObserver)
+		private void updateDatabaseWithDelta(DataInsertionRequest request, List<CompanyHeader> companies, IExecutionObserver effectiveObserver)
 		{
 			var options = new ExecutionContext(effectiveObserver)
 			{
@@ -333,10 +333,10 @@ namespace JALMEFEN.BulkInsert.Installer
 					{
 						var commands = holder.Select(c => c.ToDbmsCommand(cidDest, tableName)).ToList();
 
-						var parentsListForCurrent = CompanyHeader.GetParentsListForCompany(cidDest, ccc).ToArray();
+						var parentsListForCurrent = CompanyHeader.GetParentsListForCompany(cidDest, companies).ToArray();
 						// Companies whose parent list contains the target, that is, those that
 						// inherit its data.
-						var dependentForCurrent = ccc.Select(c => Tuple.Create(c.Id, CompanyHeader.GetParentsListForCompany(c.Id, ccc))).Where(t => t.Item2.Contains(cidDest))
+						var dependentForCurrent = companies.Select(c => Tuple.Create(c.Id, CompanyHeader.GetParentsListForCompany(c.Id, companies))).Where(t => t.Item2.Contains(cidDest))
 							.Select(t => t.Item1).ToArray();
 
 						List<CommandBase> applyScript = PointExtensionsForCompare.AdjustApplyScript(Point, commands, th, cidDest, parentsListForCurrent, dependentForCurrent);
