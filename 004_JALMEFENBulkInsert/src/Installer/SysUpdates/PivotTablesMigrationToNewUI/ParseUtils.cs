@@ -46,11 +46,11 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates.PivotTablesMigrationToNewUI
             }
             if (value is short shortValue)
             {
-                return (int)shortValue;
+                return shortValue;
             }
             if (value is byte byteValue)
             {
-                return (int)byteValue;
+                return byteValue;
             }
             if (value is null)
             {
