@@ -27,7 +27,7 @@ namespace JALMEFEN.BulkInsert.Installer
             // Progress events go out with type 1, and the callback's answer is discarded.
             if (sqlEvent.Error == null)
             {
-                extObserver(sqlEvent.Message, sqlEvent.Completion, 1);
+                extObserver(sqlEvent.Message, sqlEvent.Completion, (int)SqlEventType.IncrementStep);
                 return SqlEventReaction.Ignore;
             }
             var message = String.Format("{0}\n\n{1}", sqlEvent.Message, sqlEvent.Error.Message);
