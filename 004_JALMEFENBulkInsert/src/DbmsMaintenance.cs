@@ -170,29 +170,29 @@ namespace JALMEFEN.BulkInsert
                         
                         foreach (object[] r in dataRows)
                         {
-                            YaqlCondition dataPred2 = Yaql.trueCondition;
+                            YaqlCondition bunchFilter = Yaql.trueCondition;
                             string bunchKey = "";
                             foreach (int i in keyIndices)
                             {
                                 YaqlColumn key = Yaql.column(keyColumns[i].Name);
-                                dataPred2 = Yaql.and(dataPred2, Yaql.eq(key, r[i])).EnsureScalarTypes(new Dictionary<YaqlSchemaTable, List<TableColumn>>{
+                                bunchFilter = Yaql.and(bunchFilter, Yaql.eq(key, r[i])).EnsureScalarTypes(new Dictionary<YaqlSchemaTable, List<TableColumn>>{
                                     {new YaqlSchemaTable("Table", key.TableAlias), new List<TableColumn>{keyColumns[i]}} 
                                 },Point.Platform);
                                 // This forms the bunch key from the key values, each followed by a
                                 // dash. For example, keys 5 and "A" give "5-A-".
                                 bunchKey += r[i].ToString() + "-";
                             }
-                            PxDataSet parentData = dld.ExtractSelected(companyId, dataPred2, true);
+                            PxDataSet parentData = dld.ExtractSelected(companyId, bunchFilter, true);
                             // Read-only children are never compared or cloned.
                             foreach (int childId in companies.Where(c => c.ParentId == companyId && !c.IsReadonly).Select(c => c.Id))
                             {
-                                PxDataSet childData = dld.ExtractSelected(childId, dataPred2, true);
+                                PxDataSet childData = dld.ExtractSelected(childId, bunchFilter, true);
                                 // A child is given its own copy of a bunch only when its data
                                 // differs from the parent's. It is then registered so the parent
                                 // rows can be hidden from it later.
                                 if (DataDownloader.HaveDiff(parentData, childData))
                                 {
-                                    dld.CloneFromParent(childId, dataPred2);
+                                    dld.CloneFromParent(childId, bunchFilter);
                                     // registeres parent bunches for checking of orphants
                                     if(!tm.changedBunches.ContainsKey(companyId))
                                     {
@@ -206,7 +206,7 @@ namespace JALMEFEN.BulkInsert
                                     Dictionary<string, BunchData> perTemplate = perCompany[tkp.Key];
                                     if (!perTemplate.ContainsKey(bunchKey))
                                     {
-                                        perTemplate[bunchKey] = new BunchData(dataPred2);
+                                        perTemplate[bunchKey] = new BunchData(bunchFilter);
                                     }
                                     BunchData bd = perTemplate[bunchKey];
                                     bd.Add(childId, childData);
@@ -1155,24 +1155,24 @@ namespace JALMEFEN.BulkInsert
             // The extra indexes are added only when the table definition has exactly one index.
             if (recreateWatchDog.Indices.Count == 1)
             {
-                TableIndex index1 = null; 
-                TableIndex index2 = null;
+                TableIndex indexByCompany = null; 
+                TableIndex indexByTstamp = null;
                 if (Point.Scripter.Dialect == SqlDialect.T_SQL)
                 {
                     // In T-SQL an index can NOT contain keys if it is higher then 900 bytes. MAX data types columns cannot be index key.
                     // So TableChange IndexKey column must be included column
-                    index1 = TableIndex.key("WatchDog_IX", new[] { "CompanyID","tstamp", }); 
-                    index1.mssqlIncludedColumns = new List<string> { "ChangeID","TableName" };
-                    index2 = TableIndex.key("WatchDog_IX_TS", new[] { "tstamp"});
-                    index2.mssqlIncludedColumns = new List<string> { "ChangeID", "TableName" };
+                    indexByCompany = TableIndex.key("WatchDog_IX", new[] { "CompanyID","tstamp", }); 
+                    indexByCompany.mssqlIncludedColumns = new List<string> { "ChangeID","TableName" };
+                    indexByTstamp = TableIndex.key("WatchDog_IX_TS", new[] { "tstamp"});
+                    indexByTstamp.mssqlIncludedColumns = new List<string> { "ChangeID", "TableName" };
                 }
                 else
                 {
-                    index1 = TableIndex.key("WatchDog_IX", new[] { "CompanyID", "tstamp", "ChangeID", "TableName" });
-                    index2 = TableIndex.key("WatchDog_IX_TS", new[] { "tstamp", "ChangeID", "TableName" });
+                    indexByCompany = TableIndex.key("WatchDog_IX", new[] { "CompanyID", "tstamp", "ChangeID", "TableName" });
+                    indexByTstamp = TableIndex.key("WatchDog_IX_TS", new[] { "tstamp", "ChangeID", "TableName" });
                 }
-                recreateWatchDog.Indices.Add(index1);
-                recreateWatchDog.Indices.Add(index2);
+                recreateWatchDog.Indices.Add(indexByCompany);
+                recreateWatchDog.Indices.Add(indexByTstamp);
             }
 
             if (Point.SchemaReader.TableExists("UPLock"))
@@ -1257,20 +1257,20 @@ namespace JALMEFEN.BulkInsert
                     Yaql.constant(newSecondary?.Version ?? (newPrimary != null ? newPrimary.Version : "(unspecified)")));
             }
 
-            int updatId;
+            int updateId;
             using (var session = Point.createSession())
             {
                 // The insert and the read of the last insert ID must use the same session, or the
                 // ID could belong to another statement.
                 session.Point.executeSingleCommand(insertInto, context);
                 // this way the value from datbase is provided. Logger is created later
-                updatId = session.Point.getLastInsertId<int>();
+                updateId = session.Point.getLastInsertId<int>();
                 // Without the components table the header row alone is returned.
                 if (colsHistoryComp == null)
                 {
                     // it's really OK to have record not fully filled - but without details table
                     // old updates does not perform version updating properly
-                    return updatId;
+                    return updateId;
                 }
             }
 
@@ -1278,7 +1278,7 @@ namespace JALMEFEN.BulkInsert
             if (newPrimary != null)
             {
                 Point.executeSingleCommand(new CmdInsert("UPHistoryComponents")
-                    .AddColumnWithValue("UpdateID", updatId)
+                    .AddColumnWithValue("UpdateID", updateId)
                     .AddColumnWithValue("ComponentName", oldPrimaryVersion.ComponentName)
                     .AddColumnWithValue("ComponentType", (char)(int)oldPrimaryVersion.ComponentType)
                     .AddColumnWithValue("FromVersion", lastKnownVersionOfNPRepo ?? oldPrimaryVersion.Version)
@@ -1288,13 +1288,13 @@ namespace JALMEFEN.BulkInsert
             if (hasSecondary)
             {
                 Point.executeSingleCommand(new CmdInsert("UPHistoryComponents")
-                    .AddColumnWithValue("UpdateID", updatId)
+                    .AddColumnWithValue("UpdateID", updateId)
                     .AddColumnWithValue("ComponentName", oldSecondaryVersion.ComponentName)
                     .AddColumnWithValue("ComponentType", (char)(int)oldSecondaryVersion.ComponentType)
                     .AddColumnWithValue("FromVersion", oldSecondaryVersion.Version)
                     .AddColumnWithValue("ToVersion", newSecondary.Version.ToString()), context);
             }
-            return updatId;
+            return updateId;
         }
 
         public static void UpdateFinish(PointDbmsBase point, ExecutionContext context, string hostname,
@@ -1317,10 +1317,10 @@ namespace JALMEFEN.BulkInsert
                 point.executeSingleCommand(point.getVersionUpdateCommand(primaryVer), context);
 
             }
-            DataVersion callVer = versions.GetSecondaryVersion();
-            if (callVer != null)
+            DataVersion secondaryVer = versions.GetSecondaryVersion();
+            if (secondaryVer != null)
             {
-                point.executeSingleCommand(point.getVersionUpdateCommand(callVer), context);
+                point.executeSingleCommand(point.getVersionUpdateCommand(secondaryVer), context);
             }
 
             CommandBase cmd;
@@ -1352,15 +1352,15 @@ namespace JALMEFEN.BulkInsert
                     point.executeSingleCommand(cmd, context);
                 }
 
-                if (callVer != null)
+                if (secondaryVer != null)
                 {
-                    point.executeSingleCommand(point.getVersionUpdateCommand(callVer), context);
+                    point.executeSingleCommand(point.getVersionUpdateCommand(secondaryVer), context);
                     cmd = new CmdInsert("UPHistoryComponents")
                         .AddColumnWithValue("UpdateID", updateId)
-                        .AddColumnWithValue("ComponentName", callVer.ComponentName)
-                        .AddColumnWithValue("ComponentType", (char)(int)callVer.ComponentType)
+                        .AddColumnWithValue("ComponentName", secondaryVer.ComponentName)
+                        .AddColumnWithValue("ComponentType", (char)(int)secondaryVer.ComponentType)
                         .AddColumnWithValue("FromVersion", "00.000.0000")
-                        .AddColumnWithValue("ToVersion", callVer.Version);
+                        .AddColumnWithValue("ToVersion", secondaryVer.Version);
                     point.executeSingleCommand(cmd, context);
                 }
             }
@@ -1421,32 +1421,32 @@ namespace JALMEFEN.BulkInsert
             }
         }
 
-        public void execute(CommandBase cmd1, DbmsSession extSession = null)
+        public void execute(CommandBase cmd, DbmsSession extSession = null)
         {
             if (Point.UsesExternalConnection)
             {
-                Point.executeSingleCommand(cmd1, context);
+                Point.executeSingleCommand(cmd, context);
             }
             else
             {
                 if (transaction != null)
                 {
-                    transaction.Point.executeSingleCommand(cmd1, context);
+                    transaction.Point.executeSingleCommand(cmd, context);
                 }
                 else if (extSession != null)
                 {
-                    extSession.Point.executeSingleCommand(cmd1, context);
+                    extSession.Point.executeSingleCommand(cmd, context);
                 }
-                else if (cmd1.requiresSession())
+                else if (cmd.requiresSession())
                 {
                     using (DbmsSession session = Point.createSession())
                     {
-                        session.Point.executeSingleCommand(cmd1, context);
+                        session.Point.executeSingleCommand(cmd, context);
                     }
                 }
                 else
                 {
-                    Point.executeSingleCommand(cmd1, context);
+                    Point.executeSingleCommand(cmd, context);
                 }
             }
         }
@@ -1474,34 +1474,34 @@ namespace JALMEFEN.BulkInsert
         class CTransactionScope : DbmsMaintTransctionScope, IDisposable
         {
             private bool commited;
-            private readonly DbmsSession sss;
+            private readonly DbmsSession session;
             private readonly DbmsMaintenance creator;
 
             public CTransactionScope(DbmsMaintenance theCreator)
             {
                 this.creator = theCreator;
-                sss = creator.Point.createSession();
-                sss.beginTransaction();
+                session = creator.Point.createSession();
+                session.beginTransaction();
             }
 
             public void Commit()
             {
-                sss.commitTransaction();
+                session.commitTransaction();
                 commited = true;
             }
 
             internal PointDbmsBase Point
             {
-                get { return sss.Point; }
+                get { return session.Point; }
             }
             public void Dispose()
             {
                 // Without Commit the work is rolled back on dispose.
                 if (!commited)
                 {
-                    sss.rollbackTransaction();
+                    session.rollbackTransaction();
                 }
-                sss.Dispose();
+                session.Dispose();
                 // The owner's field is cleared only if it still points to this scope, so a newer
                 // scope is not detached.
                 if(creator.transaction == this) {
@@ -1786,22 +1786,22 @@ namespace JALMEFEN.BulkInsert
                 // This lists the parents shared by source and target. In rows of those parents the
                 // target inherits visibility through the intersection of the source's and target's
                 // mask bits, so no rows are copied for them.
-                List<int> cotains = sourceParents.Intersect(targetParents).ToList();
-                if (source > 0 && cotains.Any() && companyMaskColumn != null)
+                List<int> sharedParents = sourceParents.Intersect(targetParents).ToList();
+                if (source > 0 && sharedParents.Any() && companyMaskColumn != null)
                 {
                     yield return new CmdUpdate(th.Name).set("CompanyMask",
                             new YaqlScalarFunction(SqlFunction.BinaryIntersectionImplSql, Yaql.column("CompanyMask"), sourceCompanyConst,
                                 dstCompanyConst))
-                        .where(Yaql.and(Yaql.isIn(Yaql.column("CompanyID"), cotains), isSourceCompany));
+                        .where(Yaql.and(Yaql.isIn(Yaql.column("CompanyID"), sharedParents), isSourceCompany));
                 }
                 // Parents of the source that are not parents of the target have their rows visible
                 // to the source copied as real rows of the target. Otherwise the target would lose
                 // data it used to see through inheritance.
-                List<int> couldNotContain = sourceParents.Except(cotains).ToList();
-                if (source > 0 && couldNotContain.Any() && companyMaskColumn != null)
+                List<int> sourceOnlyParents = sourceParents.Except(sharedParents).ToList();
+                if (source > 0 && sourceOnlyParents.Any() && companyMaskColumn != null)
                 {
                     YaqlCondition additionalCondition = Yaql.and(
-                        Yaql.isIn(Yaql.column("CompanyID"), couldNotContain),
+                        Yaql.isIn(Yaql.column("CompanyID"), sourceOnlyParents),
                         isSourceCompany);
                     if (th.HasDatabaseRecordStatus())
                     {
@@ -1821,19 +1821,19 @@ namespace JALMEFEN.BulkInsert
                     }
                 }
                 // The source tenant's own rows are copied last, under the new tenant ID.
-                YaqlCondition eqTargetCompany = Yaql.eq(Yaql.column("CompanyID"), sourceCompanyConst);
+                YaqlCondition eqSourceCompany = Yaql.eq(Yaql.column("CompanyID"), sourceCompanyConst);
                 if (th.HasDatabaseRecordStatus())
                 {
                     foreach (var recordStatus in Enum.GetValues(typeof(DatabaseRecordStatus)))
                     {
                         yield return ScriptGenerator.insertFromDestination(
-                            Yaql.and(eqTargetCompany, Yaql.eq(Yaql.column("DatabaseRecordStatus"), (int)recordStatus)),
+                            Yaql.and(eqSourceCompany, Yaql.eq(Yaql.column("DatabaseRecordStatus"), (int)recordStatus)),
                             ref templateData);
                     }
                 }
                 else
                 {
-                    yield return ScriptGenerator.insertFromDestination(eqTargetCompany, ref templateData);
+                    yield return ScriptGenerator.insertFromDestination(eqSourceCompany, ref templateData);
                 }
                 if (isWithIdentities)
                 {
@@ -1849,18 +1849,18 @@ namespace JALMEFEN.BulkInsert
                 public TableColumn companyMaskColumn;
             }
 
-            static CommandBase insertFromSource(YaqlCondition condition, ref TemplateData a)
+            static CommandBase insertFromSource(YaqlCondition condition, ref TemplateData templateData)
             {
-                var cmd = new CmdInsertSelect(a.th, a.th)
+                var cmd = new CmdInsertSelect(templateData.th, templateData.th)
                 {
                     Condition = condition,
                     AssignValues =
                     {
-                        {"CompanyID", a.dstCompanyConst},
+                        {"CompanyID", templateData.dstCompanyConst},
                         {"CompanyMask", Yaql.@default("CompanyMask")}
                     }
                 };
-                if (a.isWithMaxLengthColumn)
+                if (templateData.isWithMaxLengthColumn)
                 {
                     // With max-length columns the insert is paged by key in batches of 50000 rows
                     // to keep statements bounded.
@@ -1870,21 +1870,21 @@ namespace JALMEFEN.BulkInsert
                 return cmd;
             }
 
-            static CommandBase insertFromDestination(YaqlCondition condition, ref TemplateData a)
+            static CommandBase insertFromDestination(YaqlCondition condition, ref TemplateData templateData)
             {
-                var cmd = new CmdInsertSelect(a.th, a.th)
+                var cmd = new CmdInsertSelect(templateData.th, templateData.th)
                 {
                     Condition = condition,
-                    AssignValues = {{"CompanyID", a.dstCompanyConst}}
+                    AssignValues = {{"CompanyID", templateData.dstCompanyConst}}
                 };
-                if (a.companyMaskColumn != null)
+                if (templateData.companyMaskColumn != null)
                 {
                     // Source rows with an empty mask are hidden everywhere and are not copied.
                     // Copied rows get the column's default mask.
                     cmd.Condition = Yaql.and(cmd.Condition, Yaql.ne(Yaql.column("CompanyMask"), Yaql.emptyBinaryMask));
                     cmd.AssignValues.Add("CompanyMask", Yaql.@default("CompanyMask"));
                 }
-                if (a.isWithMaxLengthColumn)
+                if (templateData.isWithMaxLengthColumn)
                 {
                     cmd.BatchSize = 50000;
                     cmd.paging = CmdInsertSelect.PagingMethod.SomeKey;
@@ -1983,11 +1983,11 @@ namespace JALMEFEN.BulkInsert
                         // index named <table>_IdentCurrent is put on a copy of the key.
                         if (pk != null && identity != null && !identity.Name.StartsWith("Company", StringComparison.OrdinalIgnoreCase))
                         {
-                            string n0 = identity.Name;
-                            TableColumn idNew = identity.ShallowCopy("Company" + n0);
+                            string identityName = identity.Name;
+                            TableColumn idNew = identity.ShallowCopy("Company" + identityName);
                             yield return new CmdColumnAlter
                             {
-                                ColumnName = n0, TableName = th.Name, definition = idNew
+                                ColumnName = identityName, TableName = th.Name, definition = idNew
                             };
                             identity.IsNullable = true;
                             identity.Identity = false;
@@ -2053,11 +2053,11 @@ namespace JALMEFEN.BulkInsert
 
         #endregion
 
-        public virtual void AfterDatabaseLocked(DatabaseLockHandler lock_r)
+        public virtual void AfterDatabaseLocked(DatabaseLockHandler lockHandler)
         {
         }
 
-        public virtual void AfterDatabaseUnlocked(DatabaseLockHandler hndlr)
+        public virtual void AfterDatabaseUnlocked(DatabaseLockHandler lockHandler)
         {
         }
 
