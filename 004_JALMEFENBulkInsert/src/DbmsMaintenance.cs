@@ -1224,9 +1224,8 @@ namespace JALMEFEN.BulkInsert
             if (newSecondary != null)
             {
                 hasSecondary = true;
-                var currentVer = Point.getDataVersions().GetSecondaryVersion() ??
+                oldSecondaryVersion = Point.getDataVersions().GetSecondaryVersion() ??
                     new DataVersion { Version = "00.000.0000", ComponentType = ComponentType.PartnerAddon, ComponentName = "PartnerApplication" };
-                oldSecondaryVersion = currentVer;
             }
 
             List<TableColumn> colsHistory = Point.SchemaReader.getTableColumns("UPHistory");
