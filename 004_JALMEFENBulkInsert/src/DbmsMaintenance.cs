@@ -676,14 +676,14 @@ namespace JALMEFEN.BulkInsert
             var cols = new List<YaqlColumn> { "CompanyID", "TableName" };
             YaqlScalar yaqlCompany = Yaql.constant("Company");
             List<CommandBase> cru = Point.getCompanies(false).Where(c=>c.Id>0).Select(
-                   cid => (CommandBase)new CmdInsert("WatchDog") { Columns = cols, FirstRow = { Yaql.constant(cid.Id), yaqlCompany } }).ToList();
+                   cmp => (CommandBase)new CmdInsert("WatchDog") { Columns = cols, FirstRow = { Yaql.constant(cmp.Id), yaqlCompany } }).ToList();
 
             execute(cru);
         }
 
         public List<int> GetCurrentCompanies()
         {
-            return Point.getCompanies(false).Where(c => c.Id > 0).Select(cid => cid.Id).ToList();
+            return Point.getCompanies(false).Where(c => c.Id > 0).Select(cmp => cmp.Id).ToList();
         }
 
         public void ReinitialiseCompanies(List<int> companies)
