@@ -49,9 +49,9 @@ namespace JALMEFEN.BulkInsert
 		/// The log shrink runs inside the retry wrapper, so a failure repeats both steps; the mode
 		/// saved on the handler is read back after unlock to restore it.
 		/// </summary>
-		public override void AfterDatabaseLocked(DatabaseLockHandler lh)
+		public override void AfterDatabaseLocked(DatabaseLockHandler lockHandler)
 		{
-			if (lh.Shrink)
+			if (lockHandler.Shrink)
 			{
 				var modeSaved = false;
 				RetryableOperation.DoOperation(() =>
@@ -59,7 +59,7 @@ namespace JALMEFEN.BulkInsert
 					var mode = SimplifyRecovery();
 					if (!modeSaved)
 					{
-						lh.RecoveryMode = mode;
+						lockHandler.RecoveryMode = mode;
 						modeSaved = true;
 					}
 					ShrinkFile("LOG");
@@ -67,21 +67,21 @@ namespace JALMEFEN.BulkInsert
 			}
 		}
 
-		public override void AfterDatabaseUnlocked(DatabaseLockHandler hndlr)
+		public override void AfterDatabaseUnlocked(DatabaseLockHandler lockHandler)
 		{
-			if (hndlr.Shrink)
+			if (lockHandler.Shrink)
 			{
 				// Recovery mode is put back before the full shrink, so the shrink runs under the
 				// mode the database had before locking.
-				RestoreRecovery(hndlr.RecoveryMode);
-				ShrinkDatabase(hndlr.OperationComplete);
+				RestoreRecovery(lockHandler.RecoveryMode);
+				ShrinkDatabase(lockHandler.OperationComplete);
 			}
 
 			//if customer app has any object or user which is not transferrable -> we need to print about them
 			var mssqlProblems = new List<ObjectInDifferentSchema>();
 			// Objects that already have a counterpart in dbo are left where they are and only
 			// collected here for the warning.
-			FixUsersAndObjectsSchema(_ => mssqlProblems.Add(_));
+			FixUsersAndObjectsSchema(problem => mssqlProblems.Add(problem));
 			if (mssqlProblems.Any())
 			{
 				Log.Warning(Join(Environment.NewLine, mssqlProblems.Select(u => $"The system could not transfer the object {u.Schema}.{u.Name} of type {u.Type} into [dbo] schema because there is already a counterpart object. Please remove the duplicates from either schema to ensure environment consistency")));
