@@ -68,9 +68,9 @@ namespace JALMEFEN.BulkInsert
 
                 foreach (string ver in KnownVersions)
                 {
-                    ValrirexVersion knwonVer = new ValrirexVersion(ver);
+                    ValrirexVersion knownVer = new ValrirexVersion(ver);
 
-                    if (parsedVersion.Major == knwonVer.Major && parsedVersion.Version > knwonVer.Version)
+                    if (parsedVersion.Major == knownVer.Major && parsedVersion.Version > knownVer.Version)
                     {
                         return true;
                     }
