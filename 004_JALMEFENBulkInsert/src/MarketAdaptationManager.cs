@@ -25,25 +25,25 @@ namespace JALMEFEN.BulkInsert
             public static IEnumerable<MarketAdaptationManager> GetMarketAdaptation(PointDbmsBase point)
             {
                 var res = new List<MarketAdaptationManager>();
-                var yt = new QueryObjectModel.YaqlTableQuery(QueryObjectModel.Yaql.schemaTable("MarketAdaptation"));
-                yt.Columns.Add(new QueryObjectModel.YaqlScalarAlilased(QueryObjectModel.Yaql.column("MarketAdaptationID")));
-                yt.Columns.Add(new QueryObjectModel.YaqlScalarAlilased(QueryObjectModel.Yaql.column("Description")));
+                var query = new QueryObjectModel.YaqlTableQuery(QueryObjectModel.Yaql.schemaTable("MarketAdaptation"));
+                query.Columns.Add(new QueryObjectModel.YaqlScalarAlilased(QueryObjectModel.Yaql.column("MarketAdaptationID")));
+                query.Columns.Add(new QueryObjectModel.YaqlScalarAlilased(QueryObjectModel.Yaql.column("Description")));
 
                 // Columns are matched case-insensitively so the schema's casing does not matter.
-                var packList = point.Schema.GetTable("MarketAdaptation")?.Columns.Where(
+                var columns = point.Schema.GetTable("MarketAdaptation")?.Columns.Where(
                                     col =>
                                         col.Name.Equals("MarketAdaptationID", StringComparison.OrdinalIgnoreCase)
                                         || col.Name.Equals("Description", StringComparison.OrdinalIgnoreCase)
                                 ).ToList();
 
-                if (packList == null)
+                if (columns == null)
                 {
                     return res;
                 }
 
-                // row[0] and row[1] follow the order the columns were added to yt: ID, then
+                // row[0] and row[1] follow the order the columns were added to query: ID, then
                 // Description.
-                foreach (var row in point.selectTable(yt, packList))
+                foreach (var row in point.selectTable(query, columns))
                 {
                     RegionInfo regionInfo;
                     try
