@@ -42,24 +42,24 @@ namespace JALMEFEN.BulkInsert
       {
         // Format is "value@col=x@col!=y"; the first part is the value, each later part a
         // condition. Example: "0@Type=\"A\"" resets to "0" only where Type equals "A".
-        string[] pair = value.Split(new[] { ConditionPrefix }, StringSplitOptions.RemoveEmptyEntries);
+        string[] parts = value.Split(new[] { ConditionPrefix }, StringSplitOptions.RemoveEmptyEntries);
 
-        if (pair.Length > 1)
+        if (parts.Length > 1)
         {
-          for (int nCondition = 1; nCondition < pair.Length; nCondition++)
+          for (int nCondition = 1; nCondition < parts.Length; nCondition++)
           {
-            string[] condition = pair[nCondition].Split(new[] { NotEqualsOperator, EqualsOperator }, StringSplitOptions.RemoveEmptyEntries);
+            string[] condition = parts[nCondition].Split(new[] { NotEqualsOperator, EqualsOperator }, StringSplitOptions.RemoveEmptyEntries);
             // Conditions that do not split into exactly two parts are dropped without error.
             if (condition.Length == 2)
             {
               // Splitting on both operators removes them, so the kind is recovered by checking for
               // "!=" in the part.
               conditionsSet.Add(new ResetValueEqualsPredicate(condition[0], condition[1].Trim('\"'),
-                pair[nCondition].Contains(NotEqualsOperator)));
+                parts[nCondition].Contains(NotEqualsOperator)));
             }
           }
 
-          value = pair[0];
+          value = parts[0];
         }
       }
 
