@@ -82,7 +82,7 @@ namespace JALMEFEN.BulkInsert
       if(conditionText != null)
       {
         YaqlTableQuery tableQuery;
-        tableToTransform = (YaqlTableQuery)(tableQuery = new YaqlTableQuery(tableToTransform, (List<YaqlJoin>)null, table));
+        tableToTransform = tableQuery = new YaqlTableQuery(tableToTransform, (List<YaqlJoin>)null, table);
         tableQuery.Columns.Add(new YaqlScalarAlilased(Yaql.columnWildCard(table)));
         // A condition containing "join " is split: the text from " where " on becomes the filter
         // and the text before it is parsed as joins.

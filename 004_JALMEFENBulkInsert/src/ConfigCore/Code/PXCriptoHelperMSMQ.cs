@@ -12,7 +12,7 @@ namespace ConfigCore.Code
       string str = siteName + applicationVirtualPath;
       // Concatenation never yields null, so this branch never returns.
       if(str == null)
-        return (string) null;
+        return null;
       byte[] bytes = Encoding.Unicode.GetBytes(str);
       // The id is the uppercase hex SHA-1 of the UTF-16 bytes of both strings joined, with no
       // separators, so it is always 40 characters.
