@@ -38,21 +38,21 @@ namespace JALMEFEN.BulkInsert.DataCompare
 			{
 				// Only the first dot splits, so "a.b.c" means table "a", column "b.c"; a name with
 				// no dot, or "*.col", excludes the column in every table.
-				var parts = str.IndexOf('.');
-				if (parts < 0)
+				var dotIndex = str.IndexOf('.');
+				if (dotIndex < 0)
 					colsExcludedGlobally.Add(str);
 				else
 				{
-					string table = str.Substring(0, parts);
-					string col = str.Substring(parts + 1);
+					string table = str.Substring(0, dotIndex);
+					string col = str.Substring(dotIndex + 1);
 					if (table == WildCardSequence)
 						colsExcludedGlobally.Add(col);
 					else
 					{
-						List<string> g;
-						if (!colsExcludedPerTable.TryGetValue(table, out g))
-							g = colsExcludedPerTable[table] = new List<string>();
-						g.Add(col);
+						List<string> tableColumns;
+						if (!colsExcludedPerTable.TryGetValue(table, out tableColumns))
+							tableColumns = colsExcludedPerTable[table] = new List<string>();
+						tableColumns.Add(col);
 					}
 				}
 			}
