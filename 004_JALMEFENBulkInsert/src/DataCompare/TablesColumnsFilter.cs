@@ -106,8 +106,7 @@ namespace JALMEFEN.BulkInsert.DataCompare
 			{
 				string s = th.Columns[i].Name;
 				var contained = colsExcludedGlobally.Contains(s);
-				bool skip = contained || (perTableList != null && perTableList.Contains(s));
-				result[i] = skip;
+				result[i] = contained || (perTableList != null && perTableList.Contains(s));
 			}
 			return result;
 		}
