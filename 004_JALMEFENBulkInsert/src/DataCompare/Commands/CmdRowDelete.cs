@@ -79,17 +79,17 @@ namespace JALMEFEN.BulkInsert.DataCompare.Commands
 
 		public static CmdRowDelete FromXmlImpl(XElement elt, TableHeader th, int[] pkIX)
 		{
-			var delete = new object[pkIX.Length];
+			var keys = new object[pkIX.Length];
 			foreach (var attr in elt.Attributes())
 			{
 				int ix = indexOfColumnInXml(attr.Name.LocalName, th);
 				// An attribute for a column outside the key gives index -1 and makes the
 				// assignment throw.
 				int indexInKeys = Array.IndexOf(pkIX, ix);
-				delete[indexInKeys] = DataSetXmReader.ValueFromString(attr.Value, th.Columns[ix]);
+				keys[indexInKeys] = DataSetXmReader.ValueFromString(attr.Value, th.Columns[ix]);
 			}
 
-			return new CmdRowDelete(th, delete, pkIX, true);
+			return new CmdRowDelete(th, keys, pkIX, true);
 		}
 	}
 }

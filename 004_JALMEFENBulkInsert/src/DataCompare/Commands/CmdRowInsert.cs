@@ -83,25 +83,25 @@ namespace JALMEFEN.BulkInsert.DataCompare.Commands
 				// These columns are set by the target on insert, so they are not saved.
 				if (column.Role == ColumnRole.MaskOfCompanyID || column.Role == ColumnRole.TimeStamp || column.Role == ColumnRole.CompanyId)
 					continue;
-				string s1 = DataSetXmlWriter.valueToString(RowData[i], column);
+				string valueText = DataSetXmlWriter.valueToString(RowData[i], column);
 				if (column.canHoldText())
 				{
 					XElement child;
 					// Long text goes into CDATA, and text needing Base64 is marked by the "b64__"
 					// prefix on the column name so that FromXmlImpl can decode it.
-					if (s1.Length > 1000)
+					if (valueText.Length > 1000)
 					{
-						child = new XElement("value", new XCData(s1));
+						child = new XElement("value", new XCData(valueText));
 						child.SetAttributeValue("col", column.Name);
 					}
-					else if (PxXmlWriter.needsBase64(s1))
+					else if (PxXmlWriter.needsBase64(valueText))
 					{
-						child = new XElement("value", Convert.ToBase64String(Encoding.UTF8.GetBytes(s1)));
+						child = new XElement("value", Convert.ToBase64String(Encoding.UTF8.GetBytes(valueText)));
 						child.SetAttributeValue("col", "b64__" + column.Name);
 					}
 					else
 					{
-						child = new XElement("value", s1);
+						child = new XElement("value", valueText);
 						child.SetAttributeValue("col", column.Name);
 					}
 
@@ -109,7 +109,7 @@ namespace JALMEFEN.BulkInsert.DataCompare.Commands
 				}
 				else
 				{
-					result.SetAttributeValue(column.Name, s1);
+					result.SetAttributeValue(column.Name, valueText);
 				}
 			}
 
@@ -134,11 +134,11 @@ namespace JALMEFEN.BulkInsert.DataCompare.Commands
 
 		public static CmdRowInsert FromXmlImpl(XElement elt, TableHeader th)
 		{
-			var o = new object[th.Columns.Count];
+			var row = new object[th.Columns.Count];
 			foreach (var attr in elt.Attributes())
 			{
 				int ix = indexOfColumnInXml(attr.Name.LocalName, th);
-				o[ix] = DataSetXmReader.ValueFromString(attr.Value, th.Columns[ix]);
+				row[ix] = DataSetXmReader.ValueFromString(attr.Value, th.Columns[ix]);
 			}
 
 			foreach (var elx in elt.Elements())
@@ -153,10 +153,10 @@ namespace JALMEFEN.BulkInsert.DataCompare.Commands
 				}
 				int ix = indexOfColumnInXml(name, th);
 				object val = DataSetXmReader.ValueFromString(textContent, th.Columns[ix]);
-				o[ix] = val;
+				row[ix] = val;
 			}
 
-			return new CmdRowInsert(th, o);
+			return new CmdRowInsert(th, row);
 		}
 	}
 }
