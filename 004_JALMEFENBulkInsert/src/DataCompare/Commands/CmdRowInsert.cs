@@ -152,8 +152,7 @@ namespace JALMEFEN.BulkInsert.DataCompare.Commands
 					textContent = Encoding.UTF8.GetString(Convert.FromBase64String(textContent));
 				}
 				int ix = indexOfColumnInXml(name, th);
-				object val = DataSetXmReader.ValueFromString(textContent, th.Columns[ix]);
-				row[ix] = val;
+				row[ix] = DataSetXmReader.ValueFromString(textContent, th.Columns[ix]);
 			}
 
 			return new CmdRowInsert(th, row);
