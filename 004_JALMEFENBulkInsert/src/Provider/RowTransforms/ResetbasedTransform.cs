@@ -36,9 +36,9 @@ namespace JALMEFEN.BulkInsert.Provider.RowTransforms
 		{
 			// Lets conditions read other columns of the same row. Bit values come back as "1" or
 			// "0" so they can be compared with string constants.
-			Func<string, object> columnValue = n =>
+			Func<string, object> columnValue = columnName =>
 			{
-				int index = TableHeader.IndexOfColumn(header, n);
+				int index = TableHeader.IndexOfColumn(header, columnName);
 				var value = row[index];
 				if (value == null) return null;
 				if (header[index].Type == System.Data.SqlDbType.Bit)
@@ -99,8 +99,8 @@ namespace JALMEFEN.BulkInsert.Provider.RowTransforms
 								// A leading "0x" or "x" marker is not counted: "0x1F" gives a
 								// 2-byte array. The array holds only zeros; the text is used only
 								// for its length.
-								int p = resetStringValue.IndexOf('x');
-								newValue = p < 3 && p >= 0 && resetStringValue.Length > 2 ?
+								int markerIndex = resetStringValue.IndexOf('x');
+								newValue = markerIndex < 3 && markerIndex >= 0 && resetStringValue.Length > 2 ?
 									new byte[resetStringValue.Length - 2] :
 									new byte[resetStringValue.Length];
 							}
@@ -261,13 +261,13 @@ namespace JALMEFEN.BulkInsert.Provider.RowTransforms
 		public string ResetsToString()
 		{
 			var stringBuilder = new StringBuilder();
-			foreach (var item in Resets)
+			foreach (var columnResets in Resets)
 			{
-				foreach (var item2 in item.Value)
+				foreach (var reset in columnResets.Value)
 				{
 					// Column name and rule text are written with no separator, one line per rule.
-					stringBuilder.Append(item.Key);
-					stringBuilder.AppendLine(item2.ToString());
+					stringBuilder.Append(columnResets.Key);
+					stringBuilder.AppendLine(reset.ToString());
 				}
 			}
 			return stringBuilder.ToString();
