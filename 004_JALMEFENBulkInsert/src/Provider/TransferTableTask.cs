@@ -112,8 +112,6 @@ namespace JALMEFEN.BulkInsert.Provider
 
 			public bool Start(DataTransferObserver observer)
 			{
-				var xx = columnIndexByName.Count;
-
 				task.Destination.AppendMode = task.AppendData;
 				// Rows are produced lazily, so reading, triggers and transforms all run inside
 				// WriteRows.
