@@ -27,7 +27,7 @@ namespace JALMEFEN.BulkInsert.Provider.TransferTriggers
 
         public bool WillTransformHeader(List<TableColumn> headerFromZip)
         {
-            List<CommandBase> cmd = null;
+            List<CommandBase> createCommands = null;
 
             foreach (var col in headerFromZip)
             {
@@ -37,8 +37,8 @@ namespace JALMEFEN.BulkInsert.Provider.TransferTriggers
                     // the incoming header is created only once.
                     if (tableHeader.IndexOfColumn(col.Name) < 0)
                     {
-                        cmd ??= new List<CommandBase>();
-                        cmd.Add(new CmdColumnCreate(tableHeader, point.DbmsVersion)
+                        createCommands ??= new List<CommandBase>();
+                        createCommands.Add(new CmdColumnCreate(tableHeader, point.DbmsVersion)
                         {
                             definition = col
                         });
@@ -47,11 +47,11 @@ namespace JALMEFEN.BulkInsert.Provider.TransferTriggers
                 }
             }
 
-            if (cmd != null)
+            if (createCommands != null)
             {
                 // All missing columns are created in one batch, then the callback receives the
                 // altered table name.
-                point.executeCommands(cmd, new ExecutionContext(null), false);
+                point.executeCommands(createCommands, new ExecutionContext(null), false);
                 fnCallBackOnAlterTable(tableHeader.Name);
             }
 
