@@ -46,10 +46,10 @@ namespace JALMEFEN.BulkInsert.Tools
 				try
 				{
 					var assembly = metadataLoadContext.LoadFromAssemblyPath(dllFile);
-					var customAttribtues = assembly.GetCustomAttributesData();
+					var customAttributes = assembly.GetCustomAttributesData();
 					// Matching uses Contains on the full name, so a type whose name merely
 					// includes it also matches.
-					var pxOEMVersionAttribute = customAttribtues.FirstOrDefault(a => a.AttributeType.FullName.Contains(_pxOEMVersionAttributeFullName));
+					var pxOEMVersionAttribute = customAttributes.FirstOrDefault(a => a.AttributeType.FullName.Contains(_pxOEMVersionAttributeFullName));
 
 					if (pxOEMVersionAttribute != null)
 					{
