@@ -62,18 +62,18 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade.Utils
 
 		public static void SetAttributeValueIgnoreCase(this XElement element, string attributeName, object value)
 		{
-			XAttribute attributeIgnoreCase = element.AttributeIgnoreCase(attributeName);
+			XAttribute attribute = element.AttributeIgnoreCase(attributeName);
 
 			// A null value removes the attribute instead of setting it.
 			if (value is null)
 			{
-				attributeIgnoreCase?.Remove();
+				attribute?.Remove();
 				return;
 			}
 
-			if (attributeIgnoreCase != null)
+			if (attribute != null)
 			{
-				attributeIgnoreCase.SetValue(value);
+				attribute.SetValue(value);
 			}
 			else
 			{
