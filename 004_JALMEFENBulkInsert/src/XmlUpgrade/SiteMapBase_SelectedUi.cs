@@ -65,18 +65,18 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 		{
 			// The array makes the scan finish before any attribute is added, so the tree is not
 			// changed during enumeration.
-			XElement[] xElements = node.Descendants().Where(x => x.HasNameIgnoreCase(TableName)).ToArray();
+			XElement[] tableElements = node.Descendants().Where(x => x.HasNameIgnoreCase(TableName)).ToArray();
 
 			// Fallback for layouts where the table elements sit only under "row" elements found
 			// elsewhere in the document.
-			if (!xElements.Any())
+			if (!tableElements.Any())
 			{
 				return node
 					.Descendants().Where(e => e.HasNameIgnoreCase("row"))
 					.SelectMany(r => r.Descendants().Where(x => x.HasNameIgnoreCase(TableName)));
 			}
 
-			return xElements;
+			return tableElements;
 		}
 	}
 }
