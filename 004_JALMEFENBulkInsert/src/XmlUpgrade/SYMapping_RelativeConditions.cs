@@ -25,12 +25,12 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 			return anyUpgraded;
 		}
 		
-		private bool UpgradeMappingCondition(XElement entity)
+		private bool UpgradeMappingCondition(XElement conditionElement)
 		{
 			bool anyUpgraded = false;
 			
-			XAttribute valueAttribute = entity.AttributeIgnoreCase("Value");
-			XAttribute value2Attribute = entity.AttributeIgnoreCase("Value2");
+			XAttribute valueAttribute = conditionElement.AttributeIgnoreCase("Value");
+			XAttribute value2Attribute = conditionElement.AttributeIgnoreCase("Value2");
 				
 			if (valueAttribute != null)
 			{
