@@ -22,15 +22,15 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 				.Descendants()
 				.Where(x => x.Name == "RMColumnHeader" || x.Name == "RMRow"))
 			{
-				XAttribute outFormulaAttr = node.Attribute("Formula");
+				XAttribute formulaAttr = node.Attribute("Formula");
 				
 				// Only formulas that start with "=" and call Substring( in any letter case are
 				// rewritten; plain text values stay untouched.
-				if (outFormulaAttr?.Value is {} value 
+				if (formulaAttr?.Value is {} value 
 				    && value.StartsWith("=") 
 				    && value.IndexOf("Substring(", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					outFormulaAttr.SetValue(SubstringUpgrader.GetUpdatedFormula(value));
+					formulaAttr.SetValue(SubstringUpgrader.GetUpdatedFormula(value));
 					anyUpgraded = true;
 				}
 			}
