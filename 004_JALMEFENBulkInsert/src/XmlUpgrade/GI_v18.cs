@@ -22,13 +22,13 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 
 			// Moves the ScreenID value to a new Link attribute in the same namespace, then drops
 			// ScreenID; a node without ScreenID is left unchanged.
-			foreach (XElement siteMapNode in entity.Data.Descendants().Where(x => x.HasNameIgnoreCase("GINavigationScreen")))
+			foreach (XElement navigationScreen in entity.Data.Descendants().Where(x => x.HasNameIgnoreCase("GINavigationScreen")))
 			{
-				var screenID = siteMapNode.Attribute("ScreenID");
+				var screenID = navigationScreen.Attribute("ScreenID");
 				if (screenID?.Value != null)
 				{
 					var linkAttribute = new XAttribute(XName.Get("Link", screenID.Name.NamespaceName), screenID.Value);
-					siteMapNode.Add(linkAttribute);
+					navigationScreen.Add(linkAttribute);
 					
 					screenID.Remove();
 					hasUpgraded = true;
