@@ -38,11 +38,11 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.UserReports
 				// are changed.
 				if (childName?.Value != tableName) { continue; }
 
-				foreach (var element2 in element.Element("Links")?.Elements("RelationRow") ?? Enumerable.Empty<XElement>())
+				foreach (var relationRow in element.Element("Links")?.Elements("RelationRow") ?? Enumerable.Empty<XElement>())
 				{
-					var childField = element2.Element("ChildField");
+					var childField = relationRow.Element("ChildField");
 
-					var parentField = element2.Element("ParentField");
+					var parentField = relationRow.Element("ParentField");
 
 					// A link from OwnerID to UserID is redirected to the given field. Links that
 					// are already converted no longer match, so repeated runs make no further
