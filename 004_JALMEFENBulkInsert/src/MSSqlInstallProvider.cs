@@ -267,31 +267,29 @@ namespace JALMEFEN.BulkInsert
                     return;
                 }
                 Log.Debug("integrated: {integrated}", integrated);
-                // Despite their names, these flags are true when the login or user is missing and
-                // must be created.
-                var loginExists = !LoginExists(login);
-                var userExists = !point.getUsers().Contains(user);
-                Log.Debug("createLogin: {createLogin}", loginExists);
-                Log.Debug("createUser: {createUser}", userExists);
-                if (loginExists || userExists)
+                var createLogin = !LoginExists(login);
+                var createUser = !point.getUsers().Contains(user);
+                Log.Debug("createLogin: {createLogin}", createLogin);
+                Log.Debug("createUser: {createUser}", createUser);
+                if (createLogin || createUser)
                 {
                     if (integrated)
                     {
-                        UserCreateWinAuth(login, user, domain, userExists, loginExists);
+                        UserCreateWinAuth(login, user, domain, createUser, createLogin);
                     }
                     else
                     {
                         // For SQL authentication the login name is also used as the user name; the
                         // user argument is ignored here.
-                        UserCreateServerAuth(login, login, password, userExists, loginExists);
+                        UserCreateServerAuth(login, login, password, createUser, createLogin);
                     }
                 }
                 // Rights are granted whether or not anything was created above.
-                var usename = point.getUserThatNeedsRightsForLogin(login);
-                Log.Debug("usename: {usename}", usename);
-                if (usename != null)
+                var userName = point.getUserThatNeedsRightsForLogin(login);
+                Log.Debug("usename: {usename}", userName);
+                if (userName != null)
                 {
-                    GrantRightsToUser(usename);
+                    GrantRightsToUser(userName);
                 }
             }
 
