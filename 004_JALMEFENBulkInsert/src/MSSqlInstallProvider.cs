@@ -427,7 +427,7 @@ namespace JALMEFEN.BulkInsert
 
                 var builder = new SqlConnectionStringBuilder(connString);
 
-                var conn = new ConnectionDefinition
+                return new ConnectionDefinition
                 {
                     Type = ProviderLocator.MsSQL.name,
                     Server = builder.DataSource,
@@ -438,7 +438,6 @@ namespace JALMEFEN.BulkInsert
                     Encrypt = (bool)builder.Encrypt,
                     TrustServerCertificate = builder.TrustServerCertificate
                 };
-                return conn;
             }
 
             public override string GetConnectionString(ConnectionDefinition def)
