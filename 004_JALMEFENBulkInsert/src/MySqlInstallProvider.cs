@@ -192,19 +192,19 @@ namespace JALMEFEN.BulkInsert
                 var cd = new ConnectionDefinition { IntegratedSecurity = false, Type = ProviderLocator.MySQL.name };
 
                 var pairs = connString.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (var pairsTest in pairs)
+                foreach (var pair in pairs)
                 {
-                    var index = pairsTest.IndexOf('=');
+                    var index = pair.IndexOf('=');
                     // Rejects pairs with no '=' or an empty key; keys are matched
                     // case-insensitively and unknown keys are ignored.
                     if (0 >= index)
                     {
                         throw new ArgumentException("Connection string has invalid format", "connectionString");
                     }
-                    var key = pairsTest.Substring(0, index).ToLowerInvariant();
+                    var key = pair.Substring(0, index).ToLowerInvariant();
                     // Values are taken verbatim, without trimming or quote handling, and a later
                     // duplicate key overwrites an earlier one.
-                    var value = pairsTest.Substring(index + 1);
+                    var value = pair.Substring(index + 1);
                     switch (key)
                     {
                         case "uid":
