@@ -62,14 +62,14 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 
 			// The company filter is applied only when a source company is given and the table has
 			// a BranchId-role column. Otherwise all companies' rows are read.
-			var noCidRestriction = SrcCompany.HasValue && Header.IndexOfColumn(ColumnRole.BranchId) >= 0 ? 
+			var companyRestriction = SrcCompany.HasValue && Header.IndexOfColumn(ColumnRole.BranchId) >= 0 ? 
 				Yaql.companyIdEq(SrcCompany.Value, includeMask: ixMask >= 0) : 
 				Yaql.trueCondition;
 			var readAdapter = Point.createTableAdapter(srcTableQuery, header);
 			// first, read exsisting records
 			if (ixMask >= 0)
 			{
-				foreach (object[] row in readAdapter.ReadRows(Yaql.and(restriction, noCidRestriction), requiredValues, projection))
+				foreach (object[] row in readAdapter.ReadRows(Yaql.and(restriction, companyRestriction), requiredValues, projection))
 				{
 					row[ixMask] = DefaultMask;
 					yield return row;
@@ -77,7 +77,7 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 			}
 			else
 			{
-				foreach (object[] row in readAdapter.ReadRows(Yaql.and(restriction, noCidRestriction), requiredValues, projection))
+				foreach (object[] row in readAdapter.ReadRows(Yaql.and(restriction, companyRestriction), requiredValues, projection))
 				{
 					yield return row;
 				}
@@ -110,13 +110,13 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 			var parents = CompanyHeader.getParentsChain(srcCompany, Hierarchy);
 			if (parents.Count == 0)
 				yield break;
-			List<int> chlidren = new List<int> { srcCompany };
+			List<int> children = new List<int> { srcCompany };
 			// Walks outward through the ancestors. Each ancestor's deleted rows are read relative
 			// to the source company plus every ancestor already visited, which is why the children
 			// list grows by one each step.
 			for (int i = 0; i < parents.Count; i++)
 			{
-				YaqlTableQuery deletedQuery = ValrirexDbKeeperBase.GetDeletedRecordsProjection(Header, chlidren.ToArray(), parents[i]);
+				YaqlTableQuery deletedQuery = ValrirexDbKeeperBase.GetDeletedRecordsProjection(Header, children.ToArray(), parents[i]);
 				var adapter = (DbmsTableAdapter)Point.createTableAdapter(deletedQuery, header);
 				foreach (var row in adapter.ReadRows(restriction, requiredValues, projection))
 				{
@@ -127,7 +127,7 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 						row[ixNoteId] = Guid.NewGuid();
 					yield return row;
 				}
-				chlidren.Insert(0, parents[i]);
+				children.Insert(0, parents[i]);
 			}
 		}
 
