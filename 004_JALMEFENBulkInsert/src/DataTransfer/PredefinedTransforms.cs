@@ -44,9 +44,9 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 				((FileTableAdapter)srcTable).ImposedHeader = th;
 			}
 
-			foreach (var companyWitParent in destCompaniesWithParents)
+			foreach (var companyWithParents in destCompaniesWithParents)
 			{
-				int cid = companyWitParent.Item1;
+				int cid = companyWithParents.Item1;
 				var fillTransform = new Provider.RowTransforms.FillCidMaskTransform(maxCompanyId, cid);
 				// The trigger passes the row values as required values keyed "0", "1", … so the
 				// supplied condition can refer to them by position.
@@ -67,8 +67,8 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 						((Dictionary<string, object>)cmdExecutionContext.SqlOptions.RequiredValues)[j.ToString()] = row[j];
 					}
 					dbDest.executeSingleCommand(cmdUpdate, cmdExecutionContext, false);
-				}, th.GetPrimaryKey(), companyWitParent.Item2);
-				TransferTableTask tt = new TransferTableTask
+				}, th.GetPrimaryKey(), companyWithParents.Item2);
+				TransferTableTask task = new TransferTableTask
 				{
 					Destination = dest,
 					Source = srcTable,
@@ -76,15 +76,15 @@ namespace JALMEFEN.BulkInsert.DataTransfer
 				};
 				// Order matters: columns are first matched by name, then company fields are
 				// filled, then NoteID is made non-null.
-				tt.Transforms.Add(new ColumnsMatchByName(importCustomData, th));
-				tt.Transforms.Add(fillTransform);
-				tt.Transforms.Add(new NotNullNoteIdTransform());
-				tt.Triggers.Add(triggerAfterCommit);
+				task.Transforms.Add(new ColumnsMatchByName(importCustomData, th));
+				task.Transforms.Add(fillTransform);
+				task.Transforms.Add(new NotNullNoteIdTransform());
+				task.Triggers.Add(triggerAfterCommit);
 				if (isDitaTable)
-					tt.Transforms.Add(getDitaTransform());
+					task.Transforms.Add(getDitaTransform());
 				if (srcTable.TableName == "UploadFile")
-					tt.Transforms.Add(getSpecialDitaTransform(srcTable));
-				yield return tt;
+					task.Transforms.Add(getSpecialDitaTransform(srcTable));
+				yield return task;
 
 			}
 		}
