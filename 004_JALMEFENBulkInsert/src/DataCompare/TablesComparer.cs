@@ -83,16 +83,16 @@ namespace JALMEFEN.BulkInsert.DataCompare
 				}
 
 				// поищем соответствующие строки по первичному ключу
-				var coll = noIndex ? dt2.Rows : index.FindRowsMatching(t2pk, r, t1Pk);
+				var candidates = noIndex ? dt2.Rows : index.FindRowsMatching(t2pk, r, t1Pk);
 				// No target row shares the key, so the source row must be removed by its key.
-				if (coll == null)
+				if (candidates == null)
 				{
 					//Строка была удалена в dt2
 					changes.Add(new CmdRowDelete(dt2.Header, t1Pk.Select(x => r[x]).ToArray(), t2pk, true));
 					continue;
 				}
 				int rowsFound = 0;
-				foreach (object[] s in coll)
+				foreach (object[] s in candidates)
 				{
 					byte[] maskS = iMask2 >= 0 ? (byte[])s[iMask2] : defaultMask;
 					if (maskS.Length == 0)
@@ -108,7 +108,7 @@ namespace JALMEFEN.BulkInsert.DataCompare
 					{
 						bool rowEquals = true;
 						object[] rowPk = null;
-						List<Tuple<object, int>> deleteDifferenceCells = null;
+						List<Tuple<object, int>> differentCells = null;
 						int cc = dt2.Header.Columns.Count;
 						int indexOfPk = 0;
 						for (int i = 0; i < cc; i++)
@@ -137,12 +137,12 @@ namespace JALMEFEN.BulkInsert.DataCompare
 							}
 							else if (!valueEquals)
 							{
-								deleteDifferenceCells ??= new List<Tuple<object, int>>();
+								differentCells ??= new List<Tuple<object, int>>();
 								// A changed identity column cannot be updated in place, so the row
 								// is replaced.
 								if (i == indexOfKeyInRow)
 									rowEquals = false;
-								deleteDifferenceCells.Add(Tuple.Create(s[i], i));
+								differentCells.Add(Tuple.Create(s[i], i));
 							}
 						}
 
@@ -153,9 +153,9 @@ namespace JALMEFEN.BulkInsert.DataCompare
 							changes.Add(new CmdRowDelete(dt2.Header, rowPk, t2pk, true));
 							changes.Add(new CmdRowInsert(dt2.Header, s));
 						}
-						else if (deleteDifferenceCells != null && deleteDifferenceCells.Count > 0)
+						else if (differentCells != null && differentCells.Count > 0)
 						{
-							changes.Add(new CmdRowUpdate(dt2.Header, deleteDifferenceCells.ToArray(), rowPk, t2pk));
+							changes.Add(new CmdRowUpdate(dt2.Header, differentCells.ToArray(), rowPk, t2pk));
 							// Only an update raises rowsFound; an equal row leaves it at zero, so
 							// a later candidate with the same key is still compared.
 							rowsFound++;
