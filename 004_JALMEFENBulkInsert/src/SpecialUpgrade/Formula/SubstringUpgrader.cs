@@ -35,7 +35,7 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Formula
 		 private static IEnumerable<CommandBase> UpgradeRMRow(PointDbmsBase point)
 		{
 			// The LIKE filter keeps only formulas that mention Substring( somewhere.
-			IEnumerable<object[]> rowSets = point
+			IEnumerable<object[]> rows = point
 				.GetTable("RMRow", FileMode.Open)
 				.ReadRows(
 					Yaql.and(Yaql.isNotNull(Yaql.column("Formula")), Yaql.like(Yaql.column("Formula"), "%Substring(%")),
@@ -47,15 +47,15 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Formula
 
 			var updateParameters = new List<Tuple<RMRowKey, string>>();
 
-			foreach (object[] row in rowSets)
+			foreach (object[] row in rows)
 			{
 				// RowNbr is read as short, so the column must come back as a 16-bit value or the
 				// cast throws.
-				var typeKey = new RMRowKey() { CompanyID = (int)row[0], RowSetCode = (string)row[1], RowNbr = (short)row[2] };
+				var key = new RMRowKey() { CompanyID = (int)row[0], RowSetCode = (string)row[1], RowNbr = (short)row[2] };
 
 				// All rows are read and converted before any command is produced. An unparseable
 				// formula throws here and no commands for this table are yielded.
-				updateParameters.Add(Tuple.Create(typeKey, GetUpdatedFormula((string)row[3])));
+				updateParameters.Add(Tuple.Create(key, GetUpdatedFormula((string)row[3])));
 			}
 
 			return updateParameters
@@ -64,7 +64,7 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Formula
 
 		private static IEnumerable<CommandBase> UpgradeRMColumnHeader(PointDbmsBase point)
 		{
-			IEnumerable<object[]> rowSets = point
+			IEnumerable<object[]> rows = point
 				.GetTable("RMColumnHeader", FileMode.Open)
 				.ReadRows(
 					Yaql.and(Yaql.isNotNull(Yaql.column("Formula")), Yaql.like(Yaql.column("Formula"), "%Substring(%")),
@@ -77,11 +77,11 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Formula
 
 			var updateParameters = new List<Tuple<RMColumnHeaderKey, string>>();
 
-			foreach (object[] row in rowSets)
+			foreach (object[] row in rows)
 			{
-				var typeKey = new RMColumnHeaderKey() { CompanyID = (int)row[0], ColumnSetCode = (string)row[1], ColumnCode = (string)row[2], HeaderNbr = (short)row[3] };
+				var key = new RMColumnHeaderKey() { CompanyID = (int)row[0], ColumnSetCode = (string)row[1], ColumnCode = (string)row[2], HeaderNbr = (short)row[3] };
 
-				updateParameters.Add(Tuple.Create(typeKey, GetUpdatedFormula((string)row[4])));
+				updateParameters.Add(Tuple.Create(key, GetUpdatedFormula((string)row[4])));
 			}
 
 			return updateParameters
@@ -104,9 +104,9 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Formula
 			foreach (object[] row in designs)
 			{
 				// DesignID must come back as a Guid for this cast.
-				var typeKey = new GIDesingKey() { CompanyID = (int)row[0], DesignID = (Guid)row[1] };
+				var key = new GIDesingKey() { CompanyID = (int)row[0], DesignID = (Guid)row[1] };
 
-				updateParameters.Add(Tuple.Create(typeKey, GetUpdatedFormula((string)row[2])));
+				updateParameters.Add(Tuple.Create(key, GetUpdatedFormula((string)row[2])));
 			}
 
 			return updateParameters
@@ -178,7 +178,7 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Formula
 
 		private static IEnumerable<CommandBase> UpgradeUserReports(PointDbmsBase point)
 		{
-			IEnumerable<object[]> designs = point
+			IEnumerable<object[]> reports = point
 				.GetTable("UserReport", FileMode.Open)
 				.ReadRows(
 					Yaql.like(Yaql.column("Xml"), "%Substring(%"),
@@ -190,18 +190,18 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.Formula
 
 			var updateParameters = new List<Tuple<UpgradeHelper.ReportKey, string>>();
 
-			foreach (object[] row in designs)
+			foreach (object[] row in reports)
 			{
 				var xmlString = (string)row[3];
 				var doc = XDocument.Parse(xmlString);
 				if (TryUpdateXml(doc.Root))
 				{
-					var typeKey = new UpgradeHelper.ReportKey() { CompanyID = (int)row[0], ReportFileName = (string)row[1], Version = (int)row[2] };
+					var key = new UpgradeHelper.ReportKey() { CompanyID = (int)row[0], ReportFileName = (string)row[1], Version = (int)row[2] };
 					var resultBuilder = new StringBuilder();
 					using (TextWriter writer = new StringWriter(resultBuilder, System.Globalization.CultureInfo.InvariantCulture))
 					{
 						doc.Save(writer);
-						updateParameters.Add(Tuple.Create(typeKey, writer.ToString()));
+						updateParameters.Add(Tuple.Create(key, writer.ToString()));
 					}
 				}
 			}
