@@ -39,12 +39,12 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
                 return false;
             }
 
-            Guid g;
+            Guid filterId;
             long newFilterOrder;
 
             // Attribute lookups here are case-sensitive, unlike the element name match above.
-            if (Guid.TryParse(e.Attribute("FilterID").Value, out g) &&
-                Installer.SysUpdates.Filters.RestoreOldFilterId(g, out newFilterOrder))
+            if (Guid.TryParse(e.Attribute("FilterID").Value, out filterId) &&
+                Installer.SysUpdates.Filters.RestoreOldFilterId(filterId, out newFilterOrder))
             {
                 e.SetAttributeValue("FilterOrder", newFilterOrder);
                 return true;
