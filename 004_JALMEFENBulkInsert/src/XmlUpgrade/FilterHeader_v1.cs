@@ -34,9 +34,9 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 		{
 			// Non-numeric IDs, such as ones already converted to GUIDs, are left without a
 			// FilterOrder, which keeps reruns harmless.
-			if (long.TryParse(e.GetAttributeValueIgnoreCase(FilterIdAttrName), out var i))
+			if (long.TryParse(e.GetAttributeValueIgnoreCase(FilterIdAttrName), out var filterId))
 			{
-				e.SetAttributeValueIgnoreCase(FilterOrder, i);
+				e.SetAttributeValueIgnoreCase(FilterOrder, filterId);
 				return true;
 			}
 			return false;

@@ -39,11 +39,11 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 		{
 			// Only values parsing as long are converted; a GUID value fails the parse, so a second
 			// run changes nothing.
-			if (long.TryParse(e.GetAttributeValueIgnoreCase(FilterIdAttrName), out var i))
+			if (long.TryParse(e.GetAttributeValueIgnoreCase(FilterIdAttrName), out var filterId))
 			{
 				// The same numeric ID always maps to the same GUID here, so references to one
 				// filter stay consistent across elements.
-				var g = Filters.ToGuid(i);
+				var g = Filters.ToGuid(filterId);
 				e.SetAttributeValueIgnoreCase(FilterIdAttrName, g);
 				return true;
 			}
