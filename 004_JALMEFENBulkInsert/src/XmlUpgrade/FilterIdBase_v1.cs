@@ -43,8 +43,7 @@ namespace JALMEFEN.BulkInsert.XmlUpgrade
 			{
 				// The same numeric ID always maps to the same GUID here, so references to one
 				// filter stay consistent across elements.
-				var g = Filters.ToGuid(filterId);
-				e.SetAttributeValueIgnoreCase(FilterIdAttrName, g);
+				e.SetAttributeValueIgnoreCase(FilterIdAttrName, Filters.ToGuid(filterId));
 				return true;
 			}
 			return false;
