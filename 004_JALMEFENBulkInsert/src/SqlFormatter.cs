@@ -7,9 +7,9 @@ namespace JALMEFEN.BulkInsert
 {
     public class SqlFormatter
     {
-        public static string FormatSQL(string input, bool quotedIdenfifiers)
+        public static string FormatSQL(string input, bool quotedIdentifiers)
         {
-            TSqlParser parser = new TSql100Parser(quotedIdenfifiers);
+            TSqlParser parser = new TSql100Parser(quotedIdentifiers);
 
             var generator = new Sql100ScriptGenerator(new SqlScriptGeneratorOptions() { SqlVersion = SqlVersion.Sql100, KeywordCasing = KeywordCasing.Uppercase, IndentationSize = 2, AlignClauseBodies = true, IndentViewBody = true, AlignColumnDefinitionFields = true, AsKeywordOnOwnLine = true, NewLineBeforeFromClause = true, NewLineBeforeGroupByClause = true, NewLineBeforeHavingClause = true, NewLineBeforeJoinClause = true, NewLineBeforeOrderByClause = true, NewLineBeforeWhereClause = true, MultilineSelectElementsList = true });
             try
