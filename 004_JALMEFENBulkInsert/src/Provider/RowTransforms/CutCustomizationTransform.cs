@@ -33,13 +33,13 @@ namespace JALMEFEN.BulkInsert.Provider.RowTransforms
         public object[] TransformRow(object[] row)
         {
 			// A new array is built per row; the input row is left untouched.
-			var r = new object[ixToKeep.Length];
-			var p = 0;
+			var result = new object[ixToKeep.Length];
+			var position = 0;
 
 			foreach (var i in ixToKeep)
-				r[p++] = row[i];
+				result[position++] = row[i];
 
-			return r;
+			return result;
         }
     }
 }
