@@ -34,11 +34,11 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.UserReports
 		/// </summary>
 		public static Lazy<Tuple<int, List<Type>>> ClassesThatUpdateReports = new Lazy<Tuple<int, List<Type>>>(CollectAllClassesToUpdateEntities, System.Threading.LazyThreadSafetyMode.PublicationOnly);
 
-		public static bool Upgrade(XElement item)
+		public static bool Upgrade(XElement report)
 		{
 			// A missing or empty version attribute counts as 20160701. A non-numeric value makes
 			// int.Parse throw.
-			int reportOriginalVersion = string.IsNullOrEmpty(item.GetAttributeValue("version")) ? 20160701 : int.Parse(item.GetAttributeValue("version")!);
+			int reportOriginalVersion = string.IsNullOrEmpty(report.GetAttributeValue("version")) ? 20160701 : int.Parse(report.GetAttributeValue("version")!);
 
 			// A report already at or past the newest upgrader threshold needs no work and keeps
 			// its version attribute.
@@ -56,7 +56,7 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.UserReports
 
 				// Each upgrader runs only for reports older than its own threshold. Upgraders run
 				// in enumeration order, not by OrderNumber.
-				if (reportOriginalVersion < upgraderInstance.MaxVersionToUpgradeFrom && upgraderInstance.Upgrade(item))
+				if (reportOriginalVersion < upgraderInstance.MaxVersionToUpgradeFrom && upgraderInstance.Upgrade(report))
 				{
 					entityUpgraded = true;
 				}
@@ -66,7 +66,7 @@ namespace JALMEFEN.BulkInsert.SpecialUpgrade.UserReports
 			{
 				// The stamp is the overall maximum, so a stamped report is skipped on later runs.
 				// An unchanged report keeps its old version and is checked again next time.
-				item.SetAttributeValue("version", ClassesThatUpdateReports.Value.Item1.ToString());
+				report.SetAttributeValue("version", ClassesThatUpdateReports.Value.Item1.ToString());
 			}
 
 			return entityUpgraded;
