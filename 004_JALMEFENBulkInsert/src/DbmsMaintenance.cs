@@ -840,9 +840,9 @@ namespace JALMEFEN.BulkInsert
             // Union removes duplicate commands across the three phases. Commands the current DBMS
             // cannot run are filtered out.
             List<CommandBase> allCommands = commandsBefore.Union(immediate).Union(disabledWhileCopying).Where(c => c.CanBeExecutedBy(Point)).ToList();
-            var parentCorrecitons =
+            var parentCorrections =
                 ScriptGenerator.hideParentRowsOfModifiedRecords(Point.Schema, dbCompanies, newCompany.Id);
-            var allLen = allCommands.Count + parentCorrecitons.Count;
+            var allLen = allCommands.Count + parentCorrections.Count;
             progressInitializer.InitializeProgress(allLen);
             // When one session is required, everything runs in it in phase order. Otherwise each
             // phase is a separate batch, in the same order.
@@ -858,7 +858,7 @@ namespace JALMEFEN.BulkInsert
                 executeWithSplit(disabledWhileCopying.Where(c => c.CanBeExecutedBy(Point)).ToList());
             }
             // Parent masks are corrected only after the copy and the constraint re-enable finish.
-            execute(parentCorrecitons);
+            execute(parentCorrections);
         }
 
         /// <summary>
