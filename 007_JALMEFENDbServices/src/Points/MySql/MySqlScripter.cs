@@ -1034,15 +1034,15 @@ namespace JALMEFEN.DbServices.Points.MySql
             }
             if (beforeUpdate.Length > 0)
             {
-                string iName = composeTriggerName(cmd.referencedTable.Name, TriggeringAction.Update);
-                yield return scriptDropTrigger(iName);
-                yield return scriptCreateTrigger(iName, TriggeringAction.Update, cmd.referencedTable.Name, beforeUpdate.ToString());
+                string triggerName = composeTriggerName(cmd.referencedTable.Name, TriggeringAction.Update);
+                yield return scriptDropTrigger(triggerName);
+                yield return scriptCreateTrigger(triggerName, TriggeringAction.Update, cmd.referencedTable.Name, beforeUpdate.ToString());
             }
             if (beforeDelete.Length > 0)
             {
-                string iName = composeTriggerName(cmd.referencedTable.Name, TriggeringAction.Delete);
-                yield return scriptDropTrigger(iName);
-                yield return scriptCreateTrigger(iName, TriggeringAction.Delete, cmd.referencedTable.Name, beforeDelete.ToString());
+                string triggerName = composeTriggerName(cmd.referencedTable.Name, TriggeringAction.Delete);
+                yield return scriptDropTrigger(triggerName);
+                yield return scriptCreateTrigger(triggerName, TriggeringAction.Delete, cmd.referencedTable.Name, beforeDelete.ToString());
             }
 		}
 
@@ -1129,10 +1129,10 @@ namespace JALMEFEN.DbServices.Points.MySql
 				sb.Append(quoteColumn(cutLongObjectName(name)));
 
 			sb.Append("(");
-			for (int col = 0; col < index.Columns.Count; col++)
+			for (int iCol = 0; iCol < index.Columns.Count; iCol++)
 			{
-				TableIndexOnColumn ixCol = index.Columns[col];
-				if (col > 0)
+				TableIndexOnColumn ixCol = index.Columns[iCol];
+				if (iCol > 0)
 					sb.Append(", ");
 
 				int length = 0;
@@ -1174,17 +1174,17 @@ namespace JALMEFEN.DbServices.Points.MySql
 			}
 			sb.Append(")");
 
-			var commentBuilder = string.Empty;
+			var comment = string.Empty;
 			// The index status is stored in the index COMMENT as "si_" markers so it can be
 			// recovered when the schema is read back.
 			if (index.Status == TableEntityStatus.IndexForMySqlForeignKey)
-				commentBuilder += "si_forFK;";
+				comment += "si_forFK;";
 			if (index.Status == TableEntityStatus.IndexForMySqlAutoIncrement)
-				commentBuilder += "si_autoincr;";
+				comment += "si_autoincr;";
 			if (index.Status == TableEntityStatus.IndexTemporaryForUpdates)
-				commentBuilder += "si_tempUpd;";
-			if (!string.IsNullOrEmpty(commentBuilder))
-				sb.Append(" COMMENT '").Append(commentBuilder).Append("'");
+				comment += "si_tempUpd;";
+			if (!string.IsNullOrEmpty(comment))
+				sb.Append(" COMMENT '").Append(comment).Append("'");
 		}
 
 		public override IEnumerable<string> Script(CmdTableDrop cmd)
@@ -1301,9 +1301,9 @@ namespace JALMEFEN.DbServices.Points.MySql
 
 		protected override void escapeString(StringBuilder escaped, string unescaped, int startPos = 0)
 		{
-			for (int i = unescaped.Length, j = startPos; j < i; j++)
+			for (int length = unescaped.Length, i = startPos; i < length; i++)
 			{
-				var c = unescaped[j];
+				var c = unescaped[i];
 				switch (c)
 				{
 					case '\\':
@@ -1383,7 +1383,7 @@ namespace JALMEFEN.DbServices.Points.MySql
 		public override List<ScriptBatch> ScriptIntoBatches(string script, string fileName = null)
 		{
 			var batches = new List<ScriptBatch>();
-			var l1nes = new List<string>();
+			var batchLines = new List<string>();
 
 			// Splitting on both CR and LF with empty entries removed means CRLF endings do not
 			// produce blank lines, but the indexes used for lineLimit count only non-empty pieces.
@@ -1391,39 +1391,39 @@ namespace JALMEFEN.DbServices.Points.MySql
 			var lineLimit = -1;
 			for (var i = 0; i < lines.Length; i++)
 			{
-				var l1ne = lines[i].Trim();
+				var line = lines[i].Trim();
 
-				if (string.IsNullOrWhiteSpace(l1ne)) continue;
+				if (string.IsNullOrWhiteSpace(line)) continue;
 
 				// lineLimit records the index of the first non-blank line of the current batch and
 				// is reset to -1 after each batch, so each ScriptBatch carries the line where it
 				// started.
 				if (lineLimit < 0) lineLimit = i;
 
-				if (!l1ne.Equals("GO", StringComparison.OrdinalIgnoreCase))
+				if (!line.Equals("GO", StringComparison.OrdinalIgnoreCase))
 				{
-					l1nes.Add(l1ne.TrimEnd('$'));
+					batchLines.Add(line.TrimEnd('$'));
 				}
 
 				// A line ending in "$$" or a bare GO closes the current batch; trailing '$' is
 				// stripped from kept lines so the delimiter never reaches the server, and GO
 				// itself is never added.
-				if (l1ne.EndsWith("$$") || l1ne.Equals("go", StringComparison.OrdinalIgnoreCase))
+				if (line.EndsWith("$$") || line.Equals("go", StringComparison.OrdinalIgnoreCase))
 				{
 					// A batch is kept only if some line is longer than two characters, so a batch
 					// made of nothing but a "$$" remnant or a short stray token is dropped.
-					if (l1nes.Any(l => l.Length > 2))
-						batches.Add(new ScriptBatch(l1nes, fileName, lineLimit));
+					if (batchLines.Any(l => l.Length > 2))
+						batches.Add(new ScriptBatch(batchLines, fileName, lineLimit));
 
 					lineLimit = -1;
-					l1nes.Clear();
+					batchLines.Clear();
 				}
 			}
 
 			// Text after the last delimiter still forms a final batch under the same length rule;
 			// an empty script yields an empty list.
-			if (l1nes.Any(l => l.Length > 2))
-				batches.Add(new ScriptBatch(l1nes, fileName, lineLimit));
+			if (batchLines.Any(l => l.Length > 2))
+				batches.Add(new ScriptBatch(batchLines, fileName, lineLimit));
 
 			return batches;
 		}
