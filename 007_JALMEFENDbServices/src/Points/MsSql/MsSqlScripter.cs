@@ -156,10 +156,10 @@ namespace JALMEFEN.DbServices.Points.MsSql
 				case SqlFunction.Concat:
 					// For cntParams 3 this builds "{0} + {1} + {2}", a format template for string
 					// concatenation with +.
-					List<string> vals = new List<string>();
+					List<string> placeholders = new List<string>();
 					for (int i = 0; i < cntParams; i++)
-						vals.Add("{" + i + "}");
-					return string.Join(" + ", vals);
+						placeholders.Add("{" + i + "}");
+					return string.Join(" + ", placeholders);
 				case SqlFunction.Greatest:
 					// For cntParams 2 this builds "(select max(i) from (values ({0}), ({1})) as
 					// t(i))", because this path has no GREATEST function.
@@ -285,8 +285,8 @@ namespace JALMEFEN.DbServices.Points.MsSql
 			else
 			{
 				const string SQLStatementMSSQLStart = "CREATE DATABASE {0} (MAXSIZE = {1}GB )";
-				string sqlStatementMSSQLStart = cmd.dbMaxSizeGb > 0 ? SQLStatementMSSQLStart : "CREATE DATABASE {0}";
-				yield return string.Format(sqlStatementMSSQLStart, quoteColumn(cmd.dbName), cmd.dbMaxSizeGb);
+				string statementTemplate = cmd.dbMaxSizeGb > 0 ? SQLStatementMSSQLStart : "CREATE DATABASE {0}";
+				yield return string.Format(statementTemplate, quoteColumn(cmd.dbName), cmd.dbMaxSizeGb);
 			}
 		}
 
@@ -454,8 +454,8 @@ namespace JALMEFEN.DbServices.Points.MsSql
 		{
 			string tblName = "#" + ValrirexDb.CompanyRelationsTable.Name;
 
-			var creat = new CmdTableCreate(ValrirexDb.CompanyRelationsTable, dbmsVersion) { IsTemporary = true };
-			foreach (var q in creat.getSQL(this))
+			var createTable = new CmdTableCreate(ValrirexDb.CompanyRelationsTable, dbmsVersion) { IsTemporary = true };
+			foreach (var q in createTable.getSQL(this))
 				yield return q;
 
 			yield return $"insert into {tblName} select CompanyID, CompanyID, ParentCompanyID from Company where CompanyID > 0 and ParentCompanyID > 0";
@@ -503,16 +503,16 @@ end";
 			var tableName = GetTableName(cmd);
 			sql.Append(quoteTableImpl(tableName, true));
 			sql.Append(" (").Append(Environment.NewLine);
-			// firstcol is true once something has been written, meaning the next column or key
+			// needsComma is true once something has been written, meaning the next column or key
 			// needs a leading comma.
-			bool firstcol = false;
+			bool needsComma = false;
 
 			foreach (TableColumn col in cmd.Columns)
 			{
-				if (firstcol)
+				if (needsComma)
 					sql.Append(", ").Append(Environment.NewLine);
 				else
-					firstcol = true;
+					needsComma = true;
 
 				sql.Append("  ");
 				sql.Append(quoteColumn(col.Name));
@@ -541,13 +541,13 @@ end";
 			//primary key
 			foreach (var pk in cmd.Indices.Where(x => x.IsPrimaryKey))
 			{
-				if (firstcol)
+				if (needsComma)
 				{
 					sql.Append(", ").Append(Environment.NewLine);
 				}
 				else
 				{
-					firstcol = true;
+					needsComma = true;
 				}
 
 				sql.Append("  ");
@@ -612,70 +612,70 @@ end";
 		/// </summary>
 		private string scriptSingleIndex(TableIndex index, string tableName, bool isPartitionIndex = false)
 		{
-			StringBuilder crq;
+			StringBuilder query;
 			if (isPartitionIndex && index.IsPrimaryKey)
 			{
-				crq = new StringBuilder("ALTER TABLE ");
-				crq.Append(quoteTable(tableName));
-				crq.Append(" ADD CONSTRAINT ");
-				crq.Append(quoteColumn(index.Name));
-				crq.Append(" PRIMARY KEY ");
-				crq.Append(index.IsClustered ? "CLUSTERED " : "NONCLUSTERED ");
-				crq.Append(" (").AppendJoinedByComma(index.Columns, c => quoteColumn(c.Name) + " " + (c.IsDesc ? "DESC" : "ASC")).Append(")");
+				query = new StringBuilder("ALTER TABLE ");
+				query.Append(quoteTable(tableName));
+				query.Append(" ADD CONSTRAINT ");
+				query.Append(quoteColumn(index.Name));
+				query.Append(" PRIMARY KEY ");
+				query.Append(index.IsClustered ? "CLUSTERED " : "NONCLUSTERED ");
+				query.Append(" (").AppendJoinedByComma(index.Columns, c => quoteColumn(c.Name) + " " + (c.IsDesc ? "DESC" : "ASC")).Append(")");
 			}
 			else if (index.IsUniqueConstraint)
 			{
-				crq = new StringBuilder("ALTER TABLE ");
-				crq.Append(quoteTable(tableName));
-				crq.Append(" ADD CONSTRAINT ");
-				crq.Append(quoteColumn(index.Name));
-				crq.Append(" UNIQUE ");
-				crq.Append(" (").AppendJoinedByComma(index.Columns, c => quoteColumn(c.Name) + " " + (c.IsDesc ? "DESC" : "ASC")).Append(")");
+				query = new StringBuilder("ALTER TABLE ");
+				query.Append(quoteTable(tableName));
+				query.Append(" ADD CONSTRAINT ");
+				query.Append(quoteColumn(index.Name));
+				query.Append(" UNIQUE ");
+				query.Append(" (").AppendJoinedByComma(index.Columns, c => quoteColumn(c.Name) + " " + (c.IsDesc ? "DESC" : "ASC")).Append(")");
 			}
 			else
 			{
-				crq = new StringBuilder("CREATE ");
+				query = new StringBuilder("CREATE ");
 				if (index.IsFullText)
 				{
-					crq.Append("FULLTEXT INDEX");
+					query.Append("FULLTEXT INDEX");
 				}
 				else
 				{
 					if (index.IsUnique)
 					{
-						crq.Append("UNIQUE ");
+						query.Append("UNIQUE ");
 					}
 
 					if (index.IsClustered)
 					{
-						crq.Append("CLUSTERED INDEX ");
+						query.Append("CLUSTERED INDEX ");
 					}
 					else
 					{
-						crq.Append("NONCLUSTERED INDEX ");
+						query.Append("NONCLUSTERED INDEX ");
 					}
 
-					crq.Append(quoteColumn(index.Name));
+					query.Append(quoteColumn(index.Name));
 				}
 
-				crq.Append(" ON ");
-				crq.Append(quoteTable(tableName));
+				query.Append(" ON ");
+				query.Append(quoteTable(tableName));
 
-				crq.Append(" (").AppendJoinedByComma(index.Columns, c => quoteColumn(c.Name) + " " + (index.IsFullText ? "" : c.IsDesc ? "DESC" : "ASC")).Append(")");
+				query.Append(" (").AppendJoinedByComma(index.Columns, c => quoteColumn(c.Name) + " " + (index.IsFullText ? "" : c.IsDesc ? "DESC" : "ASC")).Append(")");
 
 				if (index.IsFullText)
 				{
-					crq.Append(" KEY INDEX ");
-					crq.Append(quoteColumn(index.mssqlRelatedIndexName));
+					query.Append(" KEY INDEX ");
+					query.Append(quoteColumn(index.mssqlRelatedIndexName));
 				}
 				else if (index.mssqlIncludedColumns != null)
 				{
-					crq.Append(" INCLUDE (");
-					crq.AppendJoinedByComma(index.mssqlIncludedColumns, c => quoteColumn(c));
-					crq.Append(")");
+					query.Append(" INCLUDE (");
+					query.AppendJoinedByComma(index.mssqlIncludedColumns, c => quoteColumn(c));
+					query.Append(")");
 				}
 			}
-			return crq.ToString();
+			return query.ToString();
 		}
 
 		public override IEnumerable<string> Script(CmdIndexDrop cmd)
@@ -1322,12 +1322,12 @@ Select @@SERVERNAME as ServerName, @value as PortNumber";
 				insert.AppendJoinedByComma(row, cmd.Columns, (cell, col, sb) => writeValueToQuery(sb, col.Type, cell, cmd.parameters), (c, v) => !v.Identity);
 			}
 
-			var pKC = cmd.PrimaryKey.Columns.First();
+			var firstKeyColumn = cmd.PrimaryKey.Columns.First();
 			insert.Append(") newdata LEFT JOIN ").Append(quoteTable(cmd.TableName)).Append(" olddata ON (");
 			insert.AppendJoined(cmd.PrimaryKey.Columns, string.Empty, ") AND (", c => $"olddata.{quoteColumn(c.Name)} = newdata.{quoteColumn(c.Name)}");
 			// The first key column is enough to detect "no match", because a matched row has all
 			// key columns equal.
-			insert.AppendFormat(") WHERE olddata.{0} IS NULL", quoteColumn(pKC.Name));
+			insert.AppendFormat(") WHERE olddata.{0} IS NULL", quoteColumn(firstKeyColumn.Name));
 
 			return insert.ToString();
 		}
