@@ -274,10 +274,10 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
             // The table name is compared case-insensitively. That table's columns are quoted
             // keeping their case, both in the select list and in ORDER BY, so the two stay
             // consistent.
-            bool isBC = string.Compare(this.TableName, "DistributedCache", true) == 0;
+            bool isDistributedCache = string.Compare(this.TableName, "DistributedCache", true) == 0;
             if (projection == null)
             {
-                if (isBC)
+                if (isDistributedCache)
                 {
                     sb.AppendJoinedByComma(header.Columns, c => uz.Scripter.quoteColumnKeepCase(c.Name));
                 }
@@ -298,7 +298,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
             var orderSuggest = header.Indices.FirstOrDefault(h => h.IsPrimaryKey); //a simpliest way to have equal order in Read and ReadParallel
             if (orderSuggest != null)
             {
-                if (isBC)
+                if (isDistributedCache)
                 {
                     sb.Append(" ORDER BY ")
                     .AppendJoinedByComma(orderSuggest.Columns.Select(c => uz.Scripter.quoteColumnKeepCase(c.Name)));
@@ -600,11 +600,11 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                         var scr = sessionPoint.Scripter;
                         int cntRowsInSet = 0;
                         CmdInsertBatch cmdInsertBatch = null;
-                        // Despite the names, both filters keep the columns the scripter does not
+                        // Both filters keep the columns the scripter does not
                         // skip. They must stay identical so that the column list and every VALUES
                         // tuple line up.
-                        Func<TableColumn, bool> skipColumn = col => !scr.skipColumnForInsert(col);
-                        Func<object, TableColumn, bool> skipValue = (cell, col) => !scr.skipColumnForInsert(col);
+                        Func<TableColumn, bool> keepColumn = col => !scr.skipColumnForInsert(col);
+                        Func<object, TableColumn, bool> keepValue = (cell, col) => !scr.skipColumnForInsert(col);
                         var sb = new StringBuilder();
                         foreach (object[] row in rows)
                         {
@@ -615,7 +615,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                                 cmdInsertBatch = new CmdInsertBatch(header);
                                 sb.Clear();
                                 sb.AppendFormat("INSERT INTO {0} (", scr.quoteTable(this.TableName));
-                                sb.AppendJoinedByComma(header.Columns.Where(skipColumn), col => scr.quoteColumn(col.Name));
+                                sb.AppendJoinedByComma(header.Columns.Where(keepColumn), col => scr.quoteColumn(col.Name));
                                 sb.Append(") VALUES ");
                             }
                             else
@@ -623,7 +623,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                                 sb.Append(", ");
                             }
                             sb.Append("(");
-                            sb.AppendJoinedByComma(row, header.Columns, (cell, col, sb0) => sessionPoint.Scripter.writeValueToQuery(sb0, col.Type, cell, cmdInsertBatch.parameters), skipValue);
+                            sb.AppendJoinedByComma(row, header.Columns, (cell, col, sb0) => sessionPoint.Scripter.writeValueToQuery(sb0, col.Type, cell, cmdInsertBatch.parameters), keepValue);
                             sb.Append(")");
                             iRow++;
                             cntRowsInSet++;
