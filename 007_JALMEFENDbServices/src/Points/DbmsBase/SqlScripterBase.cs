@@ -460,7 +460,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 		protected string enquoteString (string value, ref StringBuilder sb, string prefix = null)
 		{
 			char quote = this.getStringQuote();
-			char quoteEscaped = this.getStringQuote();
+			char closingQuote = this.getStringQuote();
 			if (prefix == null)
 				prefix = this.getPrefixForStringLiteral(value);
 
@@ -468,7 +468,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 			// without allocating a StringBuilder.
 			int firstSpecial = value.IndexOfAny(EscapedCharsInStringLiterals);
 			if (firstSpecial < 0 && sb == null)
-				return prefix + quote + value + quoteEscaped;
+				return prefix + quote + value + closingQuote;
 
 			if (sb == null)
 				sb = new StringBuilder();
@@ -486,7 +486,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 					sb.Append(value, 0, firstSpecial);
 				escapeString(sb, value, firstSpecial);
 			}
-			sb.Append(quoteEscaped);
+			sb.Append(closingQuote);
 			// A null return signals that the output went into sb. Callers use "?? sb.ToString()",
 			// which relies on sb having been created here.
 			return null;
@@ -524,15 +524,15 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 		protected StringBuilder enquoteBit(object value, StringBuilder query)
 		{
 			// Unrecognized value types default to true.
-			bool flag = true;
+			bool bitValue = true;
 			if (value is bool)
-				flag = (bool)value;
+				bitValue = (bool)value;
 			else if (value is int)
-				flag = ((int)value) != 0;
+				bitValue = ((int)value) != 0;
 			else if (value is string)
-				flag = value.ToString() != "0" && value.ToString() != "f" && value.ToString().ToLower() != "false";
+				bitValue = value.ToString() != "0" && value.ToString() != "f" && value.ToString().ToLower() != "false";
 
-			return query.Append(this.escapeBool(flag));
+			return query.Append(this.escapeBool(bitValue));
 
 		}
 
@@ -654,11 +654,11 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 				query.AppendJoinedByComma(cmd.Columns.Where(fnFilterColumn), col => this.quoteColumn(col.Name));
 				query.Append(") VALUES ");
 
-				Action<object, TableColumn, StringBuilder> wc = (cell, col, sb0) => this.writeValueToQuery(sb0, col.Type, cell, cmd.parameters);
+				Action<object, TableColumn, StringBuilder> writeCell = (cell, col, sb0) => this.writeValueToQuery(sb0, col.Type, cell, cmd.parameters);
 				// Rows are paired with cmd.Columns by position, so each row must follow the column
 				// order of the unfiltered list.
-				Action<object[], StringBuilder> wr = (row, s0) => s0.Append("(").AppendJoinedByComma(row, cmd.Columns, wc, (cell, col) => fnFilterColumn(col)).Append(")");
-				query.AppendJoinedByComma(cmd.Accumulator, wr);
+				Action<object[], StringBuilder> writeRow = (row, s0) => s0.Append("(").AppendJoinedByComma(row, cmd.Columns, writeCell, (cell, col) => fnFilterColumn(col)).Append(")");
+				query.AppendJoinedByComma(cmd.Accumulator, writeRow);
 
 				yield return query.ToString();
 			}
