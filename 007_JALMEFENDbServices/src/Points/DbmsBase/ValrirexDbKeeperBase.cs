@@ -321,7 +321,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
             string tableName = th.Name;
             string aliasParent = "parent";
             string aliasChild = "child";
-            int chLast = children[children.Length - 1];
+            int lastChild = children[children.Length - 1];
             YaqlTableQuery q = new YaqlTableQuery(Yaql.schemaTable(tableName, aliasParent), (List<YaqlJoin>)null, tableName);
 
             List<YaqlCondition> atLeastOneConditionSatisfied = new List<YaqlCondition>();
@@ -354,7 +354,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
             // are considered.
             YaqlCondition sameParent = Yaql.and(
                 Yaql.eq(Yaql.column("CompanyID", aliasParent), parent),
-                new YaqlCompanyMaskHasRights(chLast, 0, aliasParent)
+                new YaqlCompanyMaskHasRights(lastChild, 0, aliasParent)
                 );
             YaqlCondition differentChildrenIds = Yaql.isIn(Yaql.column("CompanyID", aliasChild), children);
 
@@ -673,19 +673,19 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 
             foreach (TableHeader table in Destination.Schema.Where(s => !s.IsView)) // don't alter or delete views
             {
-                TableHeader tableAsIs = schemaToBe.GetTable(table.Name);
+                TableHeader tableToBe = schemaToBe.GetTable(table.Name);
 
-                if (tableAsIs != null)
+                if (tableToBe != null)
                 {
-                    string removedName = "Removed" + tableAsIs.Name;
+                    string removedName = "Removed" + tableToBe.Name;
                     // A table named "Removed" plus this table's name is left only by a rebuild
                     // that failed before its final drop; going on could lose that data.
                     if (asIs.Any(t => t.Equals(removedName, StringComparison.OrdinalIgnoreCase)))
                     {
-                        throw new InvalidOperationException($"The last update of the {tableAsIs.Name} table failed, potentially resulting in data corruption. The upgrade cannot be performed. Restore the data from a backup or contact support for assistance.");
+                        throw new InvalidOperationException($"The last update of the {tableToBe.Name} table failed, potentially resulting in data corruption. The upgrade cannot be performed. Restore the data from a backup or contact support for assistance.");
                     }
                     CmdStartTimer tmr = null;
-                    foreach (CommandBase c in getUpgradeForValrirexTable(tableAsIs, table, recreatedTables))
+                    foreach (CommandBase c in getUpgradeForValrirexTable(tableToBe, table, recreatedTables))
                     {
                         // The timer starts on the first column or table command, so trigger-only
                         // changes write no trace row.
@@ -1271,35 +1271,35 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                     paging = CmdInsertSelect.PagingMethod.OffsetByPkValue
                 };
 
-                foreach (TableColumn i in toBe.Columns)
+                foreach (TableColumn column in toBe.Columns)
                 {
-                    if (i.Name.Equals("tstamp", StringComparison.OrdinalIgnoreCase))
+                    if (column.Name.Equals("tstamp", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
                     YaqlScalar def;
                     // A new identity column named "Company"+X is filled from column X when the old
                     // table lacks it.
-                    if (i.Identity && i.Name.StartsWith("Company", StringComparison.OrdinalIgnoreCase) && asIs.IndexOfColumn(i.Name) < 0)
+                    if (column.Identity && column.Name.StartsWith("Company", StringComparison.OrdinalIgnoreCase) && asIs.IndexOfColumn(column.Name) < 0)
                     {
-                        string sourceCol = i.Name.Substring("Company".Length);
+                        string sourceCol = column.Name.Substring("Company".Length);
                         def = Yaql.coalesce(
                             Yaql.column(sourceCol),
-                            Yaql.constant(getDefaultToInsertIntoColumn(toBe.Name, i), i.Type).EnsureScalarTypes(new Dictionary<YaqlSchemaTable, List<TableColumn>>(), i.Type, Destination.Platform)
+                            Yaql.constant(getDefaultToInsertIntoColumn(toBe.Name, column), column.Type).EnsureScalarTypes(new Dictionary<YaqlSchemaTable, List<TableColumn>>(), column.Type, Destination.Platform)
                         );
                     }
-                    else if (i.Name.Equals("UsrCompanyMask", StringComparison.OrdinalIgnoreCase))
+                    else if (column.Name.Equals("UsrCompanyMask", StringComparison.OrdinalIgnoreCase))
                     {
                         def = Yaql.constant(Array.Empty<byte>(), SqlDbType.Variant);
                     }
                     else
                     {
                         def = Yaql.coalesce(
-                            Yaql.column(i.Name),
-                            Yaql.constant(getDefaultToInsertIntoColumn(toBe.Name, i), i.Type).EnsureScalarTypes(new Dictionary<YaqlSchemaTable, List<TableColumn>>(), i.Type, Destination.Platform)
+                            Yaql.column(column.Name),
+                            Yaql.constant(getDefaultToInsertIntoColumn(toBe.Name, column), column.Type).EnsureScalarTypes(new Dictionary<YaqlSchemaTable, List<TableColumn>>(), column.Type, Destination.Platform)
                         );
                     }
-                    cmdInsertSelect.AssignValues.Add(i.Name, def);
+                    cmdInsertSelect.AssignValues.Add(column.Name, def);
                 }
 
                 return cmdInsertSelect;
@@ -1308,9 +1308,9 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
             // With a record status column, one copy runs for each status value.
             if (asIs.HasDatabaseRecordStatus())
             {
-                foreach (var i in Enum.GetValues(typeof(DatabaseRecordStatus)))
+                foreach (var status in Enum.GetValues(typeof(DatabaseRecordStatus)))
                 {
-                    yield return makeInsertSelect(Yaql.eq<int>(Yaql.column("DatabaseRecordStatus"), (int)i));
+                    yield return makeInsertSelect(Yaql.eq<int>(Yaql.column("DatabaseRecordStatus"), (int)status));
                 }
             }
             else
