@@ -662,7 +662,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
         /// Turns each existing table towards the target schema and stops when a leftover "Removed"
         /// table shows that an earlier rebuild did not finish.
         /// </summary>
-        public virtual List<CommandBase> getGenerateLastScript(DataSchema schemaToBe, List<string> possibleTables1 = null)// possibleTables should not to be used to generate last script because of usage of updStartSnapshot in replication
+        public virtual List<CommandBase> getGenerateLastScript(DataSchema schemaToBe, List<string> possibleTables = null)// possibleTables should not to be used to generate last script because of usage of updStartSnapshot in replication
         {
             List<CommandBase> res = new List<CommandBase>();
             Destination.executeSingleCommand(new CmdServiceReloadMaxCompany(), new ExecutionContext(null), false);

@@ -55,9 +55,9 @@ namespace JALMEFEN.DbServices.Points.MySql
 		/// <summary>
 		/// Script for the second phase of updating, which ends with switching the constraints back on globally
 		/// </summary>
-		public override List<CommandBase> getGenerateLastScript(DataSchema schemaToBe, List<string> possibleTables1 = null)
+		public override List<CommandBase> getGenerateLastScript(DataSchema schemaToBe, List<string> possibleTables = null)
 		{
-			var commands = base.getGenerateLastScript(schemaToBe, possibleTables1);
+			var commands = base.getGenerateLastScript(schemaToBe, possibleTables);
 			// Constraints come back on only after all last-stage commands, mirroring the
 			// switch-off that ends the first script.
 			commands.Add(CmdSwitchConstraintsGlobal.On);

@@ -155,7 +155,7 @@ namespace JALMEFEN.DbServices.Points.PgSql
 			}
 		}
 
-		public override List<CommandBase> getGenerateLastScript(DataSchema schemaToBe, List<string> possibleTables1 = null)
+		public override List<CommandBase> getGenerateLastScript(DataSchema schemaToBe, List<string> possibleTables = null)
 		{
 			// This changes the target schema in place before the base script is built, so the
 			// added unique indices appear in it.
@@ -164,7 +164,7 @@ namespace JALMEFEN.DbServices.Points.PgSql
 				EnsureUniqueIndexFromPkForStringColimns(t);
 			});
 
-			List<CommandBase> basicScript = base.getGenerateLastScript(schemaToBe, possibleTables1);
+			List<CommandBase> basicScript = base.getGenerateLastScript(schemaToBe, possibleTables);
 			// Turns constraints back on after the first script switched them off.
 			basicScript.Add(CmdSwitchConstraintsGlobal.On);
 			return basicScript;
