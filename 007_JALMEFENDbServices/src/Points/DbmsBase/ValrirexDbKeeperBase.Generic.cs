@@ -23,7 +23,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 
         public override List<CommandBase> getGeneratePartitionScript()
         {
-            List<CommandBase> l = new List<CommandBase>();
+            List<CommandBase> commands = new List<CommandBase>();
             // The schema cache is cleared first so that the table list reflects the current
             // database.
             Destination.SchemaReader.ClearCache();
@@ -31,10 +31,10 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
             {
                 if (table.HasDatabaseRecordStatus())
                 {
-                    l.Add(GenerateDatabaseRecordStatusPartition(table));
+                    commands.Add(GenerateDatabaseRecordStatusPartition(table));
                 }
             }
-            return l;
+            return commands;
         }
     }
 }
