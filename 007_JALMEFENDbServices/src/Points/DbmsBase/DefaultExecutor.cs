@@ -72,7 +72,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                     cmd.CommandTimeout = timeout;
                     // Cancelling the context cancels the running command. The registration is
                     // disposed in finally so that a later cancel cannot reach a disposed command.
-                    var token = context.CancellationToken.Register(() => { cmd.Cancel(); });
+                    var cancelRegistration = context.CancellationToken.Register(() => { cmd.Cancel(); });
                     try
                     {
                         // Query numbers start at 0, so ScriptAt can be derived from the offset of
@@ -176,7 +176,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                     }
                     finally
                     {
-                        token.Dispose();
+                        cancelRegistration.Dispose();
                     }
                 }
             }
