@@ -13,17 +13,17 @@ namespace JALMEFEN.DbServices.Points
         /// <summary>
         /// List of the chainned multiple observers.
         /// </summary>
-        private List<IExecutionObserver> list = new List<IExecutionObserver>();
+        private List<IExecutionObserver> observers = new List<IExecutionObserver>();
 
         /// <summary>
-        /// Constructor. Sets the <see cref="list" />.
+        /// Constructor. Sets the <see cref="observers" />.
         /// </summary>
         /// <param name="observers">Different observers</param>
         public ChainExecutionObserver(params IExecutionObserver[] observers)
         {
             // Null observers are dropped, so every later loop can call members without a null
             // check.
-            this.list = observers.Where(o => o != null).ToList();
+            this.observers = observers.Where(o => o != null).ToList();
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace JALMEFEN.DbServices.Points
         /// <param name="millisecondsTaken">Time the query has spent in milliseconds</param>
         public override void AfterSqlExecution(CommandBase cmd, int iQuery, string queryText, int? valueReturnedByQuery, double millisecondsTaken)
         {
-            foreach (IExecutionObserver o in this.list)
+            foreach (IExecutionObserver o in this.observers)
             {
                 o.AfterSqlExecution(cmd, iQuery, queryText, valueReturnedByQuery, millisecondsTaken);
             }
@@ -47,7 +47,7 @@ namespace JALMEFEN.DbServices.Points
         /// <param name="command">Command being executed</param>
         public override void BeforeSqlExecution(string query, CommandBase command)
         {
-            foreach (IExecutionObserver o in this.list)
+            foreach (IExecutionObserver o in this.observers)
             {
                 o.BeforeSqlExecution(query, command);
             }
@@ -60,7 +60,7 @@ namespace JALMEFEN.DbServices.Points
         {
             // Only the first observer decides how an exception is handled. With no observers this
             // throws InvalidOperationException.
-            return this.list.First().Problem(ex);
+            return this.observers.First().Problem(ex);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace JALMEFEN.DbServices.Points
         /// <param name="ex">Exception thrown</param>
         public override void Warning(Exception ex)
         {
-            foreach (IExecutionObserver o in this.list)
+            foreach (IExecutionObserver o in this.observers)
             {
                 o.Warning(ex);
             }
@@ -84,7 +84,7 @@ namespace JALMEFEN.DbServices.Points
         {
             // Each child gets the already-mapped progress value, and its own frame stack maps it
             // again.
-            foreach (IExecutionObserver o in this.list)
+            foreach (IExecutionObserver o in this.observers)
             {
                 o.Progress(name, progressNormalized);
             }
@@ -96,7 +96,7 @@ namespace JALMEFEN.DbServices.Points
         /// <param name="cmd">Command executed</param>
         public override void AfterCommandExecution(CommandBase cmd)
         {
-            foreach (IExecutionObserver o in this.list)
+            foreach (IExecutionObserver o in this.observers)
             {
                 o.AfterCommandExecution(cmd);
             }
