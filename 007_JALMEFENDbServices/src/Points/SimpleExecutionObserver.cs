@@ -25,9 +25,9 @@ namespace JALMEFEN.DbServices.Points
             // Maps local progress through the frames from innermost to outermost. Example: an
             // outer frame of 0 to 0.5, an inner frame of 0.5 to 1 and a value of 0.5 give 0.75
             // first, then 0.375.
-            float start = this.RunningProcesses.Aggregate(progress, (current, frame) => frame.Item1 + (frame.Item2 - frame.Item1) * current);
+            float normalized = this.RunningProcesses.Aggregate(progress, (current, frame) => frame.Item1 + (frame.Item2 - frame.Item1) * current);
 
-            this.ProgressNormalized(name, start);
+            this.ProgressNormalized(name, normalized);
         }
 
         /// <summary>
