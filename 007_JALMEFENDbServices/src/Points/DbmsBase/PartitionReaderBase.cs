@@ -44,8 +44,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 		{
 			String partitionType = dr.GetString(1);
 
-			TablePartition tablePartition = new TablePartition(partitionType);
-			return tablePartition;
+			return new TablePartition(partitionType);
 		}
 
 		/// <summary>

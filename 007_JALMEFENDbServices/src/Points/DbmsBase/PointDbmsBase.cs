@@ -712,8 +712,7 @@ public abstract class PointDbmsBase : Point
         {
           // The SQL type used to read column 0 is derived from T's TypeCode, so T must map to a
           // type readColumnInDataReader handles.
-          var tmp = readColumnInDataReader(dr, DbmsTableAdapter.getDbTypeFromTypeCode(Type.GetTypeCode(typeof(T))), 0);
-          result.Add((T) tmp);
+          result.Add((T) readColumnInDataReader(dr, DbmsTableAdapter.getDbTypeFromTypeCode(Type.GetTypeCode(typeof(T))), 0));
         }
       }
     }
