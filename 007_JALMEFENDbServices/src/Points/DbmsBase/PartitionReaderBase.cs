@@ -34,7 +34,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 		{
 			// Interning makes equal names share one instance, which keeps memory down across many
 			// partitions of the same table.
-			return ((String) dr.GetString(0)).Intern();
+			return dr.GetString(0).Intern();
 		}
 
 		/// <summary>
