@@ -63,12 +63,12 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
         private bool tryReadHeader()
         {
             var backup = reader.BaseStream.Position;
-            var bh = reader.ReadBytes(4);
-            var header = Encoding.UTF8.GetString(bh);
+            var tagBytes = reader.ReadBytes(4);
+            var tag = Encoding.UTF8.GetString(tagBytes);
 
             // The tag is four bytes, so only single-digit versions fit; "ADB3" gives formatVersion
             // 3.
-            if (!header.StartsWith("ADB") || header.Length != 4)
+            if (!tag.StartsWith("ADB") || tag.Length != 4)
             {
                 formatVersion = 0;
                 reader.BaseStream.Position = backup;
@@ -76,7 +76,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
             }
 
             // A non-numeric fourth character leaves formatVersion at 0 without failing.
-            int.TryParse(header.Substring(3), out formatVersion);
+            int.TryParse(tag.Substring(3), out formatVersion);
 
             int schemaLength = reader.ReadInt32();
             // A truncated file yields a shorter schema buffer here, and the failure then surfaces
@@ -107,7 +107,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
                 case SqlDbType.Decimal:
                     return ParseDecimal(col);
                 case SqlDbType.Real:
-                    return WriteSingle(col);
+                    return ParseSingle(col);
                 case SqlDbType.UniqueIdentifier:
                     return ReadGuid(col);
                 case SqlDbType.DateTime:
@@ -173,11 +173,11 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
         }
 
         /// <summary>
-        /// Reads a Real column, despite its name. Nullable numeric values carry a length byte
+        /// Reads a Real column. Nullable numeric values carry a length byte
         /// before the value, and 0xff means null; non-nullable values are the bare fixed-size
         /// bytes.
         /// </summary>
-        private Single? WriteSingle(TableColumn fi)
+        private Single? ParseSingle(TableColumn fi)
         {
             const byte valueLenght = sizeof(Single);
             byte len = valueLenght;
@@ -223,11 +223,11 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
             reader.ReadByte();
             byte scale = reader.ReadByte();
             bool negative = (reader.ReadByte() == 0);
-            int i1 = reader.ReadInt32();
-            int i2 = reader.ReadInt32();
-            int i3 = reader.ReadInt32();
-            int i4 = reader.ReadInt32() ;
-            return new decimal(i1, i2, i3, negative, scale);
+            int lo = reader.ReadInt32();
+            int mid = reader.ReadInt32();
+            int hi = reader.ReadInt32();
+            int padding = reader.ReadInt32() ;
+            return new decimal(lo, mid, hi, negative, scale);
         }
 
         /// <summary>
