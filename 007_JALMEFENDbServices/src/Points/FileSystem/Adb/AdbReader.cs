@@ -287,8 +287,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
             }
 
             byte[] bytes = reader.ReadBytes(len);
-            var val = BitConverter.ToInt32(bytes, 0);
-            return val;
+            return BitConverter.ToInt32(bytes, 0);
         }
 
         private Int64? ParseInt64(TableColumn fi)
@@ -304,8 +303,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
             }
 
             byte[] bytes = reader.ReadBytes(len);
-            var val = BitConverter.ToInt64(bytes, 0);
-            return val;
+            return BitConverter.ToInt64(bytes, 0);
         }
 
         /// <summary>
@@ -364,8 +362,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
             }
 
             byte[] bytes = reader.ReadBytes(len);
-            var val = BitConverter.ToInt16(bytes, 0);
-            return val;
+            return BitConverter.ToInt16(bytes, 0);
         }
 
         private byte[] ParseBinary(TableColumn fi)
