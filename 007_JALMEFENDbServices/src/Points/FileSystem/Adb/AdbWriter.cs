@@ -126,7 +126,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
                     WriteInt32(col, (Int32?)value);
                     break;
                 case SqlDbType.TinyInt:
-                    WriteByte(col, (byte?)(value == null ? null : (byte?)System.Convert.ToByte(value)));
+                    WriteByte(col, value == null ? null : (byte?)System.Convert.ToByte(value));
                     break;
                 case SqlDbType.SmallInt:
                     WriteInt16(col, (Int16?)value);
@@ -293,7 +293,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
             // Writes lo, mid and hi, then one zero Int32 of padding so the value always takes 19
             // bytes.
             for(int i=0; i<bits.Length-1; i++) _writer.Write(bits[i]);
-            _writer.Write((Int32)0);
+            _writer.Write(0);
         }
 
         private void WriteBoolean(TableColumn fi, bool? value)
