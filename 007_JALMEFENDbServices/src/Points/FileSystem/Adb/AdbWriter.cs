@@ -284,11 +284,11 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Adb
             // written as flag, flag, scale and then a sign byte equal to 1 when positive, which
             // the reader reads as negative when it is 0.
             int[] bits = Decimal.GetBits(value.Value);
-            byte[] bits0_3 = BitConverter.GetBytes(bits[3]);
-            _writer.Write(bits0_3[0]); 
-            _writer.Write(bits0_3[1]);
-            _writer.Write(bits0_3[2]);
-            byte positive = BitConverter.GetBytes(!BitConverter.ToBoolean(bits0_3,3))[0];
+            byte[] flagBytes = BitConverter.GetBytes(bits[3]);
+            _writer.Write(flagBytes[0]); 
+            _writer.Write(flagBytes[1]);
+            _writer.Write(flagBytes[2]);
+            byte positive = BitConverter.GetBytes(!BitConverter.ToBoolean(flagBytes,3))[0];
             _writer.Write(positive);
             // Writes lo, mid and hi, then one zero Int32 of padding so the value always takes 19
             // bytes.
