@@ -29,7 +29,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 		private static readonly byte[] SimpleMask = new byte[] { (byte)170 };
 		private static readonly byte[] EmptyTs = new byte[] { 0, 0, 0, 0, 0, 0, 1, 0 };
 
-		private static XmlReaderSettings xs = new XmlReaderSettings() { CheckCharacters = false };
+		private static XmlReaderSettings readerSettings = new XmlReaderSettings() { CheckCharacters = false };
 		TableHeader header;
 		/// <summary>If we have parts ("file.part2", "file.part3") then we subtract by 1
 		/// and decide where to look for next file to read. Look for "b.part{++IndexFileBeingRead}.ext"</summary>
@@ -68,14 +68,14 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 		void openReadFile(string fileName)
 		{
 			this.sm = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-			this.reader = XmlReader.Create(sm, xs);
+			this.reader = XmlReader.Create(sm, readerSettings);
 			tryReadHeader();
 		}
 
 		public PxXmlReader(Stream stream, bool ownStream = false)
 		{
 			this.sm = stream; sm.Position = 0;
-			this.reader = XmlReader.Create(sm, xs);
+			this.reader = XmlReader.Create(sm, readerSettings);
 			this.ownStream = ownStream;
 
 			tryReadHeader();
@@ -106,7 +106,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 		public object[] readRow(List<TableColumn> cols, Dictionary<string, int> indexByName)
 		{
 			object[] ret = new object[cols.Count];
-			bool hasSmth = false;
+			bool hasAnyValue = false;
 			// Any element other than <row>, e.g. <delete>, counts as insert mode and gets the
 			// empty mask below.
 			bool insertMode = !reader.Name.Equals("row");
@@ -133,7 +133,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 					int ix = indexByName[name];
 					var c = cols[ix];
 					ret[ix] = DataSetXmReader.ValueFromString(value, c);
-					hasSmth = true;
+					hasAnyValue = true;
 				}
 			}
 			// change level to read elements
@@ -165,10 +165,10 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 				reader.Read();
 				while (reader.NodeType == XmlNodeType.CDATA)
 				{
-					var str = colIsBase64 ? System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(reader.Value)) : reader.Value;
+					var sectionText = colIsBase64 ? System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(reader.Value)) : reader.Value;
 					// Several CDATA sections are joined, each decoded on its own when base64 is
 					// set.
-					valueFromCData = (valueFromCData == null) ? str : valueFromCData + str;
+					valueFromCData = (valueFromCData == null) ? sectionText : valueFromCData + sectionText;
 					reader.Read();
 					reader.MoveToContent();
 				}
@@ -181,7 +181,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 
 				// A <column> with no content yields ValueFromString(null, c).
 				ret[ix] = DataSetXmReader.ValueFromString(valueFromCData, c);
-				hasSmth = true;
+				hasAnyValue = true;
 				if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "column")
 				{
 					reader.ReadEndElement();
@@ -190,7 +190,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 			}
 
 			// A row with no data is accepted only if every column with Role None is nullable.
-			if (!hasSmth)
+			if (!hasAnyValue)
 			{
 				//not for insert/update: an element <date tablename="Whatever"/>
 				if (!cols.Where(c => c.Role == ColumnRole.None).All(c=>c.IsNullable))
@@ -324,8 +324,8 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 
 		void createWriter()
 		{
-			var ss = new XmlWriterSettings() { Indent = true, IndentChars = "\t", CheckCharacters = false};
-			this._writer = XmlWriter.Create(sm, ss);
+			var settings = new XmlWriterSettings() { Indent = true, IndentChars = "\t", CheckCharacters = false};
+			this._writer = XmlWriter.Create(sm, settings);
 			this._writer.WriteStartElement("data");
 		}
 
