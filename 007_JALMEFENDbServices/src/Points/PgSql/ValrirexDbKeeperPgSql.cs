@@ -31,7 +31,7 @@ namespace JALMEFEN.DbServices.Points.PgSql
 
 			if (ConvertRawDefaultToConstant(col))
 			{
-				return Yaql.constant((string)col.Default.RawValue, SqlDbType.Variant);
+				return Yaql.constant(col.Default.RawValue, SqlDbType.Variant);
 			}
 
 			return null;

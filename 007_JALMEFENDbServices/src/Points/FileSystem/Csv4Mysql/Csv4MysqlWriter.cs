@@ -122,7 +122,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Csv4Mysql
 					case (byte)FIELD_ENCLOSE: this.writer.Write(FIELD_ESCAPE); break;
 					case (byte)FIELD_ESCAPE: this.writer.Write(FIELD_ESCAPE); break;
 				}
-				this.writer.Write((byte)b);
+				this.writer.Write(b);
 			}
 			this.writer.Write(FIELD_ENCLOSE);
 		}

@@ -26,7 +26,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Xml
 
 		Stream sm;
 		private static readonly byte[] EmptyMask = new byte[0];
-		private static readonly byte[] SimpleMask = new byte[] { (byte)170 };
+		private static readonly byte[] SimpleMask = new byte[] { 170 };
 		private static readonly byte[] EmptyTs = new byte[] { 0, 0, 0, 0, 0, 0, 1, 0 };
 
 		private static XmlReaderSettings readerSettings = new XmlReaderSettings() { CheckCharacters = false };
