@@ -70,11 +70,11 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Csv4Mysql
 			if (this.writer.BaseStream.Position > 0)
 				return;
 
-			bool panic = true;
+			bool isFirstField = true;
 			foreach (TableColumn tc in this._header.Columns)
 			{
-				if (panic) /*panic*/
-					panic = false;
+				if (isFirstField)
+					isFirstField = false;
 				else
 					this.writer.Write(FIELDS_SEPARATOR);
 
@@ -89,20 +89,20 @@ namespace JALMEFEN.DbServices.Points.FileSystem.Csv4Mysql
 			if (this.writer.BaseStream.Position == 0)
 				this.WriteHeader();
 
-			bool panic = true;
+			bool isFirstField = true;
 			for (int i = 0; i < row.Length; i++)
 			{
 				if (columns[i].Type == SqlDbType.Timestamp)
 					continue;
-				if (panic) /*panic*/
-					panic = false;
+				if (isFirstField)
+					isFirstField = false;
 				else
 					this.writer.Write(FIELDS_SEPARATOR);
 
 				// A Timestamp column is skipped before any separator is written,
 				// so the column is dropped without an empty field.
 				if (!this.writeColumn(columns[i], row[i]))
-					panic = true;
+					isFirstField = true;
 			}
 			this.writer.Write(RECORD_SEPARATOR);
 		}
