@@ -145,7 +145,7 @@ namespace JALMEFEN.DbServices.Points.FileSystem
 		{
 			// The header is taken in order: cached, then imposed.
 			var effectiveHeader = _header ?? ImposedHeader;
-			int num = 0;
+			int rowCount = 0;
 			using (var fw = getFileWriter(fileName, AppendMode))
 			{
 				fw.Header = effectiveHeader;
@@ -166,11 +166,11 @@ namespace JALMEFEN.DbServices.Points.FileSystem
 
 					// Throws when neither a cached nor an imposed header exists.
 					fw.writeSingleRow(row, effectiveHeader.Columns);
-					num++;
+					rowCount++;
 				}
 				// Returns the count of rows written; zero rows still opens, and may create, the
 				// file.
-				return num;
+				return rowCount;
 			}
 		}
 	}
