@@ -135,25 +135,25 @@ namespace JALMEFEN.DbServices.Points.FileSystem
 
 		public static DataSchema ReadSchemaFromXml(string xmlFile, DataSchema instanceToUpdate = null)
 		{
-			var md = instanceToUpdate ?? new DataSchema();
+			var schema = instanceToUpdate ?? new DataSchema();
 			// Versions and tables are reset first, so an existing instance holds only what this
 			// file contains; a missing file leaves it empty.
-			md.Versions = null;
-			md.Clear();
+			schema.Versions = null;
+			schema.Clear();
 			var sr = new SchemaXmlReader();
 			try
 			{
 				foreach (var tbl in sr.ReadSchemaXml(xmlFile, out var ver))
 				{
 					// Each table reassigns the single version, so the last one read wins.
-					md.Versions = new List<DataVersion> { ver };
-					md.AddOrUpdate(tbl);
+					schema.Versions = new List<DataVersion> { ver };
+					schema.AddOrUpdate(tbl);
 				}
 			}
 			catch (FileNotFoundException)
 			{
 			}
-			return md;
+			return schema;
 		}
 
 		public static void SaveSchemaToXml(string fileName, IDataSchema allTables)
@@ -162,25 +162,25 @@ namespace JALMEFEN.DbServices.Points.FileSystem
 			if (File.Exists(fileName))
 				File.Delete(fileName);
 			using (FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.Write))
-			using (XmlTextWriter xw1 = new XmlTextWriter(fs, Encoding.UTF8) { Formatting = Formatting.Indented })
+			using (XmlTextWriter xmlWriter = new XmlTextWriter(fs, Encoding.UTF8) { Formatting = Formatting.Indented })
 			{
 				var version = allTables.Versions.GetPriorityVersion();
-				SchemaXmlWriter.WriteXmlHeader(xw1, version);
+				SchemaXmlWriter.WriteXmlHeader(xmlWriter, version);
 
 				// Tables are sorted by name ignoring case, so the output order does not depend on
 				// the schema's insertion order.
-				foreach (var tt in allTables.OrderBy(t=>t, new TableHeader.NameCompararerCi()))
+				foreach (var table in allTables.OrderBy(t=>t, new TableHeader.NameCompararerCi()))
 				{
 					// Views and the tables in the exclusion set are never written to the schema
 					// file.
-					if (tt.IsView || TablesToExcludeFromSchemaExport.Contains(tt.Name))
+					if (table.IsView || TablesToExcludeFromSchemaExport.Contains(table.Name))
 						continue;
-					XElement el = SchemaXmlWriter.TableHeaderToXml(tt);
-					el.WriteTo(xw1);
+					XElement el = SchemaXmlWriter.TableHeaderToXml(table);
+					el.WriteTo(xmlWriter);
 				}
 
-				xw1.WriteEndDocument();
-				xw1.Flush();
+				xmlWriter.WriteEndDocument();
+				xmlWriter.Flush();
 			}
 		}
 
