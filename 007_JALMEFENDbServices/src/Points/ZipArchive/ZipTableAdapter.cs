@@ -37,17 +37,17 @@ namespace JALMEFEN.DbServices.Points.ZipArchive
         /// <summary>
         /// Locked zip archive
         /// </summary>
-        private readonly ZipArchiveWrapper za;
+        private readonly ZipArchiveWrapper zipArchive;
 
         /// <summary>
         /// Supported file formats
         /// </summary>
-        private FileFormat fRead;
+        private FileFormat readFormats;
 
         /// <summary>
         /// File format to be used
         /// </summary>
-        private FileFormat fWrite;
+        private FileFormat writeFormat;
 
         public TableHeader ImposedHeader = null;
 
@@ -58,9 +58,9 @@ namespace JALMEFEN.DbServices.Points.ZipArchive
         {
             this.tableName = tableName;
 
-            this.za = zipArchive;
-            this.fWrite = writeFs;
-            this.fRead = readFs;
+            this.zipArchive = zipArchive;
+            this.writeFormat = writeFs;
+            this.readFormats = readFs;
 
             this.tempPath = path;
             this.saveFiles = Directory.Exists(this.tempPath);
@@ -69,7 +69,7 @@ namespace JALMEFEN.DbServices.Points.ZipArchive
         public override string ToString()
         {
             // Lists every extension of the formats that can be read, for example "*.Csv".
-            return $"File table {this.tableName} ({string.Join(", ", Enum.GetValues(typeof(FileFormat)).Cast<FileFormat>().Where(f => this.fRead.HasFlag(f)).Select(f => "*." + f.ToString()))})";
+            return $"File table {this.tableName} ({string.Join(", ", Enum.GetValues(typeof(FileFormat)).Cast<FileFormat>().Where(f => this.readFormats.HasFlag(f)).Select(f => "*." + f.ToString()))})";
         }
 
         public bool UseNativeImport
@@ -86,7 +86,7 @@ namespace JALMEFEN.DbServices.Points.ZipArchive
             foreach (KeyValuePair<FileFormat, FileFormatHandler> f in formats)
             {
                 string filename = f.Value.AppendExtension(this.tableName);
-                if (this.za.FileExists(filename))
+                if (this.zipArchive.FileExists(filename))
                 {
                     foreach (object[] result in this.readAllRowsFromFile(filename, true, f.Value))
                     {
@@ -108,7 +108,7 @@ namespace JALMEFEN.DbServices.Points.ZipArchive
             {
                 // The archive entry is copied into a seekable stream first. When saveFiles is set,
                 // it also stays on disk.
-                this.za.GetStream(fileName).CopyTo(tempFileStream);
+                this.zipArchive.GetStream(fileName).CopyTo(tempFileStream);
                 using FileReader fr = format.fnReaderFromStream(tempFileStream, true);
                 if (isPrimaryFile)
                 {
@@ -141,13 +141,13 @@ namespace JALMEFEN.DbServices.Points.ZipArchive
         {
             int nRow = 0;
 
-            FileFormatHandler format = PointFileSystem.formats[this.fWrite];
+            FileFormatHandler format = PointFileSystem.formats[this.writeFormat];
 
             Stream file;
             if (this.saveFiles)
                 file = new FileStream(Path.Combine(this.tempPath, format.AppendExtension(this.tableName)), FileMode.Create, FileAccess.Write);
             else
-                file = this.za.GetStream(format.AppendExtension(this.tableName));
+                file = this.zipArchive.GetStream(format.AppendExtension(this.tableName));
             // Buffers writes in blocks of 1 MiB.
             using (FileWriter w = format.fnWriterForStream(new BufferedStream(file, 1048576), true))
             {
