@@ -44,16 +44,16 @@ namespace JALMEFEN.DbServices.Points.PXDataSet
 			IEnumerable<YaqlScalar> projection = null)
 		{
 			var th = this.Header;
-			int cc = th.Columns.Count;
-			bool[] isColumnNullable = Enumerable.Range(0, cc).Select(i => th.Columns[i].IsNullable).ToArray();
+			int columnCount = th.Columns.Count;
+			bool[] isColumnNullable = Enumerable.Range(0, columnCount).Select(i => th.Columns[i].IsNullable).ToArray();
 
-			// Copies only the first cc values, and DBNull becomes null only in nullable columns;
+			// Copies only the first columnCount values, and DBNull becomes null only in nullable columns;
 			// non-nullable columns keep DBNull.
 			Func<object[], object[]> replaceDbNulls = r =>
 			{
-				var a = new object[cc];
-				Array.Copy(r, a, cc);
-				for (int i = 0; i < cc; i++)
+				var a = new object[columnCount];
+				Array.Copy(r, a, columnCount);
+				for (int i = 0; i < columnCount; i++)
 					if (isColumnNullable[i] && a[i] is DBNull)
 						a[i] = null;
 				return a;
@@ -100,8 +100,8 @@ namespace JALMEFEN.DbServices.Points.PXDataSet
 				{
 					// Names match case-insensitively; an expected column replaces the inferred one
 					// wholesale, including its type and nullability.
-					TableColumn expectedCol = expectedColumns?.FirstOrDefault(c1 =>
-						c1.Name.Equals(dataCol.ColumnName, StringComparison.OrdinalIgnoreCase));
+					TableColumn expectedCol = expectedColumns?.FirstOrDefault(col =>
+						col.Name.Equals(dataCol.ColumnName, StringComparison.OrdinalIgnoreCase));
 					if (expectedCol == null)
 					{
 						expectedCol = new TableColumn(dataCol.ColumnName)
