@@ -47,11 +47,11 @@ namespace JALMEFEN.DbServices.Points.DataValidator
     public PointDataValidator(IDataSchema reference)
     {
       // Works on a copy so the caller's reference schema is never changed by the validator.
-      var cclone = new DataSchema(reference);
+      var copy = new DataSchema(reference);
       // Makes GetTable hand back the schema's own tables rather than copies.
-      cclone.ReturnClonesInsteadOfTables = false;
+      copy.ReturnClonesInsteadOfTables = false;
 
-      schema = cclone;
+      schema = copy;
     }
 
     public IDataSchema Schema { get { return schema; } }
