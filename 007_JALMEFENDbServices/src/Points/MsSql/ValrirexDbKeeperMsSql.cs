@@ -191,7 +191,7 @@ namespace JALMEFEN.DbServices.Points.MsSql
 		{
 			StringBuilder insertColumns = new StringBuilder();
 			StringBuilder selectValues = new StringBuilder();
-			SqlScripterBase adapter = Destination.Scripter;
+			SqlScripterBase scripter = Destination.Scripter;
 			bool first = true;
 
 			string identityColumn = null;
@@ -205,18 +205,18 @@ namespace JALMEFEN.DbServices.Points.MsSql
 				if (columnToBe.Identity)
 				{
 					identityColumn = columnToBe.Name;
-					identityColumnSql = adapter.quoteColumn(identityColumn);
+					identityColumnSql = scripter.quoteColumn(identityColumn);
 					// For an identity column such as "CompanyXYZ", the source value falls back to
 					// column "XYZ" when null.
 					if (columnToBe.Name.StartsWith("Company") && columnToBe.Name != "CompanyID")
 					{
 						// it was "CompanyID" LD column in old dacs => cos it has identity now
-						identityColumnSql = $"coalesce({identityColumnSql}, {adapter.quoteColumn(columnToBe.Name.Substring("Company".Length))})";
+						identityColumnSql = $"coalesce({identityColumnSql}, {scripter.quoteColumn(columnToBe.Name.Substring("Company".Length))})";
 					}
 					continue;
 				}
 
-				string def = ((YaqlArgument)getDefaultToInsertIntoColumn(toBe.Name, columnToBe)).ToSql(adapter, null);
+				string def = ((YaqlArgument)getDefaultToInsertIntoColumn(toBe.Name, columnToBe)).ToSql(scripter, null);
 
 				if (first)
 					first = false;
@@ -225,14 +225,14 @@ namespace JALMEFEN.DbServices.Points.MsSql
 					insertColumns.Append(", ");
 					selectValues.Append(", ");
 				}
-				insertColumns.Append(adapter.quoteColumn(columnToBe.Name));
+				insertColumns.Append(scripter.quoteColumn(columnToBe.Name));
 
 				// Non-nullable columns take coalesce(column, default), so null source values do
 				// not break the insert.
 				if (columnToBe.IsNullable)
-					selectValues.Append(adapter.quoteColumn(columnToBe.Name));
+					selectValues.Append(scripter.quoteColumn(columnToBe.Name));
 				else
-					selectValues.AppendFormat("coalesce({0}, {1})", adapter.quoteColumn(columnToBe.Name), def);
+					selectValues.AppendFormat("coalesce({0}, {1})", scripter.quoteColumn(columnToBe.Name), def);
 			}
 
 			// The identity column and its expression are passed separately from the column lists;
