@@ -120,15 +120,15 @@ namespace JALMEFEN.DbServices.Points.MsSql.NativeMetadata
 		/// </summary>
 		public override IEnumerable<TableForeignKey> GetOrphanedFks()
 		{
-			List<TableForeignKey> list = new List<TableForeignKey>();
+			List<TableForeignKey> orphanedFks = new List<TableForeignKey>();
 			GetTriggers();
 			ensureFkTriggers();
 			foreach (TableForeignKey fk in parsedFks.Values.SelectMany(k => k))
 			{
 				if (Cache().GetTable(fk.ParentTable) == null || Cache().GetTable(fk.ReferencedTable) == null)
-					list.Add(fk);
+					orphanedFks.Add(fk);
 			}
-			return list;
+			return orphanedFks;
 		}
 
 		internal override IEnumerable<Trigger> GetTriggers()
