@@ -54,10 +54,10 @@ namespace JALMEFEN.DbServices.Points.MsSql.Commands
 				}
 				else
 				{
-					var member1 = type.GetProperty("Item1");
-					var member2 = type.GetProperty("Item2");
-					var name = (member1 != null ? member1.GetValue(a, null) : type.GetField("Item1").GetValue(a)) as string;
-					var value = member2 != null ? member2.GetValue(a, null) : type.GetField("Item2").GetValue(a);
+					var item1Property = type.GetProperty("Item1");
+					var item2Property = type.GetProperty("Item2");
+					var name = (item1Property != null ? item1Property.GetValue(a, null) : type.GetField("Item1").GetValue(a)) as string;
+					var value = item2Property != null ? item2Property.GetValue(a, null) : type.GetField("Item2").GetValue(a);
 					return string.Format("@{0} = {1}", name, Yaql.constant(value).ToSql(sql, null));
 				}
 			});
