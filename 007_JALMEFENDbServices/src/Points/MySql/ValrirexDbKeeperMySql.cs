@@ -256,9 +256,9 @@ namespace JALMEFEN.DbServices.Points.MySql
 				col.Type == SqlDbType.NText
 				))
 				return false;
-			var charQouting = Destination.Scripter.getStringQuote();
+			var quoteChar = Destination.Scripter.getStringQuote();
 			// A raw value already wrapped in the scripter's string quote is left as it is.
-			if (raw.First() == charQouting && raw.Last() == charQouting)
+			if (raw.First() == quoteChar && raw.Last() == quoteChar)
 				return false;
 			return true;
 		}
@@ -514,9 +514,9 @@ namespace JALMEFEN.DbServices.Points.MySql
 
 		public override void UpdateStatistic()
 		{
-			var CmdMySqlStoredProc = new CmdMySqlStoredProcCall("sp_updatestats", Destination.DbName);
+			var storedProcedure = new CmdMySqlStoredProcCall("sp_updatestats", Destination.DbName);
 			
-			Destination.executeCommands(new List<CommandBase>() {CmdMySqlStoredProc} , new ExecutionContext(new SimpleExecutionObserver()) { TimeoutMultiplier = 10 } , false);
+			Destination.executeCommands(new List<CommandBase>() {storedProcedure} , new ExecutionContext(new SimpleExecutionObserver()) { TimeoutMultiplier = 10 } , false);
 		}
 	}
 }
