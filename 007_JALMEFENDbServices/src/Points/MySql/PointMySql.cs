@@ -187,10 +187,10 @@ namespace JALMEFEN.DbServices.Points.MySql
 
 		public bool hasRightsToRunApplication(string dbName)
 		{
-			MySqlPrivileges p = null;
+			MySqlPrivileges privileges = null;
 			// Privileges are read fresh here rather than from the cached userPriviledges.
-			using (var dba = getAdapter(true)) p = MySqlPrivileges.readFromDb(dba);
-			return p.hasDataWriterRights(dbName) && p.hasDataReaderRights(dbName) && p.hasDataDefinitionAdminRights(dbName) && p.hasExecuteRights(dbName);
+			using (var dba = getAdapter(true)) privileges = MySqlPrivileges.readFromDb(dba);
+			return privileges.hasDataWriterRights(dbName) && privileges.hasDataReaderRights(dbName) && privileges.hasDataDefinitionAdminRights(dbName) && privileges.hasExecuteRights(dbName);
 		}
 
 		public List<Tuple<string, string>> getUsers()
@@ -262,8 +262,8 @@ namespace JALMEFEN.DbServices.Points.MySql
 		public override bool IsTransactionIsolationModeCorrect()
 		{
 			// Servers before 8.0 and MariaDB use tx_isolation; MySQL 8 uses transaction_isolation.
-			string ids = IsMariaDB || DbmsVersion < MySql8MinVersion ? selectScalar("@@tx_isolation") : selectScalar("@@transaction_isolation");
-			return "REPEATABLE-READ".Equals(ids, StringComparison.OrdinalIgnoreCase);
+			string isolationLevel = IsMariaDB || DbmsVersion < MySql8MinVersion ? selectScalar("@@tx_isolation") : selectScalar("@@transaction_isolation");
+			return "REPEATABLE-READ".Equals(isolationLevel, StringComparison.OrdinalIgnoreCase);
 		}
 		public override ITableAdapter createTableAdapter(YaqlTable table, TableHeader th) => new MySqlTableAdapter(this, table, th);
 		#endregion
