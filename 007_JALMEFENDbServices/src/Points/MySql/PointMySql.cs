@@ -115,8 +115,7 @@ namespace JALMEFEN.DbServices.Points.MySql
 			using (var dba = getAdapter(true))
 			using (var cmd = dba.createCommand())
 			{
-				string sql = $"SELECT 1 FROM INFORMATION_SCHEMA.SCHEMATA WHERE Schema_Name = {Scripter.quoteLiteral(db)}";
-				cmd.CommandText = sql;
+				cmd.CommandText = $"SELECT 1 FROM INFORMATION_SCHEMA.SCHEMATA WHERE Schema_Name = {Scripter.quoteLiteral(db)}";
 				return cmd.ExecuteScalar() != null;
 			}
 		}

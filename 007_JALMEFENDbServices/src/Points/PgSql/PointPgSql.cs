@@ -120,8 +120,7 @@ namespace JALMEFEN.DbServices.Points.PgSql
 			using DbAdapterBase adapter = getAdapter(true);
 			using IDbCommand cmd = adapter.createCommand();
 			// Name match ignores case, and template databases are never counted.
-			var query = "SELECT 1 FROM pg_catalog.pg_database WHERE lower(datname) = lower('" + dbName.Replace("'", "''") + "') and datistemplate = false";
-			cmd.CommandText = query;
+			cmd.CommandText = "SELECT 1 FROM pg_catalog.pg_database WHERE lower(datname) = lower('" + dbName.Replace("'", "''") + "') and datistemplate = false";
 			DbAdapterBase.CorrectCommand(cmd);
 			return cmd.ExecuteScalar() != null;
 		}
