@@ -49,16 +49,16 @@ namespace JALMEFEN.DbServices.Points.MySql
 		{
 			// Rows are first written to a CSV file in a shared temp subfolder, then loaded server
 			// side.
-			var fstable = new PointFileSystem(Path.Combine(Path.GetTempPath(), "mySQLcsv"), FileFormat.Csv4Mysql);
-			string csvFilePath = Path.Combine(fstable.folderPath, TableName + ".csv");
+			var csvPoint = new PointFileSystem(Path.Combine(Path.GetTempPath(), "mySQLcsv"), FileFormat.Csv4Mysql);
+			string csvFilePath = Path.Combine(csvPoint.folderPath, TableName + ".csv");
 
 			// FileMode.CreateNew makes this fail if a file for the table is still there from an
 			// earlier load.
-			var fstableAdapter = fstable.GetTable(table.Name, FileMode.CreateNew);
-			((FileTableAdapter) fstableAdapter).ImposedHeader = table;
-			int noRows = fstableAdapter.WriteRows(rows, false, null);
+			var csvTable = csvPoint.GetTable(table.Name, FileMode.CreateNew);
+			((FileTableAdapter) csvTable).ImposedHeader = table;
+			int rowsWritten = csvTable.WriteRows(rows, false, null);
 			// Nothing was written, so no load statement is sent.
-			if (noRows == 0)
+			if (rowsWritten == 0)
 				return 0;
 
 			var loadQuery = new CmdLoadDataInfile
@@ -88,7 +88,7 @@ namespace JALMEFEN.DbServices.Points.MySql
 				File.Delete(csvFilePath);
 			}
 
-			return noRows;
+			return rowsWritten;
 		}
 		public override int BulkCopy(IEnumerable<object[]> rows, bool mayLockTable, ExecutionContext executionContext, Action<int> transferObserver)
 		{
