@@ -169,18 +169,18 @@ namespace JALMEFEN.DbServices.Points.MySql
                 else
                 {
                     var s = word;
-                    int k1 = s.IndexOf('`');
-                    int k2 = s.IndexOf('`', k1 + 1);
+                    int openTick = s.IndexOf('`');
+                    int closeTick = s.IndexOf('`', openTick + 1);
                     // A scope word without backticks, such as "*.*", leaves the database mask
                     // null. Every check treats null as a grant that covers all databases.
-                    action.dabaseMask = k1 >= 0 && k2 > k1 ? s.Substring(k1 + 1, k2 - k1 - 1) : null;
+                    action.dabaseMask = openTick >= 0 && closeTick > openTick ? s.Substring(openTick + 1, closeTick - openTick - 1) : null;
 
                     // The second pair is searched only after a first pair was found. For
                     // "`db`.`t`" the masks are "db" and "t". For "`db`.*" the table mask stays
                     // null, which the checks below read as every table in that database.
-                    k1 = k2 <= 0 ? -1 : s.IndexOf('`', k2 + 1);
-                    k2 = k2 <= 0 ? -1 : s.IndexOf('`', k1 + 1);
-                    action.tableMask = k1 >= 0 && k2 > k1 ? s.Substring(k1 + 1, k2 - k1 - 1) : null;
+                    openTick = closeTick <= 0 ? -1 : s.IndexOf('`', closeTick + 1);
+                    closeTick = closeTick <= 0 ? -1 : s.IndexOf('`', openTick + 1);
+                    action.tableMask = openTick >= 0 && closeTick > openTick ? s.Substring(openTick + 1, closeTick - openTick - 1) : null;
                     // Only the first word after ON is read. Everything from TO onward is ignored.
                     break;
                 }
