@@ -246,7 +246,7 @@ public static class ColumnReader
 	/// </summary>
 	public static IDictionary<string, Tuple<EntityType, List<TableColumn>>> LoadColumns(Func<DbAdapterBase> adapterSupplier)
 	{
-		SortedDictionary<string, Tuple<EntityType, List<TableColumn>>> sortedDictionary = new SortedDictionary<string, Tuple<EntityType, List<TableColumn>>>(StringComparer.OrdinalIgnoreCase);
+		SortedDictionary<string, Tuple<EntityType, List<TableColumn>>> columnsByTable = new SortedDictionary<string, Tuple<EntityType, List<TableColumn>>>(StringComparer.OrdinalIgnoreCase);
 		using (DbAdapterBase dbAdapterBase = adapterSupplier())
 		{
 			List<string> views = getViews(dbAdapterBase);
@@ -263,22 +263,22 @@ public static class ColumnReader
 				// changes.
 				if (tableName != lastTableName)
 				{
-					if (!sortedDictionary.TryGetValue(tableName, out entry))
+					if (!columnsByTable.TryGetValue(tableName, out entry))
 					{
 						entry = Tuple.Create(views.Contains(tableName) ? EntityType.View : EntityType.Table, new List<TableColumn>());
-						sortedDictionary.Add(tableName, entry);
+						columnsByTable.Add(tableName, entry);
 					}
 					lastTableName = tableName;
 				}
 				entry.Item2.Add(Read(dataReader));
 			}
 		}
-		return sortedDictionary;
+		return columnsByTable;
 	}
 
 	private static List<string> getViews(DbAdapterBase adapter)
 	{
-		List<string> list = new List<string>();
+		List<string> views = new List<string>();
 		using (IDbCommand dbCommand = adapter.createCommand())
 		{
 			dbCommand.CommandText = QuerySelectViews;
@@ -286,10 +286,10 @@ public static class ColumnReader
 			using IDataReader dataReader = dbCommand.ExecuteReader();
 			while (dataReader.Read())
 			{
-				list.Add(dataReader.GetString(0));
+				views.Add(dataReader.GetString(0));
 			}
 		}
-		return list;
+		return views;
 	}
 
 	/// <summary>
@@ -297,7 +297,7 @@ public static class ColumnReader
 	/// </summary>
 	public static List<TableColumn> LoadColumns(Func<DbAdapterBase> adapterSupplier, string tableName, out EntityType type)
 	{
-		List<TableColumn> list = new List<TableColumn>();
+		List<TableColumn> columns = new List<TableColumn>();
 		type = EntityType.Unknown;
 		using (DbAdapterBase dbAdapterBase = adapterSupplier.Invoke())
 		{
@@ -310,10 +310,10 @@ public static class ColumnReader
 			while (dataReader.Read())
 			{
 				type = (views.Contains(tableName) ? EntityType.View : EntityType.Table);
-				list.Add(Read(dataReader));
+				columns.Add(Read(dataReader));
 			}
 		}
-		return list;
+		return columns;
 	}
 
 	/// <summary>

@@ -22,7 +22,7 @@ public class FkNaturalReader
 
 	public static IDictionary<string, List<TableForeignKey>> Load(Func<DbAdapterBase> adapterSupplier)
 	{
-		Dictionary<string, List<TableForeignKey>> dictionary = new Dictionary<string, List<TableForeignKey>>(StringComparer.OrdinalIgnoreCase);
+		Dictionary<string, List<TableForeignKey>> foreignKeysByTable = new Dictionary<string, List<TableForeignKey>>(StringComparer.OrdinalIgnoreCase);
 		using (DbAdapterBase dbAdapterBase = adapterSupplier())
 		{
 			using IDbCommand dbCommand = dbAdapterBase.createCommand();
@@ -38,10 +38,10 @@ public class FkNaturalReader
 				string tableName = GetTableName(dataReader);
 				if (tableName != lastTableName)
 				{
-					if (!dictionary.TryGetValue(tableName, out foreignKeys))
+					if (!foreignKeysByTable.TryGetValue(tableName, out foreignKeys))
 					{
 						foreignKeys = new List<TableForeignKey>();
-						dictionary.Add(tableName, foreignKeys);
+						foreignKeysByTable.Add(tableName, foreignKeys);
 						// lastConstraintName is reset for a new table so a constraint name reused
 						// on another table still starts a new key.
 						lastConstraintName = null;
@@ -66,6 +66,6 @@ public class FkNaturalReader
 				tableForeignKey.Columns.Add(Tuple.Create(dataReader.GetString(2), dataReader.GetString(4)));
 			}
 		}
-		return dictionary;
+		return foreignKeysByTable;
 	}
 }

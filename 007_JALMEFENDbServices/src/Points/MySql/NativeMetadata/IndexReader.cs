@@ -26,7 +26,7 @@ public class IndexReader
 
 	public static IDictionary<string, List<TableIndex>> LoadIndexes(Func<DbAdapterBase> adapterSupplier)
 	{
-		Dictionary<string, List<TableIndex>> dictionary = new Dictionary<string, List<TableIndex>>(StringComparer.OrdinalIgnoreCase);
+		Dictionary<string, List<TableIndex>> indexesByTable = new Dictionary<string, List<TableIndex>>(StringComparer.OrdinalIgnoreCase);
 		using (DbAdapterBase dbAdapterBase = adapterSupplier())
 		{
 			using IDbCommand dbCommand = dbAdapterBase.createCommand();
@@ -42,10 +42,10 @@ public class IndexReader
 				string tableName = GetTableName(dataReader);
 				if (tableName != lastTableName)
 				{
-					if (!dictionary.TryGetValue(tableName, out indexes))
+					if (!indexesByTable.TryGetValue(tableName, out indexes))
 					{
 						indexes = new List<TableIndex>();
-						dictionary.Add(tableName, indexes);
+						indexesByTable.Add(tableName, indexes);
 						// lastIndexName is reset for a new table so that index names repeated
 						// across tables, such as PRIMARY, start a new index.
 						lastIndexName = null;
@@ -106,7 +106,7 @@ public class IndexReader
 				});
 			}
 		}
-		return dictionary;
+		return indexesByTable;
 	}
 
 	/// <summary>
@@ -115,7 +115,7 @@ public class IndexReader
 	/// </summary>
 	internal static List<TableIndex> LoadForTable(Func<DbAdapterBase> adapterSupplier, string tableName, MySqlScripter mySqlScripter)
 	{
-		List<TableIndex> list = new List<TableIndex>();
+		List<TableIndex> indexes = new List<TableIndex>();
 		using (DbAdapterBase dbAdapterBase = adapterSupplier())
 		{
 			using IDbCommand dbCommand = dbAdapterBase.createCommand();
@@ -153,7 +153,7 @@ public class IndexReader
 						Status = status,
 						IsFullText = isFullText
 					};
-					list.Add(tableIndex);
+					indexes.Add(tableIndex);
 					lastIndexName = indexName;
 				}
 				string columnName = dataReader.GetString(4);
@@ -165,6 +165,6 @@ public class IndexReader
 				});
 			}
 		}
-		return list;
+		return indexes;
 	}
 }

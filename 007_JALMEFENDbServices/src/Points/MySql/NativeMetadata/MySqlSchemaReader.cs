@@ -118,16 +118,16 @@ namespace JALMEFEN.DbServices.Points.MySql.NativeMetadata
         /// </summary>
         public override IEnumerable<TableForeignKey> GetOrphanedFks()
         {
-            var list = new List<TableForeignKey>();
+            var orphanedFks = new List<TableForeignKey>();
             // Loads rawTriggers first, since ensureFkTriggers parses them and would fail on null.
             GetTriggers();
             ensureFkTriggers();
             foreach (TableForeignKey fk in parsedFks.Values.SelectMany(k => k))
             {
                 if (Cache().GetTable(fk.ParentTable) == null || Cache().GetTable(fk.ReferencedTable) == null)
-                    list.Add(fk);
+                    orphanedFks.Add(fk);
             }
-            return list;
+            return orphanedFks;
         }
 
         internal override IEnumerable<Trigger> GetTriggers()
@@ -175,14 +175,14 @@ namespace JALMEFEN.DbServices.Points.MySql.NativeMetadata
         protected override List<Trigger> GetForeignKeysInTriggersForReferencedTables(string tableName)
         {
             GetTriggers();
-            var list = new List<Trigger>();
+            var fkTriggers = new List<Trigger>();
             foreach (var t in rawTriggers.Where(t => t.RelatedTable.Equals(tableName, StringComparison.OrdinalIgnoreCase)))
             {
                 if(IsFkTrigger(t) && !t.Name.StartsWith("Usr", StringComparison.OrdinalIgnoreCase))
-                    list.Add(t);
+                    fkTriggers.Add(t);
             }
 
-            return list;
+            return fkTriggers;
         }
 
         /// <summary>
@@ -389,7 +389,7 @@ namespace JALMEFEN.DbServices.Points.MySql.NativeMetadata
 
         public static List<Trigger> Load(Func<DbAdapterBase> adapterSupplier)
         {
-            var list = new List<Trigger>();
+            var triggers = new List<Trigger>();
             using (var a = adapterSupplier())
             using (var cmd = a.createCommand())
             {
@@ -402,13 +402,13 @@ namespace JALMEFEN.DbServices.Points.MySql.NativeMetadata
                         // Any event type that does not parse stops the whole load with an
                         // exception instead of skipping the trigger.
                         if (Enum.TryParse(dr.GetString(3), true, out TriggeringAction triggeredBy))
-                            list.Add(new Trigger(dr.GetString(1), SqlDialect.MySql, triggeredBy, GetTableName(dr), dr.GetString(4)));
+                            triggers.Add(new Trigger(dr.GetString(1), SqlDialect.MySql, triggeredBy, GetTableName(dr), dr.GetString(4)));
                         else
                             throw new InvalidOperationException("Mysql return trigger with unknown event type");
                     }
                 }
             }
-            return list;
+            return triggers;
         }
 
     }

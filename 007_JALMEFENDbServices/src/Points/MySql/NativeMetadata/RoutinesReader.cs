@@ -39,7 +39,7 @@ namespace JALMEFEN.DbServices.Points.MySql.NativeMetadata
         public static IEnumerable<NonTableEntity> GetRoutines(Func<DbAdapterBase> adapterSupplier, Version dbmsVersion)
         {
             bool useTheQuery8 = dbmsVersion.UseSmartIdent();
-            List<NonTableEntity> tables = new List<NonTableEntity>();
+            List<NonTableEntity> routines = new List<NonTableEntity>();
             using (var a = adapterSupplier())
             using (var cmd = a.createCommand())
             {
@@ -49,11 +49,11 @@ namespace JALMEFEN.DbServices.Points.MySql.NativeMetadata
                 {
                     while (dr.Read())
                     {
-                        tables.Add(Read(dr, useTheQuery8));
+                        routines.Add(Read(dr, useTheQuery8));
                     }
                 }
             }
-            return tables;
+            return routines;
         }
 
         /// <summary>
