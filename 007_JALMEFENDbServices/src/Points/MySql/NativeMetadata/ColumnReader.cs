@@ -251,7 +251,7 @@ public static class ColumnReader
 		{
 			List<string> views = getViews(dbAdapterBase);
 			using IDbCommand dbCommand = dbAdapterBase.createCommand();
-			dbCommand.CommandTimeout = 600;
+			dbCommand.CommandTimeout = MySqlSchemaReader.SchemaReaderTimeout;
 			dbCommand.CommandText = Query;
 			using IDataReader dataReader = dbCommand.ExecuteReader();
 			string lastTableName = null;
@@ -282,7 +282,7 @@ public static class ColumnReader
 		using (IDbCommand dbCommand = adapter.createCommand())
 		{
 			dbCommand.CommandText = QuerySelectViews;
-			dbCommand.CommandTimeout = 600;
+			dbCommand.CommandTimeout = MySqlSchemaReader.SchemaReaderTimeout;
 			using IDataReader dataReader = dbCommand.ExecuteReader();
 			while (dataReader.Read())
 			{
@@ -303,7 +303,7 @@ public static class ColumnReader
 		{
 			List<string> views = getViews(dbAdapterBase);
 			using IDbCommand dbCommand = dbAdapterBase.createCommand();
-			dbCommand.CommandTimeout = 600;
+			dbCommand.CommandTimeout = MySqlSchemaReader.SchemaReaderTimeout;
 			dbCommand.CommandText = QueryForSingleTable;
 			AddParameter(dbCommand, "@tableName", tableName);
 			using IDataReader dataReader = dbCommand.ExecuteReader();
@@ -323,7 +323,7 @@ public static class ColumnReader
 	{
 		using DbAdapterBase dbAdapterBase = adapterSupplier.Invoke();
 		using IDbCommand dbCommand = dbAdapterBase.createCommand();
-		dbCommand.CommandTimeout = 600;
+		dbCommand.CommandTimeout = MySqlSchemaReader.SchemaReaderTimeout;
 		dbCommand.CommandText = QueryForSingleColumn;
 		AddParameter(dbCommand, "@tableName", tableName);
 		AddParameter(dbCommand, "@columnName", columnName);

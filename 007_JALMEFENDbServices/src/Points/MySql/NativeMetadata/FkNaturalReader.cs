@@ -27,7 +27,7 @@ public class FkNaturalReader
 		{
 			using IDbCommand dbCommand = dbAdapterBase.createCommand();
 			dbCommand.CommandText = Query;
-			dbCommand.CommandTimeout = 600;
+			dbCommand.CommandTimeout = MySqlSchemaReader.SchemaReaderTimeout;
 			using IDataReader dataReader = dbCommand.ExecuteReader();
 			string lastTableName = null;
 			string lastConstraintName = null;

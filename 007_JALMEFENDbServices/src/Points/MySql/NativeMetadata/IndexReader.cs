@@ -30,7 +30,7 @@ public class IndexReader
 		using (DbAdapterBase dbAdapterBase = adapterSupplier())
 		{
 			using IDbCommand dbCommand = dbAdapterBase.createCommand();
-			dbCommand.CommandTimeout = 600;
+			dbCommand.CommandTimeout = MySqlSchemaReader.SchemaReaderTimeout;
 			dbCommand.CommandText = Query;
 			using IDataReader dataReader = dbCommand.ExecuteReader();
 			string lastTableName = null;
@@ -119,7 +119,7 @@ public class IndexReader
 		using (DbAdapterBase dbAdapterBase = adapterSupplier())
 		{
 			using IDbCommand dbCommand = dbAdapterBase.createCommand();
-			dbCommand.CommandTimeout = 600;
+			dbCommand.CommandTimeout = MySqlSchemaReader.SchemaReaderTimeout;
 			dbCommand.CommandText = string.Format(QueryPerTable, mySqlScripter.quoteLiteral(tableName, null));
 			using IDataReader dataReader = dbCommand.ExecuteReader();
 			string lastIndexName = null;

@@ -203,7 +203,7 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
                 List<string> views = getViews(adapter);
                 using (IDbCommand cmd = adapter.createCommand())
                 {
-                    cmd.CommandTimeout = 600; // we do not mind some extra seconds at startup
+                    cmd.CommandTimeout = PgSqlSchemaReader.SchemaReaderTimeout; // we do not mind some extra seconds at startup
                     cmd.CommandText = Query;
                     using (IDataReader dr = cmd.ExecuteReader())
                     {
@@ -253,7 +253,7 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 
                 using (IDbCommand cmd = adapter.createCommand())
                 {
-                    cmd.CommandTimeout = 600; // we do not mind some extra seconds at startup
+                    cmd.CommandTimeout = PgSqlSchemaReader.SchemaReaderTimeout; // we do not mind some extra seconds at startup
                     cmd.CommandText = String.Format(QueryForSingleTable, tableName?.Replace("'", "''"));
                     using (IDataReader dr = cmd.ExecuteReader())
                     {
@@ -277,7 +277,7 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
             {
                 using (IDbCommand cmd = adapter.createCommand())
                 {
-                    cmd.CommandTimeout = 600; // we do not mind some extra seconds at startup
+                    cmd.CommandTimeout = PgSqlSchemaReader.SchemaReaderTimeout; // we do not mind some extra seconds at startup
                     cmd.CommandText = String.Format(QueryForSingleColumn, tableName?.Replace("'", "''"), columnName?.Replace("'", "''"));
                     using (IDataReader dr = cmd.ExecuteReader())
                     {
@@ -298,7 +298,7 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
             using (IDbCommand cmd = adapter.createCommand())
             {
                 cmd.CommandText = QuerySelectViews;
-                cmd.CommandTimeout = 600; // we do not mind some extra seconds at startup
+                cmd.CommandTimeout = PgSqlSchemaReader.SchemaReaderTimeout; // we do not mind some extra seconds at startup
                 using (IDataReader dr = cmd.ExecuteReader())
                 {
                     while (dr.Read())
