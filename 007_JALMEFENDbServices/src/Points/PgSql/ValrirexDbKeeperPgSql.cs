@@ -47,10 +47,10 @@ namespace JALMEFEN.DbServices.Points.PgSql
 				  col.Type == SqlDbType.NText || col.Type == SqlDbType.NVarChar ||
 				  col.Type == SqlDbType.Text || col.Type == SqlDbType.VarChar))
 				return false;
-			char q = Destination.Scripter.getStringQuote();
+			char quote = Destination.Scripter.getStringQuote();
 			// A default of one character that is the quote counts as both starting and ending with
 			// it.
-			if (col.Default.RawValue.First() == q && col.Default.RawValue.Last() == q)
+			if (col.Default.RawValue.First() == quote && col.Default.RawValue.Last() == quote)
 				return false;
 			return true;
 		}
@@ -58,14 +58,14 @@ namespace JALMEFEN.DbServices.Points.PgSql
 		public override List<CommandBase> getGenerateFirstScript(DataSchema schema, bool forCustomization,
 			List<string> chosenTables = null)
 		{
-			var ct = chosenTables ?? schema.GetTableNames().ToList();
+			var usedTables = chosenTables ?? schema.GetTableNames().ToList();
 
 			var script = new List<CommandBase>();
 
 			//Create database if required and switch to it or get existing version.
 			script.Add(new CmdDatabaseEnsureSettings { dbName = this.Destination.DbName, schemaName = this.Destination.DbSchema });
 
-			script.AddRange(getGenerateFirstScriptCommon(schema, ct, Destination.isDbmsFullTextCapable()));
+			script.AddRange(getGenerateFirstScriptCommon(schema, usedTables, Destination.isDbmsFullTextCapable()));
 
 			if (!forCustomization)
 			{
@@ -117,10 +117,10 @@ namespace JALMEFEN.DbServices.Points.PgSql
 
 		protected override IEnumerable<CommandBase> getCreateTableScript(TableHeader toBe, bool dbSupportsFullText, bool createRawDefaults)
 		{
-			TableIndex vFullTextIndex = toBe.Indices.FirstOrDefault(x => x.IsFullText);
+			TableIndex fullTextIndex = toBe.Indices.FirstOrDefault(x => x.IsFullText);
 			// The related index of a full-text index is left out of CREATE TABLE; a null name
 			// keeps all indices.
-			string auxIndexName = vFullTextIndex?.mssqlRelatedIndexName;
+			string auxIndexName = fullTextIndex?.mssqlRelatedIndexName;
 
 			var ddl = new CmdTableCreate(toBe.Name, Destination.DbmsVersion)
 			{
