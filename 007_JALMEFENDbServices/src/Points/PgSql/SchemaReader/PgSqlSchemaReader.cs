@@ -145,8 +145,8 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 					}
 					string parentTable = body.Substring(predTableStart+1, predTableEnd - predTableStart - 1);
 
-					int conditionsCount = result.TryGetValueOrEmptyEnumerable(parentTable).Count();
-					var fk = new TableForeignKey($"{parentTable}_{conditionsCount + 1}", trigger.Name) { ParentTable = parentTable, ReferencedTable = referencedTable };
+					int existingCount = result.TryGetValueOrEmptyEnumerable(parentTable).Count();
+					var fk = new TableForeignKey($"{parentTable}_{existingCount + 1}", trigger.Name) { ParentTable = parentTable, ReferencedTable = referencedTable };
 					result.Add(parentTable, fk);
 
 					parseFkTrigger(trigger, idxExists, fk);
@@ -184,9 +184,9 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 				foreach (var condition in columnComparisons)
 				{
 					// Adding 3 skips "t.`". The column name runs up to the next backtick.
-					int ixCol1 = 3 + condition.IndexOf("t.`", StringComparison.Ordinal);
-					int ixCol2 = condition.IndexOf('`', ixCol1);
-					var primaryColumn = condition.Substring(ixCol1, ixCol2 - ixCol1);
+					int parentColStart = 3 + condition.IndexOf("t.`", StringComparison.Ordinal);
+					int parentColEnd = condition.IndexOf('`', parentColStart);
+					var primaryColumn = condition.Substring(parentColStart, parentColEnd - parentColStart);
 					if (primaryColumn.Equals("DeletedDatabaseRecord", StringComparison.OrdinalIgnoreCase) ||
 					    primaryColumn.Equals("UsrDeletedDatabaseRecord", StringComparison.OrdinalIgnoreCase))
 					{
@@ -203,25 +203,25 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 							foundCompany = true;
 						}
 
-						int ixTable2;
+						int refColStart;
 						int ixOldInNew = condition.IndexOf("= old.`", StringComparison.Ordinal);
 						bool isOlNewExpr = ixOldInNew >= 0;
 						// "= old.`" marks an update-trigger comparison. Otherwise the referenced
 						// column follows "= m.`".
 						if (ixOldInNew > 0)
 						{
-							ixTable2 = 7  // length of "= old.`"
+							refColStart = 7  // length of "= old.`"
 							           + ixOldInNew;
 						}
 						else
 						{
-							ixTable2 = 5  // length of "= m.`"
+							refColStart = 5  // length of "= m.`"
 							           + condition.IndexOf("= m.`", StringComparison.Ordinal);
 						}
-						hasOldColumn = hasOldColumn || (ixTable2 >= 0 && !isOlNewExpr);
-						int ixCol3 = condition.IndexOf('`', ixTable2);
+						hasOldColumn = hasOldColumn || (refColStart >= 0 && !isOlNewExpr);
+						int refColEnd = condition.IndexOf('`', refColStart);
 
-						fk.Columns.Add(Tuple.Create(primaryColumn, condition.Substring(ixTable2, ixCol3 - ixTable2)));
+						fk.Columns.Add(Tuple.Create(primaryColumn, condition.Substring(refColStart, refColEnd - refColStart)));
 					}
 				}
 
@@ -260,7 +260,7 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 		/// </summary>
 		public override IEnumerable<TableForeignKey> GetOrphanedFks()
 		{
-			var list = new List<TableForeignKey>();
+			var orphanedFks = new List<TableForeignKey>();
 			GetTriggers();
 			ensureFkTriggers();
 
@@ -268,11 +268,11 @@ namespace JALMEFEN.DbServices.Points.PgSql.SchemaReader
 			{
 				if (Cache(30).GetTable(tableFk.ParentTable) == null || Cache(30).GetTable(tableFk.ReferencedTable) == null)
 				{
-					list.Add(tableFk);
+					orphanedFks.Add(tableFk);
 				}
 			}
 
-			return list;
+			return orphanedFks;
 		}
 
 		
