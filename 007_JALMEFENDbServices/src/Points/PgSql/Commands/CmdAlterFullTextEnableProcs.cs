@@ -47,9 +47,7 @@ namespace JALMEFEN.DbServices.Points.PgSql.Commands
 					// guarded by a check.
 					cmdCreate.CheckBeforeCreate = true;
 
-					var cmdIndexh = cmdCreate as CommandBase;
-
-					foreach (var s in cmdIndexh.getSQL(sql))
+					foreach (var s in (cmdCreate as CommandBase).getSQL(sql))
 					{
 						sbEnable.Append($"EXECUTE '{s.Replace("'", "''")}';").Append(Environment.NewLine);
 					}
