@@ -623,7 +623,7 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                                 sb.Append(", ");
                             }
                             sb.Append("(");
-                            sb.AppendJoinedByComma(row, header.Columns, (cell, col, sb0) => sessionPoint.Scripter.writeValueToQuery(sb0, col.Type, cell, cmdInsertBatch.parameters), keepValue);
+                            sb.AppendJoinedByComma(row, header.Columns, (cell, col, cellSql) => sessionPoint.Scripter.writeValueToQuery(cellSql, col.Type, cell, cmdInsertBatch.parameters), keepValue);
                             sb.Append(")");
                             iRow++;
                             cntRowsInSet++;

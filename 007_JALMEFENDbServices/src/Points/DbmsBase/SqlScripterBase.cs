@@ -654,10 +654,10 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 				query.AppendJoinedByComma(cmd.Columns.Where(fnFilterColumn), col => this.quoteColumn(col.Name));
 				query.Append(") VALUES ");
 
-				Action<object, TableColumn, StringBuilder> writeCell = (cell, col, sb0) => this.writeValueToQuery(sb0, col.Type, cell, cmd.parameters);
+				Action<object, TableColumn, StringBuilder> writeCell = (cell, col, cellSql) => this.writeValueToQuery(cellSql, col.Type, cell, cmd.parameters);
 				// Rows are paired with cmd.Columns by position, so each row must follow the column
 				// order of the unfiltered list.
-				Action<object[], StringBuilder> writeRow = (row, s0) => s0.Append("(").AppendJoinedByComma(row, cmd.Columns, writeCell, (cell, col) => fnFilterColumn(col)).Append(")");
+				Action<object[], StringBuilder> writeRow = (row, rowSql) => rowSql.Append("(").AppendJoinedByComma(row, cmd.Columns, writeCell, (cell, col) => fnFilterColumn(col)).Append(")");
 				query.AppendJoinedByComma(cmd.Accumulator, writeRow);
 
 				yield return query.ToString();

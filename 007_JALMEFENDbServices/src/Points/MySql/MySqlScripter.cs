@@ -1348,8 +1348,8 @@ namespace JALMEFEN.DbServices.Points.MySql
 
 			sb.AppendJoinedByComma(
 				cmd.Accumulator,
-				(row, s0) => s0.Append("(").AppendJoinedByComma(row, cmd.Columns, (cell, col, s1) =>
-						{ writeValueToQuery(s1, col.Type, cell, cmd.parameters); },
+				(row, rowSql) => rowSql.Append("(").AppendJoinedByComma(row, cmd.Columns, (cell, col, cellSql) =>
+						{ writeValueToQuery(cellSql, col.Type, cell, cmd.parameters); },
 						null)
 					.Append(")"));
 

@@ -1517,8 +1517,8 @@ SELECT DISTINCT c1.viewer, c1.company, c2.company FROM chain c1 INNER JOIN chain
 
 			sb.AppendJoinedByComma(
 				cmd.Accumulator,
-				(row, s0) => s0.Append("(").AppendJoinedByComma(row, cmd.Columns, (cell, col, s1) =>
-						{ writeValueToQuery(s1, col.Type, cell, cmd.parameters); },
+				(row, rowSql) => rowSql.Append("(").AppendJoinedByComma(row, cmd.Columns, (cell, col, cellSql) =>
+						{ writeValueToQuery(cellSql, col.Type, cell, cmd.parameters); },
 						(cell, col) => fnFilterColumn(col))
 					.Append(")"));
 
