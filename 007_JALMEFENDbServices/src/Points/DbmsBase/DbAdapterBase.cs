@@ -597,14 +597,14 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                             }
                             return true;
                         };
-                        var scr = sessionPoint.Scripter;
+                        var scripter = sessionPoint.Scripter;
                         int cntRowsInSet = 0;
                         CmdInsertBatch cmdInsertBatch = null;
                         // Both filters keep the columns the scripter does not
                         // skip. They must stay identical so that the column list and every VALUES
                         // tuple line up.
-                        Func<TableColumn, bool> keepColumn = col => !scr.skipColumnForInsert(col);
-                        Func<object, TableColumn, bool> keepValue = (cell, col) => !scr.skipColumnForInsert(col);
+                        Func<TableColumn, bool> keepColumn = col => !scripter.skipColumnForInsert(col);
+                        Func<object, TableColumn, bool> keepValue = (cell, col) => !scripter.skipColumnForInsert(col);
                         var sb = new StringBuilder();
                         foreach (object[] row in rows)
                         {
@@ -614,8 +614,8 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
                             {
                                 cmdInsertBatch = new CmdInsertBatch(header);
                                 sb.Clear();
-                                sb.AppendFormat("INSERT INTO {0} (", scr.quoteTable(this.TableName));
-                                sb.AppendJoinedByComma(header.Columns.Where(keepColumn), col => scr.quoteColumn(col.Name));
+                                sb.AppendFormat("INSERT INTO {0} (", scripter.quoteTable(this.TableName));
+                                sb.AppendJoinedByComma(header.Columns.Where(keepColumn), col => scripter.quoteColumn(col.Name));
                                 sb.Append(") VALUES ");
                             }
                             else
