@@ -37,13 +37,13 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
 		public void PushRequireds()
 		{
 			this.ensureRequiredDictionary();
-			Dictionary<string, object> t = RequiredValues;
+			Dictionary<string, object> saved = RequiredValues;
 			if (SavedRequires == null)
 				SavedRequires = new Stack<Dictionary<string, object>>();
-			SavedRequires.Push(t);
+			SavedRequires.Push(saved);
 			RequiredValues = new Dictionary<string, object>();
-			if (t != null)
-				foreach (KeyValuePair<string, object> kv in t)
+			if (saved != null)
+				foreach (KeyValuePair<string, object> kv in saved)
 					RequiredValues.Add(kv.Key, kv.Value);
 		}
 
