@@ -837,10 +837,10 @@ namespace JALMEFEN.DbServices.Points.DbmsBase
             // An index with the same name as one to be added is dropped first so the name is free.
             foreach (var i in indicesToAdd)
             {
-                TableIndex ax = asIs.Indices.FirstOrDefault(p => p.Name.Equals(i.Name, StringComparison.OrdinalIgnoreCase));
-                if (ax != null && !indicesToDrop.Contains(ax))
+                TableIndex sameNameIndex = asIs.Indices.FirstOrDefault(p => p.Name.Equals(i.Name, StringComparison.OrdinalIgnoreCase));
+                if (sameNameIndex != null && !indicesToDrop.Contains(sameNameIndex))
                 {
-                    indicesToDrop.Add(ax);
+                    indicesToDrop.Add(sameNameIndex);
                 }
             }
             foreach (TableIndex ix in indicesToDrop)
