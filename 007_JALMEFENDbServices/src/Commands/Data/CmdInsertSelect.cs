@@ -53,24 +53,24 @@ namespace JALMEFEN.DbServices.Commands.Data
     /// </summary>
     protected StringBuilder buildUpInsertSelectPart(CommandScripter scripter)
     {
-      StringBuilder stringBuilder = new StringBuilder("INSERT INTO ");
-      stringBuilder.Append(scripter.quoteTable(Destination.Name));
-      stringBuilder.Append(" (");
-      StringBuilder b = new StringBuilder("SELECT ");
+      StringBuilder insertSql = new StringBuilder("INSERT INTO ");
+      insertSql.Append(scripter.quoteTable(Destination.Name));
+      insertSql.Append(" (");
+      StringBuilder selectSql = new StringBuilder("SELECT ");
       if (this.paging == CmdInsertSelect.PagingMethod.OffsetByPkValue)
-        b.Append(((DialectScripter) scripter).scriptTopClauseIfApplicable(BatchSize));
-      bool flag1 = JoinedTables != null;
-      bool flag2 = true;
+        selectSql.Append(((DialectScripter) scripter).scriptTopClauseIfApplicable(BatchSize));
+      bool hasJoins = JoinedTables != null;
+      bool isFirstColumn = true;
       foreach (TableColumn column in Destination.Columns)
       {
         // Columns named tstamp are never copied, in any letter case.
         if (!column.Name.Equals("tstamp", StringComparison.OrdinalIgnoreCase))
         {
           Source.IndexOfColumn(column.Name);
-          YaqlScalar yaqlScalar;
-          YaqlScalar yaql = AssignValues.TryGetValue(column.Name, out yaqlScalar) ? yaqlScalar : (YaqlScalar) null;
+          YaqlScalar foundValue;
+          YaqlScalar assignedValue = AssignValues.TryGetValue(column.Name, out foundValue) ? foundValue : (YaqlScalar) null;
           YaqlDefault yaqlDefault;
-          if ((yaqlDefault = yaql as YaqlDefault) != null)
+          if ((yaqlDefault = assignedValue as YaqlDefault) != null)
           {
             TableColumn defaultColumn = column;
             // A default assignment is left out of both lists so the database fills the column;
@@ -80,42 +80,42 @@ namespace JALMEFEN.DbServices.Commands.Data
           }
           else
           {
-            // flag2 is true until the first column is written, so no comma is placed before it.
-            if (!flag2)
+            // isFirstColumn is true until the first column is written, so no comma is placed before it.
+            if (!isFirstColumn)
             {
-              b.Append(", ");
-              stringBuilder.Append(", ");
+              selectSql.Append(", ");
+              insertSql.Append(", ");
             }
             // Without joins, bare column names are enough; with joins, source columns are
             // qualified by SourceTableTmpName so they cannot be ambiguous.
-            if (!flag1)
+            if (!hasJoins)
             {
-              if (yaql != null)
-                b.Append(yaql.ToSql(scripter)).Append(" AS ");
-              b.Append(scripter.quoteColumn(column.Name));
+              if (assignedValue != null)
+                selectSql.Append(assignedValue.ToSql(scripter)).Append(" AS ");
+              selectSql.Append(scripter.quoteColumn(column.Name));
             }
-            else if (yaql != null)
+            else if (assignedValue != null)
             {
-              b.Append(yaql.ToSql(scripter)).Append(" AS ");
-              b.Append(scripter.quoteColumn(column.Name));
+              selectSql.Append(assignedValue.ToSql(scripter)).Append(" AS ");
+              selectSql.Append(scripter.quoteColumn(column.Name));
             }
             else
-              b.Append(Yaql.column(column.Name, SourceTableTmpName).ToSql(scripter));
-            stringBuilder.Append(scripter.quoteColumn(column.Name));
-            flag2 = false;
+              selectSql.Append(Yaql.column(column.Name, SourceTableTmpName).ToSql(scripter));
+            insertSql.Append(scripter.quoteColumn(column.Name));
+            isFirstColumn = false;
           }
         }
       }
-      stringBuilder.Append(") ");
-      stringBuilder.Append((object) b);
-      stringBuilder.Append(" FROM ").Append(scripter.quoteTable(SourceTableTmpName));
-      if (flag1)
+      insertSql.Append(") ");
+      insertSql.Append((object) selectSql);
+      insertSql.Append(" FROM ").Append(scripter.quoteTable(SourceTableTmpName));
+      if (hasJoins)
       {
-        stringBuilder.Append(" ");
+        insertSql.Append(" ");
         foreach (YaqlJoin joinedTable in JoinedTables)
-          stringBuilder.Append(joinedTable.toSql(scripter, (SqlGenerationOptions) null));
+          insertSql.Append(joinedTable.toSql(scripter, (SqlGenerationOptions) null));
       }
-      return stringBuilder;
+      return insertSql;
     }
 
     public override IEnumerable<string> getSQL(
@@ -162,13 +162,13 @@ namespace JALMEFEN.DbServices.Commands.Data
     {
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.AppendFormat("Insert into `{0}` Select from `{1}` on condition {2}, set [", (object) Destination.Name, (object) Source.Name, (object) Condition);
-      bool flag = true;
+      bool isFirstAssignment = true;
       foreach (KeyValuePair<string, YaqlScalar> assignValue in AssignValues)
       {
-        if (!flag)
+        if (!isFirstAssignment)
           stringBuilder.Append(", ");
         else
-          flag = false;
+          isFirstAssignment = false;
         stringBuilder.AppendFormat("`{0}` => {1}", (object) assignValue.Key, (object) assignValue.Value);
       }
       stringBuilder.Append("]");
@@ -209,8 +209,8 @@ namespace JALMEFEN.DbServices.Commands.Data
       /// </summary>
       protected void buildUpWhere(StringBuilder sbQuery)
       {
-        bool flag = this.cmdBase.Condition != null || this.lastRowPK != null;
-        if (flag)
+        bool hasWhere = this.cmdBase.Condition != null || this.lastRowPK != null;
+        if (hasWhere)
           sbQuery.Append(" WHERE (");
         if (this.cmdBase.Condition != null)
           sbQuery.Append(this.cmdBase.Condition.ToSql(this.point.Scripter));
@@ -218,7 +218,7 @@ namespace JALMEFEN.DbServices.Commands.Data
           sbQuery.Append(") AND (");
         if (this.lastRowPK != null)
           sbQuery.Append(this.getPkRestriction(this.columnNames, this.lastRowPK).ToSql(this.point.Scripter));
-        if (!flag)
+        if (!hasWhere)
           return;
         sbQuery.Append(")");
       }
@@ -249,12 +249,12 @@ namespace JALMEFEN.DbServices.Commands.Data
       {
         int length = columnNames.Length;
         YaqlCondition pkRestriction = Yaql.falseCondition;
-        for (int index1 = 0; index1 < length; ++index1)
+        for (int keyPart = 0; keyPart < length; ++keyPart)
         {
-          YaqlCondition yaqlCondition = Yaql.trueCondition;
-          for (int index2 = 0; index2 < index1; ++index2)
-            yaqlCondition = Yaql.and(yaqlCondition, Yaql.eq<object>((YaqlScalar) Yaql.column(columnNames[index2], (string) null), values[index2]));
-          YaqlCondition right = Yaql.and(yaqlCondition, Yaql.gt<object>(Yaql.column(columnNames[index1], (string) null), values[index1]));
+          YaqlCondition earlierPartsEqual = Yaql.trueCondition;
+          for (int earlierPart = 0; earlierPart < keyPart; ++earlierPart)
+            earlierPartsEqual = Yaql.and(earlierPartsEqual, Yaql.eq<object>((YaqlScalar) Yaql.column(columnNames[earlierPart], (string) null), values[earlierPart]));
+          YaqlCondition right = Yaql.and(earlierPartsEqual, Yaql.gt<object>(Yaql.column(columnNames[keyPart], (string) null), values[keyPart]));
           pkRestriction = Yaql.or(pkRestriction, right);
         }
         return pkRestriction;
@@ -270,20 +270,20 @@ namespace JALMEFEN.DbServices.Commands.Data
         this.lastSelectRc = base.executeDbCommand(cmd, out secondsSpent);
         if (this.lastSelectRc >= this.cmdBase.BatchSize)
         {
-          StringBuilder stringBuilder = new StringBuilder("SELECT ");
-          stringBuilder.Append(this.point.Scripter.scriptTopClauseIfApplicable(1));
-          stringBuilder.AppendJoinedByComma<string>((IEnumerable<string>) this.columnNames, new Func<string, string>(this.point.Scripter.quoteColumn));
-          stringBuilder.Append(" FROM (SELECT ");
-          stringBuilder.Append(this.point.Scripter.scriptTopClauseIfApplicable(this.cmdBase.BatchSize));
-          stringBuilder.AppendJoinedByComma<string>((IEnumerable<string>) this.columnNames, new Func<string, string>(this.point.Scripter.quoteColumn));
+          StringBuilder lastKeySql = new StringBuilder("SELECT ");
+          lastKeySql.Append(this.point.Scripter.scriptTopClauseIfApplicable(1));
+          lastKeySql.AppendJoinedByComma<string>((IEnumerable<string>) this.columnNames, new Func<string, string>(this.point.Scripter.quoteColumn));
+          lastKeySql.Append(" FROM (SELECT ");
+          lastKeySql.Append(this.point.Scripter.scriptTopClauseIfApplicable(this.cmdBase.BatchSize));
+          lastKeySql.AppendJoinedByComma<string>((IEnumerable<string>) this.columnNames, new Func<string, string>(this.point.Scripter.quoteColumn));
           // The FROM part is cut out of the executed text, so the WHERE and ORDER BY that follow
           // in that text are reused in the subquery.
-          int num = queryText.IndexOf(" FROM " + this.point.Scripter.quoteTable(this.cmdBase.SourceTableTmpName));
-          string str = queryText.Substring(num);
-          stringBuilder.Append(str).Append(") Source ORDER BY ");
-          stringBuilder.AppendJoinedByComma(Enumerable.Range(1, this.columnNames.Length), (Func<int, string>) (t => t.ToString() + " DESC"));
-          stringBuilder.Append(this.point.Scripter.scriptLimitClauseIfApplicable(1));
-          this.lastRowPK = this.selectSignleRow(cmd, stringBuilder.ToString(), this.pkColumns);
+          int fromPosition = queryText.IndexOf(" FROM " + this.point.Scripter.quoteTable(this.cmdBase.SourceTableTmpName));
+          string str = queryText.Substring(fromPosition);
+          lastKeySql.Append(str).Append(") Source ORDER BY ");
+          lastKeySql.AppendJoinedByComma(Enumerable.Range(1, this.columnNames.Length), (Func<int, string>) (t => t.ToString() + " DESC"));
+          lastKeySql.Append(this.point.Scripter.scriptLimitClauseIfApplicable(1));
+          this.lastRowPK = this.selectSignleRow(cmd, lastKeySql.ToString(), this.pkColumns);
           if (this.cmdBase.JoinedTables != null)
             throw new NotImplementedException();
         }
