@@ -229,16 +229,15 @@ namespace JALMEFEN.DbServices.Commands.Data
       /// </summary>
       protected override IEnumerable<string> getNextQuery(IDbCommand dbCmd)
       {
-        ByKeyValueExecutor keyValueExecutor = this;
         do
         {
-          StringBuilder b = keyValueExecutor.cmdBase.buildUpInsertSelectPart(keyValueExecutor.point.Scripter);
-          keyValueExecutor.buildUpWhere(b);
-          b.AppendJoined(keyValueExecutor.orderBy, " ORDER BY ", ", ", (Func<YaqlScalar, string>) (e => e.ToSql(keyValueExecutor.point.Scripter)));
-          b.Append(keyValueExecutor.point.Scripter.scriptLimitClauseIfApplicable(keyValueExecutor.cmdBase.BatchSize));
+          StringBuilder b = this.cmdBase.buildUpInsertSelectPart(this.point.Scripter);
+          this.buildUpWhere(b);
+          b.AppendJoined(this.orderBy, " ORDER BY ", ", ", (Func<YaqlScalar, string>) (e => e.ToSql(this.point.Scripter)));
+          b.Append(this.point.Scripter.scriptLimitClauseIfApplicable(this.cmdBase.BatchSize));
           yield return b.ToString();
         }
-        while (keyValueExecutor.lastSelectRc >= keyValueExecutor.cmdBase.BatchSize);
+        while (this.lastSelectRc >= this.cmdBase.BatchSize);
       }
 
       /// <summary>
@@ -325,18 +324,17 @@ namespace JALMEFEN.DbServices.Commands.Data
 
       protected override IEnumerable<string> getNextQuery(IDbCommand dbCmd)
       {
-        LinearExecutor linearExecutor1 = this;
         do
         {
-          StringBuilder b = linearExecutor1.cmdBase.buildUpInsertSelectPart(linearExecutor1.point.Scripter);
-          if (linearExecutor1.cmdBase.Condition != null)
-            b.Append(" WHERE ").Append(linearExecutor1.cmdBase.Condition.ToSql(linearExecutor1.point.Scripter));
-          b.AppendJoined(linearExecutor1.orderBy, " ORDER BY ", ", ", (Func<YaqlScalar, string>) (e => e.ToSql(linearExecutor1.point.Scripter)));
-          b.Append(linearExecutor1.point.Scripter.getPagingClause(linearExecutor1.cmdBase.BatchSize, linearExecutor1.page * linearExecutor1.cmdBase.BatchSize));
+          StringBuilder b = this.cmdBase.buildUpInsertSelectPart(this.point.Scripter);
+          if (this.cmdBase.Condition != null)
+            b.Append(" WHERE ").Append(this.cmdBase.Condition.ToSql(this.point.Scripter));
+          b.AppendJoined(this.orderBy, " ORDER BY ", ", ", (Func<YaqlScalar, string>) (e => e.ToSql(this.point.Scripter)));
+          b.Append(this.point.Scripter.getPagingClause(this.cmdBase.BatchSize, this.page * this.cmdBase.BatchSize));
           yield return b.ToString();
-          ++linearExecutor1.page;
+          ++this.page;
         }
-        while (linearExecutor1.lastSelectRc >= linearExecutor1.cmdBase.BatchSize);
+        while (this.lastSelectRc >= this.cmdBase.BatchSize);
       }
 
       protected override int executeDbCommand(IDbCommand cmd, out double secondsSpent)
