@@ -16,7 +16,7 @@ namespace JALMEFEN.DbServices.Commands.Data
   /// </summary>
   public class CmdInsertSelect : CommandBase
   {
-    public readonly Dictionary<string, YaqlScalar> AssignValues = new Dictionary<string, YaqlScalar>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+    public readonly Dictionary<string, YaqlScalar> AssignValues = new Dictionary<string, YaqlScalar>(StringComparer.OrdinalIgnoreCase);
     public readonly TableHeader Source;
     public readonly TableHeader Destination;
     public readonly string SourceTableTmpName;
@@ -34,7 +34,7 @@ namespace JALMEFEN.DbServices.Commands.Data
       // OrderBy is always null during construction, so this sets it to the source primary key
       // columns whenever a key exists; pages need a stable order.
       if ((OrderBy == null || !OrderBy.Any<YaqlScalar>()) && from.GetPrimaryKey() != null)
-        OrderBy = (IEnumerable<YaqlScalar>) from.GetPrimaryKey().Columns.Select<TableIndexOnColumn, YaqlColumn>((Func<TableIndexOnColumn, YaqlColumn>) (c => new YaqlColumn(c.Name, SourceTableTmpName))).ToArray<YaqlColumn>();
+        OrderBy = from.GetPrimaryKey().Columns.Select<TableIndexOnColumn, YaqlColumn>(c => new YaqlColumn(c.Name, SourceTableTmpName)).ToArray<YaqlColumn>();
     }
 
     public CmdInsertSelect(
@@ -68,7 +68,7 @@ namespace JALMEFEN.DbServices.Commands.Data
         {
           Source.IndexOfColumn(column.Name);
           YaqlScalar foundValue;
-          YaqlScalar assignedValue = AssignValues.TryGetValue(column.Name, out foundValue) ? foundValue : (YaqlScalar) null;
+          YaqlScalar assignedValue = AssignValues.TryGetValue(column.Name, out foundValue) ? foundValue : null;
           YaqlDefault yaqlDefault;
           if ((yaqlDefault = assignedValue as YaqlDefault) != null)
           {
@@ -76,7 +76,7 @@ namespace JALMEFEN.DbServices.Commands.Data
             // A default assignment is left out of both lists so the database fills the column;
             // that only works when the column has a default, is nullable or is an identity column.
             if (defaultColumn.Default.Type == default && !defaultColumn.IsNullable && !defaultColumn.Identity)
-              throw new InvalidOperationException(string.Format("The database cannot use the default value of column {0}.{1}, because it has no default, or identity and is not nullable", (object) Destination.Name, (object) column.Name));
+              throw new InvalidOperationException(string.Format("The database cannot use the default value of column {0}.{1}, because it has no default, or identity and is not nullable", Destination.Name, column.Name));
           }
           else
           {
@@ -113,7 +113,7 @@ namespace JALMEFEN.DbServices.Commands.Data
       {
         insertSql.Append(" ");
         foreach (YaqlJoin joinedTable in JoinedTables)
-          insertSql.Append(joinedTable.toSql(scripter, (SqlGenerationOptions) null));
+          insertSql.Append(joinedTable.toSql(scripter, null));
       }
       return insertSql;
     }
@@ -125,7 +125,7 @@ namespace JALMEFEN.DbServices.Commands.Data
       StringBuilder b = this.buildUpInsertSelectPart(scripter);
       if (Condition != null)
         b.Append(" WHERE ").Append(Condition.ToSql(scripter));
-      b.AppendJoined(OrderBy, " ORDER BY ", ", ", (Func<YaqlScalar, string>) (e => e.ToSql(scripter)));
+      b.AppendJoined(OrderBy, " ORDER BY ", ", ", e => e.ToSql(scripter));
       if (this.paging == CmdInsertSelect.PagingMethod.OffsetByPkValue)
         b.Append(((DialectScripter) scripter).scriptLimitClauseIfApplicable(BatchSize));
       yield return b.ToString();
@@ -140,12 +140,12 @@ namespace JALMEFEN.DbServices.Commands.Data
       switch (this.paging)
       {
         case CmdInsertSelect.PagingMethod.LinearOffsets:
-          if (point.Scripter.supportsPaging((OrderBy != null && OrderBy.Any<YaqlScalar>() || Source.Indices.Any<TableIndex>((Func<TableIndex, bool>) (ix => ix.IsPrimaryKey)))))
-            return (CommandExecutor) new CmdInsertSelect.LinearExecutor(point, this, context);
+          if (point.Scripter.supportsPaging((OrderBy != null && OrderBy.Any<YaqlScalar>() || Source.Indices.Any<TableIndex>(ix => ix.IsPrimaryKey))))
+            return new CmdInsertSelect.LinearExecutor(point, this, context);
           break;
         case CmdInsertSelect.PagingMethod.OffsetByPkValue:
-          if (Source.Indices.Any<TableIndex>((Func<TableIndex, bool>) (ix => ix.IsPrimaryKey)))
-            return (CommandExecutor) new CmdInsertSelect.ByKeyValueExecutor(point, this, context);
+          if (Source.Indices.Any<TableIndex>(ix => ix.IsPrimaryKey))
+            return new CmdInsertSelect.ByKeyValueExecutor(point, this, context);
           context.EventsObserver.Warning(new Exception("Warning: the table " + Source.Name + " has no primary key. Falling back to full table per query move data routine"));
           break;
       }
@@ -161,7 +161,7 @@ namespace JALMEFEN.DbServices.Commands.Data
     public override string ToString()
     {
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.AppendFormat("Insert into `{0}` Select from `{1}` on condition {2}, set [", (object) Destination.Name, (object) Source.Name, (object) Condition);
+      stringBuilder.AppendFormat("Insert into `{0}` Select from `{1}` on condition {2}, set [", Destination.Name, Source.Name, Condition);
       bool isFirstAssignment = true;
       foreach (KeyValuePair<string, YaqlScalar> assignValue in AssignValues)
       {
@@ -169,7 +169,7 @@ namespace JALMEFEN.DbServices.Commands.Data
           stringBuilder.Append(", ");
         else
           isFirstAssignment = false;
-        stringBuilder.AppendFormat("`{0}` => {1}", (object) assignValue.Key, (object) assignValue.Value);
+        stringBuilder.AppendFormat("`{0}` => {1}", assignValue.Key, assignValue.Value);
       }
       stringBuilder.Append("]");
       return stringBuilder.ToString();
@@ -197,10 +197,10 @@ namespace JALMEFEN.DbServices.Commands.Data
         this.primaryKey = this.cmdBase.Source.GetPrimaryKey();
         if (this.primaryKey == null)
           throw new InvalidOperationException("Table " + this.cmdBase.Source.Name + " has no primary key, so movedata by PK value cannot be performed");
-        YaqlScalar[] yaqlScalarArray = this.primaryKey.Columns.Select<TableIndexOnColumn, YaqlColumn>((Func<TableIndexOnColumn, YaqlColumn>) (c => new YaqlColumn(c.Name, this.cmdBase.SourceTableTmpName))).ToArray<YaqlColumn>();
+        YaqlScalar[] yaqlScalarArray = this.primaryKey.Columns.Select<TableIndexOnColumn, YaqlColumn>(c => new YaqlColumn(c.Name, this.cmdBase.SourceTableTmpName)).ToArray<YaqlColumn>();
         this.orderBy = yaqlScalarArray;
-        this.columnNames = this.primaryKey.Columns.Select<TableIndexOnColumn, string>((Func<TableIndexOnColumn, string>) (c => c.Name)).ToArray<string>();
-        this.pkColumns = this.columnNames.Select<string, TableColumn>((Func<string, TableColumn>) (cn => this.cmdBase.Source.getColumnByName(cn))).ToArray<TableColumn>();
+        this.columnNames = this.primaryKey.Columns.Select<TableIndexOnColumn, string>(c => c.Name).ToArray<string>();
+        this.pkColumns = this.columnNames.Select<string, TableColumn>(cn => this.cmdBase.Source.getColumnByName(cn)).ToArray<TableColumn>();
       }
 
       /// <summary>
@@ -233,7 +233,7 @@ namespace JALMEFEN.DbServices.Commands.Data
         {
           StringBuilder b = this.cmdBase.buildUpInsertSelectPart(this.point.Scripter);
           this.buildUpWhere(b);
-          b.AppendJoined(this.orderBy, " ORDER BY ", ", ", (Func<YaqlScalar, string>) (e => e.ToSql(this.point.Scripter)));
+          b.AppendJoined(this.orderBy, " ORDER BY ", ", ", e => e.ToSql(this.point.Scripter));
           b.Append(this.point.Scripter.scriptLimitClauseIfApplicable(this.cmdBase.BatchSize));
           yield return b.ToString();
         }
@@ -252,8 +252,8 @@ namespace JALMEFEN.DbServices.Commands.Data
         {
           YaqlCondition earlierPartsEqual = Yaql.trueCondition;
           for (int earlierPart = 0; earlierPart < keyPart; ++earlierPart)
-            earlierPartsEqual = Yaql.and(earlierPartsEqual, Yaql.eq<object>((YaqlScalar) Yaql.column(columnNames[earlierPart], (string) null), values[earlierPart]));
-          YaqlCondition right = Yaql.and(earlierPartsEqual, Yaql.gt<object>(Yaql.column(columnNames[keyPart], (string) null), values[keyPart]));
+            earlierPartsEqual = Yaql.and(earlierPartsEqual, Yaql.eq<object>(Yaql.column(columnNames[earlierPart], null), values[earlierPart]));
+          YaqlCondition right = Yaql.and(earlierPartsEqual, Yaql.gt<object>(Yaql.column(columnNames[keyPart], null), values[keyPart]));
           pkRestriction = Yaql.or(pkRestriction, right);
         }
         return pkRestriction;
@@ -271,16 +271,16 @@ namespace JALMEFEN.DbServices.Commands.Data
         {
           StringBuilder lastKeySql = new StringBuilder("SELECT ");
           lastKeySql.Append(this.point.Scripter.scriptTopClauseIfApplicable(1));
-          lastKeySql.AppendJoinedByComma<string>((IEnumerable<string>) this.columnNames, new Func<string, string>(this.point.Scripter.quoteColumn));
+          lastKeySql.AppendJoinedByComma<string>(this.columnNames, new Func<string, string>(this.point.Scripter.quoteColumn));
           lastKeySql.Append(" FROM (SELECT ");
           lastKeySql.Append(this.point.Scripter.scriptTopClauseIfApplicable(this.cmdBase.BatchSize));
-          lastKeySql.AppendJoinedByComma<string>((IEnumerable<string>) this.columnNames, new Func<string, string>(this.point.Scripter.quoteColumn));
+          lastKeySql.AppendJoinedByComma<string>(this.columnNames, new Func<string, string>(this.point.Scripter.quoteColumn));
           // The FROM part is cut out of the executed text, so the WHERE and ORDER BY that follow
           // in that text are reused in the subquery.
           int fromPosition = queryText.IndexOf(" FROM " + this.point.Scripter.quoteTable(this.cmdBase.SourceTableTmpName));
           string str = queryText.Substring(fromPosition);
           lastKeySql.Append(str).Append(") Source ORDER BY ");
-          lastKeySql.AppendJoinedByComma(Enumerable.Range(1, this.columnNames.Length), (Func<int, string>) (t => t.ToString() + " DESC"));
+          lastKeySql.AppendJoinedByComma(Enumerable.Range(1, this.columnNames.Length), t => t.ToString() + " DESC");
           lastKeySql.Append(this.point.Scripter.scriptLimitClauseIfApplicable(1));
           this.lastRowPK = this.selectSignleRow(cmd, lastKeySql.ToString(), this.pkColumns);
           if (this.cmdBase.JoinedTables != null)
@@ -317,8 +317,8 @@ namespace JALMEFEN.DbServices.Commands.Data
         {
           TableIndex primaryKey = this.cmdBase.Source.GetPrimaryKey();
           if (primaryKey == null)
-            throw new InvalidOperationException(string.Format("Table {0} has no primary key, movedata in linear batches can not work for it", (object) this.cmdBase.Source.Name));
-          this.orderBy = (IEnumerable<YaqlScalar>) primaryKey.Columns.Select<TableIndexOnColumn, YaqlColumn>((Func<TableIndexOnColumn, YaqlColumn>) (c => new YaqlColumn(c.Name, (string) null)));
+            throw new InvalidOperationException(string.Format("Table {0} has no primary key, movedata in linear batches can not work for it", this.cmdBase.Source.Name));
+          this.orderBy = primaryKey.Columns.Select<TableIndexOnColumn, YaqlColumn>(c => new YaqlColumn(c.Name, null));
         }
       }
 
@@ -329,7 +329,7 @@ namespace JALMEFEN.DbServices.Commands.Data
           StringBuilder b = this.cmdBase.buildUpInsertSelectPart(this.point.Scripter);
           if (this.cmdBase.Condition != null)
             b.Append(" WHERE ").Append(this.cmdBase.Condition.ToSql(this.point.Scripter));
-          b.AppendJoined(this.orderBy, " ORDER BY ", ", ", (Func<YaqlScalar, string>) (e => e.ToSql(this.point.Scripter)));
+          b.AppendJoined(this.orderBy, " ORDER BY ", ", ", e => e.ToSql(this.point.Scripter));
           b.Append(this.point.Scripter.getPagingClause(this.cmdBase.BatchSize, this.page * this.cmdBase.BatchSize));
           yield return b.ToString();
           ++this.page;
