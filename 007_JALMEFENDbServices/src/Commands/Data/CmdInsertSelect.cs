@@ -72,10 +72,9 @@ namespace JALMEFEN.DbServices.Commands.Data
           YaqlDefault yaqlDefault;
           if ((yaqlDefault = assignedValue as YaqlDefault) != null)
           {
-            TableColumn defaultColumn = column;
             // A default assignment is left out of both lists so the database fills the column;
             // that only works when the column has a default, is nullable or is an identity column.
-            if (defaultColumn.Default.Type == default && !defaultColumn.IsNullable && !defaultColumn.Identity)
+            if (column.Default.Type == default && !column.IsNullable && !column.Identity)
               throw new InvalidOperationException(string.Format("The database cannot use the default value of column {0}.{1}, because it has no default, or identity and is not nullable", Destination.Name, column.Name));
           }
           else
@@ -197,8 +196,7 @@ namespace JALMEFEN.DbServices.Commands.Data
         this.primaryKey = this.cmdBase.Source.GetPrimaryKey();
         if (this.primaryKey == null)
           throw new InvalidOperationException("Table " + this.cmdBase.Source.Name + " has no primary key, so movedata by PK value cannot be performed");
-        YaqlScalar[] yaqlScalarArray = this.primaryKey.Columns.Select<TableIndexOnColumn, YaqlColumn>(c => new YaqlColumn(c.Name, this.cmdBase.SourceTableTmpName)).ToArray<YaqlColumn>();
-        this.orderBy = yaqlScalarArray;
+        this.orderBy = this.primaryKey.Columns.Select<TableIndexOnColumn, YaqlColumn>(c => new YaqlColumn(c.Name, this.cmdBase.SourceTableTmpName)).ToArray<YaqlColumn>();
         this.columnNames = this.primaryKey.Columns.Select<TableIndexOnColumn, string>(c => c.Name).ToArray<string>();
         this.pkColumns = this.columnNames.Select<string, TableColumn>(cn => this.cmdBase.Source.getColumnByName(cn)).ToArray<TableColumn>();
       }
@@ -278,8 +276,7 @@ namespace JALMEFEN.DbServices.Commands.Data
           // The FROM part is cut out of the executed text, so the WHERE and ORDER BY that follow
           // in that text are reused in the subquery.
           int fromPosition = queryText.IndexOf(" FROM " + this.point.Scripter.quoteTable(this.cmdBase.SourceTableTmpName));
-          string str = queryText.Substring(fromPosition);
-          lastKeySql.Append(str).Append(") Source ORDER BY ");
+          lastKeySql.Append(queryText.Substring(fromPosition)).Append(") Source ORDER BY ");
           lastKeySql.AppendJoinedByComma(Enumerable.Range(1, this.columnNames.Length), t => t.ToString() + " DESC");
           lastKeySql.Append(this.point.Scripter.scriptLimitClauseIfApplicable(1));
           this.lastRowPK = this.selectSignleRow(cmd, lastKeySql.ToString(), this.pkColumns);
