@@ -21,10 +21,10 @@ namespace JALMEFEN.DbServices.Commands.Data
     public bool SkipIdentityColumns;
 
     public override IEnumerable<string> getSQL(
-      CommandScripter scriter,
+      CommandScripter scripter,
       SqlGenerationOptions options = null)
     {
-      return scriter.Script(this);
+      return scripter.Script(this);
     }
 
     public override CommandType CommandType => CommandType.Create | CommandType.Data;
