@@ -95,9 +95,9 @@ namespace JALMEFEN.DbServices.Commands.Data
     /// </summary>
     public YaqlScalar[] AddOtherRow()
     {
-      YaqlScalar[] yaqlScalarArray = new YaqlScalar[FirstRow.Count];
-      NextRows.Add(yaqlScalarArray);
-      return yaqlScalarArray;
+      YaqlScalar[] row = new YaqlScalar[FirstRow.Count];
+      NextRows.Add(row);
+      return row;
     }
 
     public override void ValidateTableNames(IDataSchema schema)
