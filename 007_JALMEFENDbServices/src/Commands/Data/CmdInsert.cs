@@ -76,7 +76,7 @@ namespace JALMEFEN.DbServices.Commands.Data
       {
         // Literal values are rendered with the generic MsSql scripter here, whatever platform the
         // command runs on.
-        return $"Insert into {Table} data from {(FirstRow.Any() ? string.Join(", ", FirstRow.Select((Func<YaqlScalar, string>) (y => y.ToSql(PointMsSqlServer.GenericScripter)))) : Source.ToString())}";
+        return $"Insert into {Table} data from {(FirstRow.Any() ? string.Join(", ", FirstRow.Select(y => y.ToSql(PointMsSqlServer.GenericScripter))) : Source.ToString())}";
       }
     }
 
@@ -85,7 +85,7 @@ namespace JALMEFEN.DbServices.Commands.Data
       Columns.Add(col);
       // Values that are already scalars are used as they are; any other value is wrapped as a
       // constant typed Variant.
-      FirstRow.Add(value is YaqlScalar ? value as YaqlScalar : (YaqlScalar) new YaqlConstant<T>(value, SqlDbType.Variant));
+      FirstRow.Add(value is YaqlScalar ? value as YaqlScalar : new YaqlConstant<T>(value, SqlDbType.Variant));
       return this;
     }
 
@@ -125,7 +125,7 @@ namespace JALMEFEN.DbServices.Commands.Data
         if (column == null || !(column.Scalar is YaqlConstant yaqlConstant))
           continue;
         TableHeader table = schema.GetTable(Table.Name);
-        SqlDbType? type = table?.Columns.FirstOrDefault((Func<TableColumn, bool>) (c => c.Name.Equals(Columns[index].Name, StringComparison.OrdinalIgnoreCase)))?.Type;
+        SqlDbType? type = table?.Columns.FirstOrDefault(c => c.Name.Equals(Columns[index].Name, StringComparison.OrdinalIgnoreCase))?.Type;
         // A select-list constant is only retyped when the destination schema has a column of the
         // same name, compared case-insensitively.
         if (type.HasValue)
