@@ -52,9 +52,8 @@ namespace JALMEFEN.DbServices.Commands.Data
         b.Append(")");
         foreach (YaqlScalar[] nextRow in NextRows)
         {
-          YaqlScalar[] row = nextRow;
           b.Append(", (");
-          b.AppendJoinedByComma(row, r => r.ToSql(sql, options));
+          b.AppendJoinedByComma(nextRow, r => r.ToSql(sql, options));
           b.Append(")");
         }
       }
