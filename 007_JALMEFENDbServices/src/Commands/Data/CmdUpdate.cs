@@ -134,13 +134,13 @@ namespace JALMEFEN.DbServices.Commands.Data
 				return Table;
 
 			// get all tables from joins and see if any of them corresponds to the target alias name
-			var tableQuery = Joins.SelectMany(j => GetAllTables(j.Source))
+			var matchingTable = Joins.SelectMany(j => GetAllTables(j.Source))
 				.FirstOrDefault(t => TargetTableAlias.Equals(t.Alias, StringComparison.OrdinalIgnoreCase) ||
 				                     TargetTableAlias.Equals(t.Name, StringComparison.OrdinalIgnoreCase));
-			if (tableQuery == null)
+			if (matchingTable == null)
 				return Table;
 
-			return tableQuery;
+			return matchingTable;
 		}
 
 		/// <summary>
@@ -153,11 +153,11 @@ namespace JALMEFEN.DbServices.Commands.Data
 				yield return st;
 			if (yaqlTable is YaqlTableQuery query)
 			{
-				foreach (var s1 in GetAllTables(query.MainTable))
-					yield return s1;
+				foreach (var mainTable in GetAllTables(query.MainTable))
+					yield return mainTable;
 
-				foreach (var s2 in query.Joins.SelectMany(j => GetAllTables(j.Source)))
-					yield return s2;
+				foreach (var joinedTable in query.Joins.SelectMany(j => GetAllTables(j.Source)))
+					yield return joinedTable;
 			}
 		}
 
