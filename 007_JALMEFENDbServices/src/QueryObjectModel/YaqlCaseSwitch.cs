@@ -73,8 +73,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 				if (ScalarElse != null)
 					sb.Append("ELSE ").Append(((YaqlArgument)ScalarElse).ToSql(scripter, options));
 				sb.Append(" END");
-				var resu = sb.ToString();
-				return resu;
+				return sb.ToString();
 			}
 
 			public TypeCode GetExpectedType()
