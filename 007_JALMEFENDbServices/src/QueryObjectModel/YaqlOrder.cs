@@ -31,14 +31,14 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 
             sb.Append(" ORDER BY ");
 
-            bool flag = true;
+            bool isFirst = true;
             foreach (System.Tuple<YaqlScalar, bool> order in this.Orders)
             {
                 // A separator goes before every key except the first. Example: " ORDER BY a, b
                 // DESC".
-                if (!flag) sb.Append(", ");
+                if (!isFirst) sb.Append(", ");
                 else
-                    flag = false;
+                    isFirst = false;
                 sb.Append(order.Item1.ToSql(scripter, options));
                 if (order.Item2) sb.Append(" DESC");
             }
