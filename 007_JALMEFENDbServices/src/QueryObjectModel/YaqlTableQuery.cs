@@ -68,8 +68,8 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 				{
 					// Only the first column parameter of a function decides its type; any later
 					// column parameters are ignored here.
-					var yc = fn.parameters.OfType<YaqlColumn>().First();
-					var col = YaqlHelpers.FindColumn(tables, yc);
+					var firstColumn = fn.parameters.OfType<YaqlColumn>().First();
+					var col = YaqlHelpers.FindColumn(tables, firstColumn);
 					// A column not found in the known tables leaves the function as it was rather
 					// than failing.
 					if (col == null)
