@@ -92,7 +92,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 
 			// No own row was deleted, so the row is inherited: clear this tenant's bits in the
 			// shared row's mask so it stops seeing it.
-			var cmd1 = new CmdUpdate(tableName)
+			var maskUpdateCmd = new CmdUpdate(tableName)
 			{
 				AssignValues = { { "CompanyMask", YaqlCompanyMask.sub(targetCompany, 3) } },
 				Condition = Yaql.and(
@@ -100,7 +100,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 					Yaql.companyIdEq(targetCompany, hierarchy, hasCompanyMask, null, false)
 			)
 			};
-			return (point.executeSingleCommand(cmd1, context) >= 1);
+			return (point.executeSingleCommand(maskUpdateCmd, context) >= 1);
 		}
 
 		public bool updateMasked(string tableName, int targetCompany,
@@ -111,7 +111,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 	bool includeUniqueKeyFallback = true)
 		{
 			/** building UPDATE query *****/
-			CmdUpdate cmd2 = new CmdUpdate(tableName);
+			CmdUpdate updateCmd = new CmdUpdate(tableName);
 			// Starts as true and is narrowed by AND for each key column, then widened by OR for
 			// each unique key.
 			var restrictCondition = Yaql.trueCondition;
@@ -167,7 +167,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 				{
 					if (selectiveUpdateColumns == null || selectiveUpdateColumns.Contains(name))
 					{
-						cmd2.AssignValues.Add(name, Yaql.constant(val));
+						updateCmd.AssignValues.Add(name, Yaql.constant(val));
 					}
 				}
 
@@ -180,7 +180,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			}
 
 			// Returning true here reports success although no command ran.
-			if (!cmd2.AssignValues.Any())
+			if (!updateCmd.AssignValues.Any())
 			{
 				// all columns are primary or restricted, nothing to update
 				return true;
@@ -200,13 +200,13 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 				}
 			}
 
-			cmd2.Condition = Yaql.and(restrictCondition,
+			updateCmd.Condition = Yaql.and(restrictCondition,
 				Yaql.companyIdEq(targetCompany, hierarchy, hasCompanyMask, null, true));
 
 			// working from the bottom of the tree upward
 
 			/******* executing ****/
-			if (point.executeSingleCommand(cmd2, context) == 1)
+			if (point.executeSingleCommand(updateCmd, context) == 1)
 				return true;
 			// Without a mask an unmatched row cannot be inherited, so there is nothing else to
 			// try.
@@ -218,7 +218,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			{
 				// The row lives at a parent tenant: hide it from this tenant by clearing its mask
 				// bits, then insert a private copy below.
-				CmdUpdate cmd1 = new CmdUpdate(tableName)
+				CmdUpdate maskUpdateCmd = new CmdUpdate(tableName)
 				{
 					AssignValues = { { "CompanyMask", YaqlCompanyMask.sub(targetCompany, 3) } },
 					Condition = Yaql.and(restrictCondition,
@@ -227,7 +227,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 
 				// Zero rows means the row exists nowhere in the visible hierarchy, so no copy is
 				// inserted.
-				if (point.executeSingleCommand(cmd1, context) == 0)
+				if (point.executeSingleCommand(maskUpdateCmd, context) == 0)
 				{
 					return false;
 				}
@@ -246,7 +246,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			List<TableColumn> columns
 			)
 		{
-			CmdInsert cmd3 = new CmdInsert(tableName);
+			CmdInsert insertCmd = new CmdInsert(tableName);
 			PxReferenceApplicationState state = new PxReferenceApplicationState
 			{
 			    columns = columns,
@@ -298,10 +298,10 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			    if (DBNull.Value.Equals(val))
 			        val = Yaql.@null;
 
-                cmd3.AddColumnWithValue(new YaqlColumn(columns[c].Name), (scalarIsConstant ? Yaql.constant(val) : Yaql.raw(val as string)));
+                insertCmd.AddColumnWithValue(new YaqlColumn(columns[c].Name), (scalarIsConstant ? Yaql.constant(val) : Yaql.raw(val as string)));
 			}
 
-			cmd3.AddColumnWithValue(new YaqlColumn("CompanyID"), Yaql.constant(targetCompany));
+			insertCmd.AddColumnWithValue(new YaqlColumn("CompanyID"), Yaql.constant(targetCompany));
 
 
 			// Rows created at tenant 1 carry a default mask sized to the highest tenant id so
@@ -309,7 +309,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			if (targetCompany == 1 & hasMask)
 			{
 				int maxComp = point.getMaxCompanyId() ?? 1;
-				cmd3.AddColumnWithValue<byte[]>(new YaqlColumn("CompanyMask"), ValrirexDb.GetDefaultCompanyMask(maxComp, 2));
+				insertCmd.AddColumnWithValue<byte[]>(new YaqlColumn("CompanyMask"), ValrirexDb.GetDefaultCompanyMask(maxComp, 2));
 			}
 
 			int r;
@@ -317,7 +317,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			// row.
 			using (var session = point.createSession())
 			{
-				r = session.Point.executeSingleCommand(cmd3, context);
+				r = session.Point.executeSingleCommand(insertCmd, context);
 				if (r > 0 && state.ixColumnDbmsIdentity >= 0)
 				{
 					(values[state.ixColumnDbmsIdentity] as PxDataReference).SetValueAssignedByDatabase(session.Point.getLastInsertId(tableName));
@@ -360,7 +360,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			if (!hasCompanyMask)
 				return false;
 
-			var cmd1 = new CmdUpdate(tableName)
+			var maskUpdateCmd = new CmdUpdate(tableName)
 			{
 				AssignValues = { { "CompanyMask", YaqlCompanyMask.add(targetCompany, 2) } },
 			};
@@ -369,12 +369,12 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			// The top tenant has no parent to fall back to; the delete alone is the result.
 			if (companyParent == null)
 				return true;
-			cmd1.Condition = Yaql.and(
+			maskUpdateCmd.Condition = Yaql.and(
 				Yaql.and(pkColumns.Select((s, i) => Yaql.eq(Yaql.column(s), pkValues[i]))),
 				Yaql.companyIdEq(companyParent.Value, hierarchy, hasCompanyMask, null, false)
 				);
 
-			return (point.executeSingleCommand(cmd1, context) >= 1);
+			return (point.executeSingleCommand(maskUpdateCmd, context) >= 1);
 		}
 	}
 }
