@@ -59,8 +59,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			{
 				// Parent tenants are only matched when the table has a mask column, since only
 				// masked rows can be shared down the tree.
-				var condition = Yaql.companyIdEq(companyId.Value, hierarchy, includeParents && table.HasCompanyMask());
-				return condition;
+				return Yaql.companyIdEq(companyId.Value, hierarchy, includeParents && table.HasCompanyMask());
 			}
 			return Yaql.trueCondition;
 		}
