@@ -831,17 +831,17 @@ namespace JALMEFEN.DbServices.Model.ImportExport
             var duplicates = new HashSet<string>();
 
             // First check XML
-            var xml_l = xmlProj.Rows.ToList();
-            for (int i = 0; i < xml_l.Count; ++i)
+            var xmlRows = xmlProj.Rows.ToList();
+            for (int i = 0; i < xmlRows.Count; ++i)
             {
-                var row = xml_l[i];
+                var row = xmlRows[i];
                 var isDup = false;
                 foreach (var d in uniqueIndices)
                 {
                     int prevIndex;
                     if (!isDup && d.TryGetValue(row, out prevIndex))
                     {
-                        duplicates.Add(_xmlRowPrefix + RowToString(xmlProj.Columns, xml_l[prevIndex]));
+                        duplicates.Add(_xmlRowPrefix + RowToString(xmlProj.Columns, xmlRows[prevIndex]));
                         duplicates.Add(_xmlRowPrefix + RowToString(xmlProj.Columns, row));
                         isDup = true;
                     }
@@ -866,11 +866,11 @@ namespace JALMEFEN.DbServices.Model.ImportExport
             }
 
             // If we have gotten here, we can check the XML against the DBData
-            var db_l = dbProj.Rows.ToList();
+            var dbRows = dbProj.Rows.ToList();
             var seenDBRows = new Dictionary<int, int>();
-            for (int i = 0; i < db_l.Count; ++i)
+            for (int i = 0; i < dbRows.Count; ++i)
             {
-                var row = db_l[i];
+                var row = dbRows[i];
                 var dup = false;
                 var toMatch = -1;
                 foreach (var d in uniqueIndices)
@@ -890,8 +890,8 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                             if (seenDBRows.TryGetValue(toMatch, out pos))
                             {
                                 // What we have now is the original XML, the one we found first in the DB, and the currnet one
-                                duplicates.Add(_xmlRowPrefix + RowToString(xmlProj.Columns, xml_l[toMatch]));
-                                duplicates.Add(_dbRowPrefix + RowToString(xmlProj.Columns, db_l[pos]));
+                                duplicates.Add(_xmlRowPrefix + RowToString(xmlProj.Columns, xmlRows[toMatch]));
+                                duplicates.Add(_dbRowPrefix + RowToString(xmlProj.Columns, dbRows[pos]));
                                 duplicates.Add(_dbRowPrefix + RowToString(xmlProj.Columns, row));
                             }
                             else
@@ -904,8 +904,8 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                             if (toMatch != index)
                             {
                                 // What we have now is the original XML, and the two other rows found in the DB
-                                duplicates.Add(_xmlRowPrefix + RowToString(xmlProj.Columns, xml_l[toMatch]));
-                                duplicates.Add(_xmlRowPrefix + RowToString(xmlProj.Columns, xml_l[index]));
+                                duplicates.Add(_xmlRowPrefix + RowToString(xmlProj.Columns, xmlRows[toMatch]));
+                                duplicates.Add(_xmlRowPrefix + RowToString(xmlProj.Columns, xmlRows[index]));
                                 duplicates.Add(_dbRowPrefix + RowToString(xmlProj.Columns, row));
                             }
                         }
@@ -932,10 +932,10 @@ namespace JALMEFEN.DbServices.Model.ImportExport
         /// </summary>
         private static void clearReferencesFromProjection(PxDataProjection keyColumnsOnly)
         {
-            int kcc = keyColumnsOnly.Columns.Count;
+            int keyColumnCount = keyColumnsOnly.Columns.Count;
             keyColumnsOnly.RemoveWhere(row =>
             {
-                for (int i = 0; i < kcc; ++i)
+                for (int i = 0; i < keyColumnCount; ++i)
                 {
                     if (row[i] is PxDataReference r && !(r is PxDataReferenceIdentity))
                     {
@@ -1043,11 +1043,11 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 
             // The plans follow tableImportOrder. A table whose decisions are missing from that
             // order is not imported.
-            List<PlannedActionsForTable> melt = tableImportOrder.Select(tn => new PlannedActionsForTable(point.Schema.GetTable(tn), dm.DbTables[tn].Desicions, dm.XmlTables[tn].Desicions, dm.DbTables[tn].Data)).ToList();
+            List<PlannedActionsForTable> plannedActions = tableImportOrder.Select(tn => new PlannedActionsForTable(point.Schema.GetTable(tn), dm.DbTables[tn].Desicions, dm.XmlTables[tn].Desicions, dm.DbTables[tn].Data)).ToList();
 
-            foreach (PlannedActionsForTable toFix in melt)
+            foreach (PlannedActionsForTable plan in plannedActions)
             {
-                foreach (var dec in toFix.XmlRowsDecision)
+                foreach (var dec in plan.XmlRowsDecision)
                 {
                     // When a child is inserted under a parent that is skipped, the parent's link
                     // columns are marked for a selective update, so the parent row gets the values
@@ -1056,13 +1056,13 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                     {
                         if(dec.Value.Parent.ColumnsForSelectiveUpdate == null)
                             dec.Value.Parent.ColumnsForSelectiveUpdate = new HashSet<string>();
-                        LinkSide sideOfParent = toFix.TableName == dec.Value.ParentLink.GetTableNameFor(LinkSide.Target)? LinkSide.Source : LinkSide.Target;
+                        LinkSide sideOfParent = plan.TableName == dec.Value.ParentLink.GetTableNameFor(LinkSide.Target)? LinkSide.Source : LinkSide.Target;
                         foreach (string column in dec.Value.ParentLink.GetColumnNamesFor(sideOfParent))
                             dec.Value.Parent.ColumnsForSelectiveUpdate.Add(column);
                     }
                 }
             }
-            return melt;
+            return plannedActions;
         }
 
 
@@ -1158,8 +1158,8 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                                 }
                                 else
                                 {
-                                    PXDataReferenceLastUploadRevision lr = reference as PXDataReferenceLastUploadRevision;
-                                    if (lr != null && !lr.IsNewValueAssigned)
+                                    PXDataReferenceLastUploadRevision lastRevisionRef = reference as PXDataReferenceLastUploadRevision;
+                                    if (lastRevisionRef != null && !lastRevisionRef.IsNewValueAssigned)
                                     {
                                         // An unassigned last-upload-revision reference turns the
                                         // row into an insert, whatever action was planned.
