@@ -775,7 +775,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                 foreach (var pkCols in joins)
                 {
                     YaqlCondition toAndIn = Yaql.and(pkCols.Select((cn) =>
-                        Yaql.eq((YaqlScalar)Yaql.column(cn, inXmlAlias), Yaql.column(cn, inDbAlias))));
+                        Yaql.eq(Yaql.column(cn, inXmlAlias), Yaql.column(cn, inDbAlias))));
 
                     var joincond = Yaql.innerJoin(tableToSearch, Yaql.and(toAndIn, getCompanyRestriction(targetCompany, tableName, true)));
                     YaqlTableQuery expandQuery = new YaqlTableQuery(new YaqlTableOfDataRows(itemsPart) { Alias = inXmlAlias },
@@ -1277,7 +1277,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                 {
 
                     YaqlCondition companyRestricion = getCompanyRestriction(targetCompany, firstLevelData.Name, true);
-                    YaqlCondition joinByKeys = Yaql.and(primaryKeyProjections[firstLevelData.Name].Select((cn) => Yaql.eq((YaqlScalar)Yaql.column(cn, inXmlAlias), Yaql.column(cn, inDbAlias))));
+                    YaqlCondition joinByKeys = Yaql.and(primaryKeyProjections[firstLevelData.Name].Select((cn) => Yaql.eq(Yaql.column(cn, inXmlAlias), Yaql.column(cn, inDbAlias))));
                     YaqlTable tableToSearch = new YaqlSchemaTable(firstLevelData.Name, inDbAlias);
                     var joincond = Yaql.innerJoin(tableToSearch, Yaql.and(joinByKeys, companyRestricion));
 
