@@ -119,8 +119,8 @@ namespace JALMEFEN.DbServices.Model.ImportExport
             // Only the db side looks for an identity column; on the xml side both positions stay
             // -1, so the skip handling below that copies database-assigned values never runs
             // there.
-            var currencyIdColumnIndex = isDb ? DbTables[tableName].Data.Columns.FindIndex(tc => tc.Identity) : -1;
-            var counterpartCurrencyIdColumnIndex = currencyIdColumnIndex < 0 ? -1 : XmlTables[tableName].Data.IndexOfColumn(DbTables[tableName].Data.Columns[currencyIdColumnIndex].Name);
+            var identityColumnIndex = isDb ? DbTables[tableName].Data.Columns.FindIndex(tc => tc.Identity) : -1;
+            var counterpartIdentityColumnIndex = identityColumnIndex < 0 ? -1 : XmlTables[tableName].Data.IndexOfColumn(DbTables[tableName].Data.Columns[identityColumnIndex].Name);
 
             var oursDecisionList = new List<PerRowDecision>();
             var columnsWithNewValuesAssignedFromCounterpartInThisTablePass = new bool[tableUnderWork.Data.Columns.Count];
@@ -224,12 +224,12 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                         {
                             foreach (var columns in relatedLink.Columns)
                             {
-                                var sc = tableUnderWork.Data.Columns.FindIndex(c =>
+                                var linkColumnIndex = tableUnderWork.Data.Columns.FindIndex(c =>
                                     String.Compare(c.Name, relatedLink.LinkName == tableName ? columns.Item1 : columns.Item2,
                                         StringComparison.OrdinalIgnoreCase) == 0);
-                                if (sc == -1)
+                                if (linkColumnIndex == -1)
                                     break;
-                                var r = rowDataArray[sc] as PxDataReference<int>;
+                                var r = rowDataArray[linkColumnIndex] as PxDataReference<int>;
                                 if (r != null && !r.IsNewValueAssigned)
                                 {
                                     r.Assign(r.OldValue);
@@ -254,14 +254,14 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                         // When a db row is skipped, its identity value is passed to the matching
                         // xml row's reference, so rows pointing at it can use the value already in
                         // the database.
-                        if (myAction == PerRowAction.Skip && counterpartCurrencyIdColumnIndex >= 0 && counterpartRowDataArray != null)
+                        if (myAction == PerRowAction.Skip && counterpartIdentityColumnIndex >= 0 && counterpartRowDataArray != null)
                         {
-                            if (counterpartRowDataArray[counterpartCurrencyIdColumnIndex] is PxDataReference)
+                            if (counterpartRowDataArray[counterpartIdentityColumnIndex] is PxDataReference)
                             {
                                 try
                                 {
-                                    (counterpartRowDataArray[counterpartCurrencyIdColumnIndex] as PxDataReference).SetValueAssignedByDatabase(
-                                        rowDataArray[currencyIdColumnIndex]);
+                                    (counterpartRowDataArray[counterpartIdentityColumnIndex] as PxDataReference).SetValueAssignedByDatabase(
+                                        rowDataArray[identityColumnIndex]);
                                 }
                                 catch (InvalidOperationException e)
                                 {
@@ -304,8 +304,8 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                                     else
                                     {
                                         var colName = tableUnderWork.Data.Columns[rowCell].Name;
-                                        var xmlColumn = counterpart.Data.IndexOfColumn(colName);
-                                        if (xmlColumn < 0)
+                                        var counterpartColumnIndex = counterpart.Data.IndexOfColumn(colName);
+                                        if (counterpartColumnIndex < 0)
                                         {
                                             // A link column absent from the counterpart is
                                             // tolerated only for note id references when
@@ -316,7 +316,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                                         }
                                         else
                                         {
-                                            var counterpartValue = counterpartRowDataArray[xmlColumn];
+                                            var counterpartValue = counterpartRowDataArray[counterpartColumnIndex];
                                             // A value from the db row is taken only when the xml
                                             // file gave no old value, and the column is then
                                             // flagged so indexes over it are rebuilt.
@@ -343,17 +343,17 @@ namespace JALMEFEN.DbServices.Model.ImportExport
             tableUnderWork.Indices.Invalidate(columnsWithNewValuesAssignedFromCounterpartInThisTablePass);
             foreach (var linkAndDirection in Host.Relations.GetAllLinksDirectedFrom(tableName, false))
             {
-                var l = linkAndDirection.Link;
+                var link = linkAndDirection.Link;
                 var direction = linkAndDirection.Direction;
-                if (!l.CanFollowLink(direction, TraversingTask.DesicionMakerPass))
+                if (!link.CanFollowLink(direction, TraversingTask.DesicionMakerPass))
                     continue;
 
-                var fkTable = l.GetTableNameFor(direction.Destination());
+                var fkTable = link.GetTableNameFor(direction.Destination());
                 var foreignTable = isDb ? DbTables[fkTable] : XmlTables[fkTable];
                 var foreignRows = foreignTable.Data;
 
-                var ourColNameIndices = tableUnderWork.Data.GetIndicesForProjection(l.GetColumnNamesFor(direction.Origin()));
-                var refdColumnIndices = foreignRows.GetIndicesForProjection(l.GetColumnNamesFor(direction.Destination()));
+                var ourColNameIndices = tableUnderWork.Data.GetIndicesForProjection(link.GetColumnNamesFor(direction.Origin()));
+                var refdColumnIndices = foreignRows.GetIndicesForProjection(link.GetColumnNamesFor(direction.Destination()));
 
                 // Columns changed here are mapped to the linked columns of the child table so its
                 // indexes over them are also dropped before the join.
@@ -369,7 +369,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                 {
                     // Each parent decision is repeated once per joined child row so children line
                     // up with their parent in the recursive call.
-                    var childRows = l.SelectJoinedRows(tableUnderWork.Data, foreignRows, dec.RowData, direction, foreignTable.Indices);
+                    var childRows = link.SelectJoinedRows(tableUnderWork.Data, foreignRows, dec.RowData, direction, foreignTable.Indices);
                     if (childRows.Count > 0)
                     {
                         joinedRows.AddRange(childRows);
@@ -378,7 +378,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                 }
 
                 if (joinedRows.Any())
-                    processTable(joinedRows, joinedParentsActions, fkTable, depth + 1, l, isDb);
+                    processTable(joinedRows, joinedParentsActions, fkTable, depth + 1, link, isDb);
             }
 
             return oursDecisionList;
@@ -598,9 +598,9 @@ namespace JALMEFEN.DbServices.Model.ImportExport
             Refresh(rows, rowSetTimestamp);
         }
 
-        public void Refresh(IEnumerable<object[]> rows, int p)
+        public void Refresh(IEnumerable<object[]> rows, int rowSetTimestamp)
         {
-            lastCrc = p;
+            lastCrc = rowSetTimestamp;
             index.Clear();
             foreach (var row in rows)
                 foreach (var key in makePossibleKeys(row))
@@ -642,10 +642,10 @@ namespace JALMEFEN.DbServices.Model.ImportExport
             return keys;
         }
 
-        public IEnumerable<object[]> findRows(object[] k2)
+        public IEnumerable<object[]> findRows(object[] key)
         {
             List<object[]> ret;
-            if (!index.TryGetValue(k2, out ret))
+            if (!index.TryGetValue(key, out ret))
                 return null;
             return ret;
         }
