@@ -457,8 +457,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                 originalValuesOnJoinedRow[i] = rowBeingJoined[joinedProjection[i]];
 
             // Returns null, not an empty sequence, when nothing matches; callers test for null.
-            var foundRows = index.findRows(originalValuesOnJoinedRow);
-            return foundRows;
+            return index.findRows(originalValuesOnJoinedRow);
         }
 
         private OnDemandIndex findMatchingIndex(int[] ourProjection, StringComparer comparer)
@@ -592,8 +591,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 
         public OnDemandIndex(int[] ourProjection, IEnumerable<object[]> rows, int rowSetTimestamp, StringComparer comparer)
         {
-            ArraysComparer arraysComparer = new ArraysComparer(comparer);
-            index = new MultiMap<object[], object[]>(arraysComparer);
+            index = new MultiMap<object[], object[]>(new ArraysComparer(comparer));
             columnIndices = ourProjection;
             Refresh(rows, rowSetTimestamp);
         }
