@@ -235,7 +235,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                         if (rowsToProcess.Rows.Any())
                         {
                             var joins = link.GetJoinToFollowLink(dir, inXmlAlias, inDbAlias);
-                            var list = new List<object[]>();
+                            var childRows = new List<object[]>();
                             // Keys are sent in batches of 1000 to keep each query's condition list
                             // bounded.
                             foreach (var part in rowsToProcess.SplitIntoParts(1000))
@@ -246,16 +246,16 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                                 // Orders by the destination's primary key so that extracts come
                                 // out in a stable row order, which HaveDiff depends on.
                                 selectChildrenQuery.OrderBy.AddRange(orderBuilder);
-                                list.AddRange(point.selectTable(selectChildrenQuery, DestTable.Columns, new SqlGenerationOptions { ParenthesisAroundQuery = false }));
+                                childRows.AddRange(point.selectTable(selectChildrenQuery, DestTable.Columns, new SqlGenerationOptions { ParenthesisAroundQuery = false }));
                             }
 
-                            if (list.Count > 0)
+                            if (childRows.Count > 0)
                             {
                                 // Recursion continues from every fetched row, including duplicates
                                 // that were skipped here.
-                                DestTable.AddRowsSkipDuplicates(list);
+                                DestTable.AddRowsSkipDuplicates(childRows);
 
-                                readLinkedTables(result, DestTable, list, depth + 1, companyId, forceParentInclude, ignoreMutable);
+                                readLinkedTables(result, DestTable, childRows, depth + 1, companyId, forceParentInclude, ignoreMutable);
                             }
                         }
                     }
