@@ -238,13 +238,13 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Links
 		}
 
 		private string GetOtherTable(string firstTable, StringComparison comparison) {
-			bool second = TargetTable.Equals(firstTable, comparison);
-			bool first = SourceTable.Equals(firstTable, comparison);
+			bool isTarget = TargetTable.Equals(firstTable, comparison);
+			bool isSource = SourceTable.Equals(firstTable, comparison);
 
-			if (!second && !first)
+			if (!isTarget && !isSource)
 				throw new InvalidOperationException(firstTable + " table is not participating in this link");
 
-			return second ? SourceTable : TargetTable;
+			return isTarget ? SourceTable : TargetTable;
 		}
 
 		internal string GetOtherTableIgnoreCase(string firstTable) {
@@ -280,7 +280,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Links
 			}
 		}
 
-		public virtual bool CanExcludeColumnInNestedXmlNode(string arg, LinkSide side) {
+		public virtual bool CanExcludeColumnInNestedXmlNode(string columnName, LinkSide side) {
 			return true;
 		}
 

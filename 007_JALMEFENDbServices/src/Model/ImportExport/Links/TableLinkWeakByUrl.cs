@@ -240,13 +240,13 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Links
 			}
 		}
 
-		public override bool CanExcludeColumnInNestedXmlNode(string arg, LinkSide side)
+		public override bool CanExcludeColumnInNestedXmlNode(string columnName, LinkSide side)
 		{
-			if (GetColumnNamesFor(side).Contains(arg))
+			if (GetColumnNamesFor(side).Contains(columnName))
 			{
 				return false;
 			}
-			return base.CanExcludeColumnInNestedXmlNode(arg, side);
+			return base.CanExcludeColumnInNestedXmlNode(columnName, side);
 		}
 
 		protected override void LinkColumnToParent(int ixRefd, object[] parentRow, int ixThis, object[] row)

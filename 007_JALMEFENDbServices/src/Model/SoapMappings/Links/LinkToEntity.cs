@@ -119,11 +119,11 @@ namespace JALMEFEN.DbServices.Model.SoapMappings.Links
 			}
 		}
 
-		public override bool CanExcludeColumnInNestedXmlNode(string arg, LinkSide side)
+		public override bool CanExcludeColumnInNestedXmlNode(string columnName, LinkSide side)
 		{
 			// Source-side columns are always kept in the nested node, because the mapping string
 			// depends on them.
-			return side != LinkSide.Source && base.CanExcludeColumnInNestedXmlNode(arg, side);
+			return side != LinkSide.Source && base.CanExcludeColumnInNestedXmlNode(columnName, side);
 		}
 
 		protected override void LinkColumnToParent(int ixRefd, object[] parentRow, int ixThis, object[] row)
