@@ -73,21 +73,21 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 		{
 			get
 			{
-				string refType = IsNewValueAssigned ? NewValue.ToString() : "(none)";
+				string newValueText = IsNewValueAssigned ? NewValue.ToString() : "(none)";
 				string name = GetType().Name.Replace("PxDataReference", " ");
 				name = string.IsNullOrWhiteSpace(name) ? "" : name;
 
 				if (OldValue != null)
 					return string.Format("[Data Reference{2} {0:X8}, value = {1}, old = {3}]",
-						GetHashCode(), refType, name, OldValue);
+						GetHashCode(), newValueText, name, OldValue);
 				return string.Format("[Data Reference{2} {0:X8}, value = {1}, no old]",
-					GetHashCode(), refType, name);
+					GetHashCode(), newValueText, name);
 			}
 		}
 
-		public virtual void SetValueAssignedByDatabase(object p)
+		public virtual void SetValueAssignedByDatabase(object value)
 		{
-			Assign((T)p);
+			Assign((T)value);
 		}
 
 		public virtual bool GenerateValueToInsert(out object toInsert, PxReferenceApplicationState state, int iCol, string rowId)
@@ -96,12 +96,12 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			return true;
 		}
 
-		public void Assign(T p)
+		public void Assign(T value)
 		{
 			// Each placeholder is filled exactly once; a second assignment throws.
 			if(IsNewValueAssigned)
 				throw new InvalidOperationException("Trying to assign a value to already assigned PxDataReference");
-			NewValue = p;
+			NewValue = value;
 			IsNewValueAssigned = true;
 		}
 		
@@ -160,9 +160,9 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			return false;
 		}
 
-		public override void SetValueAssignedByDatabase(object p)
+		public override void SetValueAssignedByDatabase(object value)
 		{
-			Assign(Convert.ToInt32(p));
+			Assign(Convert.ToInt32(value));
 		}
 
 		public PxDataReferenceIdentity() : base(){}
@@ -188,9 +188,9 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			return true;
 		}
 
-		public override void SetValueAssignedByDatabase(object p)
+		public override void SetValueAssignedByDatabase(object value)
 		{
-			Assign(Convert.ToInt32(p));
+			Assign(Convert.ToInt32(value));
 		}
 
 	}
@@ -237,7 +237,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 		}
 		public override bool GenerateValueToInsert(out object toInsert, PxReferenceApplicationState state, int iCol, string rowId)
 		{
-			var arrayCompanies = state.point.getCompanies(true);
+			var companies = state.point.getCompanies(true);
 
 			var q = new YaqlScalarQuery(Yaql.schemaTable( state.tableName), null)
 			{
@@ -247,7 +247,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			// parents, so a file without revisions starts at 1.
 			q.@where(Yaql.and(
 				Yaql.eq(Yaql.column(nameFileId), FileID),
-				Yaql.companyIdEq(state.CompanyID, arrayCompanies, true)
+				Yaql.companyIdEq(state.CompanyID, companies, true)
 			));
 			int? maxId = state.point.selectScalar<int>(
 				q
