@@ -22,10 +22,10 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Upgrade
         private static IDictionary<string, Tuple<int, List<Type>>> collectAllClassesToUpdateEntities() {
             var output = new MultiMap<string, Type>(StringComparer.OrdinalIgnoreCase);
             var maxTimestampsProcessed = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            foreach (var tp in ReflectionUtils.EnumarateImplementationsAcrossAllLoadedAssemblies(typeof(XmlEntityUpgrader))) {
+            foreach (var upgraderType in ReflectionUtils.EnumarateImplementationsAcrossAllLoadedAssemblies(typeof(XmlEntityUpgrader))) {
                 try {
-                    var updater = Activator.CreateInstance(tp) as XmlEntityUpgrader; 
-                    output.Add(updater.EntityNameToUpgrade, tp);
+                    var updater = Activator.CreateInstance(upgraderType) as XmlEntityUpgrader; 
+                    output.Add(updater.EntityNameToUpgrade, upgraderType);
                     int maxTimeStamp;
                     if (!maxTimestampsProcessed.TryGetValue(updater.EntityNameToUpgrade, out maxTimeStamp) || maxTimeStamp < updater.MaxVersionToUpgradeFrom) {
                         maxTimestampsProcessed[updater.EntityNameToUpgrade] = updater.MaxVersionToUpgradeFrom;
@@ -34,10 +34,10 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Upgrade
                 }
             }
             var result = new Dictionary<string, Tuple<int, List<Type>>>();
-            foreach (var p in output) {
+            foreach (var pair in output) {
                 // Every key in output was also written to maxTimestampsProcessed in the same try
                 // block, so this lookup finds it.
-                result.Add(p.Key, Tuple.Create(maxTimestampsProcessed[p.Key], p.Value));
+                result.Add(pair.Key, Tuple.Create(maxTimestampsProcessed[pair.Key], pair.Value));
             }
             return result;
         }
