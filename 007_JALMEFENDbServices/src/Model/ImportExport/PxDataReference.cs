@@ -183,8 +183,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 		    // parallel inserts can pick the same value.
 		    var q = Yaql.add(Yaql.coalesce(Yaql.max(Yaql.column(state.columns[iCol].Name)), Yaql.constant(0)), Yaql.constant(1));
 
-            int? maxId = state.point.selectScalar<int>(q.ToSql(scripter) + " FROM " + scripter.quoteTable(state.tableName));
-			toInsert = maxId;
+			toInsert = state.point.selectScalar<int>(q.ToSql(scripter) + " FROM " + scripter.quoteTable(state.tableName));
 			return true;
 		}
 
