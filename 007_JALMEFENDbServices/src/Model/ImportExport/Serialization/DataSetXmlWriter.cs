@@ -329,11 +329,11 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Serialization
 
 				if (longStringColumns != null)
 				{
-					foreach (var lsc in longStringColumns)
+					foreach (var longColumn in longStringColumns)
 					{
 						xs.WriteStartElement("column");
-						xs.WriteAttributeString("name", lsc.Item1);
-						string val = lsc.Item2;
+						xs.WriteAttributeString("name", longColumn.Item1);
+						string val = longColumn.Item2;
 
 						xs.WriteCData(val);
 						xs.WriteEndElement();
