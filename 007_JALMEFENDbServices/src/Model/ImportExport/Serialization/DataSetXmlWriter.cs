@@ -131,8 +131,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Serialization
 
 				foreach (XmlNode node in document.ChildNodes)
 				{
-					XmlNode nodeImported = item.OwnerDocument.ImportNode(node, true);
-					item.AppendChild(nodeImported);
+					item.AppendChild(item.OwnerDocument.ImportNode(node, true));
 				}
 			}
 
@@ -333,9 +332,8 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Serialization
 					{
 						xs.WriteStartElement("column");
 						xs.WriteAttributeString("name", longColumn.Item1);
-						string val = longColumn.Item2;
 
-						xs.WriteCData(val);
+						xs.WriteCData(longColumn.Item2);
 						xs.WriteEndElement();
 					}
 				}
@@ -441,8 +439,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport.Serialization
 						val = Convert.ToInt64(p, CultureInfo.InvariantCulture.NumberFormat).ToString(CultureInfo.InvariantCulture.NumberFormat);
 						break;
 					case SqlDbType.Int:
-						int current = Convert.ToInt32(p, CultureInfo.InvariantCulture.NumberFormat);
-						val = current.ToString(CultureInfo.InvariantCulture.NumberFormat);
+						val = Convert.ToInt32(p, CultureInfo.InvariantCulture.NumberFormat).ToString(CultureInfo.InvariantCulture.NumberFormat);
 						break;
 					case SqlDbType.SmallInt:
 						val = Convert.ToInt16(p, CultureInfo.InvariantCulture.NumberFormat).ToString(CultureInfo.InvariantCulture.NumberFormat);
