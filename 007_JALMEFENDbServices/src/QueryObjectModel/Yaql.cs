@@ -528,7 +528,7 @@ namespace JALMEFEN.DbServices.QueryObjectModel
 			// Write requests ask for rights 3 and reads ask for rights 2.
 			return new ConditionCompanyId(cid, parents, hasCompanyMask, alias)
 			{
-				RequestedRights = forWrite ? 3 : 2
+				RequestedRights = forWrite ? Model.ValrirexDb.MASK_READWRITE : Model.ValrirexDb.MASK_READ
 			};
 		}
 

@@ -93,7 +93,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			// shared row's mask so it stops seeing it.
 			var maskUpdateCmd = new CmdUpdate(tableName)
 			{
-				AssignValues = { { "CompanyMask", YaqlCompanyMask.sub(targetCompany, 3) } },
+				AssignValues = { { "CompanyMask", YaqlCompanyMask.sub(targetCompany, ValrirexDb.MASK_READWRITE) } },
 				Condition = Yaql.and(
 					Yaql.and(pkColumns.Select((s, i) => Yaql.eq(Yaql.column(s), pkValues[i]))),
 					Yaql.companyIdEq(targetCompany, hierarchy, hasCompanyMask, null, false)
@@ -219,7 +219,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 				// bits, then insert a private copy below.
 				CmdUpdate maskUpdateCmd = new CmdUpdate(tableName)
 				{
-					AssignValues = { { "CompanyMask", YaqlCompanyMask.sub(targetCompany, 3) } },
+					AssignValues = { { "CompanyMask", YaqlCompanyMask.sub(targetCompany, ValrirexDb.MASK_READWRITE) } },
 					Condition = Yaql.and(restrictCondition,
 						Yaql.companyIdEq(targetCompany, hierarchy, hasCompanyMask, null, false))
 				};
@@ -308,7 +308,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 			if (targetCompany == 1 & hasMask)
 			{
 				int maxComp = point.getMaxCompanyId() ?? 1;
-				insertCmd.AddColumnWithValue<byte[]>(new YaqlColumn("CompanyMask"), ValrirexDb.GetDefaultCompanyMask(maxComp, 2));
+				insertCmd.AddColumnWithValue<byte[]>(new YaqlColumn("CompanyMask"), ValrirexDb.GetDefaultCompanyMask(maxComp, ValrirexDb.MASK_READ));
 			}
 
 			int r;
@@ -361,7 +361,7 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 
 			var maskUpdateCmd = new CmdUpdate(tableName)
 			{
-				AssignValues = { { "CompanyMask", YaqlCompanyMask.add(targetCompany, 2) } },
+				AssignValues = { { "CompanyMask", YaqlCompanyMask.add(targetCompany, ValrirexDb.MASK_READ) } },
 			};
 
 			int? companyParent = CompanyHeader.getParent(targetCompany, hierarchy);

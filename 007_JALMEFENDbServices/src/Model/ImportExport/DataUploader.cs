@@ -1264,11 +1264,11 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                     if (table.HasCompanyId() && table.HasCompanyMask())
                         commands.Add(new CmdUpdate(tn)  //also update first level tables on parent companies
                         {
-                            AssignValues = { { "CompanyMask", YaqlCompanyMask.sub(targetCompany, 3) } },
+                            AssignValues = { { "CompanyMask", YaqlCompanyMask.sub(targetCompany, ValrirexDb.MASK_READWRITE) } },
                             Condition = Yaql.and(Yaql.isIn(
                                                                     Yaql.column("CompanyID"),
                                                                     CompanyHeader.getParentsChain(targetCompany, hierarchy)),
-                                                     Yaql.eq(YaqlCompanyMask.test(targetCompany, 2), 1)) });
+                                                     Yaql.eq(YaqlCompanyMask.test(targetCompany, ValrirexDb.MASK_READ), 1)) });
                 }
             }
             else
