@@ -363,23 +363,23 @@ namespace JALMEFEN.DbServices.Model.Entities
 				}
 			}
 
-			var tocount = toBe.Columns.Count(c => !toBeIsCustomFunc.IsCustomColumn(c));
-			var ascount = asIs.Columns.Count(c => !asIsIsCustomFunc.IsCustomColumn(c));
-			if (ascount < tocount)
+			var toBeNonCustomCount = toBe.Columns.Count(c => !toBeIsCustomFunc.IsCustomColumn(c));
+			var asIsNonCustomCount = asIs.Columns.Count(c => !asIsIsCustomFunc.IsCustomColumn(c));
+			if (asIsNonCustomCount < toBeNonCustomCount)
 				res |= Result.TableHasLessNonCustomColumns;
-			else if (ascount > tocount)
+			else if (asIsNonCustomCount > toBeNonCustomCount)
 				res |= Result.TableHasMoreNonCustomColumns;
 
 			res |= asIs.GetPrimaryKey().compareIndices(toBe.GetPrimaryKey());
 
-			var colasIdentity = asIs.Columns.FirstOrDefault(c => c.Identity);
-			var hasasIds = colasIdentity != null && !colasIdentity.Name.Equals("ID", StringComparison.OrdinalIgnoreCase); //ID column will be marked as identity even if it is not
+			var asIsIdentityColumn = asIs.Columns.FirstOrDefault(c => c.Identity);
+			var asIsHasIdentity = asIsIdentityColumn != null && !asIsIdentityColumn.Name.Equals("ID", StringComparison.OrdinalIgnoreCase); //ID column will be marked as identity even if it is not
 
-			if (toBeIsCustomFunc.HasIdentity != hasasIds)
+			if (toBeIsCustomFunc.HasIdentity != asIsHasIdentity)
 				res |= Result.OneTableHasNoIdentity;
-			else if (hasasIds)
+			else if (asIsHasIdentity)
 			{
-				if (!(colasIdentity.Name.Equals(toBeIsCustomFunc.ColumnIdentity.Name, StringComparison.OrdinalIgnoreCase) || colasIdentity.Name.Equals("Company" + toBeIsCustomFunc.ColumnIdentity.Name, StringComparison.OrdinalIgnoreCase)))
+				if (!(asIsIdentityColumn.Name.Equals(toBeIsCustomFunc.ColumnIdentity.Name, StringComparison.OrdinalIgnoreCase) || asIsIdentityColumn.Name.Equals("Company" + toBeIsCustomFunc.ColumnIdentity.Name, StringComparison.OrdinalIgnoreCase)))
 					res |= Result.IdentityColumnIsDifferent;
 			}
 
