@@ -153,7 +153,7 @@ namespace JALMEFEN.DbServices.Model.Entities {
             if( this.Type == SqlDbType.NVarChar || this.Type == SqlDbType.VarChar || this.Type == SqlDbType.Text || this.Type == SqlDbType.NText)
                 return (long) ((string)v).Length * 2;
             if (this.Type == SqlDbType.VarBinary || this.Type == SqlDbType.Image)
-                return (long)((byte[])v).Length;
+                return ((byte[])v).Length;
             throw new InvalidOperationException("Do not know how to evaluate size of " + this.Type);
         }
 
