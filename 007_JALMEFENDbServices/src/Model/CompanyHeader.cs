@@ -63,17 +63,17 @@ namespace JALMEFEN.DbServices.Model
 		public static List<int> getParentsChain(int cid, List<CompanyHeader> allCompanies)
 		{
 			var result = new List<int>();
-			int? chid = cid;
-			while (chid != null)
+			int? currentId = cid;
+			while (currentId != null)
 			{
 				var i = 0;
 				for (; i < allCompanies.Count; i++)
 				{
-					if (allCompanies[i].Id == chid)
+					if (allCompanies[i].Id == currentId)
 					{
-						if (chid != cid)
-							result.Add(chid.Value);
-						chid = allCompanies[i].ParentId;
+						if (currentId != cid)
+							result.Add(currentId.Value);
+						currentId = allCompanies[i].ParentId;
 						break;
 					}
 				}
