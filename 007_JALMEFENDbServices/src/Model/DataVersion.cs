@@ -76,9 +76,9 @@ namespace JALMEFEN.DbServices.Model
 			if (obj == null || obj.GetType() != GetType())
 				return false;
 
-			DataVersion w = (DataVersion)obj;
+			DataVersion other = (DataVersion)obj;
 
-			return string.Compare(ComponentName, w.ComponentName, true) == 0;
+			return string.Compare(ComponentName, other.ComponentName, true) == 0;
 		}
 
 		public override int GetHashCode()
