@@ -65,8 +65,8 @@ namespace JALMEFEN.DbServices.Model.DataSet
 				// Variable-length sizes are estimated only when a memory limit is set.
 				for (int ivs = 0; maxMemoryCanAllocate > 0 && ivs < varSizedColumns.Count; ivs++)
 				{
-					var columnZero = varSizedColumns[ivs];
-					size += columns[columnZero].estimateSizeOfVarLengthData(row[columnZero]);
+					var varSizedColumn = varSizedColumns[ivs];
+					size += columns[varSizedColumn].estimateSizeOfVarLengthData(row[varSizedColumn]);
 				}
 
 				// The check runs after the row is added, so every flushed table holds at least one
