@@ -183,9 +183,9 @@ namespace JALMEFEN.DbServices.Model.DataSet
     public class PxEqualityComparer : IEqualityComparer<object[]>
     {
         public int[] rowIndices;
-        public PxEqualityComparer(int[] idn)
+        public PxEqualityComparer(int[] columnPositions)
         {
-            this.rowIndices = idn;
+            this.rowIndices = columnPositions;
         }
 
         public bool Equals(object[] row1, object[] row2)
