@@ -37,16 +37,16 @@ namespace JALMEFEN.DbServices.Model.Schema
          var ret = new HashSet<Node>();
 
          //build the root node first (the table has the table name that is unique, not the link)
-         var r = new Node(template.RootTable, null, null, ExportTemplate.XmlSerializer.ParseAndChekUniqueKeys(template.RootTableUniqueKeysStr, template.RootTable));
+         var rootNode = new Node(template.RootTable, null, null, ExportTemplate.XmlSerializer.ParseAndChekUniqueKeys(template.RootTableUniqueKeysStr, template.RootTable));
          //is the root node recursive?
-         var temp = template.GetLinksBetween(r.Name, r.Name).FirstOrDefault();
+         var rootSelfLink = template.GetLinksBetween(rootNode.Name, rootNode.Name).FirstOrDefault();
          // Only the first self-link is kept as the root's circular link. Further self-links
          // between the same table are ignored here.
-         if (temp != null)
+         if (rootSelfLink != null)
          {
-            r.CircularLink = new LinkAndItsDirection(temp.Link, LinkDirection.SourceToTarget);
+            rootNode.CircularLink = new LinkAndItsDirection(rootSelfLink.Link, LinkDirection.SourceToTarget);
          }
-         ret.Add(r);
+         ret.Add(rootNode);
 
          //links may force one of their sides to become a root of its own
          foreach (var forcingLink in template.Links)
@@ -202,9 +202,9 @@ namespace JALMEFEN.DbServices.Model.Schema
          public bool IsLinkedByNonChildren;
          public HashSet<string> UniqueKeys;
 
-         public Node(string item, Node parent = null, string linkName = null, List<string> uniqueKeys = null)
+         public Node(string name, Node parent = null, string linkName = null, List<string> uniqueKeys = null)
          {
-            Name = item;
+            Name = name;
             Parent = parent;
             LinkName = linkName;
             if (uniqueKeys != null)
@@ -293,12 +293,12 @@ namespace JALMEFEN.DbServices.Model.Schema
 
          public override int GetHashCode()
          {
-            int hashcode = Parent == null ? 0 : Parent.GetHashCode();
+            int parentHash = Parent == null ? 0 : Parent.GetHashCode();
             int nameHash = Name != null ? Name.GetHashCode() : 0;
             int linkNameHash = LinkName != null ? LinkName.GetHashCode() : 0;
             // Rotates the parent's hash left by 7 bits and mixes in name and link name, so equal
             // names under different parents usually hash differently.
-            return ((hashcode << 7) | (hashcode >> (32 - 7))) ^ (nameHash * 31 + linkNameHash);
+            return ((parentHash << 7) | (parentHash >> (32 - 7))) ^ (nameHash * 31 + linkNameHash);
          }
 
          public override bool Equals(object obj)
@@ -556,11 +556,11 @@ namespace JALMEFEN.DbServices.Model.Schema
                continue;
             }
 
-            if (!outerTableRowsByKey.TryGetValue(key, out var key2Children))
+            if (!outerTableRowsByKey.TryGetValue(key, out var outerRowsWithKey))
             {
-               outerTableRowsByKey.Add(key, key2Children = new List<object[]>());
+               outerTableRowsByKey.Add(key, outerRowsWithKey = new List<object[]>());
             }
-            key2Children.Add(row);
+            outerRowsWithKey.Add(row);
          }
 
 
@@ -709,11 +709,11 @@ namespace JALMEFEN.DbServices.Model.Schema
 
          private static Node readLayoutNode(XElement elt, Node parent, ExportTemplate relations)
          {
-            string tName = elt.Attribute("name").Value;
-            var linkName = elt.Attribute("linkname");
-            string linkTag = linkName?.Value;
+            string tableName = elt.Attribute("name").Value;
+            var xLinkName = elt.Attribute("linkname");
+            string linkName = xLinkName?.Value;
             var uniqueKeyAttr = elt.Attribute("unique-key");
-            var ret = new Node(tName, parent, linkTag, ExportTemplate.XmlSerializer.ParseAndChekUniqueKeys(uniqueKeyAttr?.Value, tName));
+            var ret = new Node(tableName, parent, linkName, ExportTemplate.XmlSerializer.ParseAndChekUniqueKeys(uniqueKeyAttr?.Value, tableName));
             foreach (var child in elt.Elements())
             {
                ret.Children.Add(readLayoutNode(child, ret, relations));
@@ -723,12 +723,12 @@ namespace JALMEFEN.DbServices.Model.Schema
             // link to.
             if (xUplink != null && parent != null)
             {
-               ret.RelationToParent = relations.FindLink(tName, parent.Name, parseColumns(xUplink.Value));
+               ret.RelationToParent = relations.FindLink(tableName, parent.Name, parseColumns(xUplink.Value));
             }
             var xRecursion = elt.Attribute("recursion");
             if (xRecursion != null)
             {
-               ret.CircularLink = relations.FindLink(tName, tName, parseColumns(xRecursion.Value));
+               ret.CircularLink = relations.FindLink(tableName, tableName, parseColumns(xRecursion.Value));
             }
 
             return ret;
