@@ -33,22 +33,22 @@ namespace JALMEFEN.DbServices.Model.Schema
 
             // Child elements other than "col" and "include" are skipped, but every child must
             // still carry a "name" attribute, because it is read first.
-            foreach (XElement n2 in elt.Elements())
+            foreach (XElement child in elt.Elements())
             {
-                string columnName = n2.Attribute("name").Value;
-                if ("col".Equals(n2.Name.LocalName, StringComparison.OrdinalIgnoreCase))
+                string columnName = child.Attribute("name").Value;
+                if ("col".Equals(child.Name.LocalName, StringComparison.OrdinalIgnoreCase))
                 {
                     // Columns must already be read for the lookup to find anything; a column
                     // missing from the table falls back to SqlDbType.Udt instead of failing.
                     TableColumn tableColumn = tableColumns.FirstOrDefault(c => c.Name.Equals(columnName, StringComparison.OrdinalIgnoreCase));
                     TableIndexOnColumn tableIndexOnColumn = new TableIndexOnColumn(columnName)
                     {
-                        IsDesc = readBoolAttribute(n2, "desc"),
+                        IsDesc = readBoolAttribute(child, "desc"),
                         DbType = tableColumn?.Type ?? System.Data.SqlDbType.Udt
                     };
                     result.Columns.Add(tableIndexOnColumn);
                 }
-                else if ("include".Equals(n2.Name.LocalName, StringComparison.OrdinalIgnoreCase))
+                else if ("include".Equals(child.Name.LocalName, StringComparison.OrdinalIgnoreCase))
                 {
                     // The included-column list stays null when no "include" child is present, so
                     // the writer emits nothing for it.
