@@ -31,7 +31,7 @@ namespace JALMEFEN.DbServices.Model.SoapMappings.Links
 				return base.MakeProjectionOf(pxTable, rows, linkSide);
 
 			int col = pxTable.IndexOfColumn(Columns[0].Item1);
-			int n = pxTable.Columns.Count;
+			int columnCount = pxTable.Columns.Count;
 
 			HashSet<int> ids = new HashSet<int>();
 			foreach (object[] r in rows)
@@ -43,12 +43,12 @@ namespace JALMEFEN.DbServices.Model.SoapMappings.Links
 			}
 
 			List<object[]> fkSet = new List<object[]>(ids.Count);
-			foreach (int x in ids)
+			foreach (int id in ids)
 			{
 				// Each key row is blank except for the id column, because only that column feeds
 				// the projection.
-				object[] r = new object[n];
-				r[col] = x;
+				object[] r = new object[columnCount];
+				r[col] = id;
 				fkSet.Add(r);
 			}
 
