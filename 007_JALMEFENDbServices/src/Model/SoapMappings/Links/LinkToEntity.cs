@@ -64,7 +64,7 @@ namespace JALMEFEN.DbServices.Model.SoapMappings.Links
 				// Matches a mapping string that starts with "E/<id>/", for example "E/12/A/..."
 				// for entity 12. The trailing "/" stops id 12 from also matching 123.
 				return Yaql.and(
-					Columns.Select(pair => (YaqlCondition) Yaql.like<YaqlScalar>(
+					Columns.Select(pair => Yaql.like<YaqlScalar>(
 						Yaql.column(pair.Item1, targetAlias),
 						Yaql.concat(
 							Yaql.constant("E/", SqlDbType.Variant),
@@ -74,7 +74,7 @@ namespace JALMEFEN.DbServices.Model.SoapMappings.Links
 			else
 			{
 				return Yaql.and(
-					Columns.Select(pair => (YaqlCondition) Yaql.like<YaqlScalar>(
+					Columns.Select(pair => Yaql.like<YaqlScalar>(
 						Yaql.column(pair.Item2, targetAlias),
 						Yaql.concat(
 							Yaql.constant("E/", SqlDbType.Variant),
