@@ -79,27 +79,27 @@ namespace JALMEFEN.DbServices.Utils
             // returned whole. A line break at index 0 also returns src whole.
             int len = src.Length;
             int newLineIndex = src.IndexOfAny(newlineChars);
-            int res = newLineIndex >=0 ? newLineIndex : -1;
-            if (res >= 0 && minChars > res)
+            int cutPosition = newLineIndex >=0 ? newLineIndex : -1;
+            if (cutPosition >= 0 && minChars > cutPosition)
             {
                 if (minChars >= len)
                 {
-                    res = -1;
+                    cutPosition = -1;
                 }
                 else
                 {
-                    res = minChars;
+                    cutPosition = minChars;
                 }
             }
-            if (res > maxChars && maxChars > 0)
+            if (cutPosition > maxChars && maxChars > 0)
             {
-                res = maxChars;
+                cutPosition = maxChars;
             }
-            if (res <= 0)
+            if (cutPosition <= 0)
             {
                 return src;
             }
-            return src.Substring(0, res) + "…" ; // U+2026
+            return src.Substring(0, cutPosition) + "…" ; // U+2026
         }
 
         // Return a list of the beginnings of the occurrences of the original string that match the condition
@@ -110,7 +110,7 @@ namespace JALMEFEN.DbServices.Utils
             // characters remain.
             var replacedPos = new List<int>();
 
-            int kl = key.Length, l = original.Length, offSet = 0, next = -1, gap, x;
+            int keyLength = key.Length, l = original.Length, offSet = 0, next = -1, gap, x;
 
             do
             {
@@ -119,17 +119,17 @@ namespace JALMEFEN.DbServices.Utils
 
                 gap = 1;
 
-                if (predicate(next, original, kl))
+                if (predicate(next, original, keyLength))
                 {
                     replacedPos.Add(next);
 
-                    gap = gap + kl;
+                    gap = gap + keyLength;
                 }
 
                 x = next + gap;
                 offSet = x;
 
-            } while (x <= l - kl);
+            } while (x <= l - keyLength);
 
             return replacedPos;
         }
@@ -148,7 +148,7 @@ namespace JALMEFEN.DbServices.Utils
                 var secondPos = -1;
                 List<int> morePos = null;
                 var from = replace.Key;
-                int fl = from.Length, l = result.Length, offSet = 0, next = -1, gap, x;
+                int fromLength = from.Length, l = result.Length, offSet = 0, next = -1, gap, x;
 
                 do
                 {
@@ -157,7 +157,7 @@ namespace JALMEFEN.DbServices.Utils
 
                     gap = 1;
 
-                    if (predicate(next, result, fl))
+                    if (predicate(next, result, fromLength))
                     {
                         // The first two hits are kept in locals, so one or two hits allocate no
                         // list. Positions are increasing: firstPos < secondPos < every morePos.
@@ -165,12 +165,12 @@ namespace JALMEFEN.DbServices.Utils
                         if (-1 == secondPos) { secondPos = next; } else
                         (morePos ?? (morePos = new List<int>())).Add(next);
 
-                        gap = gap + fl;
+                        gap = gap + fromLength;
                     }
 
                     x = next + gap;
                     offSet = x;
-                } while (x <= l - fl);
+                } while (x <= l - fromLength);
 
                 if (firstPos != -1)
                 {
@@ -183,22 +183,22 @@ namespace JALMEFEN.DbServices.Utils
                         // when to differs in length from the key.
                         for (int i = morePos.Count - 1; i >= 0; i--)
                         {
-                            sb.Remove(morePos[i], fl).Insert(morePos[i], to);
+                            sb.Remove(morePos[i], fromLength).Insert(morePos[i], to);
                         }
-                        sb.Remove(secondPos, fl).Insert(secondPos, to);
-                        sb.Remove(firstPos, fl).Insert(firstPos, to);
+                        sb.Remove(secondPos, fromLength).Insert(secondPos, to);
+                        sb.Remove(firstPos, fromLength).Insert(firstPos, to);
 
                         result = sb.ToString();
                     } else
                     if (secondPos < 0)
                     {
-                        result = result.Substring(0, firstPos) + to + result.Substring(firstPos + fl);
+                        result = result.Substring(0, firstPos) + to + result.Substring(firstPos + fromLength);
                     }
                     else
                     {
                         // The middle piece runs from the end of the first hit to the start of the
                         // second.
-                        result = result.Substring(0, firstPos) + to + result.Substring(firstPos + fl, secondPos - firstPos - fl) + to + result.Substring(secondPos + fl);
+                        result = result.Substring(0, firstPos) + to + result.Substring(firstPos + fromLength, secondPos - firstPos - fromLength) + to + result.Substring(secondPos + fromLength);
                     }
 
 
@@ -214,7 +214,7 @@ namespace JALMEFEN.DbServices.Utils
         /// </summary>
         public static string WholeWordReplace(string original, Dictionary<string, string> replaces)
         {
-            Func<int, string, int, bool> isWholeWord = (pos, result, kl) =>
+            Func<int, string, int, bool> isWholeWord = (pos, result, keyLength) =>
             {
                 // The chacter before the start in result is a punctuation mark or space
                 if (pos > 0)
@@ -223,9 +223,9 @@ namespace JALMEFEN.DbServices.Utils
                     if (!(char.IsPunctuation(first) || char.IsWhiteSpace(first))) return false;
                 }
                 // The chacter after the end in result is a punctuation mark or space
-                if (pos + kl < result.Length)
+                if (pos + keyLength < result.Length)
                 {
-                    var second = result[pos + kl];
+                    var second = result[pos + keyLength];
                     if (!(char.IsPunctuation(second) || char.IsWhiteSpace(second))) return false;
                 }
                 return true;
