@@ -14,16 +14,16 @@ namespace JALMEFEN.DbServices
         /// </summary>
         public static string FormatTrace(int levelFrom, int depth = 3, string separator = null)
         {
-            var mess = new List<string>();
+            var lines = new List<string>();
             StackFrame[] frames = (new StackTrace(fNeedFileInfo: true).GetFrames());
             int maxLevel = levelFrom + depth;
             int indent = 1;
             for (int j = levelFrom; ++j <= maxLevel && j < frames.Length; indent++)
             {
                 StackFrame sf = frames[j];
-                mess.Add($"{new string('<', indent)} {sf.GetMethod().DeclaringType.Name}.{sf.GetMethod().Name} @ {Path.GetFileName(sf.GetFileName())}:{sf.GetFileLineNumber()}");
+                lines.Add($"{new string('<', indent)} {sf.GetMethod().DeclaringType.Name}.{sf.GetMethod().Name} @ {Path.GetFileName(sf.GetFileName())}:{sf.GetFileLineNumber()}");
             }
-            return String.Join(separator??" ", mess);
+            return String.Join(separator??" ", lines);
         }
     }
 }
