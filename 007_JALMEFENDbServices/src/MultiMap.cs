@@ -23,13 +23,13 @@ namespace JALMEFEN.DbServices
         /// </summary>
         public new void Add(TKey key, TValue value)
         {
-            List<TValue> l = null;
-            if (!TryGetValue(key, out l))
+            List<TValue> values = null;
+            if (!TryGetValue(key, out values))
             {
-                l = new List<TValue>();
-                base.Add(key, l);
+                values = new List<TValue>();
+                base.Add(key, values);
             }
-            l.Add(value);
+            values.Add(value);
         }
 
         /// <summary>
@@ -38,12 +38,12 @@ namespace JALMEFEN.DbServices
         static readonly IEnumerable<TValue> EmptyList = (new List<TValue>(0)).AsReadOnly();
         internal IEnumerable<TValue> TryGetValueOrEmptyEnumerable(TKey key)
         {
-            List<TValue> l;
-            if (!TryGetValue(key, out l))
+            List<TValue> values;
+            if (!TryGetValue(key, out values))
             {
                 return EmptyList;
             }
-            return l;
+            return values;
         }
     }
 }
