@@ -37,7 +37,7 @@ namespace JALMEFEN.DbServices
         /// <param name="searchDistance">The number of characters to look on the text</param>
         public int indexIn(string text, int start, int searchDistance = default(int))
         {
-            int i = 0;
+            int depth = 0;
             // A distance of 0 means search to the end of text.
             if (searchDistance == 0) { searchDistance = text.Length - start; }
             // Only start positions where the whole needle fits are tried. E.g. distance 10 and
@@ -48,20 +48,20 @@ namespace JALMEFEN.DbServices
                 // Bracket characters adjust the nesting depth, and a match is accepted only at
                 // depth 0. With the default '\0' brackets, only NUL characters change the depth.
                 if (ch == lb)
-                { i++; continue; }
+                { depth++; continue; }
                 if (ch == rb)
-                { i--; continue; }
-                if(i==0)
+                { depth--; continue; }
+                if(depth==0)
                 {
-                    int m = 0;
+                    int matchedCount = 0;
                     for (int q = 0; q < needleLength; q++)
                     {
                         var w = text[start + c + q];
                         if (w != uCaseStr[q] && w != lCaseStr[q]) { break; }
-                        m++;
+                        matchedCount++;
                     }
                     // The result is an index into text, not an offset from start.
-                    if (m == needleLength) { return start + c; }
+                    if (matchedCount == needleLength) { return start + c; }
                 }
             }
             return -1;
