@@ -78,43 +78,43 @@ namespace JALMEFEN.DbServices.Scripting
 		{
 			this.Source = new PositionInFile{lineNumber=startLine, fileName=fileName};
 
-			StringBuilder sbAttributesComments = new StringBuilder();
-			StringBuilder sbRegularComments = new StringBuilder();
-			int processCount = 0, regularCount = 0;
+			StringBuilder sbSqlScript = new StringBuilder();
+			StringBuilder sbRawAttributesComments = new StringBuilder();
+			int commentLineCount = 0, sqlLineCount = 0;
 			bool isHeader = true;
-			int iStatement = -1;
+			int lineIndex = -1;
 
-			foreach (var str in queryLines)
+			foreach (var line in queryLines)
 			{
-				iStatement++;
+				lineIndex++;
 				// Blank lines before any body text are skipped; once the body has started, blank
 				// lines are kept so the script layout survives.
-				if (!String.IsNullOrWhiteSpace(str) || regularCount != 0)
+				if (!String.IsNullOrWhiteSpace(line) || sqlLineCount != 0)
 				{
-					if (str.StartsWith("--") && isHeader)
+					if (line.StartsWith("--") && isHeader)
 					{
-						if (processCount++ > 0)
-							sbRegularComments.Append(Environment.NewLine);
-						sbRegularComments.Append(str);
+						if (commentLineCount++ > 0)
+							sbRawAttributesComments.Append(Environment.NewLine);
+						sbRawAttributesComments.Append(line);
 
-						var linePosition = new PositionInFile(fileName, startLine + iStatement);
+						var linePosition = new PositionInFile(fileName, startLine + lineIndex);
 						try
 						{
 							// A comment that is not a recognized directive is still kept as a
 							// RawComment, so BackToSql reproduces it.
-							var attr = BatchAttributes.parse(str, linePosition);
+							var attr = BatchAttributes.parse(line, linePosition);
 							if (attr != null)
 							{
 								Attributes.Add(attr);
 							}
 							else
 							{
-								Attributes.Add(new RawComment { Text = str.Substring(2) });	
+								Attributes.Add(new RawComment { Text = line.Substring(2) });	
 							}
 						}
 						catch
 						{
-							Console.WriteLine("Failed to parse line " + linePosition + " that is: " + str);
+							Console.WriteLine("Failed to parse line " + linePosition + " that is: " + line);
 							// The position is printed before rethrowing so the failing directive
 							// line can be found even when the caller reports only the exception.
 							throw;
@@ -122,18 +122,18 @@ namespace JALMEFEN.DbServices.Scripting
 					}
 					else
 					{
-						if (regularCount++ > 0)
-							sbAttributesComments.Append(Environment.NewLine);
-						sbAttributesComments.Append(str);
+						if (sqlLineCount++ > 0)
+							sbSqlScript.Append(Environment.NewLine);
+						sbSqlScript.Append(line);
 						// Only a non-blank body line closes the header; blank lines between
 						// comments and SQL do not.
-						isHeader &= String.IsNullOrWhiteSpace(str);
+						isHeader &= String.IsNullOrWhiteSpace(line);
 					}
 				}
 			}
 			// Trimming means leading or trailing whitespace changes never alter the hash.
-			SqlScript = sbAttributesComments.ToString().Trim();
-			RawAttributesComments = sbRegularComments.ToString();
+			SqlScript = sbSqlScript.ToString().Trim();
+			RawAttributesComments = sbRawAttributesComments.ToString();
 		}
 
 		public string SqlScript { get; private set; }
@@ -216,8 +216,8 @@ namespace JALMEFEN.DbServices.Scripting
 		public void SetMinVersionTag()
 		{
 			//remove any other min version tags, if any
-			foreach (var mv in Attributes.OfType<AddedInVersion>().ToList())
-				Attributes.Remove(mv);
+			foreach (var addedInVersion in Attributes.OfType<AddedInVersion>().ToList())
+				Attributes.Remove(addedInVersion);
 
 			this.Attributes.Add(new AddedInVersion { hash = Hash });
 		}
