@@ -11,7 +11,7 @@ namespace JALMEFEN.DbServices.Scripting
     /// </summary>
     public static class BatchAttributes
     {
-        static readonly object[] eoa = new object[0];
+        static readonly object[] noArguments = new object[0];
         /// <summary>
         /// Built once, on first use, from the assemblies loaded at that moment. Every concrete
         /// BatchAttributeBase needs a public parameterless constructor. An alias claimed by two
@@ -21,13 +21,13 @@ namespace JALMEFEN.DbServices.Scripting
         static readonly Lazy<Dictionary<string, Type>> AliasesToAttributes = new Lazy<Dictionary<string, Type>>(() =>
         {
             var res = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
-            foreach (var typ in typeof(Attributes.BatchAttributeBase).EnumarateImplementationsAcrossAllLoadedAssemblies())
+            foreach (var attributeType in typeof(Attributes.BatchAttributeBase).EnumarateImplementationsAcrossAllLoadedAssemblies())
             {
                 // The instance is created only to read its Aliases.
-                var dummy = Activator.CreateInstance(typ, eoa) as Attributes.BatchAttributeBase;
+                var dummy = Activator.CreateInstance(attributeType, noArguments) as Attributes.BatchAttributeBase;
                 foreach (var a in dummy.Aliases)
                 {
-                    res.Add(a, typ);
+                    res.Add(a, attributeType);
                 }
             }
             return res;
