@@ -207,32 +207,32 @@ namespace JALMEFEN.DbServices.Scripting.Attributes
         /// </summary>
         private IEnumerable<KeyValuePair<string, object>> CollectKvPairsChain(QueryObjectModel.YaqlCondition condition)
         {
-            var cso = condition as QueryObjectModel.ConditionOnScalar;
-            var coc = condition as QueryObjectModel.ConditionOnConditions;
+            var scalarCondition = condition as QueryObjectModel.ConditionOnScalar;
+            var conditionPair = condition as QueryObjectModel.ConditionOnConditions;
            
 
-            if(coc != null)
+            if(conditionPair != null)
             {
-                foreach (var item in CollectKvPairsChain(coc.First))
+                foreach (var item in CollectKvPairsChain(conditionPair.First))
                 {
                     yield return item;
                 }
 
-                foreach (var item in CollectKvPairsChain(coc.Second))
+                foreach (var item in CollectKvPairsChain(conditionPair.Second))
                 {
                     yield return item;
                 }
 
             }
-            else if(cso != null)
+            else if(scalarCondition != null)
             {
                 // Assumes every scalar condition compares a column, as only WhereIsNull and
                 // WhereIsNotNull build them here.
-                var name = (cso.First as QueryObjectModel.YaqlColumn).Name;
+                var name = (scalarCondition.First as QueryObjectModel.YaqlColumn).Name;
                 // The true-condition seed is neither type handled here, so it adds no key.
-                if (cso.opCode == QueryObjectModel.ConditionOnScalar.OpCode.IsNull)
+                if (scalarCondition.opCode == QueryObjectModel.ConditionOnScalar.OpCode.IsNull)
                     yield return new KeyValuePair<string, object>("WhereIsNull", name);
-                else if (cso.opCode == QueryObjectModel.ConditionOnScalar.OpCode.Like)
+                else if (scalarCondition.opCode == QueryObjectModel.ConditionOnScalar.OpCode.Like)
                     yield return new KeyValuePair<string, object>("WhereIsNotNull", name);
             }
         }
