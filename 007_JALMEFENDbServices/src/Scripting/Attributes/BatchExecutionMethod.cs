@@ -123,17 +123,17 @@ namespace JALMEFEN.DbServices.Scripting.Attributes
 
 			if (!String.IsNullOrEmpty(_fileName))
 			{
-				var fn = _fileName;
+				var assemblyPath = _fileName;
 
 				// A missing file on both paths falls back to the default loader without an error.
-				if (!System.IO.File.Exists(fn))
-					fn = "..\\Files\\bin\\" + _fileName; // hack: weak binding, breaks quickly
+				if (!System.IO.File.Exists(assemblyPath))
+					assemblyPath = "..\\Files\\bin\\" + _fileName; // hack: weak binding, breaks quickly
 
-				if (System.IO.File.Exists(fn))
+				if (System.IO.File.Exists(assemblyPath))
 				{
 					try
 					{
-						var asm = System.Reflection.Assembly.LoadFrom(fn);
+						var asm = System.Reflection.Assembly.LoadFrom(assemblyPath);
 						loader = (an, tn) => asm.GetType(tn);
 					}
 					catch (Exception ex)
@@ -196,7 +196,7 @@ namespace JALMEFEN.DbServices.Scripting.Attributes
 		{
 
 
-			var em = new BatchExecutionMethod
+			var executionMethod = new BatchExecutionMethod
 			{
 				Pipeline = BatchExecutionPipeline.StaticMethod,
 				Method = getMethodInfo(),
@@ -204,10 +204,10 @@ namespace JALMEFEN.DbServices.Scripting.Attributes
 			};
 
 			// An unresolved method downgrades the batch to Skip instead of failing at run time.
-			if (em.Method == null)
-				em.Pipeline = BatchExecutionPipeline.Skip;
+			if (executionMethod.Method == null)
+				executionMethod.Pipeline = BatchExecutionPipeline.Skip;
 
-			return em;
+			return executionMethod;
 		}
 
 		protected override BatchExecutionPipeline getExecutionPipeline() => BatchExecutionPipeline.StaticMethod;
