@@ -79,11 +79,11 @@ namespace JALMEFEN.DbServices
         /// </summary>
         private void saveInsertBatch(StreamWriter log, string sql, CmdInsertBatch cmd, SqlScripterBase scripter)
         {
-            var cache = new char[] { '@', '\'' };
+            var specialChars = new char[] { '@', '\'' };
             int nextFrom = 0;
             int next = 0;
             bool insideLiteral = false;
-            while ((next = sql.IndexOfAny(cache, next)) >= 0)
+            while ((next = sql.IndexOfAny(specialChars, next)) >= 0)
             {
                 var cur = sql[next];
                 var prev = (next > 0) ? sql[next - 1] : '\0';
