@@ -29,12 +29,12 @@ namespace JALMEFEN.DbServices.Model.ImportExport
 		{
 			int undecided = Desicions.Values.Count(d => d.Action == PerRowAction.Undecided);
 			// The undecided count appears only when some row still lacks a decision.
-			string xUndecided = undecided == 0 ? string.Empty : undecided + " UNDECIDED!!!, ";
+			string undecidedText = undecided == 0 ? string.Empty : undecided + " UNDECIDED!!!, ";
 			// Database tables report Skip as "to keep" and omit inserts and updates; file tables
 			// omit drops.
 			return IsFromDatabase
-				? $"Meta: Decisions for db table {Data.Name} : {xUndecided}{Desicions.Values.Count(d => d.Action == PerRowAction.Skip)} to keep, {Desicions.Values.Count(d => d.Action == PerRowAction.Drop)} to drop"
-				: $"Meta: Decisions for xml table {Data.Name}: {xUndecided}{Desicions.Values.Count(d => d.Action == PerRowAction.Skip)} to skip, {Desicions.Values.Count(d => d.Action == PerRowAction.Insert)} to insert, {Desicions.Values.Count(d => d.Action == PerRowAction.Update)} to update";
+				? $"Meta: Decisions for db table {Data.Name} : {undecidedText}{Desicions.Values.Count(d => d.Action == PerRowAction.Skip)} to keep, {Desicions.Values.Count(d => d.Action == PerRowAction.Drop)} to drop"
+				: $"Meta: Decisions for xml table {Data.Name}: {undecidedText}{Desicions.Values.Count(d => d.Action == PerRowAction.Skip)} to skip, {Desicions.Values.Count(d => d.Action == PerRowAction.Insert)} to insert, {Desicions.Values.Count(d => d.Action == PerRowAction.Update)} to update";
 		}
 	}
 }
