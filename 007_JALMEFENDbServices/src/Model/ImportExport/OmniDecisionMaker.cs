@@ -191,16 +191,16 @@ namespace JALMEFEN.DbServices.Model.ImportExport
                             counterPartsAction = new PerRowDecision(PerRowAction.Undecided, null);
                         }
 
-                        // Despite the name, this is true when an inserted child still has a
-                        // counterpart that is not being dropped; such a row is then decided by
-                        // whatToDoWith instead of keeping Insert.
-                        var insertAndCounterpartWasDropped =
+                        // True when an inserted child still has a counterpart that is not being
+                        // dropped; such a row is then decided by whatToDoWith instead of keeping
+                        // Insert.
+                        var insertWithCounterpartKept =
                             childMustBe == PerRowAction.Insert
                             && counterpartRowDataArray != null
                             && !(counterPartsAction.Action == PerRowAction.Drop);
 
                         myAction = childMustBe == PerRowAction.Drop
-                                   || childMustBe == PerRowAction.Insert && !insertAndCounterpartWasDropped
+                                   || childMustBe == PerRowAction.Insert && !insertWithCounterpartKept
                                 ? childMustBe
                                 : PerRowDecision.whatToDoWith(tableUnderWork.IsFromDatabase, counterpartRowDataArray != null, Mode, depth);
 
