@@ -148,7 +148,7 @@ namespace JALMEFEN.Olap.PivotTablesMigrationToNewUI
 		/// </summary>
 		protected virtual Dictionary<string, object?>? ParseViewInfoProperties(object? pivotViewData)
 		{
-			// #JALMEFEN-2648 In 72100, JSON data from the database is parsed as Dictionary<string, object>
+			// In 72100, JSON data from the database is parsed as Dictionary<string, object>
 			return (pivotViewData as Dictionary<string, object?>) ??
 			       (pivotViewData is null ? null : ParseViewInfoPropertiesFromJson(pivotViewData));
 		}
@@ -192,7 +192,6 @@ namespace JALMEFEN.Olap.PivotTablesMigrationToNewUI
 			if (!pivotViewProperties.TryGetValue(PivotTablePreferences.Names.PivotTableIdOrNoteId, out object? pivotIdJson))
 				return null;
 
-			// #JALMEFEN-2648 for 71000
 			return PivotTableIdentifier.TryParse(pivotIdJson);
 		}
 		
