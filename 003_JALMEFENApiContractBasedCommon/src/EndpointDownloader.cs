@@ -97,11 +97,11 @@ namespace JALMEFEN.Api.ContractBased.Common
             // prefix "E/12/". Action mappings share that prefix but continue with an "A" segment,
             // so the second condition keeps them out.
             var prefix = MappingKeySegments.CreateEntityMappingKey(entityId) + MappingKeySegments.Separator;
-            var result1 = entityMappings.ReadRows(Yaql.and(Yaql.and(
+            var mappingRows = entityMappings.ReadRows(Yaql.and(Yaql.and(
                 Yaql.like(Yaql.column("MappingKey"), prefix + "%"),
                 Yaql.notLike(Yaql.column("MappingKey"), prefix + MappingKeySegments.A + "%")),
                 CompanyIdFilter), null, null);
-            IDictionary<string, object>[] entityMappingRecords = result1.Select(c => c.AsDictionary(entityMappings.Header.Columns)).ToArray();
+            IDictionary<string, object>[] entityMappingRecords = mappingRows.Select(c => c.AsDictionary(entityMappings.Header.Columns)).ToArray();
 
             var extendedFields = UpdateCommandsBuilder.GetExtendedFields(_point, new EndpointExtendsEndpoint() { name = name, version = version }, objectName, _companyId, null);
             // Field lookups use the same three-part key that GetEntityFieldTuple produces, with
@@ -256,12 +256,12 @@ namespace JALMEFEN.Api.ContractBased.Common
 
         private EntityField[] GetFields(int entityId)
         {
-            var parameters = _point.GetTable("EntityFieldDescription", FileMode.Open);
-            var parameterRecords = parameters.ReadRows(Yaql.and(
+            var fieldDescriptions = _point.GetTable("EntityFieldDescription", FileMode.Open);
+            var fieldRecords = fieldDescriptions.ReadRows(Yaql.and(
                 Yaql.eq(Yaql.column("EntityId"), entityId),
                 CompanyIdFilter), null, null);
 
-            return parameterRecords.Select(c => c.AsDictionary(parameters.Header.Columns)).Select(c => new EntityField(c)).ToArray();
+            return fieldRecords.Select(c => c.AsDictionary(fieldDescriptions.Header.Columns)).Select(c => new EntityField(c)).ToArray();
         }
 
         public IDictionary<string, object> GetEndpointData(string version, string name)
