@@ -227,7 +227,7 @@ namespace JALMEFEN.Api.ContractBased.Common
                 int parameterId = int.Parse(MappingKeySegments.Split((string)c["MappingKey"])[3]);
                 EntityField field = parameters[parameterId];
 
-                var result = new Mapping()
+                return new Mapping()
                 {
                     field = field.name,
                     Items = new object[]
@@ -239,7 +239,6 @@ namespace JALMEFEN.Api.ContractBased.Common
                             }
                         }
                 };
-                return result;
             }).ToArray();
         }
 
