@@ -184,26 +184,26 @@ namespace JALMEFEN.Api.ContractBased.Common
 
 			// Only MappedEntity items get actions and mappings. entities[source.name] always
 			// exists, because every item was added in the loop above.
-			foreach (var items in endpoint.Items.OfType<MappedEntity>().Select(source => new { source, target = entities[source.name] }))
+			foreach (var entityPair in endpoint.Items.OfType<MappedEntity>().Select(source => new { source, target = entities[source.name] }))
 			{
-				var targetEntity = items.target.Entity;
+				var targetEntity = entityPair.target.Entity;
 				int entityId = (int)targetEntity["EntityId"];
 
-				var toplevelEntity = items.source as EndpointTopLevelEntity;
+				var toplevelEntity = entityPair.source as EndpointTopLevelEntity;
 
 				// Only top-level entities carry actions.
 				if (toplevelEntity != null)
 				{
 					var existingActions = GetActionsOfEntity(entityId);
-					var actions = new HashSet<string>(_nameComparer);
+					var actionNames = new HashSet<string>(_nameComparer);
 
-					foreach (var mapping in toplevelEntity.Actions ?? Enumerable.Empty<EndpointTopLevelEntityAction>())
+					foreach (var sourceAction in toplevelEntity.Actions ?? Enumerable.Empty<EndpointTopLevelEntityAction>())
 					{
 						int actionId;
 						// This call may set DefaultActionId on targetEntity. That change only
 						// reaches the database because entity commands are built at the end.
-						commands.Add(CreateUpsertActionCommand(targetEntity, existingActions, mapping, ref actionIdCounter, out actionId));
-						actions.Add(mapping.name);
+						commands.Add(CreateUpsertActionCommand(targetEntity, existingActions, sourceAction, ref actionIdCounter, out actionId));
+						actionNames.Add(sourceAction.name);
 
 						// A new action has no stored parameters, so this returns an empty set and
 						// numbering starts at 1.
@@ -214,9 +214,9 @@ namespace JALMEFEN.Api.ContractBased.Common
 
 						// Parameters are upserted only when both Fields and Mappings are present.
 						// Otherwise every stored parameter of the action is deleted below.
-						if (mapping.Fields != null && mapping.Mappings != null)
+						if (sourceAction.Fields != null && sourceAction.Mappings != null)
 						{
-							foreach (var parameter in mapping.Fields)
+							foreach (var parameter in sourceAction.Fields)
 							{
 								IDictionary<string, object> parameterDescription;
 								commands.Add(CreateUpsertParameterCommand(actionId, out parameterDescription, existingParameters, parameter, ref actionParameterIdCounter));
@@ -226,7 +226,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 							}
 
 							// Currently parameter mappings of certain level are independent
-							commands.AddRange(mapping.Mappings
+							commands.AddRange(sourceAction.Mappings
 								.Select(parameterMapping => new
 								{
 									mapping = parameterMapping,
@@ -246,7 +246,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 					}
 
 					commands.AddRange(existingActions.Values
-						.Where(a => !actions.Contains((string)a["ActionName"]))
+						.Where(a => !actionNames.Contains((string)a["ActionName"]))
 						.Select(deleted => new CmdDelete(Yaql.schemaTable("EntityActionDescription"))
 						{
 							Condition = Yaql.and(Yaql.eq(Yaql.column("ActionId"), deleted["ActionId"]), CompanyIdFilter())
@@ -255,9 +255,9 @@ namespace JALMEFEN.Api.ContractBased.Common
 
 				// Entity mapping keys start from the entity's own key. Nested entities extend this
 				// key recursively.
-				foreach (var mapping in ProcessMappings(entities, items.target, MappingKeySegments.CreateEntityMappingKey(entityId), items.source.Mappings))
+				foreach (var mappingCommand in ProcessMappings(entities, entityPair.target, MappingKeySegments.CreateEntityMappingKey(entityId), entityPair.source.Mappings))
 				{
-					commands.Add(mapping);
+					commands.Add(mappingCommand);
 				}
 			}
 
@@ -452,10 +452,10 @@ namespace JALMEFEN.Api.ContractBased.Common
 			var hierarchy = hierarchyToBe ?? point.getCompanies();
 			var parentChain = CompanyHeader.getParentsChain(companyId, hierarchy);
 
-			var eeSchema = point.GetTable("EntityEndpoint", FileMode.Open);
-			var eeSchemaColumns = eeSchema.Header.Columns;
-			var rows = eeSchema.ReadRows(Yaql.companyIdEq(companyId, parentChain, true))
-								.Select(row => row.AsDictionary(eeSchemaColumns))
+			var endpointTable = point.GetTable("EntityEndpoint", FileMode.Open);
+			var endpointColumns = endpointTable.Header.Columns;
+			var rows = endpointTable.ReadRows(Yaql.companyIdEq(companyId, parentChain, true))
+								.Select(row => row.AsDictionary(endpointColumns))
 								.ToDictionary(c => Tuple.Create((string)c["InterfaceName"], (string)c["GateVersion"]));
 
 			var endpoint = Tuple.Create(extendsEndpoint.name, extendsEndpoint.version);
@@ -635,21 +635,21 @@ namespace JALMEFEN.Api.ContractBased.Common
 		private CommandBase CreateUpdateCommand(YaqlSchemaTable schemaTable, IDictionary<string, object> row, params string[] keyColumns)
 		{
 			// Starts from true so any number of key columns can be ANDed onto it.
-			var assignValues = keyColumns
+			var keyCondition = keyColumns
 				.Aggregate(Yaql.trueCondition, (current, keyColumn) => Yaql.and(current, Yaql.eq(Yaql.column(keyColumn), row[keyColumn])));
-			assignValues = Yaql.and(assignValues, CompanyIdFilter());
+			keyCondition = Yaql.and(keyCondition, CompanyIdFilter());
 
-			var command = new CmdUpdate(schemaTable) { Condition = assignValues };
-			foreach (var rowKey in row)
+			var command = new CmdUpdate(schemaTable) { Condition = keyCondition };
+			foreach (var keyValue in row)
 			{
-				var value = rowKey.Value;
-				if (rowKey.Key.Equals("CompanyID", StringComparison.CurrentCultureIgnoreCase))
+				var value = keyValue.Value;
+				if (keyValue.Key.Equals("CompanyID", StringComparison.CurrentCultureIgnoreCase))
 				{
 					// CompanyID is always written as the positive tenant id, even when the row was
 					// matched under the negated id.
 					value = _companyId;
 				}
-				command.AssignValues.Add(rowKey.Key, Yaql.constant(value, SqlDbType.Variant));
+				command.AssignValues.Add(keyValue.Key, Yaql.constant(value, SqlDbType.Variant));
 			}
 			return command;
 		}
