@@ -72,7 +72,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 			var existingEntities = GetExistingEntities(_point, endpointCondition);
 			// Mappings are deleted by key prefix per entity, so this needs the entity ids read
 			// above, before the entity rows go.
-			commands.AddRange(DeleteExistindEntitiesMappings(existingEntities));
+			commands.AddRange(DeleteExistingEntitiesMappings(existingEntities));
 
 			foreach (int entityId in existingEntities.Values.Select(c => (int)c["EntityId"]))
 			{
@@ -129,7 +129,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 
 			// Mapping keys must be unique, even if they are going to be deleted
 			// Cannot reuse MappingKeys, just delete everything in the entities
-			commands.AddRange(DeleteExistindEntitiesMappings(existingEntities));
+			commands.AddRange(DeleteExistingEntitiesMappings(existingEntities));
 
 			var entities = new Dictionary<string, EntityWithFields>();
 
@@ -141,7 +141,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 				var mapResult = MapEntity(endpoint, existingEntities, sourceEntity, ref entityIdCounter);
 				int entityId = (int)mapResult.Item1["EntityId"];
 
-				var existingFields = GetEntityFieldDesctriptions(entityId);
+				var existingFields = GetEntityFieldDescriptions(entityId);
 				var fieldNames = new Dictionary<string, IDictionary<string, object>>(_nameComparer);
 
 				// Field ids are allocated per entity. For example, existing ids 1, 2 and 5 give a
@@ -177,7 +177,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 			}
 
 			// Existing entities dropped from the definition are deleted. Their mappings went
-			// earlier through DeleteExistindEntitiesMappings.
+			// earlier through DeleteExistingEntitiesMappings.
 			commands.AddRange(
 				existingEntities.Values.Where(e => !entities.ContainsKey((string)e["ObjectName"]))
 					.Select(deleted => new CmdDelete(Yaql.schemaTable("EntityDescription")) { Condition = Yaql.and(Yaql.eq(Yaql.column("EntityId"), deleted["EntityId"]), CompanyIdFilter()) }));
@@ -459,7 +459,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 								.ToDictionary(c => Tuple.Create((string)c["InterfaceName"], (string)c["GateVersion"]));
 
 			var endpoint = Tuple.Create(extendsEndpoint.name, extendsEndpoint.version);
-			IDictionary<string, object> endpointDescription = TryGetEndpoint(rows, endpoint);
+			IDictionary<string, object> endpointDescription = GetEndpointDescription(rows, endpoint);
 
 			yield return endpoint;
 
@@ -467,13 +467,13 @@ namespace JALMEFEN.Api.ContractBased.Common
 			while (endpointDescription["ExtendsName"] != null && endpointDescription["ExtendsVersion"] != null)
 			{
 				endpoint = Tuple.Create((string)endpointDescription["ExtendsName"], (string)endpointDescription["ExtendsVersion"]);
-				endpointDescription = TryGetEndpoint(rows, endpoint);
+				endpointDescription = GetEndpointDescription(rows, endpoint);
 
 				yield return endpoint;
 			}
 		}
 
-		private static IDictionary<string, object> TryGetEndpoint(Dictionary<Tuple<string, string>, IDictionary<string, object>> rows, Tuple<string, string> endpointKeys)
+		private static IDictionary<string, object> GetEndpointDescription(Dictionary<Tuple<string, string>, IDictionary<string, object>> rows, Tuple<string, string> endpointKeys)
 		{
 			IDictionary<string, object> endpointDescription;
 			if (!rows.TryGetValue(endpointKeys, out endpointDescription))
@@ -620,7 +620,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 			}
 		}
 
-		private IDictionary<string, IDictionary<string, object>> GetEntityFieldDesctriptions(int entityId)
+		private IDictionary<string, IDictionary<string, object>> GetEntityFieldDescriptions(int entityId)
 		{
 			// Load existing fields
 			var existingFieldsCondition = Yaql.and(Yaql.eq(Yaql.column("EntityId"), entityId), CompanyIdFilter());
@@ -677,7 +677,7 @@ namespace JALMEFEN.Api.ContractBased.Common
 				.ToDictionary(c => c["ObjectName"] as string, StringComparer.CurrentCultureIgnoreCase);
 		}
 
-		private IEnumerable<CommandBase> DeleteExistindEntitiesMappings(IDictionary<string, IDictionary<string, object>> existingEntities)
+		private IEnumerable<CommandBase> DeleteExistingEntitiesMappings(IDictionary<string, IDictionary<string, object>> existingEntities)
 		{
 			return existingEntities.Values
 				.Select(existingEntity => new CmdDelete((YaqlSchemaTable)"EntityMapping")
