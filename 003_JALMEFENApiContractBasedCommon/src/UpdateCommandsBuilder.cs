@@ -626,10 +626,9 @@ namespace JALMEFEN.Api.ContractBased.Common
 			var existingFieldsCondition = Yaql.and(Yaql.eq(Yaql.column("EntityId"), entityId), CompanyIdFilter());
 			var table = _point.GetTable("EntityFieldDescription", FileMode.Open);
 			var schema = table.Header.Columns;
-			var existingFields = table.ReadRows(existingFieldsCondition)
+			return table.ReadRows(existingFieldsCondition)
 				.Select(row => row.AsDictionary(schema))
 				.ToDictionary(c => c["FieldName"] as string, _nameComparer);
-			return existingFields;
 		}
 
 		private CommandBase CreateUpdateCommand(YaqlSchemaTable schemaTable, IDictionary<string, object> row, params string[] keyColumns)
