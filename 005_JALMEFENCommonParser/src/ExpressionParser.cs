@@ -105,7 +105,7 @@ namespace JALMEFEN.Common.Parser
 				return code;
 
 			StringBuilder result = new StringBuilder();
-			int i;
+			int backslashCount;
 			// Last character copied outside quoted literals; reset after each comment.
 			char? previous = null;
 			int j = 0;
@@ -137,13 +137,13 @@ namespace JALMEFEN.Common.Parser
 				{
 					result.Append(code[j]);
 					j++;
-					i = 0;
-					while (j < code.Length && (code[j] != '\'' || i % 2 == 1))
+					backslashCount = 0;
+					while (j < code.Length && (code[j] != '\'' || backslashCount % 2 == 1))
 					{
 						if (code[j] == '\\')
-							i++;
+							backslashCount++;
 						else
-							i = 0;
+							backslashCount = 0;
 						result.Append(code[j]);
 						j++;
 					}
@@ -156,13 +156,13 @@ namespace JALMEFEN.Common.Parser
 				{
 					result.Append(code[j]);
 					j++;
-					i = 0;
-					while (j < code.Length && (code[j] != '"' || i % 2 == 1))
+					backslashCount = 0;
+					while (j < code.Length && (code[j] != '"' || backslashCount % 2 == 1))
 					{
 						if (code[j] == '\\')
-							i++;
+							backslashCount++;
 						else
-							i = 0;
+							backslashCount = 0;
 						result.Append(code[j]);
 						j++;
 					}
@@ -452,16 +452,16 @@ namespace JALMEFEN.Common.Parser
 							if (prevOperand != OperandType.None)
 							{
 								ExpressionNode arg = nodeStack.Pop();
-								ExpressionNode fun1 = nodeStack.Pop();
-								if (fun1 is FunctionNode)
+								ExpressionNode callNode = nodeStack.Pop();
+								if (callNode is FunctionNode)
 								{
-									((FunctionNode)fun1).AddArgument(arg);
+									((FunctionNode)callNode).AddArgument(arg);
 								}
-								else if (fun1 is AggregateNode)
+								else if (callNode is AggregateNode)
 								{
-									((AggregateNode)fun1).Argument = arg;
+									((AggregateNode)callNode).Argument = arg;
 								}
-								nodeStack.Push(fun1);
+								nodeStack.Push(callNode);
 							}
 							parenCount--;
 							prevOperand = OperandType.Expr;
@@ -517,8 +517,8 @@ namespace JALMEFEN.Common.Parser
 						}
 						// "a.b.c" nests left to right: each name takes the previous node as its
 						// target.
-						ExpressionNode someNode = nodeStack.Pop();
-						nodeStack.Push(CreateNameNode(someNode, lexer.TokenString));
+						ExpressionNode targetNode = nodeStack.Pop();
+						nodeStack.Push(CreateNameNode(targetNode, lexer.TokenString));
 						break;
 
 					case Token.EOF:
