@@ -193,8 +193,8 @@ namespace JALMEFEN.Common.Parser
 		/// </summary>
 		public static int BinaryCompare(object value1, object value2, DataType resultType, Operator op, IFormatProvider format)
 		{
-			Type type2;
-			Type type;
+			Type leftType;
+			Type rightType;
 			try
 			{
 				switch (resultType)
@@ -257,9 +257,9 @@ namespace JALMEFEN.Common.Parser
 			{
 			}
 			// A null operand is reported as DBNull in the error.
-			type2 = (value1 != null) ? value1.GetType() : typeof(DBNull);
-			type = (value2 != null) ? value2.GetType() : typeof(DBNull);
-			throw ExpressionException.TypeMismatchInBinop(op, type2, type);
+			leftType = (value1 != null) ? value1.GetType() : typeof(DBNull);
+			rightType = (value2 != null) ? value2.GetType() : typeof(DBNull);
+			throw ExpressionException.TypeMismatchInBinop(op, leftType, rightType);
 		}
 
 		/// <summary>
@@ -271,15 +271,15 @@ namespace JALMEFEN.Common.Parser
 		{
 			retValue = null;
 			resultType = DataType.Empty;
-			object value1 = lhs.Value;
-			object value2 = rhs.Value;
+			object leftValue = lhs.Value;
+			object rightValue = rhs.Value;
 			// A null value takes part in type inference as String.
-			DataType type2 = (DataType)(value1 != null ? ParserTypeHelper.GetDataType(value1.GetType()) : DataType.String);
-			DataType type = (DataType)(value2 != null ? ParserTypeHelper.GetDataType(value2.GetType()) : DataType.String);
+			DataType leftType = (DataType)(leftValue != null ? ParserTypeHelper.GetDataType(leftValue.GetType()) : DataType.String);
+			DataType rightType = (DataType)(rightValue != null ? ParserTypeHelper.GetDataType(rightValue.GetType()) : DataType.String);
 
 			// A relative-date node followed by a number under Plus or Minus becomes text for later
 			// evaluation. For example, a node named N with Plus and 3 yields "N+3".
-			if (lhs.Node is IRelativeDateNode lhsRelativeNode && lhsRelativeNode.IsRelativeDate && ParserTypeHelper.IsNumeric(type))
+			if (lhs.Node is IRelativeDateNode lhsRelativeNode && lhsRelativeNode.IsRelativeDate && ParserTypeHelper.IsNumeric(rightType))
 			{
 				if (op == Plus || op == Minus)
 				{
@@ -293,18 +293,18 @@ namespace JALMEFEN.Common.Parser
 			{
 				// A blank string compared with a number is turned into DBNull, so the comparison
 				// follows the null rules below. Only one side is replaced.
-				if (IsWhitespaceString(value1) && ParserTypeHelper.IsNumeric(type))
+				if (IsWhitespaceString(leftValue) && ParserTypeHelper.IsNumeric(rightType))
 				{
-					value1 = lhs.Value = DBNull.Value;
+					leftValue = lhs.Value = DBNull.Value;
 				}
-				else if (IsWhitespaceString(value2) && ParserTypeHelper.IsNumeric(type2))
+				else if (IsWhitespaceString(rightValue) && ParserTypeHelper.IsNumeric(leftType))
 				{
-					value2 = rhs.Value = DBNull.Value;
+					rightValue = rhs.Value = DBNull.Value;
 				}
 
 				// A relational operator with a null side always gets a Boolean result type, so
 				// BinaryCompare applies its null rules.
-				if (ParserTypeHelper.IsObjectNull(value1) || ParserTypeHelper.IsObjectNull(value2))
+				if (ParserTypeHelper.IsObjectNull(leftValue) || ParserTypeHelper.IsObjectNull(rightValue))
 				{
 					resultType = DataType.Boolean;
 					return true;
@@ -312,44 +312,44 @@ namespace JALMEFEN.Common.Parser
 			}
 			else
 			{
-				if (ParserTypeHelper.IsObjectNull(value1))
+				if (ParserTypeHelper.IsObjectNull(leftValue))
 				{
 					// For arithmetic, a null next to a number becomes 0, so null + 5 gives 5. Any
 					// other null, such as null + "a", is returned as the result.
-					if (IsArithmetical(op) && ParserTypeHelper.IsNumeric(type))
+					if (IsArithmetical(op) && ParserTypeHelper.IsNumeric(rightType))
 					{
 						// Making a number from nothing
 						lhs.Value = 0;
-						type2 = DataType.Int32;
+						leftType = DataType.Int32;
 					}
 					else
 					{
-						retValue = value1;
+						retValue = leftValue;
 						return false; /* NULL*/
 					}
 				}
 
-				if (ParserTypeHelper.IsObjectNull(value2))
+				if (ParserTypeHelper.IsObjectNull(rightValue))
 				{
-					if (IsArithmetical(op) && ParserTypeHelper.IsNumeric(type2))
+					if (IsArithmetical(op) && ParserTypeHelper.IsNumeric(leftType))
 					{
 						// Making a number from nothing
 						rhs.Value = 0;
-						type = DataType.Int32;
+						rightType = DataType.Int32;
 					}
 					else
 					{
-						retValue = value2;
+						retValue = rightValue;
 						return false; /* NULL*/
 					}
 				}
 			}
 
 			// Empty means there is no valid combination of the two types for this operator.
-			resultType = ParserTypeHelper.ResultType(type2, type, lhs.IsConstant, rhs.IsConstant, op);
+			resultType = ParserTypeHelper.ResultType(leftType, rightType, lhs.IsConstant, rhs.IsConstant, op);
 			if (resultType == DataType.Empty)
 			{
-				throw ExpressionException.TypeMismatchInBinop(op, ParserTypeHelper.GetType(type2), ParserTypeHelper.GetType(type));
+				throw ExpressionException.TypeMismatchInBinop(op, ParserTypeHelper.GetType(leftType), ParserTypeHelper.GetType(rightType));
 			}
 
 			return true;
@@ -362,10 +362,10 @@ namespace JALMEFEN.Common.Parser
 
 		private static object AddFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.Plus, lhs, rhs, out type, out value1)) 
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.Plus, lhs, rhs, out type, out retValue)) 
+				return retValue; /* NULL*/
 
 			IFormatProvider format = context.FormatProvider;
 			switch (type)
@@ -420,11 +420,11 @@ namespace JALMEFEN.Common.Parser
 				case DataType.TimeSpan:
 					return (TimeSpan)lhs.Value + (TimeSpan)rhs.Value;
 
-				// value1 holds the text built in GetResultType. It is evaluated, then parsed with
+				// retValue holds the text built in GetResultType. It is evaluated, then parsed with
 				// the invariant culture.
 				case DataType.RelativeDateTime:
 					// will return a DateTime instead of a RelativeDate
-					return DateTime.Parse(JALMEFEN.Data.RelativeDatesManager.EvaluateAsString(value1 as string), System.Globalization.CultureInfo.InvariantCulture);
+					return DateTime.Parse(JALMEFEN.Data.RelativeDatesManager.EvaluateAsString(retValue as string), System.Globalization.CultureInfo.InvariantCulture);
 			}
 
 			throw ExpressionException.TypeMismatch(Plus.ToString());
@@ -432,10 +432,10 @@ namespace JALMEFEN.Common.Parser
 
 		private static object SubtractFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.Minus, lhs, rhs, out type, out value1))
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.Minus, lhs, rhs, out type, out retValue))
+				return retValue; /* NULL*/
 
 			IFormatProvider format = context.FormatProvider;
 			switch (type)
@@ -484,7 +484,7 @@ namespace JALMEFEN.Common.Parser
 						return (DateTime)lhs.Value - (DateTime)rhs.Value;
 					return (TimeSpan)lhs.Value - (TimeSpan)rhs.Value;
 				case DataType.RelativeDateTime:
-					return DateTime.Parse(JALMEFEN.Data.RelativeDatesManager.EvaluateAsString(value1 as string), System.Globalization.CultureInfo.InvariantCulture);
+					return DateTime.Parse(JALMEFEN.Data.RelativeDatesManager.EvaluateAsString(retValue as string), System.Globalization.CultureInfo.InvariantCulture);
 			}
 
 			throw ExpressionException.TypeMismatch(Minus.ToString());
@@ -492,10 +492,10 @@ namespace JALMEFEN.Common.Parser
 
 		private static object MultiplyFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.Multiply, lhs, rhs, out type, out value1))
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.Multiply, lhs, rhs, out type, out retValue))
+				return retValue; /* NULL*/
 
 			IFormatProvider format = context.FormatProvider;
 			switch (type)
@@ -541,10 +541,10 @@ namespace JALMEFEN.Common.Parser
 
 		private static object DivideFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.Divide, lhs, rhs, out type, out value1))
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.Divide, lhs, rhs, out type, out retValue))
+				return retValue; /* NULL*/
 
 			IFormatProvider format = context.FormatProvider;
 			// Dividing by zero
@@ -592,10 +592,10 @@ namespace JALMEFEN.Common.Parser
 
 		private static object ModuloFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.Modulo, lhs, rhs, out type, out value1))
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.Modulo, lhs, rhs, out type, out retValue))
+				return retValue; /* NULL*/
 
 			// Mod accepts integer types only. A zero divisor throws DivideByZeroException, since
 			// the NaN shortcut applies only to Divide.
@@ -607,8 +607,8 @@ namespace JALMEFEN.Common.Parser
 			if (type == DataType.UInt64)
 				return (Convert.ToUInt64(lhs.Value, format) % Convert.ToUInt64(rhs.Value, format));
 
-			value1 = (Convert.ToInt64(lhs.Value, format) % Convert.ToInt64(rhs.Value, format));
-			return Convert.ChangeType(value1, ParserTypeHelper.GetType(type), format);
+			retValue = (Convert.ToInt64(lhs.Value, format) % Convert.ToInt64(rhs.Value, format));
+			return Convert.ChangeType(retValue, ParserTypeHelper.GetType(type), format);
 		}
 
 		private static void CheckBoolean(Operand operand, Operator oper)
@@ -675,12 +675,12 @@ namespace JALMEFEN.Common.Parser
 		/// </summary>
 		private static object NotFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object obj2 = rhs.Value;
-			if (ParserTypeHelper.IsUnknown(obj2))
+			object value = rhs.Value;
+			if (ParserTypeHelper.IsUnknown(value))
 			{
 				return DBNull.Value;
 			}
-			else if (obj2 is System.Data.SqlTypes.SqlBoolean x)
+			else if (value is System.Data.SqlTypes.SqlBoolean x)
 			{
 				if (x.IsNull)
 					throw ExpressionException.UnsupportedOperator(Operator.Not);
@@ -688,7 +688,7 @@ namespace JALMEFEN.Common.Parser
 			}
 			else
 			{
-				return ParserTypeHelper.ToBoolean(obj2) ? false : true;
+				return ParserTypeHelper.ToBoolean(value) ? false : true;
 			}
 		}
 
@@ -715,28 +715,28 @@ namespace JALMEFEN.Common.Parser
 
 		private static object EqualToFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.EqualTo, lhs, rhs, out type, out value1)) 
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.EqualTo, lhs, rhs, out type, out retValue)) 
+				return retValue; /* NULL*/
 			return BinaryCompare(lhs.Value, rhs.Value, type, Operator.EqualTo, context.FormatProvider) == 0;
 		}
 
 		private static object NotEqualFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.NotEqual, lhs, rhs, out type, out value1))
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.NotEqual, lhs, rhs, out type, out retValue))
+				return retValue; /* NULL*/
 			return BinaryCompare(lhs.Value, rhs.Value, type, Operator.NotEqual, context.FormatProvider) != 0;
 		}
 
 		private static object GreaterThenFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.GreaterThen, lhs, rhs, out type, out value1))
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.GreaterThen, lhs, rhs, out type, out retValue))
+				return retValue; /* NULL*/
 			if (CheckRelation(lhs, rhs))
 				return BinaryCompare(lhs.Value, rhs.Value, type, Operator.GreaterThen, context.FormatProvider) > 0;
 			return false;
@@ -744,10 +744,10 @@ namespace JALMEFEN.Common.Parser
 
 		private static object GreaterOrEqualFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.GreaterOrEqual, lhs, rhs, out type, out value1))
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.GreaterOrEqual, lhs, rhs, out type, out retValue))
+				return retValue; /* NULL*/
 			if (CheckRelation(lhs, rhs))
 				return BinaryCompare(lhs.Value, rhs.Value, type, Operator.GreaterOrEqual, context.FormatProvider) >= 0;
 			return false;
@@ -755,10 +755,10 @@ namespace JALMEFEN.Common.Parser
 			
 		private static object LessThenFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.LessThen, lhs, rhs, out type, out value1))
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.LessThen, lhs, rhs, out type, out retValue))
+				return retValue; /* NULL*/
 			if (CheckRelation(lhs, rhs))
 				return BinaryCompare(lhs.Value, rhs.Value, type, Operator.LessThen, context.FormatProvider) < 0;
 			return false;
@@ -766,10 +766,10 @@ namespace JALMEFEN.Common.Parser
 
 		private static object LessOrEqualFunc(Operand lhs, Operand rhs, OperatorContext context)
 		{
-			object value1;
+			object retValue;
 			DataType type;
-			if (!GetResultType(Operator.LessOrEqual, lhs, rhs, out type, out value1))
-				return value1; /* NULL*/
+			if (!GetResultType(Operator.LessOrEqual, lhs, rhs, out type, out retValue))
+				return retValue; /* NULL*/
 			if (CheckRelation(lhs, rhs))
 				return BinaryCompare(lhs.Value, rhs.Value, type, Operator.LessOrEqual, context.FormatProvider) <= 0;
 			return false;
@@ -780,10 +780,10 @@ namespace JALMEFEN.Common.Parser
 			// Unary operators receive their operand in rhs. A numeric type without a case here
 			// falls through and yields DBNull. Negating a byte or short yields an int, so -(byte)5
 			// is int -5.
-			object value1 = rhs.Value;
-			if (!ParserTypeHelper.IsUnknown(value1))
+			object value = rhs.Value;
+			if (!ParserTypeHelper.IsUnknown(value))
 			{
-				DataType type = ParserTypeHelper.GetDataType(value1.GetType());
+				DataType type = ParserTypeHelper.GetDataType(value.GetType());
 				if (!ParserTypeHelper.IsNumeric(type))
 				{
 					throw ExpressionException.TypeMismatch(Negative.ToString());
@@ -792,25 +792,25 @@ namespace JALMEFEN.Common.Parser
 				switch (type)
 				{
 					case DataType.Byte:
-						return -((byte)value1);
+						return -((byte)value);
 
 					case DataType.Int16:
-						return -((short)value1);
+						return -((short)value);
 
 					case DataType.Int32:
-						return -((int)value1);
+						return -((int)value);
 
 					case DataType.Int64:
-						return -((long)value1);
+						return -((long)value);
 
 					case DataType.Single:
-						return -((float)value1);
+						return -((float)value);
 
 					case DataType.Double:
-						return -((double)value1);
+						return -((double)value);
 
 					case DataType.Decimal:
-						return -((decimal)value1);
+						return -((decimal)value);
 				}
 			}
 			return DBNull.Value;
@@ -843,10 +843,10 @@ namespace JALMEFEN.Common.Parser
 				// Each item is evaluated against the context row and compared under the left
 				// side's type, so 5 In ('5', 6) is true. Null items are skipped, and the search
 				// stops at the first match.
-				object value2 = functionNode.Arguments[i].Eval(context.Row);
-				if (value2 != DBNull.Value)
+				object itemValue = functionNode.Arguments[i].Eval(context.Row);
+				if (itemValue != DBNull.Value)
 				{
-					if (BinaryCompare(lhs.Value, value2, type, Operator.EqualTo, context.FormatProvider) == 0)
+					if (BinaryCompare(lhs.Value, itemValue, type, Operator.EqualTo, context.FormatProvider) == 0)
 					{
 						return true;
 					}
