@@ -274,8 +274,8 @@ namespace JALMEFEN.Common.Parser
 			object leftValue = lhs.Value;
 			object rightValue = rhs.Value;
 			// A null value takes part in type inference as String.
-			DataType leftType = (DataType)(leftValue != null ? ParserTypeHelper.GetDataType(leftValue.GetType()) : DataType.String);
-			DataType rightType = (DataType)(rightValue != null ? ParserTypeHelper.GetDataType(rightValue.GetType()) : DataType.String);
+			DataType leftType = leftValue != null ? ParserTypeHelper.GetDataType(leftValue.GetType()) : DataType.String;
+			DataType rightType = rightValue != null ? ParserTypeHelper.GetDataType(rightValue.GetType()) : DataType.String;
 
 			// A relative-date node followed by a number under Plus or Minus becomes text for later
 			// evaluation. For example, a node named N with Plus and 3 yields "N+3".
