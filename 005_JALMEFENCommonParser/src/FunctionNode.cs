@@ -105,28 +105,28 @@ namespace JALMEFEN.Common.Parser
 			}
 			if (arguments != null)
 			{
-				bool format = Name == "Format";
+				bool isFormat = Name == "Format";
 				bool isIIf = Name == "IIf";
 				bool isFalse = false;
 				bool isTrue = false;
 				for (int i = 0; i < arguments.Count; i++)
 				{
-					ExpressionNode item = arguments[i];
+					ExpressionNode argument = arguments[i];
 
-					NameNode nameNode = item as NameNode;
+					NameNode nameNode = argument as NameNode;
 					if (nameNode != null)
 					{
 						nameNode.SuppressFormat = true;
-						nameNode.ForceFetchFormat = format;
+						nameNode.ForceFetchFormat = isFormat;
 					}
 
 					// For IIf with a bool first argument, the branch not taken is not evaluated
 					// and null is passed: IIf(true, x, y) never evaluates y.
 					bool skipEval = (isFalse && i == 1) || (isTrue && i == 2);
-					object val = skipEval ? null : item.Eval(row);
+					object val = skipEval ? null : argument.Eval(row);
 
 					// Postfix any formatting for dotted fields
-					if (format && nameNode != null && val is string)
+					if (isFormat && nameNode != null && val is string)
 					{
 						nameNode.SuppressFormat = false;
 						val = nameNode.FormatVal(val);
@@ -136,7 +136,7 @@ namespace JALMEFEN.Common.Parser
 					if (isIIf)
 					{
 						if (!skipEval)
-							IsNullOperatorResult = item.IsNullOperatorResult;
+							IsNullOperatorResult = argument.IsNullOperatorResult;
 						if (i == 0 && val is bool)
 						{
 							var isTrueArg = (bool)val;
@@ -250,21 +250,21 @@ namespace JALMEFEN.Common.Parser
 				// Names match ignoring case; the first fitting method in GetMethods order wins.
 				if (String.Compare(info.Name, name, StringComparison.OrdinalIgnoreCase) != 0)
 					continue;
-				ParameterInfo[] pi;
-				pi = info.GetParameters();
-				if (pi.Length == 0 && argCount == 0)
+				ParameterInfo[] parameters;
+				parameters = info.GetParameters();
+				if (parameters.Length == 0 && argCount == 0)
 				{
 					return info;
 				}
-				else if (pi.Length > 0 && pi.Length <= argCount)
+				else if (parameters.Length > 0 && parameters.Length <= argCount)
 				{
 					// A trailing object[] accepts extra arguments: Concat(object[]) with 3
 					// arguments gives paramsIndex 0.
-					bool variableArgs = pi[pi.Length - 1].ParameterType == typeof(object[]);
-					if (pi.Length == argCount || variableArgs)
+					bool variableArgs = parameters[parameters.Length - 1].ParameterType == typeof(object[]);
+					if (parameters.Length == argCount || variableArgs)
 					{
 						if (variableArgs)
-							paramsIndex = pi.Length - 1;
+							paramsIndex = parameters.Length - 1;
 						methodsByName[(reflType, funcName, paramCount)] = new KeyValuePair<MethodInfo, int>(info, paramsIndex);
 						return info;
 					}
