@@ -153,17 +153,17 @@ namespace JALMEFEN.Common.Parser
 			// Imported values are stored as "$prefix_name". Only "$"-marked entries of the source
 			// are copied, with their leading "$" removed, so "$Total" from prefix "A" becomes
 			// "$A_Total".
-			string prefixx = "$" + prefix + "_";
+			string importedPrefix = "$" + prefix + "_";
 			// własności
 			foreach (KeyValuePair<string, object> item in CustomProperties.ToDictionary())
 			{
-				if (item.Key.StartsWith(prefixx))
+				if (item.Key.StartsWith(importedPrefix))
 					UnregisterProperty(item.Key);
 			}
 			foreach (KeyValuePair<string, object> item in from.CustomProperties)
 			{
 				if (item.Key.StartsWith("$"))
-					RegisterProperty(prefixx + item.Key.Substring(1), item.Value);
+					RegisterProperty(importedPrefix + item.Key.Substring(1), item.Value);
 			}
 		}
 
@@ -455,9 +455,9 @@ namespace JALMEFEN.Common.Parser
 			string str = Convert.ToString(value, context.FormatProvider);
 			if (str != null)
 			{
-				string old = Convert.ToString(oldVal, context.FormatProvider);
-				string set = Convert.ToString(newVal, context.FormatProvider);
-				return str.Replace(old, set);
+				string oldText = Convert.ToString(oldVal, context.FormatProvider);
+				string newText = Convert.ToString(newVal, context.FormatProvider);
+				return str.Replace(oldText, newText);
 			}
 			return str;
 		}
@@ -642,12 +642,12 @@ namespace JALMEFEN.Common.Parser
 
 			// Interval names are matched case-insensitively; an unknown interval yields 0 rather
 			// than an error.
-			string i = Convert.ToString(interval).ToLower();
+			string intervalName = Convert.ToString(interval).ToLower();
 			DateTime d1 = Convert.ToDateTime(date1);
 			DateTime d2 = Convert.ToDateTime(date2);
 			TimeSpan diff = d2.Subtract(d1);
 			double result = 0;
-			switch (i)
+			switch (intervalName)
 			{
 				case "yy":
 				case "yyyy":
@@ -740,13 +740,13 @@ namespace JALMEFEN.Common.Parser
 				throw ExpressionException.ArgumentTypeInteger("DateAdd", 3);
 
 			DateTime d = Convert.ToDateTime(date);
-			string i = Convert.ToString(interval).ToLower();
+			string intervalName = Convert.ToString(interval).ToLower();
 			// Years, months, weeks and quarters use the integer conversion, which rounds; days and
 			// smaller units keep the fraction, so 1.5 days adds 36 hours.
 			int numberI = Convert.ToInt32(number);
 			double numberOrg = Convert.ToDouble(number);
 			// Unknown intervals return the date unchanged.
-			switch (i)
+			switch (intervalName)
 			{
 				case "yy":
 				case "yyyy":
