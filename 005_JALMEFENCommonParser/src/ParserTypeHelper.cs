@@ -184,7 +184,7 @@ namespace JALMEFEN.Common.Parser
             throw ExpressionException.DataValueConvertion(value, typeof(bool), null);
         }
 
-        public static DataType ResultType(DataType left, DataType right, bool lc, bool rc, Operator op)
+        public static DataType ResultType(DataType left, DataType right, bool leftIsConstant, bool rightIsConstant, Operator op)
         {
             // Guid only gets Error precedence, so relational Guid cases are settled here first.
             // String against Guid resolves to String.
@@ -254,13 +254,13 @@ namespace JALMEFEN.Common.Parser
                 return result;
             }
 
-            // When only one of lc and rc is set, the result takes the type of the side whose flag
-            // is clear.
-            if (lc && !rc)
+            // When only one of leftIsConstant and rightIsConstant is set, the result takes the type
+            // of the side whose flag is clear.
+            if (leftIsConstant && !rightIsConstant)
             {
                 return right;
             }
-            if (!lc && rc)
+            if (!leftIsConstant && rightIsConstant)
             {
                 return left;
             }
