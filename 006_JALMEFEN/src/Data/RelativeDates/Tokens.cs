@@ -119,7 +119,7 @@ namespace JALMEFEN.Data.RelativeDates
 			get
 			{
 				var todayUtcValue = Todayer.TodayUtc;
-				return new DateTime(todayUtcValue.Year, todayUtcValue.Month, 1);
+				return new DateTime(todayUtcValue.Year, todayUtcValue.Month, MONTH_FIRST_DAY);
 			}
 		}
 
