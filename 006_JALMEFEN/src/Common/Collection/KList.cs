@@ -23,7 +23,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 
 	/// <summary>Initializes a new instance of the KeyedCollection class that uses the default equality comparer and has the default initial capacity.</summary>
 	protected KList()
-		: this((IEqualityComparer<Key>)null, 4, false)
+		: this((IEqualityComparer<Key>)null, DefaultCapacity, false)
 	{
 	}
 
