@@ -23,7 +23,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 
 	/// <summary>Initializes a new instance of the KeyedCollection class that uses the default equality comparer and has the default initial capacity.</summary>
 	protected KList()
-		: this((IEqualityComparer<Key>)null, DefaultCapacity, false)
+		: this(null, DefaultCapacity, false)
 	{
 	}
 
@@ -56,7 +56,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		}
 		else
 		{
-			uList = new List<Value>(((ICollection<Value>)source.list).Count);
+			uList = new List<Value>(source.list.Count);
 			list = uList;
 			// Runs before the items are re-added, so a derived class can set up its state before
 			// OnAddItem is called for each one.
