@@ -15,9 +15,9 @@ public abstract class KList<Key, Value> : ICollection<Value>
 
 	private ICollection<Value> list;
 
-	private List<Value>? uList;
+	private List<Value>? writableList;
 
-	private ReadOnlyCollection<Value>? rList;
+	private ReadOnlyCollection<Value>? readOnlyList;
 
 	protected abstract Key GetKeyForItem(Value item);
 
@@ -32,10 +32,10 @@ public abstract class KList<Key, Value> : ICollection<Value>
 	/// <param name="capacity">The initial capacity.</param>
 	protected KList(IEqualityComparer<Key>? comparer, int capacity, bool ignoreDuplicateKey)
 	{
-		// A writable instance has uList set and rList null; IsReadOnly and every mutator test
-		// these two fields.
-		uList = new List<Value>(capacity);
-		list = uList;
+		// A writable instance has writableList set and readOnlyList null; IsReadOnly and every
+		// mutator test these two fields.
+		writableList = new List<Value>(capacity);
+		list = writableList;
 		isIgnoreDuplicateKey = ignoreDuplicateKey;
 		this.comparer = comparer ?? EqualityComparer<Key>.Default;
 	}
@@ -51,13 +51,13 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		if (isReadOnly)
 		{
 			// When the source is itself read-only, its wrapper is reused as is.
-			rList = ((source.uList != null) ? source.uList.AsReadOnly() : source.rList);
-			list = rList;
+			readOnlyList = ((source.writableList != null) ? source.writableList.AsReadOnly() : source.readOnlyList);
+			list = readOnlyList;
 		}
 		else
 		{
-			uList = new List<Value>(source.list.Count);
-			list = uList;
+			writableList = new List<Value>(source.list.Count);
+			list = writableList;
 			// Runs before the items are re-added, so a derived class can set up its state before
 			// OnAddItem is called for each one.
 			OnInitBySource(source);
@@ -79,7 +79,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 	/// <summary>Gets the element with the specified index.</summary>
 	/// <param name="index">The zero-based index of the element to get.</param>
 	/// <returns>The element with the specified index.</returns>
-	public Value this[int index] => (uList != null) ? uList[index] : rList[index];
+	public Value this[int index] => (writableList != null) ? writableList[index] : readOnlyList[index];
 
 	/// <summary>Gets the item associated with the specified key.</summary>
 	/// <param name="key">The key of the item to get.</param>
@@ -124,8 +124,8 @@ public abstract class KList<Key, Value> : ICollection<Value>
 	/// <exception cref="T:System.ArgumentException">Key is already in the KeyedCollection or item has a null key. </exception>
 	public void Add(Value item)
 	{
-		// A read-only view has no uList, so adding to it throws NotSupportedException.
-		if (uList == null)
+		// A read-only view has no writableList, so adding to it throws NotSupportedException.
+		if (writableList == null)
 		{
 			throw new NotSupportedException();
 		}
@@ -139,7 +139,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		// dropped silently.
 		if (OnAddItem(keyForItem, item))
 		{
-			uList.Add(item);
+			writableList.Add(item);
 		}
 	}
 
@@ -194,7 +194,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 	/// <summary>Removes all elements from the KeyedCollection.</summary>
 	public void Clear()
 	{
-		if (uList == null)
+		if (writableList == null)
 		{
 			throw new NotSupportedException();
 		}
@@ -208,7 +208,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 	/// <exception cref="T:System.ArgumentException">Key is already in the KeyedCollection or item has a null key. </exception>
 	public void Insert(int index, Value item)
 	{
-		if (uList == null)
+		if (writableList == null)
 		{
 			throw new NotSupportedException();
 		}
@@ -219,7 +219,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		}
 		if (OnAddItem(keyForItem, item))
 		{
-			uList.Insert(index, item);
+			writableList.Insert(index, item);
 		}
 	}
 
@@ -240,7 +240,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 
 	/// <summary>Gets a value indicating whether the KeyedCollection is read-only.</summary>
 	/// <returns>true if the KeyedCollection is read-only; otherwise, false.</returns>
-	public bool IsReadOnly => rList != null;
+	public bool IsReadOnly => readOnlyList != null;
 
 	/// <summary>Determines whether the KeyedCollection contains an element with the specified key.</summary>
 	/// <param name="key">The key to locate in the KeyedCollection.</param>
@@ -262,8 +262,8 @@ public abstract class KList<Key, Value> : ICollection<Value>
 	/// <exception cref="T:System.InvalidOperationException">The default comparer is not found.</exception>
 	public void Sort()
 	{
-		// Throws NullReferenceException on a read-only view, since uList is null there.
-		uList.Sort();
+		// Throws NullReferenceException on a read-only view, since writableList is null there.
+		writableList.Sort();
 	}
 
 	/// <summary>
@@ -284,7 +284,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 
 	public int IndexOf(Value item)
 	{
-		return (uList != null) ? uList.IndexOf(item) : rList.IndexOf(item);
+		return (writableList != null) ? writableList.IndexOf(item) : readOnlyList.IndexOf(item);
 	}
 
 	public int IndexOf(Key key)
@@ -338,7 +338,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		{
 			// The target index is read before the moving item is removed, so it is shifted down
 			// by one when the item sits ahead of the target.
-			Move(key, (uList != null) ? (uList.IndexOf(val) - ((uList.IndexOf(this[key]) < uList.IndexOf(val)) ? 1 : 0)) : 0);
+			Move(key, (writableList != null) ? (writableList.IndexOf(val) - ((writableList.IndexOf(this[key]) < writableList.IndexOf(val)) ? 1 : 0)) : 0);
 		}
 	}
 
@@ -347,13 +347,13 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		Value val = this[after];
 		if (val != null)
 		{
-			Move(key, (uList != null) ? (uList.IndexOf(val) + ((uList.IndexOf(this[key]) <= uList.IndexOf(val)) ? 0 : 1)) : 0);
+			Move(key, (writableList != null) ? (writableList.IndexOf(val) + ((writableList.IndexOf(this[key]) <= writableList.IndexOf(val)) ? 0 : 1)) : 0);
 		}
 	}
 
 	protected virtual void OnClear()
 	{
-		uList.Clear();
+		writableList.Clear();
 	}
 
 	protected virtual bool OnRemoveItem(Key key, Value item)
@@ -381,7 +381,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 
 	protected bool RemoveItem(Value item)
 	{
-		if (uList == null)
+		if (writableList == null)
 		{
 			throw new NotSupportedException();
 		}
@@ -390,7 +390,7 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		{
 			return false;
 		}
-		return uList.Remove(item);
+		return writableList.Remove(item);
 	}
 
 	protected bool ContainsItem(Value item)
@@ -407,8 +407,8 @@ public abstract class KList<Key, Value> : ICollection<Value>
 		if (item != null)
 		{
 			// Remove then Insert, so newIndex is counted after the item has been taken out.
-			uList.Remove(item);
-			uList.Insert(index, item);
+			writableList.Remove(item);
+			writableList.Insert(index, item);
 		}
 	}
 
