@@ -55,11 +55,11 @@ public class RTree
 		}
 		// A non-null result means the root split; a new branch above the pieces makes the tree one
 		// level deeper.
-		List<RNode> list = root.Add(rect, _maxSize, EmptyList);
-		if (list != null)
+		List<RNode> splitNodes = root.Add(rect, _maxSize, EmptyList);
+		if (splitNodes != null)
 		{
 			root = new RBranch(_maxSize);
-			root.AddRange(list);
+			root.AddRange(splitNodes);
 		}
 	}
 
@@ -69,11 +69,11 @@ public class RTree
 		// minus one.
 		_count -= oldRects.Count - 1;
 		// Needs at least one earlier Add, since root is null until then.
-		List<RNode> list = root.Add(newRect, _maxSize, oldRects);
-		if (list != null)
+		List<RNode> splitNodes = root.Add(newRect, _maxSize, oldRects);
+		if (splitNodes != null)
 		{
 			root = new RBranch(_maxSize);
-			root.AddRange(list);
+			root.AddRange(splitNodes);
 		}
 	}
 
@@ -91,15 +91,15 @@ public class RTree
 		foreach (Rect rectangle in GetRectangles())
 		{
 			int occurrences = 0;
-			foreach (Rect rectangle2 in GetRectangles())
+			foreach (Rect otherRectangle in GetRectangles())
 			{
-				if (ReferenceEquals(rectangle, rectangle2))
+				if (ReferenceEquals(rectangle, otherRectangle))
 				{
 					occurrences++;
 				}
 				else
 				{
-					rectangle.Overlaps(rectangle2);
+					rectangle.Overlaps(otherRectangle);
 				}
 			}
 		}
