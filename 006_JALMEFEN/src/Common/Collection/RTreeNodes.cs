@@ -15,17 +15,17 @@ namespace JALMEFEN.Common.Collection
 
 		public override List<Rect> Search(Rect rect)
 		{
-			List<Rect> list = new List<Rect>();
+			List<Rect> found = new List<Rect>();
 			// Skips every entry when the query misses the leaf's bounds.
 			if (rect.Overlaps(this))
 			{
 				foreach (Rect node in Nodes)
 				{
 					if (node.Overlaps(rect))
-						list.Add(node);
+						found.Add(node);
 				}
 			}
-			return list;
+			return found;
 		}
 
 		public override IEnumerable<Rect> GetRectangles()
@@ -63,10 +63,10 @@ namespace JALMEFEN.Common.Collection
 			if (oldInside.Count == 0)
 				return false;
 
-			List<Rect> newList = Nodes.Where(a => !oldInside.Contains(a)).ToList();
+			List<Rect> remaining = Nodes.Where(a => !oldInside.Contains(a)).ToList();
 
-			bool changed = Nodes.Count != newList.Count;
-			Nodes = newList;
+			bool changed = Nodes.Count != remaining.Count;
+			Nodes = remaining;
 			if (changed)
 				RecalcBoundaries();
 			return changed;
@@ -87,15 +87,15 @@ namespace JALMEFEN.Common.Collection
 
 		public override List<Rect> Search(Rect rect)
 		{
-			List<Rect> list = new List<Rect>();
+			List<Rect> found = new List<Rect>();
 			if (rect.Overlaps(this))
 			{
 				foreach (RNode node in Nodes)
 				{
-					list.AddRange(node.Search(rect));
+					found.AddRange(node.Search(rect));
 				}
 			}
-			return list;
+			return found;
 		}
 
 		public override List<RNode> Add(Rect rect, int maxNodes, List<Rect> oldRect)
@@ -121,27 +121,27 @@ namespace JALMEFEN.Common.Collection
 				Delete(oldRect);
 
 				//Find best empty room for the rect
-				RNode leaf = Nodes[0] as RNode;
+				RNode bestChild = Nodes[0] as RNode;
 				// The chosen child is the one whose joined bounds have the smallest area. Ties
 				// keep the earlier child.
-				int bestArea = leaf.Join(rect).Area;
+				int bestArea = bestChild.Join(rect).Area;
 
 				foreach (RNode node in Nodes.Skip(1))
 				{
-					Rect r = node.Join(rect);
-					if (r.Area < bestArea)
+					Rect joined = node.Join(rect);
+					if (joined.Area < bestArea)
 					{
-						leaf = node;
-						bestArea = r.Area;
+						bestChild = node;
+						bestArea = joined.Area;
 					}
 				}
-				List<RNode> nodes = leaf.Add(rect, maxNodes, oldRect);
-				if (nodes != null)
+				List<RNode> splitNodes = bestChild.Add(rect, maxNodes, oldRect);
+				if (splitNodes != null)
 				{
 					// The split parts replace the child. If this branch then overflows, it splits
 					// too and passes its parts upward.
-					Nodes.Remove(leaf);
-					Nodes.AddRange(nodes);
+					Nodes.Remove(bestChild);
+					Nodes.AddRange(splitNodes);
 					if (Nodes.Count > maxNodes)
 					{
 						RecalcBoundaries();
