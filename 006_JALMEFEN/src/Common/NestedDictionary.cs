@@ -16,8 +16,8 @@ namespace JALMEFEN.Common
 			// level.
 			value = default(TValue);
 
-			if (this.TryGetValue(keyTuple.Item1, out var dictX)
-			    && dictX.TryGetValue(keyTuple.Item2, out value))
+			if (this.TryGetValue(keyTuple.Item1, out var inner)
+			    && inner.TryGetValue(keyTuple.Item2, out value))
 			{
 				return true;
 			}
@@ -43,8 +43,8 @@ namespace JALMEFEN.Common
 		{
 			value = default(TValue);
 
-			if (this.TryGetValue(keyTuple.Item1, out var dictX)
-			    && dictX.TryGetValueNested((keyTuple.Item2, keyTuple.Item3), out value))
+			if (this.TryGetValue(keyTuple.Item1, out var inner)
+			    && inner.TryGetValueNested((keyTuple.Item2, keyTuple.Item3), out value))
 			{
 				return true;
 			}
@@ -65,8 +65,8 @@ namespace JALMEFEN.Common
 		{
 			value = default(TValue);
 
-			if (this.TryGetValue(keyTuple.Item1, out var dictX)
-			    && dictX.TryGetValueNested((keyTuple.Item2, keyTuple.Item3, keyTuple.Item4), out value))
+			if (this.TryGetValue(keyTuple.Item1, out var inner)
+			    && inner.TryGetValueNested((keyTuple.Item2, keyTuple.Item3, keyTuple.Item4), out value))
 			{
 				return true;
 			}
@@ -87,8 +87,8 @@ namespace JALMEFEN.Common
 		{
 			value = default(TValue);
 
-			if (this.TryGetValue(keyTuple.Item1, out var dictX)
-			    && dictX.TryGetValueNested((keyTuple.Item2, keyTuple.Item3, keyTuple.Item4, keyTuple.Item5), out value))
+			if (this.TryGetValue(keyTuple.Item1, out var inner)
+			    && inner.TryGetValueNested((keyTuple.Item2, keyTuple.Item3, keyTuple.Item4, keyTuple.Item5), out value))
 			{
 				return true;
 			}
