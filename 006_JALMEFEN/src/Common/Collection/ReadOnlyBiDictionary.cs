@@ -43,9 +43,9 @@ public class ReadOnlyBiDictionary<TK, TV> : IReadOnlyDictionary<TK, TV>, IEnumer
 		return _direct.ContainsKey(key);
 	}
 
-	public bool ContainsValue(TV key)
+	public bool ContainsValue(TV value)
 	{
-		return _reversed.ContainsKey(key);
+		return _reversed.ContainsKey(value);
 	}
 
 	public bool TryGetValue(TK key, out TV value)
@@ -53,9 +53,9 @@ public class ReadOnlyBiDictionary<TK, TV> : IReadOnlyDictionary<TK, TV>, IEnumer
 		return _direct.TryGetValue(key, out value);
 	}
 
-	public bool TryGetKey(TV key, out TK value)
+	public bool TryGetKey(TV value, out TK key)
 	{
-		return _reversed.TryGetValue(key, out value);
+		return _reversed.TryGetValue(value, out key);
 	}
 
 	public TV GetValue(TK key)
@@ -78,7 +78,7 @@ public class ReadOnlyBiDictionary<TK, TV> : IReadOnlyDictionary<TK, TV>, IEnumer
 	/// When TK and TV are the same type, calls to the indexer resolve to the key indexer, so
 	/// reverse lookups need GetKey.
 	/// </summary>
-	public TK this[TV key] => _reversed[key];
+	public TK this[TV value] => _reversed[value];
 
 	#endregion
 
