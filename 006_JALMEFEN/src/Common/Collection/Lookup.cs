@@ -178,10 +178,10 @@ public class Lookup<TKey, TValue> : ILookup<TKey, TValue>, IEnumerable<IGrouping
 	{
 		get
 		{
-			HashGroup value;
-			_lookup.TryGetValue(key, out value);
+			HashGroup group;
+			_lookup.TryGetValue(key, out group);
 			// A missing key gives an empty sequence instead of throwing.
-			return (IEnumerable<TValue>)value ?? Enumerable.Empty<TValue>();
+			return (IEnumerable<TValue>)group ?? Enumerable.Empty<TValue>();
 		}
 	}
 }
