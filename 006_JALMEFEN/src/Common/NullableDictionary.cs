@@ -191,8 +191,7 @@ namespace JALMEFEN.Common
 		{
 			if (_hasNull) return GetEnumeratorWithNull();
 
-			var enumerator = _internal.GetEnumerator();
-			return enumerator;
+			return _internal.GetEnumerator();
 		}
 
 		private IEnumerator<KeyValuePair<TKey, TValue>> GetEnumeratorWithNull()
