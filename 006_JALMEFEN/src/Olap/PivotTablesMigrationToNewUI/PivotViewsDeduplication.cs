@@ -175,10 +175,10 @@ namespace JALMEFEN.Olap.PivotTablesMigrationToNewUI
 			{
 				// The default flag is left out of the key so that a default and a non-default
 				// version of the same view end up in one group.
-				var grouppedBy = pivotViewInfo25r2DuplicatesWithSamePivot
+				var groupedViews = pivotViewInfo25r2DuplicatesWithSamePivot
 					.GroupBy(viewInfo => (viewInfo.PivotTableName, viewInfo.ViewType, viewInfo.IsShared));
 				
-				foreach (var viewsGroup in grouppedBy)
+				foreach (var viewsGroup in groupedViews)
 				{
 					var (defaultView, nonDefaultView) = GroupDefaultAndNonDefault(viewsGroup);
 					
