@@ -127,9 +127,9 @@ namespace JALMEFEN.Common
 			// The FilledWith variant takes one more type parameter than there are elements, for
 			// TBase: 3 elements select the nested type with 4 parameters. If no variant has that
 			// arity, First throws InvalidOperationException.
-			var dType = typeof(TypeArrayOf<TBase>).GetNestedTypes().First(nt => nt.Name.Contains(filledWithName) && nt.GetGenericArguments().Length == elements.Length + 1);
+			var filledWithType = typeof(TypeArrayOf<TBase>).GetNestedTypes().First(nt => nt.Name.Contains(filledWithName) && nt.GetGenericArguments().Length == elements.Length + 1);
 			// TBase goes first so that Extract's Skip(1) yields exactly the given elements.
-			return dType.MakeGenericType(elements.Prepend(typeof(TBase)).ToArray());
+			return filledWithType.MakeGenericType(elements.Prepend(typeof(TBase)).ToArray());
 		}
 
 
