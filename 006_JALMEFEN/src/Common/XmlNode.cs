@@ -16,7 +16,7 @@ namespace JALMEFEN.Common
 		private static readonly IList<PXXmlNode> _empty = new List<PXXmlNode>(0);
 		private readonly XmlNodeType _type;
         private readonly IList<PXXmlNode> _childs;
-        private PXXmlNode _parrent;
+        private PXXmlNode _parent;
 
         protected PXXmlNode(XmlNodeType type)
 		{
@@ -43,7 +43,7 @@ namespace JALMEFEN.Common
 
 		public PXXmlNode ParrentNode
 		{
-			get { return _parrent; }
+			get { return _parent; }
 		}
 
 		public IEnumerator<PXXmlNode> GetEnumerator()
@@ -74,7 +74,7 @@ namespace JALMEFEN.Common
 				throw new NotSupportedException();
             // _childs is non-null here because it is created whenever AllowChilds is true.
             _childs.Add(node);
-			node._parrent = this;
+			node._parent = this;
 		}
 
 		private IList<PXXmlNode> Childs
