@@ -35,14 +35,14 @@ namespace JALMEFEN.Common.Collection
 			return !(IsOutside(MinX, MaxX, r.MinX, r.MaxX) || IsOutside(MinY, MaxY, r.MinY, r.MaxY));
 		}
 
-		protected static bool IsOutside(int srcMin, int srcMax, int cmp1, int cmp2)
+		protected static bool IsOutside(int srcMin, int srcMax, int otherMin, int otherMax)
 		{
-			return (cmp1 < srcMin && cmp2 < srcMin) || (cmp1 > srcMax && cmp2 > srcMax);
+			return (otherMin < srcMin && otherMax < srcMin) || (otherMin > srcMax && otherMax > srcMax);
 		}
 
-		protected static bool IsInside(int srcMin, int srcMax, int cmp1, int cmp2)
+		protected static bool IsInside(int srcMin, int srcMax, int otherMin, int otherMax)
 		{
-			return (cmp1 >= srcMin && cmp2 >= srcMin) && !(cmp1 > srcMax || cmp2 > srcMax);
+			return (otherMin >= srcMin && otherMax >= srcMin) && !(otherMin > srcMax || otherMax > srcMax);
 		}
 
 		public bool Contains(Rect r)
