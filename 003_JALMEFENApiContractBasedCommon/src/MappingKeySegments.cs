@@ -15,9 +15,9 @@ namespace JALMEFEN.Api.ContractBased.Common
         const string E = "E";
         public const string A = "A";
 
-        public static string Concat(string arg1, string arg2)
+        public static string Concat(string key, string segment)
         {
-            return arg1 + Separator + arg2;
+            return key + Separator + segment;
         }
         public static string Concat(string key, int? id)
         {
