@@ -72,20 +72,20 @@ namespace JALMEFEN.Api.ContractBased.Common
         {
             if (mappingKeySplit.Length == 1)
                 return Tuple.Create<int?, int?, int?>(int.Parse(mappingKeySplit[0]), null, null);
-            string fieldId = mappingKeySplit[1];
+            string secondSegment = mappingKeySplit[1];
             int? entityId;
             int? entityFieldId = null;
             int? actionId = null;
-            if (IsInheritanceSegment(fieldId))
+            if (IsInheritanceSegment(secondSegment))
             {
                 // With an inheritance segment, its own entity id replaces the first segment.
-                var ids = fieldId.Split(new[] { I }, StringSplitOptions.RemoveEmptyEntries);
+                var ids = secondSegment.Split(new[] { I }, StringSplitOptions.RemoveEmptyEntries);
                 entityId = int.Parse(ids[0]);
                 entityFieldId = int.Parse(ids[1]);
             }
-            else if (IsActionSegment(fieldId))
+            else if (IsActionSegment(secondSegment))
             {
-                var ids = fieldId.Split(new[] { A }, StringSplitOptions.RemoveEmptyEntries);
+                var ids = secondSegment.Split(new[] { A }, StringSplitOptions.RemoveEmptyEntries);
                 entityId = int.Parse(mappingKeySplit[0]);
                 actionId = int.Parse(ids[0]);
             }
