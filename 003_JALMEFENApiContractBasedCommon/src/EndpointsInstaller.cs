@@ -29,8 +29,8 @@ namespace JALMEFEN.Api.ContractBased.Common
                     doc.Load(fileStream);
                     try
                     {
-                        var xe = new XmlEndpointSchema(doc.DocumentElement, hierarchyToBe);
-                        xe.UpdateDatabase(point, companyId, context);
+                        var endpointSchema = new XmlEndpointSchema(doc.DocumentElement, hierarchyToBe);
+                        endpointSchema.UpdateDatabase(point, companyId, context);
                     }
                     catch (Exception e)
                     {
@@ -46,8 +46,8 @@ namespace JALMEFEN.Api.ContractBased.Common
                     doc.Load(fileStream);
                     try
                     {
-                        var xe = new XmlEndpointSchema(doc.DocumentElement, hierarchyToBe);
-                        xe.RemoveFromDatabase(point, companyId, context);
+                        var endpointSchema = new XmlEndpointSchema(doc.DocumentElement, hierarchyToBe);
+                        endpointSchema.RemoveFromDatabase(point, companyId, context);
                     }
                     catch (Exception e)
                     {
@@ -61,9 +61,9 @@ namespace JALMEFEN.Api.ContractBased.Common
         {
             // Only database-backed points hold endpoint tables; for any other point this returns
             // without writing files.
-            if (!(point is PointDbmsBase pt))
+            if (!(point is PointDbmsBase dbmsPoint))
                 return;
-            ITableAdapter table = pt.GetTable("EntityEndpoint", FileMode.Open);
+            ITableAdapter table = dbmsPoint.GetTable("EntityEndpoint", FileMode.Open);
             IEnumerable<IDictionary<string, object>> endpoints = table.ReadRows(Yaql.companyIdEq(companyId, null, false, null, false), null, null).Select(c => c.AsDictionary(table.Header.Columns));
             foreach (IDictionary<string, object> endpoint in endpoints)
             {
@@ -74,7 +74,7 @@ namespace JALMEFEN.Api.ContractBased.Common
                 string fileName = interfaceName + "-" + gateVersion + ".endpoint";
                 using (FileStream fileStream = System.IO.File.Create(Path.Combine(outPath, fileName)))
                 {
-                    var downloader = new EndpointDownloader(pt, companyId);
+                    var downloader = new EndpointDownloader(dbmsPoint, companyId);
                     var endpointResult = downloader.GetEndpoint(gateVersion, interfaceName);
                     new XmlEndpointSchema(endpointResult).SaveSchema(fileStream);
                 }
