@@ -308,17 +308,17 @@ namespace JALMEFEN.Common.Parser
 
 		public object Format(FunctionContext context, object formatStr, params object[] args)
 		{
-			string f = Convert.ToString(formatStr, context.FormatProvider);
-			if (f != null)
+			string formatText = Convert.ToString(formatStr, context.FormatProvider);
+			if (formatText != null)
 			{
 				// A leading "@" switches to NameNode value formatting of the first argument with
 				// the rest of the pattern. Without arguments the string falls back to composite
 				// formatting, "@" included.
-				if (f.StartsWith("@") && args.Length > 0)
+				if (formatText.StartsWith("@") && args.Length > 0)
 				{
-					return NameNode.FormatValue(args[0], f.Substring(1));
+					return NameNode.FormatValue(args[0], formatText.Substring(1));
 				}
-				return string.Format(f, args);
+				return string.Format(formatText, args);
 			}
 			return string.Empty;
 		}
