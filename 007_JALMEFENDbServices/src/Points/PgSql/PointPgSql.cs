@@ -300,7 +300,7 @@ namespace JALMEFEN.DbServices.Points.PgSql
 		/// <summary>
 		/// Formats the text with the arguments and runs it as a command that returns no rows.
 		/// </summary>
-		internal static void uj(IDbCommand cmd, string text, params object[] args)
+		internal static void executeFormatted(IDbCommand cmd, string text, params object[] args)
 		{
 			cmd.CommandText = string.Format(text, args);
 			cmd.ExecuteNonQuery();
@@ -313,24 +313,24 @@ namespace JALMEFEN.DbServices.Points.PgSql
 			{
 				// skipCreation lets grants be applied to a user that already exists.
 				if (!skipCreation)
-					uj(cmd, "CREATE USER {0} WITH PASSWORD {1}", Scripter.quoteDbObjectName(user), Scripter.quoteLiteral(password));
+					executeFormatted(cmd, "CREATE USER {0} WITH PASSWORD {1}", Scripter.quoteDbObjectName(user), Scripter.quoteLiteral(password));
 
-				uj(cmd, "GRANT CONNECT ON DATABASE {0} TO {1}", Scripter.quoteDbObjectName(dbName), Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "GRANT CONNECT ON DATABASE {0} TO {1}", Scripter.quoteDbObjectName(dbName), Scripter.quoteDbObjectName(user));
 				// CONNECT on "postgres" is needed because server-level checks connect to that
 				// database.
-				uj(cmd, "GRANT CONNECT ON DATABASE {0} TO {1}", Scripter.quoteDbObjectName("postgres"), Scripter.quoteDbObjectName(user));
-				uj(cmd, "GRANT USAGE ON SCHEMA {0} TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
-				uj(cmd, "GRANT SELECT, INSERT, UPDATE, DELETE, TRUNCATE ON ALL TABLES IN SCHEMA {0} TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
-				uj(cmd, "GRANT USAGE, SELECT ON ALL SEQUENCES IN SCHEMA {0} TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
-				uj(cmd, "GRANT EXECUTE ON ALL ROUTINES  IN SCHEMA {0} TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "GRANT CONNECT ON DATABASE {0} TO {1}", Scripter.quoteDbObjectName("postgres"), Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "GRANT USAGE ON SCHEMA {0} TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "GRANT SELECT, INSERT, UPDATE, DELETE, TRUNCATE ON ALL TABLES IN SCHEMA {0} TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "GRANT USAGE, SELECT ON ALL SEQUENCES IN SCHEMA {0} TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "GRANT EXECUTE ON ALL ROUTINES  IN SCHEMA {0} TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
 				// Default privileges also cover objects created later in the schema, which the ALL
 				// ... grants above do not reach.
-				uj(cmd, "ALTER DEFAULT PRIVILEGES IN SCHEMA {0} GRANT SELECT, INSERT, UPDATE, DELETE, TRUNCATE ON TABLES TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
-				uj(cmd, "ALTER DEFAULT PRIVILEGES IN SCHEMA {0} GRANT USAGE, SELECT ON SEQUENCES TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
-				uj(cmd, "ALTER DEFAULT PRIVILEGES IN SCHEMA {0} GRANT EXECUTE ON ROUTINES TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
-				uj(cmd, "REVOKE CREATE ON SCHEMA {0} FROM PUBLIC", DbSchema, Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "ALTER DEFAULT PRIVILEGES IN SCHEMA {0} GRANT SELECT, INSERT, UPDATE, DELETE, TRUNCATE ON TABLES TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "ALTER DEFAULT PRIVILEGES IN SCHEMA {0} GRANT USAGE, SELECT ON SEQUENCES TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "ALTER DEFAULT PRIVILEGES IN SCHEMA {0} GRANT EXECUTE ON ROUTINES TO {1}", DbSchema, Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "REVOKE CREATE ON SCHEMA {0} FROM PUBLIC", DbSchema, Scripter.quoteDbObjectName(user));
 				// Membership in valrirex_app passes on that role's rights to the user.
-				uj(cmd, "GRANT {0} TO {1}", "valrirex_app", Scripter.quoteDbObjectName(user));
+				executeFormatted(cmd, "GRANT {0} TO {1}", "valrirex_app", Scripter.quoteDbObjectName(user));
 			}
 		}
 
