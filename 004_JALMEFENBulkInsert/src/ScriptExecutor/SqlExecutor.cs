@@ -262,7 +262,9 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             bool hasFloatingPoint = aTypeCode == TypeCode.Double ||
                           bTypeCode == TypeCode.Double ||
                           aTypeCode == TypeCode.Single ||
-                          bTypeCode == TypeCode.Single;
+                          bTypeCode == TypeCode.Single ||
+                          aTypeCode == TypeCode.Decimal ||
+                          bTypeCode == TypeCode.Decimal;
 
             bool hasString = aTypeCode == TypeCode.String ||
                           bTypeCode == TypeCode.String;
@@ -379,7 +381,9 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             bool hasFloatingPoint = aTypeCode == TypeCode.Double ||
                           bTypeCode == TypeCode.Double ||
                           aTypeCode == TypeCode.Single ||
-                          bTypeCode == TypeCode.Single;
+                          bTypeCode == TypeCode.Single ||
+                          aTypeCode == TypeCode.Decimal ||
+                          bTypeCode == TypeCode.Decimal;
 
             bool hasString = aTypeCode == TypeCode.String ||
                           bTypeCode == TypeCode.String;
@@ -435,6 +439,10 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                         // throws.
                         result = a == null ? -((Guid)b).CompareTo(null) : ((Guid)a).CompareTo(b);
                     }
+                    else if (aTypeCode == TypeCode.DateTime && bTypeCode == TypeCode.DateTime)
+                    {
+                        result = ((DateTime)a).CompareTo((DateTime)b);
+                    }
                     else
                     {
                         // Integer comparison uses the sign of the difference; values far apart,
@@ -485,9 +493,11 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                     return;
                 }
             }
-            // A CASE with no ELSE has a null ElseExpression, so falling through every WHEN throws
-            // instead of giving NULL.
-            node.ElseExpression.Accept(this);
+            // A CASE with no ELSE gives NULL when no WHEN matches.
+            if (node.ElseExpression == null)
+                VmState.DataStack.Push(null);
+            else
+                node.ElseExpression.Accept(this);
         }
 
         public override void ExplicitVisit(SimpleCaseExpression node)
@@ -507,7 +517,10 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                         return;
                     }
                 }
-                node.ElseExpression.Accept(this);
+                if (node.ElseExpression == null)
+                    VmState.DataStack.Push(null);
+                else
+                    node.ElseExpression.Accept(this);
                 return;
             }
 
@@ -557,9 +570,8 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                             var o = VmState.DataStack.Pop();
                             args.Add(o == null ? null : o.ToString());
                         }
-                        // As with CONCAT_NULL_YIELDS_NULL, any null argument makes the whole
-                        // result null.
-                        result = args.Any(p => p == null) ? null : String.Concat(args);
+                        // As in T-SQL, a null argument counts as an empty string.
+                        result = String.Concat(args);
                         break;
                     }
                 case "lower":
@@ -681,7 +693,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             node.Expression.Accept(this);
             object op = VmState.DataStack.Pop();
             TypeCode opTypeCode = (op == null ? TypeCode.DBNull : Type.GetTypeCode(op.GetType()));
-            bool isFloatingPoint = opTypeCode == TypeCode.Double || opTypeCode == TypeCode.Single;
+            bool isFloatingPoint = opTypeCode == TypeCode.Double || opTypeCode == TypeCode.Single || opTypeCode == TypeCode.Decimal;
             switch (node.UnaryExpressionType)
             {
                 case UnaryExpressionType.Negative:
@@ -742,8 +754,8 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
         }
         public override void ExplicitVisit(BinaryLiteral node)
         {
-            // Other literals push the parser's text unchanged; numeric and real literals stay
-            // strings until an operator converts them.
+            // Other literals push the parser's text unchanged; numeric and real literals push
+            // decimal and double.
             VmState.DataStack.Push(node.Value);
         }
         public override void ExplicitVisit(DefaultLiteral node)
@@ -764,7 +776,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
         }
         public override void ExplicitVisit(NumericLiteral node)
         {
-            VmState.DataStack.Push(node.Value);
+            VmState.DataStack.Push(decimal.Parse(node.Value, CultureInfo.InvariantCulture));
         }
         public override void ExplicitVisit(OdbcLiteral node)
         {
@@ -772,7 +784,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
         }
         public override void ExplicitVisit(RealLiteral node)
         {
-            VmState.DataStack.Push(node.Value);
+            VmState.DataStack.Push(double.Parse(node.Value, CultureInfo.InvariantCulture));
         }
 
         public override void ExplicitVisit(ExistsPredicate node)
@@ -875,10 +887,15 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
         public override void ExplicitVisit(LikePredicate node)
         {
             node.FirstExpression.Accept(this);
-            // A null on either side throws here, unlike SQL, where LIKE with NULL is unknown.
-            var text = VmState.DataStack.Pop().ToString();
+            var text = VmState.DataStack.Pop()?.ToString();
             node.SecondExpression.Accept(this);
-            var pattern = VmState.DataStack.Pop().ToString();
+            var pattern = VmState.DataStack.Pop()?.ToString();
+            // As in SQL, LIKE or NOT LIKE with a NULL side is not true.
+            if (text == null || pattern == null)
+            {
+                VmState.DataStack.Push(false);
+                return;
+            }
             var len = pattern.Length;
             var firstPercent = len > 0 && pattern[0] == '%';
             var lastPercent = len > 0 && pattern[len - 1] == '%';
@@ -904,7 +921,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             {
                 result = text.StartsWith(pattern.Substring(0, len - 1), StringComparison.OrdinalIgnoreCase);
             }
-            VmState.DataStack.Push(result);
+            VmState.DataStack.Push(node.NotDefined ? !result : result);
         }
 
         public static TextPosition FragmentPosition(TSqlFragment pos)
@@ -1627,13 +1644,13 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                 switch (node.Strings[i])
                 {
                     case GlobalVariableExpression gv:
-                        executeSql(node, gv.Name);
+                        executeSql(node, Convert.ToString(VmState.Variables[gv.Name]));
                         break;
                     case Literal l:
                         executeSql(node, l.Value);
                         break;
                     case VariableReference v:
-                        executeSql(node, v.Name);
+                        executeSql(node, Convert.ToString(VmState.Variables[v.Name]));
                         break;
                     default:
                         throw new CantEvaluateNodeException(node, "Unsupported ValueExpression type: " + node.Strings[i].GetType().Name);
@@ -1645,9 +1662,10 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
         {
             base.ExplicitVisit(node);
             ProcedureReferenceName procedureRefName = node.ProcedureReference;
-            // Parameter 0 is read before the procedure kind is known, so a procedure call with no
-            // parameters throws here.
-            Literal literal = node.Parameters[0].ParameterValue as Literal;
+            // Parameter 0 holds the SQL text of sp_ExecuteSql, as a literal or in a variable; a
+            // procedure call with no parameters has none.
+            ScalarExpression sqlParameter = node.Parameters.FirstOrDefault()?.ParameterValue;
+            string sqlText = sqlParameter is VariableReference variable ? Convert.ToString(VmState.Variables[variable.Name]) : (sqlParameter as Literal)?.Value;
             if (procedureRefName != null)
             {
                 if (procedureRefName.ProcedureVariable != null)
@@ -1659,7 +1677,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 
                 if (procName.Equals("sp_ExecuteSql", StringComparison.OrdinalIgnoreCase))
                 {
-                    executeSql(node, literal.Value);
+                    executeSql(node, sqlText);
                     return;
                 }
 
@@ -1672,7 +1690,7 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                     try
                     {
                         SmartExecuteSqlMode = true;
-                        executeSql(node, literal.Value);
+                        executeSql(node, sqlText);
                     }
                     finally
                     {
@@ -1699,9 +1717,16 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             // The nested batch keeps the caller's start line, so positions reported inside it are
             // relative to the EXEC.
             var batch = new ScriptBatch(script, origin.StartLine);
-            // The nested batch runs through this same visitor, so its TSqlBatch visit clears all
-            // variables and cursors of the calling batch.
+            // The nested batch runs through this same visitor, and its TSqlBatch visit clears all
+            // variables and cursors; the calling batch's ones are put back afterwards.
+            var callerVariables = VmState.Variables.EnumAllVariables().ToList();
+            var callerCursors = VmState.Cursors.ToList();
             parseSqlMethod(batch).Accept(this);
+            VmState.Clear();
+            foreach (var variable in callerVariables)
+                VmState.Variables[variable.Key] = variable.Value;
+            foreach (var cursor in callerCursors)
+                VmState.Cursors.Add(cursor.Key, cursor.Value);
             return false;
         }
 
