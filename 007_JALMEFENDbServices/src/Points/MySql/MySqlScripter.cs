@@ -349,7 +349,7 @@ namespace JALMEFEN.DbServices.Points.MySql
 					typeSignature = "TINYINT(1)";
 					break;
 				case SqlDbType.TinyInt:
-					typeSignature = "TINYINT(8)";
+					typeSignature = "TINYINT(8) UNSIGNED";
 					break;
 				case SqlDbType.Char:
 					typeSignature = $"CHAR({col.Size}){ASCII_CHARSET}";
