@@ -1094,130 +1094,134 @@ namespace JALMEFEN.DbServices.Model.ImportExport
             if (disableConstraint)
               point.executeCommands(turnOffConstraints, context);
 
-            // Every planned delete for every table runs before any insert or update, so removed
-            // rows cannot clash with the rows that replace them.
-            foreach (PlannedActionsForTable plan in scenario)
+            try
             {
-                PerTableReport report = new PerTableReport();
-                results.Add(plan.Table.Name, report);
-                Dictionary<string, PerRowDecision> desicionsForDbRows = plan.DatabaseRowsDecision;
-                PxDataRows dbRows = plan.DbProjection;
-                bool tableHasCompanyMask = point.Schema.GetTable(plan.Table.Name).HasCompanyMask();
-                string[] dbKeyColumnsExceptCompIdAndMask = dbRows.GetPrimaryKeyIndices().Select(i => dbRows.Columns[i].Name).ToArray();
-                foreach (var toDelete in desicionsForDbRows.Where(e => e.Value.Action == PerRowAction.Drop))
+                // Every planned delete for every table runs before any insert or update, so removed
+                // rows cannot clash with the rows that replace them.
+                foreach (PlannedActionsForTable plan in scenario)
                 {
-                    // A false result means the row was found neither in the target company nor in
-                    // its parent chain; this is treated as a hard error.
-                    if(!deleteMasked(
-                        plan.Table.Name, targetCompany, hierarchy, dbKeyColumnsExceptCompIdAndMask, 
-                        dbRows.RowProjection(toDelete.Value.RowData), tableHasCompanyMask))
-                        throw new InvalidOperationException("Rows were not found neither in the very company, nor in it's parent. What are you trying to delete?");
-                    report.RowsDeleted++;
-                }
-            }
-            foreach (PlannedActionsForTable plan in scenario)
-            {
-                PxDataTable fileRows = dataFromFile.GetTable(plan.Table.Name);
-                // These values are written into every row read from the file before the rows are
-                // applied. CompanyID becomes the target company, CompanyMask becomes the column
-                // default, and the audit columns get the current user, time and screen.
-                var columnsToUpdate = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "CompanyID", targetCompany }, { "CompanyMask", Yaql.@default("CompanyMask") } };
-                FillColumnsUsedByAudit(columnsToUpdate);
-                fileRows.Update(columnsToUpdate, true);
-
-                PerTableReport report = results[fileRows.Name];
-                Dictionary<string, PerRowDecision> desicionsForFileRows = plan.XmlRowsDecision;
-                bool tableHasCompanyMask = point.Schema.GetTable(fileRows.Name).HasCompanyMask();
-                int[] pkColumnIndices = fileRows.GetPrimaryKeyIndices();
-                
-                // Rows are applied in waves: an insert with more than one unassigned reference is
-                // pushed to the next wave, so rows whose referenced keys get assigned by earlier
-                // inserts can follow them. A wave that delays every remaining row throws instead
-                // of looping forever.
-                List<KeyValuePair<string, PerRowDecision>> toBeProcessed = new List<KeyValuePair<string, PerRowDecision>>(desicionsForFileRows);
-                while(toBeProcessed.Count>0)
-                {
-                    List<KeyValuePair<string, PerRowDecision>> processedLater = new List<KeyValuePair<string, PerRowDecision>>();
-                    foreach (var xmlDecision in toBeProcessed)
+                    PerTableReport report = new PerTableReport();
+                    results.Add(plan.Table.Name, report);
+                    Dictionary<string, PerRowDecision> desicionsForDbRows = plan.DatabaseRowsDecision;
+                    PxDataRows dbRows = plan.DbProjection;
+                    bool tableHasCompanyMask = point.Schema.GetTable(plan.Table.Name).HasCompanyMask();
+                    string[] dbKeyColumnsExceptCompIdAndMask = dbRows.GetPrimaryKeyIndices().Select(i => dbRows.Columns[i].Name).ToArray();
+                    foreach (var toDelete in desicionsForDbRows.Where(e => e.Value.Action == PerRowAction.Drop))
                     {
-                        int valuesToInsert = 0;
-                        PerRowAction action = xmlDecision.Value.Action;
-                        foreach (object refToUpdate in xmlDecision.Value.RowData)
+                        // A false result means the row was found neither in the target company nor in
+                        // its parent chain; this is treated as a hard error.
+                        if(!deleteMasked(
+                            plan.Table.Name, targetCompany, hierarchy, dbKeyColumnsExceptCompIdAndMask, 
+                            dbRows.RowProjection(toDelete.Value.RowData), tableHasCompanyMask))
+                            throw new InvalidOperationException("Rows were not found neither in the very company, nor in it's parent. What are you trying to delete?");
+                        report.RowsDeleted++;
+                    }
+                }
+                foreach (PlannedActionsForTable plan in scenario)
+                {
+                    PxDataTable fileRows = dataFromFile.GetTable(plan.Table.Name);
+                    // These values are written into every row read from the file before the rows are
+                    // applied. CompanyID becomes the target company, CompanyMask becomes the column
+                    // default, and the audit columns get the current user, time and screen.
+                    var columnsToUpdate = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "CompanyID", targetCompany }, { "CompanyMask", Yaql.@default("CompanyMask") } };
+                    FillColumnsUsedByAudit(columnsToUpdate);
+                    fileRows.Update(columnsToUpdate, true);
+
+                    PerTableReport report = results[fileRows.Name];
+                    Dictionary<string, PerRowDecision> desicionsForFileRows = plan.XmlRowsDecision;
+                    bool tableHasCompanyMask = point.Schema.GetTable(fileRows.Name).HasCompanyMask();
+                    int[] pkColumnIndices = fileRows.GetPrimaryKeyIndices();
+                
+                    // Rows are applied in waves: an insert with more than one unassigned reference is
+                    // pushed to the next wave, so rows whose referenced keys get assigned by earlier
+                    // inserts can follow them. A wave that delays every remaining row throws instead
+                    // of looping forever.
+                    List<KeyValuePair<string, PerRowDecision>> toBeProcessed = new List<KeyValuePair<string, PerRowDecision>>(desicionsForFileRows);
+                    while(toBeProcessed.Count>0)
+                    {
+                        List<KeyValuePair<string, PerRowDecision>> processedLater = new List<KeyValuePair<string, PerRowDecision>>();
+                        foreach (var xmlDecision in toBeProcessed)
                         {
-                            PxDataReference reference = refToUpdate as PxDataReference;
-                            if (reference != null)
+                            int valuesToInsert = 0;
+                            PerRowAction action = xmlDecision.Value.Action;
+                            foreach (object refToUpdate in xmlDecision.Value.RowData)
                             {
-                                PxDataReferenceNoteId refNote = reference as PxDataReferenceNoteId;
-                                if (refNote != null && !refNote.IsNewValueAssigned)
+                                PxDataReference reference = refToUpdate as PxDataReference;
+                                if (reference != null)
                                 {
-                                    // A note reference with no assigned value gets its value here,
-                                    // before the row runs. With PreserveMissingNoteIds and an old
-                                    // value supplied, the old id is kept; otherwise a new
-                                    // sequential Guid is used.
-                                    refNote.SetValueAssignedByDatabase(PreserveMissingNoteIds && refNote.WasOldValueProvided ? refNote.OldValue : SequentialGuid.Generate());
-                                }
-                                else
-                                {
-                                    PXDataReferenceLastUploadRevision lastRevisionRef = reference as PXDataReferenceLastUploadRevision;
-                                    if (lastRevisionRef != null && !lastRevisionRef.IsNewValueAssigned)
+                                    PxDataReferenceNoteId refNote = reference as PxDataReferenceNoteId;
+                                    if (refNote != null && !refNote.IsNewValueAssigned)
                                     {
-                                        // An unassigned last-upload-revision reference turns the
-                                        // row into an insert, whatever action was planned.
-                                        action = PerRowAction.Insert;
+                                        // A note reference with no assigned value gets its value here,
+                                        // before the row runs. With PreserveMissingNoteIds and an old
+                                        // value supplied, the old id is kept; otherwise a new
+                                        // sequential Guid is used.
+                                        refNote.SetValueAssignedByDatabase(PreserveMissingNoteIds && refNote.WasOldValueProvided ? refNote.OldValue : SequentialGuid.Generate());
                                     }
-                                    if (!reference.IsNewValueAssigned)
+                                    else
                                     {
-                                        valuesToInsert++;
-                                        // Every unassigned reference in the row is counted, and
-                                        // later references in the row are still examined.
+                                        PXDataReferenceLastUploadRevision lastRevisionRef = reference as PXDataReferenceLastUploadRevision;
+                                        if (lastRevisionRef != null && !lastRevisionRef.IsNewValueAssigned)
+                                        {
+                                            // An unassigned last-upload-revision reference turns the
+                                            // row into an insert, whatever action was planned.
+                                            action = PerRowAction.Insert;
+                                        }
+                                        if (!reference.IsNewValueAssigned)
+                                        {
+                                            valuesToInsert++;
+                                            // Every unassigned reference in the row is counted, and
+                                            // later references in the row are still examined.
+                                        }
                                     }
                                 }
                             }
-                        }
-                        switch (action)
-                        {
-                            case PerRowAction.Skip:
-                                if (xmlDecision.Value.ColumnsForSelectiveUpdate != null)
-                                {
+                            switch (action)
+                            {
+                                case PerRowAction.Skip:
+                                    if (xmlDecision.Value.ColumnsForSelectiveUpdate != null)
+                                    {
+                                        if (valuesToInsert > 0)
+                                            throw new InvalidOperationException("Cannot update table " + plan.Table.Name + ", becuase row contains unassigned links!\r\n" + xmlDecision.Key);
+                                        report.RowsUpdated++;
+                                        updateMasked(fileRows.Name, targetCompany, hierarchy, tableHasCompanyMask, xmlDecision.Value.RowData, pkColumnIndices, fileRows.Columns, xmlDecision.Value.ColumnsForSelectiveUpdate, true, !xmlDecision.Value.CanUpdateByPrimaryKeyOnly);
+                                    }
+                                    break;
+                                case PerRowAction.Update:
                                     if (valuesToInsert > 0)
                                         throw new InvalidOperationException("Cannot update table " + plan.Table.Name + ", becuase row contains unassigned links!\r\n" + xmlDecision.Key);
                                     report.RowsUpdated++;
-                                    updateMasked(fileRows.Name, targetCompany, hierarchy, tableHasCompanyMask, xmlDecision.Value.RowData, pkColumnIndices, fileRows.Columns, xmlDecision.Value.ColumnsForSelectiveUpdate, true, !xmlDecision.Value.CanUpdateByPrimaryKeyOnly);
-                                }
-                                break;
-                            case PerRowAction.Update:
-                                if (valuesToInsert > 0)
-                                    throw new InvalidOperationException("Cannot update table " + plan.Table.Name + ", becuase row contains unassigned links!\r\n" + xmlDecision.Key);
-                                report.RowsUpdated++;
-                                updateMasked(fileRows.Name, targetCompany, hierarchy, tableHasCompanyMask, xmlDecision.Value.RowData, pkColumnIndices, fileRows.Columns, null, !SkipCompanyMaskUpdate, !xmlDecision.Value.CanUpdateByPrimaryKeyOnly);
-                                break;
-                            case PerRowAction.Insert:
-                                // One unassigned reference is tolerated, since inserting the row
-                                // can assign it itself; two or more wait for another wave.
-                                if (valuesToInsert > 1)
-                                    processedLater.Add(xmlDecision);
-                                else
-                                {
-                                    report.RowsInserted++;
-                                    insertMasked(fileRows.Name, targetCompany, hierarchy, tableHasCompanyMask, xmlDecision.Value.RowData, pkColumnIndices, fileRows.Columns);
-                                }
-                                break;
-                            default:
-                                break;
+                                    updateMasked(fileRows.Name, targetCompany, hierarchy, tableHasCompanyMask, xmlDecision.Value.RowData, pkColumnIndices, fileRows.Columns, null, !SkipCompanyMaskUpdate, !xmlDecision.Value.CanUpdateByPrimaryKeyOnly);
+                                    break;
+                                case PerRowAction.Insert:
+                                    // One unassigned reference is tolerated, since inserting the row
+                                    // can assign it itself; two or more wait for another wave.
+                                    if (valuesToInsert > 1)
+                                        processedLater.Add(xmlDecision);
+                                    else
+                                    {
+                                        report.RowsInserted++;
+                                        insertMasked(fileRows.Name, targetCompany, hierarchy, tableHasCompanyMask, xmlDecision.Value.RowData, pkColumnIndices, fileRows.Columns);
+                                    }
+                                    break;
+                                default:
+                                    break;
+                            }
                         }
+                        // No row could be handled in this wave, so the next wave would be identical;
+                        // throw to report the deadlock.
+                        if (toBeProcessed.Count == processedLater.Count)
+                            throw new InvalidOperationException(string.Format("All remaining {0} rows of table {1} have been delayed until next wave. No rows could be inserted now, it's a deadlock", toBeProcessed.Count, plan.Table.Name));
+                        toBeProcessed = processedLater;
                     }
-                    // No row could be handled in this wave, so the next wave would be identical;
-                    // throw to report the deadlock.
-                    if (toBeProcessed.Count == processedLater.Count)
-                        throw new InvalidOperationException(string.Format("All remaining {0} rows of table {1} have been delayed until next wave. No rows could be inserted now, it's a deadlock", toBeProcessed.Count, plan.Table.Name));
-                    toBeProcessed = processedLater;
                 }
             }
-
-          // Constraints are turned back on only when this method returned normally. An exception
-          // above leaves them switched off.
-          if (disableConstraint)
-            point.executeCommands(turnOnConstraints, context);
+            finally
+            {
+                // Constraints are turned back on even when an exception above ends the import.
+                if (disableConstraint)
+                    point.executeCommands(turnOnConstraints, context);
+            }
             // The WatchDog entry is written only when a table by that name exists in the schema.
             if (updateWatchDog && point.Schema.TableExists("WatchDog"))
             {
