@@ -232,7 +232,7 @@ namespace JALMEFEN.DbServices.Scripting.Attributes
                 // The true-condition seed is neither type handled here, so it adds no key.
                 if (scalarCondition.opCode == QueryObjectModel.ConditionOnScalar.OpCode.IsNull)
                     yield return new KeyValuePair<string, object>("WhereIsNull", name);
-                else if (scalarCondition.opCode == QueryObjectModel.ConditionOnScalar.OpCode.Like)
+                else if (scalarCondition.opCode == QueryObjectModel.ConditionOnScalar.OpCode.IsNotNull)
                     yield return new KeyValuePair<string, object>("WhereIsNotNull", name);
             }
         }
