@@ -142,14 +142,14 @@ namespace JALMEFEN.BulkInsert
     private static void ParseJoin(string condition, YaqlTableQuery query)
     {
       int i = _join.indexIn(condition, 0);
+      // Each pass reads the join kind, table and alias from firstWord, which the previous pass
+      // left at the word before the next JOIN.
+      int firstWord = 0;
       // The loop runs only while JOIN is found past the start, so condition text beginning with "
       // JOIN " adds no join.
       while(i > 0)
       { 
         YaqlJoinType joinType = YaqlJoinType.INNER;
-        // firstWord restarts at 0 each pass, so every iteration reads the join kind, table and
-        // alias from the start of the text.
-        int firstWord = 0;
         string nextWord = StringExtensions.GetNextWord(condition, out firstWord, firstWord);
         if(!nextWord.Equals("JOIN", StringComparison.OrdinalIgnoreCase))
         {
@@ -172,6 +172,7 @@ namespace JALMEFEN.BulkInsert
         {
           StringExtensions.GetPrevWord(condition, out int end, i);
           joinCondition = condition.Substring(firstWord, end - firstWord);
+          firstWord = end;
         }
         else
         {
