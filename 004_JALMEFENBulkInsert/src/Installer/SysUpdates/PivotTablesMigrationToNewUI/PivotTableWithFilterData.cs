@@ -59,41 +59,41 @@ namespace JALMEFEN.BulkInsert.Installer.SysUpdates.PivotTablesMigrationToNewUI
             }
 
             var pivotTableResult = PivotTableData.Parse(
-                companyID: row[0],
-                pivotTableID: row[1],
-                shareID: row[2],
-                userName: row[3],
-                name: row[4],
-                description: row[5],
-                screenID: row[6],
-                parameters: row[7]);
+                companyIdObj: row[0],
+                pivotTableIdObj: row[1],
+                nameObj: row[2],
+                noteIdObj: row[3],
+                screenIdObj: row[4],
+                filterIdObj: row[5],
+                createdByIdObj: row[6],
+                companyMaskObj: row[7]);
             if (pivotTableResult.IsError)
             {
                 return pivotTableResult.Error;
             }
 
-            object filterHeaderID = row[8];
-            // A null FilterHeaderID means the joined filter is absent, so the result has no filter
-            // and FilterHasActiveConditions is false.
-            if (filterHeaderID is null)
+            object filterID = row[8];
+            // A null FilterID means the joined filter is absent, so the result has no filter and
+            // FilterHasActiveConditions is false.
+            if (filterID is null)
             {
                 return new PivotTableWithFilterData(pivotTableResult.Value);
             }
 
             var filterResult = FilterHeaderData.Parse(
-                companyID: row[0],
-                filterHeaderID: filterHeaderID,
-                filterID: row[9],
-                createdByID: row[10],
-                name: row[11],
-                screenID: row[12],
-                description: row[13]);
+                companyIdObj: row[0],
+                filterIdObj: filterID,
+                refNoteIdObj: row[9],
+                filterNameObj: row[10],
+                userNameObj: row[11],
+                isDefaultObj: row[12],
+                isSharedObj: row[13]);
             if (filterResult.IsError)
             {
                 return filterResult.Error;
             }
 
-            // Conditions are looked up by the (CompanyID, FilterID) pair, not by FilterHeaderID.
+            // Conditions are looked up by the (CompanyID, FilterID) pair.
             bool filterHasConditions = allFiltersWithActiveConditions.Contains(filterResult.Value);
             return new PivotTableWithFilterData(pivotTableResult.Value, filterResult.Value, filterHasConditions);
         }
