@@ -201,10 +201,10 @@ namespace JALMEFEN.BulkInsert
                     {
                         throw new ArgumentException("Connection string has invalid format", "connectionString");
                     }
-                    var key = pair.Substring(0, index).ToLowerInvariant();
-                    // Values are taken verbatim, without trimming or quote handling, and a later
-                    // duplicate key overwrites an earlier one.
-                    var value = pair.Substring(index + 1);
+                    var key = pair.Substring(0, index).Trim().ToLowerInvariant();
+                    // Keys and values are trimmed, without quote handling, and a later duplicate key
+                    // overwrites an earlier one.
+                    var value = pair.Substring(index + 1).Trim();
                     switch (key)
                     {
                         case "uid":
