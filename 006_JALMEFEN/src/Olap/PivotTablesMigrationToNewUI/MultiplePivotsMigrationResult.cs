@@ -13,8 +13,9 @@ public class MultiplePivotsMigrationResult
 
 	private readonly List<PivotMigrationResult> _pivotMigrationResults = new List<PivotMigrationResult>();
 	/// <summary>
-	/// Set only by Failure(); lets a later first success turn the status into PartialFailure
-	/// instead of Success, because that failure carried no per-table results.
+	/// Set by Failure() and by combining in a result without per-table results; lets a later first
+	/// success turn the status into PartialFailure instead of Success, because that failure
+	/// carried no per-table results.
 	/// </summary>
 	private bool _isFailureWithNoMigrationResults;
 
@@ -106,6 +107,7 @@ public class MultiplePivotsMigrationResult
 		         })
 		{
 			MigrationStatus = ScreenPivotsMigrationStatus.PartialFailure;
+			_isFailureWithNoMigrationResults = true;
 		}
 
 		return this;
