@@ -1635,27 +1635,29 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 
         public override void ExplicitVisit(ExecutableStringList node)
         {
-            // Base visiting runs first; the strings are then each handed to the script runner in
-            // turn.
+            // Base visiting runs first; the strings are then joined, as in EXEC ('...' + @sql), and
+            // the joined text is handed to the script runner.
             base.ExplicitVisit(node);
 
+            string script = string.Empty;
             for (int i = 0; i < node.Strings.Count; ++i)
             {
                 switch (node.Strings[i])
                 {
                     case GlobalVariableExpression gv:
-                        executeSql(node, Convert.ToString(VmState.Variables[gv.Name]));
+                        script += Convert.ToString(VmState.Variables[gv.Name]);
                         break;
                     case Literal l:
-                        executeSql(node, l.Value);
+                        script += l.Value;
                         break;
                     case VariableReference v:
-                        executeSql(node, Convert.ToString(VmState.Variables[v.Name]));
+                        script += Convert.ToString(VmState.Variables[v.Name]);
                         break;
                     default:
                         throw new CantEvaluateNodeException(node, "Unsupported ValueExpression type: " + node.Strings[i].GetType().Name);
                 }
             }
+            executeSql(node, script);
         }
 
         public override void ExplicitVisit(ExecutableProcedureReference node)

@@ -43,7 +43,7 @@ namespace Backend.Tests.BulkInsert
         [InlineData("mysql", "INSERT INTO R (V) SELECT CAST(A - 2 AS int) FROM Src\n", "-1")]
         [InlineData("pgsql", "DECLARE @d int = -3\nINSERT INTO R (V) SELECT -@d FROM Src\n", "3")]
         [InlineData("mysql", "INSERT INTO R (V) VALUES (1)\nINSERT INTO R (V) VALUES (5)\nGO\nDELETE r FROM R r CROSS APPLY Src d WHERE d.A = r.V\n", "5")]
-        [InlineData("mysql", "DECLARE @s varchar(60) = 'INSERT INTO R (V) VALUES (1)'\nEXEC (@s)\nEXEC sp_executesql @s\nIF @s IS NOT NULL INSERT INTO R (V) VALUES (2)\n", "1,1,2")]
+        [InlineData("mysql", "DECLARE @s varchar(60) = 'INSERT INTO R (V) VALUES (1)'\nEXEC (@s)\nEXEC sp_executesql @s\nEXEC ('INSERT INTO R (V) ' + 'VALUES (3)')\nIF @s IS NOT NULL INSERT INTO R (V) VALUES (2)\n", "1,1,2,3")]
         [InlineData("mysql", "DECLARE @m decimal(9,2) = 1.5, @t datetime\nSELECT @t = T FROM Src\nIF @m + 1 = 2.5 INSERT INTO R (V) VALUES (1)\nIF @m = 2 INSERT INTO R (V) VALUES (2)\nIF @t < GETDATE() INSERT INTO R (V) VALUES (3)\nIF -@m > -1.6 INSERT INTO R (V) VALUES (4)\n", "1,3,4")]
         [InlineData("mysql", "DECLARE @c int = CASE WHEN 1 = 2 THEN 1 END\nIF CONCAT('a', @c) = 'a' INSERT INTO R (V) VALUES (1)\nIF 'abc' NOT LIKE 'x%' INSERT INTO R (V) VALUES (2)\nIF @c LIKE '1' OR @c IS NULL INSERT INTO R (V) VALUES (3)\n", "1,2,3")]
         [InlineData("mysql", "INSERT INTO Src (B) VALUES (200)\nINSERT INTO R (V) SELECT B FROM Src WHERE B IS NOT NULL\n", "200")]
