@@ -1267,9 +1267,9 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
                     // A joined table with a company mask accepts rows from any company in the
                     // parents chain whose mask test for the current company is non-zero.
                     var auxCondMask = Db.and(
-                            Db.isInRequired<int>(Db.column("CompanyID", tSpec.Alias), SmartExecRequiredParentsList),
-                            Db.ne(YaqlCompanyMask.test(Db.required(SmartExecRequiredCurrentCompany), 2, tSpec.Alias), 0));
-                    var auxCondPureEquals = Db.eq<YaqlScalar>(Db.column("CompanyID", tSpec.Alias), Db.required("CompanyID"));
+                            Db.isInRequired<int>(Db.column("CompanyID", tSpec.Alias ?? tSpec.Name), SmartExecRequiredParentsList),
+                            Db.ne(YaqlCompanyMask.test(Db.required(SmartExecRequiredCurrentCompany), 2, tSpec.Alias ?? tSpec.Name), 0));
+                    var auxCondPureEquals = Db.eq<YaqlScalar>(Db.column("CompanyID", tSpec.Alias ?? tSpec.Name), Db.required("CompanyID"));
 
                     // When the required CompanyID is negative, rows whose CompanyID equals it
                     // exactly are also accepted, even if the mask test fails.

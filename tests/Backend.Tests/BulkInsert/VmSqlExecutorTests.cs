@@ -47,11 +47,12 @@ namespace Backend.Tests.BulkInsert
         [InlineData("mysql", "DECLARE @m decimal(9,2) = 1.5, @t datetime\nSELECT @t = T FROM Src\nIF @m + 1 = 2.5 INSERT INTO R (V) VALUES (1)\nIF @m = 2 INSERT INTO R (V) VALUES (2)\nIF @t < GETDATE() INSERT INTO R (V) VALUES (3)\nIF -@m > -1.6 INSERT INTO R (V) VALUES (4)\n", "1,3,4")]
         [InlineData("mysql", "DECLARE @c int = CASE WHEN 1 = 2 THEN 1 END\nIF CONCAT('a', @c) = 'a' INSERT INTO R (V) VALUES (1)\nIF 'abc' NOT LIKE 'x%' INSERT INTO R (V) VALUES (2)\nIF @c LIKE '1' OR @c IS NULL INSERT INTO R (V) VALUES (3)\n", "1,2,3")]
         [InlineData("mysql", "INSERT INTO Src (B) VALUES (200)\nINSERT INTO R (V) SELECT B FROM Src WHERE B IS NOT NULL\n", "200")]
+        [InlineData("mysql", "INSERT INTO Company (CompanyID, V) VALUES (1, 6)\nEXEC pp_SmartExecuteSql N'INSERT INTO R (V) SELECT d.V FROM Company d JOIN Company ON Company.CompanyID = d.CompanyID'\n", "6")]
         public void StatementsGiveTheirSqlServerResults(string dbms, string script, string expected)
         {
             PointDbmsBase point = dbms == "mysql" ? new PointMySql(TestDatabases.CreateMySql(siteTables: true)) : new PointPgSql(TestDatabases.CreatePg(siteTables: true));
             var executor = new VmSqlExecutor(point) { UpdateID = 1 };
-            foreach (var sql in new[] { "CREATE TABLE R (V int NULL)\nGO\nCREATE TABLE Src (A int NULL, T datetime NULL, B tinyint NULL)\nGO\n", "INSERT INTO Src (A, T) VALUES (1, '2024-05-06')\nGO\n" + script + "GO\n" })
+            foreach (var sql in new[] { "CREATE TABLE R (V int NULL)\nGO\nCREATE TABLE Src (A int NULL, T datetime NULL, B tinyint NULL)\nGO\nCREATE TABLE Company (CompanyID int NOT NULL, ParentCompanyID int NULL, V int NULL)\nGO\n", "INSERT INTO Src (A, T) VALUES (1, '2024-05-06')\nGO\n" + script + "GO\n" })
             {
                 // As SqlFilePatcher does, the cached schema is cleared after the tables are made.
                 point.SchemaReader.ClearCache();
