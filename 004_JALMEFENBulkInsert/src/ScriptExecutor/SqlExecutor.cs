@@ -1450,11 +1450,11 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
             var columnName = node.ColumnIdentifier.Value;
             var ndt = node.DataType as SqlDataTypeReference;
 
-            // A non-SQL data type is traced as not implemented, but execution goes on and fails on
-            // ndt below.
+            // A non-SQL data type is traced as not implemented, and the statement is skipped.
             if (ndt == null)
             {
                 TraceObserver(node, ExecutionStatus.NotImplemented, node.GetType().Name + " statement -> non-SqlDataType target data type");
+                return;
             }
 
             var type = ToYaql.SqlDtOptionToSystemDataDbType(ndt.SqlDataTypeOption, ndt);
@@ -1473,14 +1473,13 @@ namespace JALMEFEN.BulkInsert.ScriptExecutor
 
         public override void ExplicitVisit(AlterTableDropTableElementStatement node)
         {
-            // Non-column elements are only traced; every element is still dropped as if it were a
-            // column.
+            // Non-column elements are only traced; only column elements are dropped.
             if (node.AlterTableDropTableElements.Any(de => de.TableElementType != TableElementType.Column))
             {
                 TraceObserver(node, ExecutionStatus.NotImplemented, node.GetType().Name + " statement for non-column");
             }
             var tableName = ToYaql.getSchemaObjectName(node.SchemaObjectName);
-            foreach (AlterTableDropTableElement de in node.AlterTableDropTableElements)
+            foreach (AlterTableDropTableElement de in node.AlterTableDropTableElements.Where(de => de.TableElementType == TableElementType.Column))
             {
                 CmdColumnDrop cmd = new CmdColumnDrop { Name = de.Name.Value, TableName = tableName };
                 executeCommand(cmd, node);
